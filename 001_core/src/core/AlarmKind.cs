@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum AlarmKind : byte { Settlers, Building }
+}

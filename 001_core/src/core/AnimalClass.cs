@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum AnimalClass : byte { Wild, Domestic, Bear, Vermin }
+}

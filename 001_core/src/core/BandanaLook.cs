@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum BandanaLook : byte { None, Team, Dark }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum CannonState : byte { Travel, Deploying, Deployed, Packing }
+}

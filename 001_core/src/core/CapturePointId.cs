@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum CapturePointId : byte { Lode, Ranch, Station }
+}

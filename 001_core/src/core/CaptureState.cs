@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum CaptureState : byte { Contested, Ours, Taking, PushingOut }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum ClaimEvent : byte { None, Staked, Jumped, Income }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum ClockEvent : byte { None, Started, Half, Final, Stopped }
+}

@@ -1,0 +1,13 @@
+namespace DRAVOLIN.Core
+{
+    public enum CursorAction : byte
+    {
+        None,
+        Move,
+        Attack,
+        ChopWood,
+        MineSilver,
+        Repair,
+        Garrison,
+    }
+}

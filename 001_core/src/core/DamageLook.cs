@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum DamageLook : byte { Whole, Smoking, Burning }
+}

@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum DeathCause : byte
+    {
+        Unknown,
+        Revolver,
+        Rifle,
+        Shotgun,
+        Dynamite,
+        BarbedWire,
+        Wilderness,
+        Knife,
+    }
+}

@@ -1,0 +1,11 @@
+namespace DRAVOLIN.Core
+{
+    public enum DemolishResult : byte
+    {
+        Ok,
+        NotOwner,
+        CampCore,
+        EnemyNearby,
+        AlreadyDestroyed,
+    }
+}

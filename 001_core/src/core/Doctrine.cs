@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Doctrine : byte { None, Sheriff, Baron, Desperado }
+}

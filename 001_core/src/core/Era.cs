@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Era : byte { Camp, Wood, Stone }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum ExploreState : byte { Unexplored, Explored, Visible }
+}

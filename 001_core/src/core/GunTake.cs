@@ -1,0 +1,15 @@
+namespace DRAVOLIN.Core
+{
+    public enum GunTake : byte
+    {
+        Ok,
+        NotFit,
+        Busy,
+        TooFar,
+        Gone,
+        OnTrain,
+        Taken,
+        EnemyGun,
+        Abandoned,
+    }
+}

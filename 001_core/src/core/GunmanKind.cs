@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum GunmanKind : byte { Pistolero, ShotgunMexican, RifleDeputy }
+}

@@ -1,0 +1,12 @@
+namespace DRAVOLIN.Core
+{
+    public enum HireBlock : byte
+    {
+        Ok,
+        PopulationFull,
+        NeedsBuilding,
+        NeedsEra,
+        NoResources,
+        QueueFull,
+    }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core.Lobby
+{
+    public enum JoinTargetKind : byte { Invalid, Code, Address }
+}

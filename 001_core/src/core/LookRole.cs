@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum LookRole : byte
+    {
+        Settler,
+        Pistolero,
+        ShotgunMexican,
+        RifleDeputy,
+        Doctor,
+        Outlaw,
+        Gunslinger,
+        Marshal,
+    }
+}

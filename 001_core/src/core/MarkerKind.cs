@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum MarkerKind : byte { Attack, Defend, Rally }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum MarketGood : byte { Wood, Food, Silver }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum MarshalAbility : byte { Barrage, Scout, ArmoredTrain }
+}

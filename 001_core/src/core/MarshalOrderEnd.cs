@@ -1,0 +1,12 @@
+namespace DRAVOLIN.Core
+{
+    public enum MarshalOrderEnd : byte
+    {
+        None,
+        Done,
+        Unpaid,
+        Expired,
+        Lost,
+        Quiet,
+    }
+}

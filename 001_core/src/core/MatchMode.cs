@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum MatchMode : byte { Showdown, Skirmish, Duel, Posse }
+}

@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum MatchNews : byte
+    {
+        TrainIncoming,
+        TrainDelivered,
+        TrainEmpty,
+        BountyWon,
+        BountyTie,
+        OutlawsReturned,
+        ForestCleared,
+        MineExhausted,
+    }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum MessageKind : byte { Info, Alarm, Good }
+}

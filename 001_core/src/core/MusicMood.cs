@@ -1,0 +1,12 @@
+namespace DRAVOLIN.Core
+{
+    public enum MusicMood : byte
+    {
+        None,
+        Menu,
+        Lobby,
+        Game,
+        Train,
+        Danger,
+    }
+}

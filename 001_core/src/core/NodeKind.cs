@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum NodeKind : byte { Tree, Mine }
+}

@@ -1,0 +1,11 @@
+namespace DRAVOLIN.Core
+{
+    public enum OrderKind : byte
+    {
+        Move,
+        Attack,
+        Gather,
+        Return,
+        AttackMove,
+    }
+}

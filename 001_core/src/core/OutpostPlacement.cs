@@ -1,0 +1,12 @@
+namespace DRAVOLIN.Core
+{
+    public enum OutpostPlacement : byte
+    {
+        Ok,
+        LimitReached,
+        NoResources,
+        TooCloseToHome,
+        TooCloseToEnemy,
+        Blocked,
+    }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum PeasantJob : byte { Woodcutter, Mason }
+}

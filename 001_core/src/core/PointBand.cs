@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum PointBand : byte { Home, Middle, Far }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum PosseKeyAction : byte { None, Recruit, Disband }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum PosseMode : byte { Fight, Follow, CatchUp }
+}

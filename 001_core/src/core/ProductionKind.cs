@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum ProductionKind : byte
+    {
+        Settler,
+        Deputy,
+        Doctor,
+        Shotgunner,
+        Rifleman,
+        Caravan,
+        Cannon,
+        Gatling,
+    }
+}

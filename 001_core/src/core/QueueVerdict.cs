@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum QueueVerdict : byte { Now, Queued, Full, AfterJob }
+}

@@ -1,0 +1,11 @@
+namespace DRAVOLIN.Core
+{
+    public enum RecruitKind : byte
+    {
+        Settler,
+        Pistolero,
+        ShotgunMexican,
+        RifleDeputy,
+        Doctor,
+    }
+}

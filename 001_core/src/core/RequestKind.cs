@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum RequestKind : byte { Ammo, Medic, Backup, Fire }
+}

@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum ResearchBlock : byte
+    {
+        Ok,
+        Unknown,
+        Owned,
+        OnTheWay,
+        NoTelegraph,
+        NeedsEra,
+        Busy,
+        NoResources,
+    }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum ResourceType : byte { Wood, Gold, Stone, Food }
+}

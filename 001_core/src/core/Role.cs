@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Role : byte { Soldier, King }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum SaleVerdict : byte { Ok, NoMarket, NotEnough, Over }
+}

@@ -1,0 +1,14 @@
+namespace DRAVOLIN.Core
+{
+    public enum SightKind : byte
+    {
+        Gunslinger,
+        Marshal,
+        Deputy,
+        Settler,
+        Doctor,
+        Building,
+        Tower,
+        Outpost,
+    }
+}

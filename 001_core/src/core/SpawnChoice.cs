@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum SpawnChoice : byte { Settlement, Camp, Campfire, Leader }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum SquadCallKind : byte { AskEscort, NeedOrders, UnderFire }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Stance : byte { Hold, Cover, Pursue }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum SurrenderResult : byte { None, Pending, Passed, Failed }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Team : byte { None, Red, Blue, Bandits }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum Telegram : byte { None, FederalReinforcements, Bribe, BurnGrove }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum TrainOutcome : byte { None, Delivered, LeftEmpty }
+}

@@ -1,0 +1,11 @@
+namespace DRAVOLIN.Core
+{
+    public enum TrainerSlot : byte
+    {
+        Core,
+        Saloon,
+        Cantina,
+        Sheriff,
+        Doctor,
+    }
+}

@@ -1,0 +1,12 @@
+namespace DRAVOLIN.Core
+{
+    public enum WantedBlock : byte
+    {
+        Ok,
+        NotHostile,
+        AlreadyWanted,
+        TooMany,
+        MarshalUsed,
+        NoResources,
+    }
+}

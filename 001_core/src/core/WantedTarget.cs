@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum WantedTarget : byte { Npc, Gunslinger, Building, Marshal }
+}

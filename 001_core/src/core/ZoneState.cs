@@ -1,0 +1,4 @@
+namespace DRAVOLIN.Core
+{
+    public enum ZoneState : byte { Inside, Warning, Outside }
+}

@@ -1,0 +1,4 @@
+namespace DRAVOLIN
+{
+    public enum OnlineState : byte { Offline, StartingHost, Hosting, Connecting, Connected, Failed }
+}
