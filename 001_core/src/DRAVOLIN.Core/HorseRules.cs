@@ -43,7 +43,7 @@ namespace DRAVOLIN.Core
 
         /// <summary>Where a gunslinger deploys mounted: at the start corral, or at camp when the team has standing stables.</summary>
         public static bool DeploysMounted(SpawnChoice where, bool teamHasStables) =>
-            where == SpawnChoice.StartCorral || (where == SpawnChoice.Camp && teamHasStables);
+            where == SpawnChoice.Settlement || (where == SpawnChoice.Camp && teamHasStables);
 
         public static float ExtraSpread(GunslingerClass c) => c != GunslingerClass.Rider ? SaddleSpread : 0f;
 

@@ -42,7 +42,7 @@ namespace DRAVOLIN.Core
 
         public static bool CanBeOrder(MarkerKind mark)
         {
-            return mark == MarkerKind.Flag || mark == MarkerKind.Defend;
+            return mark == MarkerKind.Attack || mark == MarkerKind.Defend;
         }
 
         // Their own place is held, anyone else's is taken.

@@ -34,7 +34,7 @@ namespace DRAVOLIN.Core
 
         public static bool IsShelter(BuildingType t) // any BUILT house is shelter (stables included)
         {
-            return (t >= BuildingType.Barn && t <= BuildingType.Saloon) || t == BuildingType.Stables;
+            return (t >= BuildingType.House && t <= BuildingType.Saloon) || t == BuildingType.Stables;
         }
 
         public static bool CanLeave(float secondsSinceThreat)

@@ -1,4 +1,4 @@
 namespace DRAVOLIN.Core
 {
-    public enum WeaponKind : byte { Revolver, Rifle, Shotgun, Knife }
+    public enum WeaponKind : byte { Revolver, Rifle, Shotgun, Knife, Dynamite }
 }

@@ -1,15 +1,5 @@
 namespace DRAVOLIN.Core
 {
-    // What the AI may do this cycle. Build and HireGunman name one kind.
-    public enum AiStep
-    {
-        None,
-        Build,
-        HireGunman,
-        HireDoctor,
-        GatherNode,
-        Arm,
-    }
     // One thing the AI should do this cycle. Building or recruit is named by what is wanted.
     public readonly struct AiDecision
     {

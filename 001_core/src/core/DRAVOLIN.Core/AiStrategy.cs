@@ -165,7 +165,7 @@ namespace DRAVOLIN.Core {
 
         public static Treasury Spare(in AiState s, AiPlan p) {
             // Nothing is held back in the final age, or while the age-up is blocked by something other than resources.
-            bool ageBlocked = s.AgeCheck != AgeBlock.None && s.AgeCheck != AgeBlock.NoResources;
+            bool ageBlocked = s.AgeCheck != AgeBlock.Ok && s.AgeCheck != AgeBlock.NoResources;
             if (EraRules.IsFinal(s.Era) || ageBlocked) return s.Purse;
             // Nor while the plan is not yet saving for the next age.
             if (p != null && !SavesForAge(in s, p)) return s.Purse;
@@ -206,7 +206,7 @@ namespace DRAVOLIN.Core {
                 if (emergency.HasValue) return new AiDecision(AiStep.HireGunman, BuildingType.Palisade, emergency.Value);
             }
 
-            bool ageAllowed = s.AgeCheck == AgeBlock.None || s.AgeCheck == AgeBlock.NoResources;
+            bool ageAllowed = s.AgeCheck == AgeBlock.Ok || s.AgeCheck == AgeBlock.NoResources;
             if (ageAllowed && EraRules.CanUpgrade(s.Era, purse))
                 return new AiDecision(AiStep.Upgrade, BuildingType.Palisade, RecruitKind.Pistolero);
 
@@ -273,8 +273,8 @@ namespace DRAVOLIN.Core {
             waiting = false;
             // Elite fighters take the weighted turns of the rota; the pistolero takes the last one.
             var first = new List<RecruitKind>(2);
-            if (s.Sheriffs > 0 && s.Era >= Era.Frontier) first.Add(RecruitKind.RifleDeputy);
-            if (s.Cantinas > 0 && s.Era >= Era.Factory) first.Add(RecruitKind.ShotgunMexican);
+            if (s.Sheriffs > 0 && s.Era >= Era.Camp) first.Add(RecruitKind.RifleDeputy);
+            if (s.Cantinas > 0 && s.Era >= Era.Wood) first.Add(RecruitKind.ShotgunMexican);
             bool pistolero = s.Saloons > 0;
             if (first.Count == 0 && !pistolero) return null;
 
@@ -339,7 +339,7 @@ namespace DRAVOLIN.Core {
 
         // How much a point is worth to a team, higher for what it is short of.
         public static float PointWeight(PointKind kind, int wood, int silver, int dollars, int food) {
-            return PointWeight(kind, PointBand.Normal, wood, silver, dollars, food);
+            return PointWeight(kind, PointBand.Middle, wood, silver, dollars, food);
         }
 
         public static float PointWeight(PointKind kind, PointBand band, int wood, int silver, int dollars, int food) {
@@ -379,9 +379,9 @@ namespace DRAVOLIN.Core {
 
         // The points the simulated town takes, and when.
         public static readonly (PointKind Kind, float At)[] SimCaptures = {
-            (PointKind.Lode, 0), (PointKind.Ranch, 40), (PointKind.Quarter, 70), (PointKind.Fort, 100),
-            (PointKind.Hollow, 160), (PointKind.Ranch, 220), (PointKind.Mint, 260), (PointKind.Station, 320),
-            (PointKind.Hollow, 400),
+            (PointKind.Lode, 0), (PointKind.Ranch, 40), (PointKind.Quarter, 70), (PointKind.Sawmill, 100),
+            (PointKind.Farm, 160), (PointKind.Ranch, 220), (PointKind.Mine, 260), (PointKind.Station, 320),
+            (PointKind.Farm, 400),
         };
 
         // The points the militia research counts.
@@ -462,7 +462,7 @@ namespace DRAVOLIN.Core {
                 completed.Clear();
                 yard.Tick(step, completed, null);
                 foreach (var k in completed) {
-                    if (k == ProductionKind.None) continue;
+                    if (k == ProductionKind.Settler) continue;
                     if (k == ProductionKind.Doctor) doctors++; else gunmen++;
                     slots += Population.SlotsOf(k);
                 }
@@ -477,7 +477,7 @@ namespace DRAVOLIN.Core {
                 var state = Snapshot(t);
 
                 // Telegraph first: research needs it.
-                if (!telegraphBuilt && era >= Era.Factory && saloons > 0
+                if (!telegraphBuilt && era >= Era.Wood && saloons > 0
                     && AiStrategy.Spare(in state, plan).CanAfford(ResearchRules.TelegraphCost)
                     && purse.TrySpend(ResearchRules.TelegraphCost)) {
                     telegraphBuilt = true;

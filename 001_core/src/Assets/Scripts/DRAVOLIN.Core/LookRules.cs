@@ -20,6 +20,9 @@ namespace DRAVOLIN.Core {
         { Model = model; Palette = palette ?? ""; Hat = hat ?? ""; Beard = beard ?? "";
           Specs = specs ?? ""; Bandana = bandana; Scale = scale; HatTint = hatTint && Hat.Length > 0; }
 
+        /// <summary>Every part of the look in one string: two specs with the same key look the same.</summary>
+        public string Key => $"{Model}|{Palette}|{Hat}|{Beard}|{Specs}|{Bandana}|{Scale:0.###}|{(HatTint ? 1 : 0)}";
+
         public override string ToString() => Key;
     }
 
