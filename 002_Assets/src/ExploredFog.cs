@@ -52,7 +52,7 @@ namespace DRAVOLIN
         {
             PlayerAvatar pa=PlayerAvatar.Local;
             MatchState ms=MatchState.Instance;
-            bool on=pa!=null&&ms!=null&&(pa.Team==Team.Player||pa.Team==Team.King)&&ms.Winner==Team.None;
+            bool on=pa!=null&&ms!=null&&(pa.Team==Team.Red||pa.Team==Team.Blue)&&ms.Winner==Team.None;
             _active=on;
 
             // The fog wash only shows while the king is mounted and the gunslinger HUD is enabled.
@@ -66,12 +66,12 @@ namespace DRAVOLIN
             GameMap gm=GameMap.Instance;
             if(gm!=null)
             {
-                Vector3 th=gm.Throne(me).position;_map.Reveal(th.x,th.z,FogRules.SightRadius(SightKind.Throne)+15f);
+                Vector3 th=gm.Throne(me).position;_map.Reveal(th.x,th.z,FogRules.SightRadius(SightKind.Building)+15f);
                 // A held farm keeps its fields revealed.
-                if(gm.Ranch!=null&&ms.PointOwner(CapturePointId.Farm)==me)
+                if(gm.Ranch!=null&&ms.PointOwner(CapturePointId.Ranch)==me)
                     _map.Reveal(gm.Ranch.position.x,gm.Ranch.position.z,45f);
                 // Holding the town centre reveals it.
-                if(ms.DistrictOwner(DistrictId.TownCentre)==me)
+                if(ms.DistrictOwner(DistrictId.Church)==me)
                 {Vector3 tc=TownDistrict.TownCentre;_map.Reveal(tc.x,tc.z,110f);}
                 if(ms.ScoutActive(me,out Vector3 sv))_map.Reveal(sv.x,sv.z,45f);
             }

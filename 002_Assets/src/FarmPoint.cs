@@ -36,7 +36,7 @@ namespace DRAVOLIN
             {
                 _shown=Owner;if(_mpb==null)_mpb=new MaterialPropertyBlock();
                 // Pennant in the owner's team colour, neutral cloth when not held.
-                Color c=Owner==Team.Player||Owner==Team.King ? Unit.TeamColor(Owner) : new Color(0.90f,0.88f,0.80f);
+                Color c=Owner==Team.Red||Owner==Team.Blue ? Unit.TeamColor(Owner) : new Color(0.90f,0.88f,0.80f);
                 _mpb.SetColor("_BaseColor",c);Pennant.SetPropertyBlock(_mpb);
             }
         }
@@ -47,11 +47,11 @@ namespace DRAVOLIN
             if(ms==null||ms.Winner!=Team.None)return;
             int pyn=0,kingP=0;Vector3 center=transform.position;
             foreach(Unit u in Unit.All)
-                if(u!=null&&u.Alive&&(u.Kind==UnitKind.Worker||u.Kind==UnitKind.King||u.Kind==UnitKind.Guard))
+                if(u!=null&&u.Alive&&(u.Kind==UnitKind.Soldier||u.Kind==UnitKind.King||u.Kind==UnitKind.Guard))
                 {
                     Vector3 d=u.transform.position-center;d.y=0f;
                     if(d.magnitude>12f)continue;
-                    if(u.Team==Team.Player)pyn++;else if(u.Team==Team.King)kingP++;
+                    if(u.Team==Team.Red)pyn++;else if(u.Team==Team.Blue)kingP++;
                 }
             Team before=_point.Owner;
             _point.Tick(pyn,kingP,Time.deltaTime);
@@ -70,7 +70,7 @@ namespace DRAVOLIN
             PlayerAvatar me=PlayerAvatar.Local;if(me==null)return;
             bool mine=(byte)me.Team==team;
             GameHud.Announce(Loc.T(mine?"We hold the farm – it pays dollars":"The enemy took the farm"),
-                mine ? MessageKind.Success : MessageKind.Error,transform.position);
+                mine ? MessageKind.Good : MessageKind.Alarm,transform.position);
         }
     }
 }

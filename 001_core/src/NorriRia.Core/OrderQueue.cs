@@ -15,7 +15,9 @@ namespace DRAVOLIN.Core
         Work = 4,
         Repair = 5,
         Tower = 6,
-        Hold = 7
+        Hold = 7,
+        // Escort: ride along with a unit; not a queueable step (IsValid stops at Hold), only a plan colour.
+        Escort = 8
     }
 
     public struct OrderStep
@@ -98,6 +100,12 @@ namespace DRAVOLIN.Core
         public const string MsgFull = "The order queue is full ({0} orders)";
         /// <summary>What adding a move order past a job says.</summary>
         public const string MsgAfterJob = "Work, repairs and posts end the queue – nothing can follow them";
+
+        /// <summary>What the marshal hears when <paramref name="count"/> of the ordered men could not queue past a job.</summary>
+        public static string AfterTheJobFleetText(int count) { return count + " × " + MsgAfterJob; }
+
+        /// <summary>What the marshal hears when <paramref name="count"/> of the ordered men have a full queue.</summary>
+        public static string FleetFullText(int count) { return count + " × " + string.Format(MsgFull, OrderQueue.MaxLength); }
 
         /// <summary>The steps that hand the horse a job: nothing can follow them in the queue.</summary>
         public static bool EndsQueue(StepKind kind)

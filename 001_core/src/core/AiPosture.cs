@@ -8,5 +8,7 @@ namespace DRAVOLIN.Core
         Defend,
         Breakout,
         Hold,
+        // Siege: every free man marches on the enemy's home.
+        Siege,
     }
 }

@@ -18,5 +18,7 @@ namespace DRAVOLIN.Core
         Grizzly,
         Cat,
         Rat,
+        // Count: how many kinds there are (the bound for a kind byte off the wire), not an animal.
+        Count,
     }
 }

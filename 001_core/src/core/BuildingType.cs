@@ -18,5 +18,7 @@ namespace DRAVOLIN.Core
         Stables,
         WallGate,
         Market,
+        // The field gun: trained at the sheriff's office, never built (a build order naming it is refused).
+        Cannon,
     }
 }

@@ -9,5 +9,7 @@ namespace DRAVOLIN.Core
         MineSilver,
         Repair,
         Garrison,
+        // Demolishing the own building under the cursor: the Del key's word, it carries no right-click hint.
+        Demolish,
     }
 }

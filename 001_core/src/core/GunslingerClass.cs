@@ -9,5 +9,7 @@ namespace DRAVOLIN.Core
         Rider,
         Gunner,
         Shotgunner,
+        // The carpenter: holds the use key at a damaged own building to repair it.
+        Carpenter,
     }
 }

@@ -8,5 +8,7 @@ namespace DRAVOLIN.Core
         NeedsEra,
         NoResources,
         QueueFull,
+        // The kind is not one the marshal hires at all (the settler).
+        Unavailable,
     }
 }

@@ -8,5 +8,7 @@ namespace DRAVOLIN.Core
         TooCloseToHome,
         TooCloseToEnemy,
         Blocked,
+        // The camp core's production queue is full: the caravan cannot be ordered now.
+        QueueFull,
     }
 }

@@ -1,4 +1,5 @@
 namespace DRAVOLIN.Core
 {
-    public enum Role : byte { Soldier, King }
+    // Spectator: watches the match without playing a side; FogView draws every mesh for him.
+    public enum Role : byte { Gunslinger, Marshal, Spectator }
 }

@@ -1,4 +1,5 @@
 namespace DRAVOLIN.Core
 {
-    public enum WeaponKind : byte { Revolver, Rifle, Shotgun, Knife, Dynamite }
+    // Medkit: the field medkit, unlocked at the armory like a gun; the unlock order carries it as 200.
+    public enum WeaponKind : byte { Revolver, Rifle, Shotgun, Knife, Dynamite, Medkit = 200 }
 }

@@ -225,7 +225,7 @@ namespace DRAVOLIN
         /// ordinary role, or a king who has come down from his seat.</summary>
         public static bool CanLoot(PlayerAvatar p)
             => p != null && !p.Dead && (p.Team == Team.Red || p.Team == Team.Blue)
-               && (p.Role == Role.None
+               && (p.Role == Role.Gunslinger
                    || (p.GetComponent<KingCommand>() is { Descended: true }));
 
         private void LocalLoot()

@@ -142,8 +142,8 @@ namespace DRAVOLIN
         {
             foreach (var u in Unit.All)
             {
-                if (u == null || !u.Alive || (u.Kind != UnitKind.Swordsman && u.Kind != UnitKind.King)) continue;
-                if (u.Team != Team.A && u.Team != Team.B) continue;
+                if (u == null || !u.Alive || (u.Kind != UnitKind.Soldier && u.Kind != UnitKind.King)) continue;
+                if (u.Team != Team.Red && u.Team != Team.Blue) continue;
                 var king = u.GetComponent<KingCommand>(); if (king != null && !king.Descended) continue; // up on his horse
                 if (Flat(u.transform.position, transform.position) < PickupRadius) return u;
             }
@@ -191,12 +191,12 @@ namespace DRAVOLIN
             if (kind == 1) GameHud.Announce((byte)local.Team == team
                 ? Loc.F("Our shipment ({0}) was ambushed – the crate is on the ground!", techName)
                 : Loc.F("Enemy shipment ({0}) is down – grab the crate!", techName),
-                (byte)local.Team == team ? MessageKind.Bad : MessageKind.Good, transform.position);
+                (byte)local.Team == team ? MessageKind.Alarm : MessageKind.Good, transform.position);
             else if (kind == 2) GameHud.Announce((byte)local.Team == team
                 ? (team == owner ? Loc.F("Our crate ({0}) is on its way home", techName)
                                  : Loc.F("We stole the enemy crate ({0})! Carry it home", techName))
                 : Loc.F("The enemy carries a crate ({0}) – stop them!", techName),
-                (byte)local.Team == team ? MessageKind.Good : MessageKind.Bad, transform.position);
+                (byte)local.Team == team ? MessageKind.Good : MessageKind.Alarm, transform.position);
         }
     }
 }

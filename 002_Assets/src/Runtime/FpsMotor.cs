@@ -793,7 +793,7 @@ namespace DRAVOLIN
             if (take <= 0)
             {
                 if (!BotControlled && Time.time >= _noAmmoToastAt)
-                { _noAmmoToastAt = Time.time + 6f; GameHud.Announce(Loc.T("Out of ammo – resupply in the settlement, at a camp or a crate (T: ask the marshal)"), DRAVOLIN.Core.MessageKind.Respawn); }
+                { _noAmmoToastAt = Time.time + 6f; GameHud.Announce(Loc.T("Out of ammo – resupply in the settlement, at a camp or a crate (T: ask the marshal)"), DRAVOLIN.Core.MessageKind.Alarm); }
                 return;
             }
             _reloadTake = take;
@@ -1052,7 +1052,7 @@ namespace DRAVOLIN
             for (int i = 0; i < points.Length && i < normals.Length && i < surfaces.Length; i++)
             {
                 ImpactFx.Spawn(points[i], normals[i], (ImpactSurface)surfaces[i]);
-                if (surfaces[i] == (byte)ImpactSurface.Flesh) ImpactFx.NoteShot(points[i], points[i] - eye);
+                if (surfaces[i] == (byte)ImpactSurface.Blood) ImpactFx.NoteShot(points[i], points[i] - eye);
                 Sfx.Whizz(Head != null ? Head.position : transform.position, points[i], false);
             }
         }
@@ -1178,7 +1178,7 @@ namespace DRAVOLIN
         private void SetShotSound()
         {
             Weapon.SoundKind = CurrentWeapon;
-            Weapon.HeavyRifle = Class == GunslingerClass.Rifleman;
+            Weapon.HeavyRifle = Class == GunslingerClass.Sharpshooter;
         }
 
         /// <summary>Move the body without the CharacterController fighting back.</summary>

@@ -116,8 +116,8 @@ namespace DRAVOLIN
 
             if (Boost && InstanceFinder.IsServerStarted && ms.DraftSeconds <= 0)
             {
-                if (!_boosted && t >= BoostAtSeconds) { _boosted = true; ServerBoost(ms, Era.Steam); }
-                if (!_boostedAgain && t >= SecondBoostAtSeconds) { _boostedAgain = true; ServerBoost(ms, Era.Hydraulic); }
+                if (!_boosted && t >= BoostAtSeconds) { _boosted = true; ServerBoost(ms, Era.Wood); }
+                if (!_boostedAgain && t >= SecondBoostAtSeconds) { _boostedAgain = true; ServerBoost(ms, Era.Stone); }
             }
 
             if (Enabled && t != _lastLine && t % LineEverySeconds == 0)
@@ -143,13 +143,13 @@ namespace DRAVOLIN
                 if (ms.EraOf(t) < era) ms.ServerSetEra(t, era);
                 ms.ServerAdd(t, ResourceType.Gold, 3000);
                 ms.ServerAdd(t, ResourceType.Wood, 3000);
-                ms.ServerAdd(t, ResourceType.Meat, 3000);
-                ms.ServerAdd(t, ResourceType.Ingots, 3000);
+                ms.ServerAdd(t, ResourceType.Food, 3000);
+                ms.ServerAdd(t, ResourceType.Stone, 3000);
             }
             Debug.Log($"[DRAVOLIN-PROBE] boost: both sides in {era} with full purses at {ms.MatchSeconds} s");
         }
 
-        static string Short(Team t) => t == Team.Neutral ? "O" : t == Team.Blue ? "B" : t == Team.Red ? "R" : "-";
+        static string Short(Team t) => t == Team.Bandits ? "O" : t == Team.Blue ? "B" : t == Team.Red ? "R" : "-";
 
         string Line(MatchState ms, int t)
         {
@@ -167,7 +167,7 @@ namespace DRAVOLIN
                 if (u == null || !u.Alive || u.Kind == UnitKind.Building || u.Kind == UnitKind.Gate || u.Kind == UnitKind.Wagon) continue;
                 if (u.Team == Team.Red) peopleR++;
                 else if (u.Team == Team.Blue) peopleB++;
-                else if (u.Team == Team.Neutral) outlaws++;
+                else if (u.Team == Team.Bandits) outlaws++;
             }
             sb.Append(" peopleR=").Append(peopleR).Append(" peopleB=").Append(peopleB).Append(" outlaws=").Append(outlaws);
             sb.Append(" players=").Append(PlayerAvatar.All.Count);
@@ -178,9 +178,9 @@ namespace DRAVOLIN
             {
                 if (s == null || s.Unit == null || !s.Unit.Alive) continue;
                 if (s.Team == Team.Red) bldR++; else if (s.Team == Team.Blue) bldB++;
-                if (s.Type == BuildingType.Fence || s.Type == BuildingType.Palisade) fences++;
-                else if (s.Type == BuildingType.Watchtower || s.Type == BuildingType.HoloTower) towers++;
-                else if (s.Type == BuildingType.Gatehouse) gates++;
+                if (s.Type == BuildingType.StoneWall || s.Type == BuildingType.Palisade) fences++;
+                else if (s.Type == BuildingType.WoodTower || s.Type == BuildingType.StoneTower) towers++;
+                else if (s.Type == BuildingType.WallGate) gates++;
                 var dm = s.GetComponent<BuildingDamageFx>();
                 if (dm != null) { if (dm.Look == DamageLook.Smoking) smoking++; else if (dm.Look == DamageLook.Burning) burning++; }
             }
@@ -191,9 +191,9 @@ namespace DRAVOLIN
             // ground taken
             int ptR = 0, ptB = 0, ptN = 0;
             void Count(Team owner) { if (owner == Team.Red) ptR++; else if (owner == Team.Blue) ptB++; else ptN++; }
-            Count(ms.PointOwner(CapturePointId.NorthMiddle));
-            Count(ms.PointOwner(CapturePointId.SouthMiddle));
-            Count(ms.PointOwner(CapturePointId.Cemetery));
+            Count(ms.PointOwner(CapturePointId.Lode));
+            Count(ms.PointOwner(CapturePointId.Ranch));
+            Count(ms.PointOwner(CapturePointId.Station));
             if (FarmPoint.Instance != null) Count(FarmPoint.Instance.Owner);
             foreach (var d in TownDistrict.All) if (d != null) Count(ms.DistrictOwner(d.Id));
             foreach (var p in TerritoryPoint.All) if (p != null) Count(p.Owner);

@@ -121,11 +121,11 @@ namespace DRAVOLIN
                 eyes.Add((map.Throne(team).position, FogRules.SightRadius(SightKind.Building) + 15f));
 
             if (map != null && map.Ranch != null && GameServer.Instance != null
-                && GameServer.Instance.Point(CapturePointId.SouthMiddle).Owner == team)
+                && GameServer.Instance.Point(CapturePointId.Ranch).Owner == team)
                 eyes.Add((map.Ranch.position, 45f));
 
             var match = MatchState.Instance;
-            if (match != null && match.Town.Owner(DistrictId.Centre) == team)
+            if (match != null && match.Town.Owner(DistrictId.Church) == team)
                 eyes.Add((TownDistrict.TownCentre, 110f));
 
             if (match != null && match.ScoutActive(team, out var scout))

@@ -257,7 +257,7 @@ namespace DRAVOLIN
             _order = null;
             _goal = GameMap.OnNav(point, 6f);
             if (State == CannonState.Deployed || State == CannonState.Deploying) BeginPacking();
-            else if (State == CannonState.Packed) Drive(_goal.Value);
+            else if (State == CannonState.Travel) Drive(_goal.Value);
         }
 
         /// The marshal's ATTACK: keep within range of a foe and shoot it down.
@@ -272,7 +272,7 @@ namespace DRAVOLIN
             {
                 if (!InRange(d)) BeginPacking();
             }
-            else if (State == CannonState.Packed)
+            else if (State == CannonState.Travel)
             {
                 if (InRange(d)) { StopDriving(); BeginDeploying(); }
                 else Drive(ApproachPoint(target));
@@ -373,7 +373,7 @@ namespace DRAVOLIN
 
         switch (State)
         {
-                case CannonState.Packed:
+                case CannonState.Travel:
                     bool driving = _agent != null && _agent.enabled && _agent.hasPath && !_agent.isStopped &&
                                    _agent.remainingDistance > _agent.stoppingDistance + 0.2f;
                     if (_moving.Value != driving) _moving.Value = driving;
@@ -404,7 +404,7 @@ namespace DRAVOLIN
                 case CannonState.Packing:
                     if (Time.time >= _stateUntil)
                     {
-                        _state.Value = (byte)CannonState.Packed;
+                        _state.Value = (byte)CannonState.Travel;
                         if (_order != null) Drive(ApproachPoint(_order));
                         else if (_goal.HasValue) Drive(_goal.Value);
                     }
@@ -498,7 +498,7 @@ namespace DRAVOLIN
         public GunTake TakeCheck(PlayerAvatar p, float slack = 0f)
         {
             Unit u = p != null ? p.Unit : null;
-            bool able = p != null && u != null && u.Alive && p.Role == Role.Peasant;
+            bool able = p != null && u != null && u.Alive && p.Role == Role.Gunslinger;
             bool busy = p != null && (p.Mounted || p.DrivenCoach != null);
             bool takenByOther = Operated && (p == null || _gunner.Value != p.ObjectId);
             Team team = p != null ? p.Team : Team.None;
@@ -523,7 +523,7 @@ namespace DRAVOLIN
             _gunnerAim = transform.position + transform.forward * 20f;
             _gunnerInputAt = Time.time;
             _triggerUntil = 0f;
-            if (State == CannonState.Packed || State == CannonState.Packing) BeginDeploying();
+            if (State == CannonState.Travel || State == CannonState.Packing) BeginDeploying();
             Debug.Log($"[DRAVOLIN] {p.DisplayName} took the {(Gatling ? "Gatling" : "field gun")}.");
             return true;
         }
@@ -572,7 +572,7 @@ namespace DRAVOLIN
                 return;
             }
             PlayerAvatar g = _gunnerAvatar;
-            if (g == null || !g.IsSpawned || g.Dead || g.Role != Role.Peasant || g.Team != Team)
+            if (g == null || !g.IsSpawned || g.Dead || g.Role != Role.Gunslinger || g.Team != Team)
             {
                 ServerReleaseGunner(null);
                 return;

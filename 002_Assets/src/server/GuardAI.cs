@@ -139,7 +139,7 @@ namespace DRAVOLIN
             bool alive = _coach != null && _coach.IsSpawned;
             switch (CoachGuardRules.DutyOf(alive, alive && _coach.Rolling))
             {
-                case CoachGuardRules.Duty.Seated:
+                case CoachGuardRules.Duty.Ride:
                     transform.position = _coach.GuardSeatPosition(_coachSeat);
                     if (!TryShootWhatIsInRange())
                     {
@@ -147,7 +147,7 @@ namespace DRAVOLIN
                         transform.rotation = Quaternion.LookRotation(_coach.GuardFacing(_coachSeat));
                     }
                     return true;
-                case CoachGuardRules.Duty.Arriving:
+                case CoachGuardRules.Duty.GuardBox:
                     LeaveCoachSeat();
                     if (Time.time >= _nextBoxFollow)
                     {   // re-anchor to the coach's position
@@ -356,7 +356,7 @@ namespace DRAVOLIN
             // Nobody to fight: an enemy building or gate in range with a clear shot gets shot at.
             var struck = Unit.FindNearestHostile(transform.position, _unit.Team, GunRange, true);
             if (struck != null && struck.Kind is UnitKind.Building or UnitKind.Gate
-                && struck.Team != Team.Monster && _unit.HasClearShot(struck))
+                && struck.Team != Team.Bandits && _unit.HasClearShot(struck))
             {
                 Fire(struck);
                 return true;
@@ -422,8 +422,8 @@ namespace DRAVOLIN
         {
             if (from != null) _planFor = from;
             var verdict = _queue.Give(step, true, QueueBusy);
-            if (verdict == QueueVerdict.Start) ServerStartStep(step);
-            else if (verdict == QueueVerdict.PlanChanged) PlanChanged();
+            if (verdict == QueueVerdict.Now) ServerStartStep(step);
+            else if (verdict == QueueVerdict.Queued) PlanChanged();
             return verdict;
         }
 
@@ -478,7 +478,7 @@ namespace DRAVOLIN
                         ServerOrderReturn(); break;
                     case StepKind.Tower:
                         ServerEnterTower(KingCommand.ServerFindUnit(s.Target)); break;
-                    case StepKind.Fort:            // hole up by fort index
+                    case StepKind.Hold:            // hole up by fort index
                         ServerEnterHold(TownHold.ByIndex(s.Target)); break;
                 }
             }
@@ -630,7 +630,7 @@ namespace DRAVOLIN
             PosseRules.Offset(_posseSlot, out float lateral, out float back);
             Vector3 slotSpot = leader.transform.position + right * lateral + fwd * back;
             var mode = PosseRules.Mode(_nav.FlatDistance(leader.transform.position));
-            if (mode != PosseMode.Close)
+            if (mode != PosseMode.CatchUp)
             {
                 if (Time.time < _posseTargetUntil && FirePosseTarget()) return;
                 if (mode == PosseMode.Follow && TryShootWhatIsInRange()) return;
@@ -639,7 +639,7 @@ namespace DRAVOLIN
             float d = _nav.FlatDistance(slotSpot);
             if (d > 0.8f)
             {
-                bool hurry = mode == PosseMode.Close || d > 6f;
+                bool hurry = mode == PosseMode.CatchUp || d > 6f;
                 _nav.MoveTo(slotSpot, Speed * (hurry ? 1.35f : 1f), 0.3f);
             }
             else
@@ -836,7 +836,7 @@ namespace DRAVOLIN
             if (Weapon != null) ImpactFx.UseMaterialFrom(Weapon.MuzzleFx);
             if (!miss)
             {
-                ImpactFx.Tracer(from, ImpactFx.TracerEnd(from, aim));
+                ImpactFx.Tracer(from, ImpactFx.TracerEnd(from, aim, miss));
                 ImpactFx.NoteShot(aim, aim - from);
                 return;
             }
@@ -892,7 +892,7 @@ namespace DRAVOLIN
         bool CoverStep(Unit shooter)
         {
             // Orders, the posse and stance 2 take the body back from cover.
-            if (_inCover && (HasOrder || InPosse || Stance == Stance.Watchful)) _inCover = false;
+            if (_inCover && (HasOrder || InPosse || Stance == Stance.Pursue)) _inCover = false;
             if (shooter != null)        // refresh the cover clock only while under fire
             {
                 float dist = _nav.FlatDistance(shooter.transform.position);

@@ -16,6 +16,6 @@ namespace DRAVOLIN.Core.Lobby
         public int JoinOrder { get; internal set; }
 
         /// <summary>The marshal's role when the player asked for it, a soldier's otherwise.</summary>
-        public Role RequestedRole => WantsMarshal ? Role.King : Role.Soldier;
+        public Role RequestedRole => WantsMarshal ? Role.Marshal : Role.Gunslinger;
     }
 }

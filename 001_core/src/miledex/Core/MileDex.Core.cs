@@ -152,7 +152,7 @@ public static class Factions
         return a != b;
     }
 
-    public static Team Enemy(Team kingdom) => kingdom switch
+    public static Team Enemy(this Team kingdom) => kingdom switch
     {
         Team.Red => Team.Blue,
         Team.Blue => Team.Red,
@@ -224,12 +224,12 @@ public sealed class MatchRules
 
     public Role AssignRole(Team team, Role requested)
     {
-        if (requested == Role.King && (team == Team.Red || team == Team.Blue) && !HasKing(team))
+        if (requested == Role.Marshal && (team == Team.Red || team == Team.Blue) && !HasKing(team))
         {
             _kingTaken.Add(team);
-            return Role.King;
+            return Role.Marshal;
         }
-        return Role.Soldier;
+        return Role.Gunslinger;
     }
 
     /// <summary>A king's slot falls free.</summary>

@@ -95,10 +95,10 @@ namespace DRAVOLIN
         {
             Sfx.PlayNear(Sfx.Reload, transform.position + Vector3.up, 0.6f, 25f);
             var local = PlayerAvatar.Local;
-            if (local != null && local.Team == Team && local.Role == Core.Role.Soldier)
+            if (local != null && local.Team == Team && local.Role == Core.Role.Gunslinger)
                 GameHud.Announce(Loc.T("Supply crate here: ammo for the team") + " · "
                     + Core.MarkerRules.DistanceText(Vector3.Distance(local.transform.position, transform.position)),
-                    Core.MessageKind.Coach, transform.position);
+                    Core.MessageKind.Info, transform.position);
         }
     }
 }

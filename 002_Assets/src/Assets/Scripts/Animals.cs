@@ -18,7 +18,7 @@ namespace DRAVOLIN
         /// <summary>What it is (loot, name, health); set by PrototypeBuilder on the
         /// networked animals.</summary>
         [Tooltip("What it is (loot, name, health); set by PrototypeBuilder on the networked animals.")]
-        public Core.AnimalKind Kind = Core.AnimalKind.Chamois;
+        public Core.AnimalKind Kind = Core.AnimalKind.Goat;
         /// <summary>How far from home it wanders (m).</summary>
         [Tooltip("How far from home it wanders (m).")]
         public float WanderRadius = 12f;
@@ -49,7 +49,7 @@ namespace DRAVOLIN
             Animal best = null; float bestD = float.MaxValue;
             foreach (var a in All)
             {
-                if (a == null || a.Kind != Core.AnimalKind.WildHorse || !a.Networked || a.Dead || !a._unit.Alive) continue;
+                if (a == null || a.Kind != Core.AnimalKind.Horse || !a.Networked || a.Dead || !a._unit.Alive) continue;
                 var to = a.transform.position - at; to.y = 0f;
                 float d = to.magnitude;
                 if (d < bestD && Core.HorseRules.CanCatchWild(d, server)) { best = a; bestD = d; }

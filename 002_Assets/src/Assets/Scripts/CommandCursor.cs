@@ -25,7 +25,7 @@ namespace DRAVOLIN
         }
 
         /// What a left click here would do — the tests read this instead of trying to click a cursor they cannot see.
-        public static CursorAction CurrentAction { get { return _instance != null ? _instance._action : CursorAction.Neutral; } }
+        public static CursorAction CurrentAction { get { return _instance != null ? _instance._action : CursorAction.None; } }
         /// The card as the cursor last read it — the name and the line beside it.
         /// Null when the cursor is over no unit.
         public static string CurrentCard { get { return _instance != null && _instance._unit != null ? _instance._title + " | " + _instance._line : null; } }
@@ -42,7 +42,7 @@ namespace DRAVOLIN
         void Awake()
         {
             _badges[(int)CursorAction.Attack] = Resources.Load<Texture2D>("UI/Icons/mark_attack");
-            _badges[(int)CursorAction.Refuse] = Resources.Load<Texture2D>("UI/Icons/icon_tower");
+            _badges[(int)CursorAction.Garrison] = Resources.Load<Texture2D>("UI/Icons/icon_tower");
         }
 
         static Vector2 Mouse2 => TestCursor ?? (Mouse.current != null ? Mouse.current.position.ReadValue() : Vector2.zero);
@@ -54,7 +54,7 @@ namespace DRAVOLIN
             var k = me.GetComponent<KingCommand>();
             if (k == null || !k.enabled || k.Descended || k.LookingThroughEyes || !me.Unit.Alive) return null;
             var m = MatchState.Instance;
-            return m != null && m.Winner == Team.Neutral ? k : null;
+            return m != null && m.Winner == Team.None ? k : null;
         }
 
         void Update()
@@ -69,7 +69,7 @@ namespace DRAVOLIN
         {
             _active = false;
             _placingCard = false;   // this frame's card, probed fresh like the rest
-            _unit = null; _title = _line = _hint = null; _action = CursorAction.Neutral;
+            _unit = null; _title = _line = _hint = null; _action = CursorAction.None;
             var k = MarshalKing();
             var cam = Camera.main;
             if (k == null || cam == null || (Mouse.current == null && !TestCursor.HasValue)) return;
@@ -117,14 +117,14 @@ namespace DRAVOLIN
             _line = unit.Health + " / " + unit.MaxHealth;
             var c = unit.GetComponent<Construction>();
             if (c != null && !c.Finished) _line += "  ·  " + Loc.F("Under construction: {0} %", Mathf.RoundToInt(c.Progress * 100f));
-            else if (FortMark.Is(unit)) _line += "  ·  " + Loc.T("Fort");
-            if (unit.Team != mine && unit.Team != Team.Neutral) _line += "  ·  " + Loc.TeamName(unit.Team);
+            else if (FortCore.Is(unit)) _line += "  ·  " + Loc.T("Fort");
+            if (unit.Team != mine && unit.Team != Team.None) _line += "  ·  " + Loc.TeamName(unit.Team);
         }
 
         static string TownHoldLine(TownHold hold, Team team)
         {
             TownHoldState s = hold.State;
-            if (s.Holder != Team.Neutral && s.Holder != team) return Loc.F("held by {0}", Loc.TeamName(s.Holder));
+            if (s.Holder != Team.None && s.Holder != team) return Loc.F("held by {0}", Loc.TeamName(s.Holder));
             return Loc.T(s.CanEnter(team) ? "Gunmen can take its windows" : "Full");
         }
 

@@ -69,8 +69,8 @@ namespace DRAVOLIN
                 NewMatch(ms);
             }
             // A joined client never gets the host's verdict call; it writes the end as it sees it.
-            if (!IsHost && !_ended && ms.Winner != Team.Unassigned) ClientEnd(ms);
-            if (Time.time < _nextSnapshot || ms.Winner != Team.Unassigned) return;
+            if (!IsHost && !_ended && ms.Winner != Team.None) ClientEnd(ms);
+            if (Time.time < _nextSnapshot || ms.Winner != Team.None) return;
             _nextSnapshot = Time.time + SnapshotSeconds;
 
             Snapshot(Team.Red, ms);
@@ -99,7 +99,7 @@ namespace DRAVOLIN
                 sb.Append(' ').Append(SectorView.Kinds[i])
                   .Append('(').Append(Mathf.RoundToInt(p.Item1)).Append(',').Append(Mathf.RoundToInt(p.Item2)).Append(")=")
                   .Append(owner == Team.Red ? "R" : owner == Team.Blue ? "B" : "-");
-                if (owner != Team.Unassigned && !supplied) sb.Append("~cut");
+                if (owner != Team.None && !supplied) sb.Append("~cut");
             }
             Write(sb.ToString());
         }
@@ -143,7 +143,7 @@ namespace DRAVOLIN
         /// </summary>
         public static void Hit(Unit.HitInfo h)
         {
-            if (!Active || !IsHost || h.Victim == null || MatchState.Instance.Winner != Team.Unassigned) return;
+            if (!Active || !IsHost || h.Victim == null || MatchState.Instance.Winner != Team.None) return;
             if (h.Victim.GetComponent<Animal>() != null) return;          // animals are not counted
             string atk = KindOf(h.Attacker, h.AttackerTeam);
             Add(_damage, atk + " -> " + KindOf(h.Victim, h.Victim.Team), h.Amount);
@@ -255,7 +255,7 @@ namespace DRAVOLIN
 
         static string KindOf(Unit u, Team team)
         {
-            if (u == null) return team != Team.Unassigned ? team + " ?" : "world";
+            if (u == null) return team != Team.None ? team + " ?" : "world";
             var p = u.GetComponent<PlayerAvatar>();
             if (p != null) return u.Team + (p.Role == Role.Marshal ? " marshal" : " player " + p.Class);
             if (u.Kind == UnitKind.Building || u.Kind == UnitKind.Gate) return u.Team + " building";
@@ -264,7 +264,7 @@ namespace DRAVOLIN
 
         static string Label(Unit u, Team team)
         {
-            if (u == null) return team != Team.Unassigned ? team + " (unknown)" : "the world";
+            if (u == null) return team != Team.None ? team + " (unknown)" : "the world";
             var p = u.GetComponent<PlayerAvatar>();
             if (p != null)
                 return p.Role == Role.Marshal

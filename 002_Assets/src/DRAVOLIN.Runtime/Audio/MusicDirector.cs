@@ -100,7 +100,7 @@ namespace DRAVOLIN
             Debug.Log($"[KK-MUSIC] {mood}");
             switch (mood)
             {
-                case MusicMood.MainMenu: Play("Music/Menu_NeoWestern", loop: true); break;
+                case MusicMood.Menu: Play("Music/Menu_NeoWestern", loop: true); break;
                 case MusicMood.Lobby:    Play("Music/Lobby_WesternStreets", loop: true); break;
                 case MusicMood.Game:     Play(GameTracks[_gameIndex++ % GameTracks.Length], loop: false); break;
                 case MusicMood.Train:    Play("Music/Train_DentaneosuchusHunt", loop: true); break;
@@ -119,7 +119,7 @@ namespace DRAVOLIN
         {
             var match = MatchState.Instance;
             bool inMatch = match != null && PlayerAvatar.Local != null;
-            bool matchEnding = inMatch && match.Winner != FactionSide.Unset;
+            bool matchEnding = inMatch && match.Winner != Team.None;
 
             // A king near death flips the field into a short loop that wears
             // thin on its own – so late danger stays unmissable for that long.

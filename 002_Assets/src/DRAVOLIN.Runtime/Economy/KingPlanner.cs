@@ -128,7 +128,7 @@ namespace DRAVOLIN
         /// </summary>
         public static void NoteBuildFailed(Team team, BuildingType type)
         {
-            float sec = type == BuildingType.FenceGate ? 120f : BuildRetrySeconds;
+            float sec = type == BuildingType.WallGate ? 120f : BuildRetrySeconds;
             if ((int)type < 32) _buildBlockedUntil[Ti(team), (int)type] = Time.time + sec;
         }
 
@@ -144,7 +144,7 @@ namespace DRAVOLIN
 
         private static bool IsArmed(Unit u)
         {
-            return u.Kind == UnitKind.Gunman || u.Kind == UnitKind.King || u.Kind == UnitKind.Guard || u.Kind == UnitKind.Bandit;
+            return u.Kind == UnitKind.Soldier || u.Kind == UnitKind.King || u.Kind == UnitKind.Guard || u.Kind == UnitKind.Bandit;
         }
 
         /// <summary>The armed hostile nearest to a point, within range.</summary>
@@ -161,7 +161,7 @@ namespace DRAVOLIN
             return best;
         }
 
-        private static int Ti(Team t) { return t == Team.Player2 ? 1 : 0; }
+        private static int Ti(Team t) { return t == Team.Blue ? 1 : 0; }
 
         public static void NoteWave(Team team, float now) { _lastWave[Ti(team)] = now; }
 
@@ -224,8 +224,8 @@ namespace DRAVOLIN
                 Cantinas = Structure.Count(team, BuildingType.Cantina),
                 Sheriffs = Structure.Count(team, BuildingType.SheriffOffice),
                 DoctorOffices = Structure.Count(team, BuildingType.DoctorOffice),
-                Towers = CountWithSites(team, BuildingType.Tower) + CountWithSites(team, BuildingType.StoneTower),
-                Walls = CountWithSites(team, BuildingType.Wall) + CountWithSites(team, BuildingType.StoneWall),
+                Towers = CountWithSites(team, BuildingType.WoodTower) + CountWithSites(team, BuildingType.StoneTower),
+                Walls = CountWithSites(team, BuildingType.Palisade) + CountWithSites(team, BuildingType.StoneWall),
                 QCore = s.SlotCount(TrainerSlot.Core),
                 QSaloon = s.SlotCount(TrainerSlot.Saloon),
                 QCantina = s.SlotCount(TrainerSlot.Cantina),
@@ -352,7 +352,7 @@ namespace DRAVOLIN
                 }
             }
 
-            if (era >= Era.Town && raider == null && !warEconomy && Time.time >= _nextClaim[ti] && stats.Guards >= ClaimArmy)
+            if (era >= Era.Wood && raider == null && !warEconomy && Time.time >= _nextClaim[ti] && stats.Guards >= ClaimArmy)
             {
                 Vector3? claim = NearestFreeClaim(ms, team, home, map.Throne(Factions.Enemy(team)).position);
                 if (claim.HasValue)
@@ -408,7 +408,7 @@ namespace DRAVOLIN
                 }
             }
 
-            if (era >= Era.Town && !warEconomy && map.Station != null && !Stagecoach.OnTheRoad(team)
+            if (era >= Era.Wood && !warEconomy && map.Station != null && !Stagecoach.OnTheRoad(team)
                 && spare.CanAfford(Stagecoach.SendCost) && Time.time >= _nextCoach[ti])
             {
                 _nextCoach[ti] = Time.time + CoachRetrySeconds;
@@ -416,7 +416,7 @@ namespace DRAVOLIN
                 return new KingAction { Type = KingAction.Kind.Stagecoach };
             }
 
-            if (era >= Era.Town && !warEconomy)
+            if (era >= Era.Wood && !warEconomy)
             {
                 bool hasOffice = Structure.Count(team, BuildingType.Telegraph) > 0;
                 bool officeSite = Sites(team, BuildingType.Telegraph) > 0;
@@ -446,7 +446,7 @@ namespace DRAVOLIN
                 }
             }
 
-            if (era >= Era.Town && !warEconomy && Structure.Count(team, BuildingType.Stables) == 0
+            if (era >= Era.Wood && !warEconomy && Structure.Count(team, BuildingType.Stables) == 0
                 && Sites(team, BuildingType.Stables) == 0 && Structure.Count(team, BuildingType.Saloon) > 0
                 && spare.CanAfford(HorseRules.StablesCost) && HasPrefab(BuildingType.Stables)
                 && Time.time >= _buildBlockedUntil[ti, (int)BuildingType.Stables])
@@ -460,10 +460,10 @@ namespace DRAVOLIN
                 NoteBuildFailed(team, BuildingType.Stables);
             }
 
-            if (!warEconomy && HasPrefab(BuildingType.FenceGate) && spare.CanAfford(WallGateRules.BuildCost)
-                && Time.time >= _buildBlockedUntil[ti, (int)BuildingType.FenceGate]
-                && WallGateRules.AiWantsGate(Structure.Count(team, BuildingType.Wall) + Structure.Count(team, BuildingType.StoneWall),
-                    CountWithSites(team, BuildingType.FenceGate)))
+            if (!warEconomy && HasPrefab(BuildingType.WallGate) && spare.CanAfford(WallGateRules.BuildCost)
+                && Time.time >= _buildBlockedUntil[ti, (int)BuildingType.WallGate]
+                && WallGateRules.AiWantsGate(Structure.Count(team, BuildingType.Palisade) + Structure.Count(team, BuildingType.StoneWall),
+                    CountWithSites(team, BuildingType.WallGate)))
             {
                 KingAction fence = PlaceGate(map, team);
                 if (fence.Type == KingAction.Kind.Build)
@@ -471,21 +471,21 @@ namespace DRAVOLIN
                     _why[ti] = "fence gate";
                     return fence;
                 }
-                NoteBuildFailed(team, BuildingType.FenceGate);
+                NoteBuildFailed(team, BuildingType.WallGate);
             }
 
             AiDecision next = AiStrategy.Next(ref state, plan);
             string detail = next.Step == AiStep.Build ? " " + next.Building
-                : next.Step == AiStep.Recruit ? " " + next.Recruit
+                : next.Step == AiStep.HireGunman ? " " + next.Recruit
                 : "";
             _why[ti] = "plan " + next.Step + detail;
             switch (next.Step)
             {
                 case AiStep.Upgrade:
                     return new KingAction { Type = KingAction.Kind.Upgrade };
-                case AiStep.Recruit:
+                case AiStep.HireGunman:
                     return new KingAction { Type = KingAction.Kind.HireGuard, Recruit = next.Recruit };
-                case AiStep.Healer:
+                case AiStep.HireDoctor:
                     return new KingAction { Type = KingAction.Kind.HireHealer, Recruit = RecruitKind.Doctor };
                 case AiStep.Build:
                     KingAction build = IsDefence(next.Building) ? PlaceDefence(map, team, next.Building) : PlaceNearHome(map, team, next.Building);
@@ -495,7 +495,7 @@ namespace DRAVOLIN
                     break;
             }
 
-            bool holdLode = raider == null && !tactics && map.ContestedLode != null && era >= Era.Town && stats.Guards >= 3
+            bool holdLode = raider == null && !tactics && map.ContestedLode != null && era >= Era.Wood && stats.Guards >= 3
                 && AiStrategy.StrongEnough(stats.Guards, ms.Stats(Factions.Enemy(team)).Guards, plan);
             if (holdLode)
             {
@@ -536,7 +536,7 @@ namespace DRAVOLIN
             if (FarmPoint.Instance != null)
                 into.Add((FarmPoint.Instance.transform.position, FarmPoint.Instance.Owner, PointKind.Farm));
             foreach (TownDistrict d in TownDistrict.All)
-                into.Add((d.transform.position, ms.DistrictOwner(d.Id), PointKind.District));
+                into.Add((d.transform.position, ms.DistrictOwner(d.Id), PointKind.Quarter));
             foreach (TerritoryPoint t in TerritoryPoint.All)
             {
                 if (t != null) into.Add((t.transform.position, t.Owner, t.Kind));
@@ -655,10 +655,10 @@ namespace DRAVOLIN
         /// <summary>Where the garrison should go to hold ground in town.</summary>
         public static Vector3 TownTarget(GameMap map, MatchState ms, Team team)
         {
-            TownDistrict center = TownDistrict.ById(DistrictId.Center);
+            TownDistrict center = TownDistrict.ById(DistrictId.TownHall);
             if (ms.ShowdownOn && center != null) return center.transform.position;
             if (ms.PointOwner(CapturePointId.Lode) != team) return map.ContestedLode.position;
-            if (center != null && ms.DistrictOwner(DistrictId.Center) != team) return center.transform.position;
+            if (center != null && ms.DistrictOwner(DistrictId.TownHall) != team) return center.transform.position;
             if (ms.DistrictsHeld(team) < 4)
             {
                 Vector3 home = map.Throne(team).position;
@@ -688,7 +688,7 @@ namespace DRAVOLIN
 
         private static bool IsDefence(BuildingType t)
         {
-            return t == BuildingType.Wall || t == BuildingType.Tower || t == BuildingType.StoneWall || t == BuildingType.StoneTower;
+            return t == BuildingType.Palisade || t == BuildingType.WoodTower || t == BuildingType.StoneWall || t == BuildingType.StoneTower;
         }
 
         public static Vector3 WaveGoal(GameMap map, Team team)
@@ -701,7 +701,7 @@ namespace DRAVOLIN
             Vector3 home = map.Throne(team).position;
             Vector3 enemy = map.Throne(Factions.Enemy(team)).position;
             List<InfluenceSource> area = GameServer.AreaOf(team);
-            bool tower = type == BuildingType.Tower || type == BuildingType.StoneTower;
+            bool tower = type == BuildingType.WoodTower || type == BuildingType.StoneTower;
             float ring = RecallDistance;
             float width = KingCommand.Size(type).x;
             int slots = tower ? AiFortRules.TowerSlots : AiFortRules.WallSlots(width, ring);
@@ -735,9 +735,9 @@ namespace DRAVOLIN
                 if (d.magnitude < 3f) { taken = true; break; }
             }
             Quaternion rot = Quaternion.Euler(0f, slot.Yaw, 0f);
-            if (!taken && Influence.IsInside(spot.x, spot.z, GameServer.AreaOf(team)) && KingCommand.IsPlacementFree(spot, rot, BuildingType.FenceGate))
+            if (!taken && Influence.IsInside(spot.x, spot.z, GameServer.AreaOf(team)) && KingCommand.IsPlacementFree(spot, rot, BuildingType.WallGate))
             {
-                return new KingAction { Type = KingAction.Kind.Build, Building = BuildingType.FenceGate, Point = spot, Yaw = slot.Yaw };
+                return new KingAction { Type = KingAction.Kind.Build, Building = BuildingType.WallGate, Point = spot, Yaw = slot.Yaw };
             }
 
             Vector3 ahead = enemy - home;
@@ -766,7 +766,7 @@ namespace DRAVOLIN
             return new KingAction
             {
                 Type = KingAction.Kind.Build,
-                Building = BuildingType.FenceGate,
+                Building = BuildingType.WallGate,
                 Point = bestWall.transform.position,
                 Yaw = bestWall.transform.eulerAngles.y
             };

@@ -159,7 +159,7 @@ namespace DRAVOLIN
             if (!Dead && Role == Role.Gunslinger && !menuOpen)
             {
                 string key = KeyBindings.Label(GameKey.Climb);
-                if (Class == GunslingerClass.FieldDoc)
+                if (Class == GunslingerClass.Doc)
                 {
                     var fallen = FallenAllyNear(this);
                     if (fallen != null)
@@ -197,7 +197,7 @@ namespace DRAVOLIN
             {
                 bool hit = _unit.LastDamagedAt > _holdHitSeen;
                 _holdHitSeen = _unit.LastDamagedAt;
-                if (Class == GunslingerClass.FieldDoc)
+                if (Class == GunslingerClass.Doc)
                 {
                     var ally = nob.GetComponent<PlayerAvatar>();
                     var flat = ally != null ? ally.transform.position - transform.position : Vector3.zero;
@@ -233,7 +233,7 @@ namespace DRAVOLIN
             _repairHpCarry -= add;
             add = Mathf.Min(add, u.MaxHealth - u.Health);
             int wood = 0, stone = 0;
-            RepairRules.Charge(s.Type, u.MaxHealth, add, ref _woodCarry, ref _stoneCarry, ref wood, ref stone);
+            RepairRules.Charge(s.Type, u.MaxHealth, add, ref _woodCarry, ref _stoneCarry, out wood, out stone);
             var king = MatchState.Instance;
             if ((wood > 0 || stone > 0) &&
                 (king == null || !king.ServerTrySpend(Team, new Cost(wood, stone, 0, 0))))
@@ -270,7 +270,7 @@ namespace DRAVOLIN
             foreach (var p in All)
             {
                 if (p == null || p == this || p.Dead || p.Team != Team) continue;
-                if (p.Role != Role.Gunslinger || p.Class != GunslingerClass.FieldDoc) continue;
+                if (p.Role != Role.Gunslinger || p.Class != GunslingerClass.Doc) continue;
                 var d = p.transform.position - transform.position; d.y = 0f;
                 if (d.magnitude <= 20f) return true;
             }
@@ -564,7 +564,7 @@ namespace DRAVOLIN
         const byte ArgEscortKey = 2;
 
         /// <summary>Server: the squad the round put us in, publicly visible (0..3, 255 = none).</summary>
-        public readonly SyncVar<byte> _squad = new SyncVar<byte>(SquadRules.Unassigned);
+        public readonly SyncVar<byte> _squad = new SyncVar<byte>(SquadRules.None);
         public readonly SyncVar<int> _squadSince = new SyncVar<int>();
         static int _joinCounter;
         public int Squad => _squad.Value;
@@ -572,7 +572,7 @@ namespace DRAVOLIN
         /// <summary>The first gunslinger of a squad – whoever joined it earliest.</summary>
         public static PlayerAvatar LeaderOf(Team team, int squad)
         {
-            if (squad == SquadRules.Unassigned) return null;
+            if (squad == SquadRules.None) return null;
             PlayerAvatar best = null;
             foreach (var p in All)
             {
@@ -582,7 +582,7 @@ namespace DRAVOLIN
             return best;
         }
 
-        public bool SquadLeader => Squad != SquadRules.Unassigned && LeaderOf(Team, Squad) == this;
+        public bool SquadLeader => Squad != SquadRules.None && LeaderOf(Team, Squad) == this;
 
         public static int SquadSize(Team team, int squad)
         {
@@ -603,7 +603,7 @@ namespace DRAVOLIN
 
         void ServerJoinSquad()
         {
-            if (Role != Role.Gunslinger) { _squad.Value = SquadRules.Unassigned; return; }
+            if (Role != Role.Gunslinger) { _squad.Value = SquadRules.None; return; }
             _squad.Value = (byte)SquadRules.Assign(Sizes(Team, this), ServerLobbySquadWish());
             _squadSince.Value = ++_joinCounter;
         }
@@ -612,9 +612,9 @@ namespace DRAVOLIN
         int ServerLobbySquadWish()
         {
             var lobby = LobbyServer.Instance;
-            if (lobby == null || lobby.Roster == null || Owner == null || !Owner.IsValid) return SquadRules.Unassigned;
+            if (lobby == null || lobby.Roster == null || Owner == null || !Owner.IsValid) return SquadRules.None;
             var member = lobby.Roster.Find(Owner.ClientId);
-            if (member == null || member.Team != Team) return SquadRules.Unassigned;
+            if (member == null || member.Team != Team) return SquadRules.None;
             return member.Squad;
         }
 
@@ -689,9 +689,9 @@ namespace DRAVOLIN
             else if (kb.digit4Key.wasPressedThisFrame) RequestJoinSquad(3);
             // the leader reports to the marshal
             if (!SquadLeader) return;
-            if (kb.digit6Key.wasPressedThisFrame)      RequestSquadCall(SquadCallKind.NeedADoctor);
-            else if (kb.digit7Key.wasPressedThisFrame) RequestSquadCall(SquadCallKind.NeedAnEngineer);
-            else if (kb.digit8Key.wasPressedThisFrame) RequestSquadCall(SquadCallKind.NeedSoldiers);
+            if (kb.digit6Key.wasPressedThisFrame)      RequestSquadCall(SquadCallKind.AskEscort);
+            else if (kb.digit7Key.wasPressedThisFrame) RequestSquadCall(SquadCallKind.NeedOrders);
+            else if (kb.digit8Key.wasPressedThisFrame) RequestSquadCall(SquadCallKind.UnderFire);
         }
 
         public void RequestSquadCall(SquadCallKind kind)
@@ -733,7 +733,7 @@ namespace DRAVOLIN
                                                leader != null && !leader.Dead, threat);
         }
 
-        public bool LeaderSpawnOk => LeaderSpawn(out _) == SquadRules.LeaderSpawnBlock.None;
+        public bool LeaderSpawnOk => LeaderSpawn(out _) == SquadRules.LeaderSpawnBlock.Ok;
 
         Vector3 ServerLeaderSpawnPoint(PlayerAvatar leader)
         {
@@ -806,17 +806,17 @@ namespace DRAVOLIN
 
         public float DeadFor => _deadVisual ? Time.time - _diedAt : 0f;
 
-        public bool RespawnAtCamp => RespawnWhere == SpawnChoice.ForwardCamp;
+        public bool RespawnAtCamp => RespawnWhere == SpawnChoice.Camp;
 
         /// <summary>Where this player comes back – the squad's pick, quietly degrading to a place that still stands.</summary>
         public SpawnChoice RespawnWhere => SquadRules.Resolve(SpawnPick,
             Outpost.UsableFor(Team) != null, Campfire.UsableFor(Team, Squad) != null, LeaderSpawnOk);
 
         public SpawnChoice SpawnPick => (SpawnChoice)_spawnPick.Value;
-        public bool PrefersHome => SpawnPick == SpawnChoice.Home;
+        public bool PrefersHome => SpawnPick == SpawnChoice.Settlement;
 
         public void RequestSpawnAt(SpawnChoice c) { if (c != SpawnPick) CmdSpawnPick((byte)c); }
-        public void RequestRespawnAtHome(bool home) => RequestSpawnAt(home ? SpawnChoice.Home : SpawnChoice.ForwardCamp);
+        public void RequestRespawnAtHome(bool home) => RequestSpawnAt(home ? SpawnChoice.Settlement : SpawnChoice.Camp);
 
         [ServerRpc]
         void CmdSpawnPick(byte c) => RpcWriter___Server_CmdSpawnPick___1246646286(c);
@@ -890,7 +890,7 @@ namespace DRAVOLIN
         public static float RespawnDelay(Team team, bool arrested = false)
         {
             var match = MatchState.Instance;
-            bool easier = match != null && match.DistrictOwner(DistrictId.FortGate) == team;
+            bool easier = match != null && match.DistrictOwner(DistrictId.Saloon) == team;
             return TownDistrictRules.RespawnSeconds(15f, easier, arrested);
         }
 
@@ -899,10 +899,10 @@ namespace DRAVOLIN
         bool ServerCheckArrest()
         {
             var match = MatchState.Instance;
-            var jail = TownDistrict.ById(DistrictId.SheriffOffice);
+            var jail = TownDistrict.ById(DistrictId.Sheriff);
             if (match == null || jail == null) return false;
             var flat = transform.position - jail.transform.position; flat.y = 0f;
-            return TownDistrictRules.Arrested(Team, match.DistrictOwner(DistrictId.SheriffOffice), flat.magnitude);
+            return TownDistrictRules.Arrested(Team, match.DistrictOwner(DistrictId.Sheriff), flat.magnitude);
         }
 
         /// <summary>Server: walking into the general store restocks the medkit and the dynamite.</summary>
@@ -951,7 +951,7 @@ namespace DRAVOLIN
             _unit.ServerSetTeam(team);
             _unit.ServerDied += OnServerDied;
             ServerHookHorse();
-            ServerHorseOnDeploy(SpawnChoice.Home);
+            ServerHorseOnDeploy(SpawnChoice.Settlement);
             // a reconnect while the round runs restores the live record
             ServerRestoreCarry();
             ServerJoinSquad();
@@ -1059,12 +1059,12 @@ namespace DRAVOLIN
                 Debug.Log($"[DRAVOLIN] {DisplayName} ({Team}) respawns as {Class}{(newClass ? " (new class)" : "")}.");
             var outpost = Outpost.UsableFor(Team);
             var camp = Campfire.UsableFor(Team, Squad);
-            bool leaderOk = LeaderSpawn(out var leader) == SquadRules.LeaderSpawnBlock.None;
+            bool leaderOk = LeaderSpawn(out var leader) == SquadRules.LeaderSpawnBlock.Ok;
             var where = SquadRules.Resolve(SpawnPick, outpost != null, camp != null, leaderOk);
             ServerHorseOnDeploy(where);
             Vector3 pos = where == SpawnChoice.Leader ? ServerLeaderSpawnPoint(leader) :
                           where == SpawnChoice.Campfire ? camp.RespawnPoint() :
-                          where == SpawnChoice.ForwardCamp ? outpost.RespawnPoint() :
+                          where == SpawnChoice.Camp ? outpost.RespawnPoint() :
                           GameMap.Spread(GameMap.Instance.Spawn(Team), 3f);
             TargetRespawn(Owner, pos);
         }
@@ -1128,7 +1128,7 @@ namespace DRAVOLIN
                 {
                     LocalRated = true;
                     CmdRateMarshal(kb.f7Key.wasPressedThisFrame);
-                    GameHud.Announce(Loc.T("Thanks – your rating was counted"), MessageKind.Bounty);
+                    GameHud.Announce(Loc.T("Thanks – your rating was counted"), MessageKind.Good);
                 }
                 return;
             }
@@ -1268,6 +1268,23 @@ namespace DRAVOLIN
                 point = hit.point;
             }
             return point;
+        }
+
+        /// <summary>The nearest gun this gunslinger could man, or an abandoned one he could claim; null when none is in reach.</summary>
+        Cannon GunNear(out GunTake take)
+        {
+            Cannon best = null;
+            take = GunTake.TooFar;
+            float bestDist = float.MaxValue;
+            foreach (Cannon gun in Cannon.All)
+            {
+                if (gun == null) continue;
+                GunTake t = gun.TakeCheck(this);
+                if (t != GunTake.Ok && t != GunTake.Abandoned) continue;
+                float d = gun.BodyDistance(transform.position);
+                if (d < bestDist) { bestDist = d; best = gun; take = t; }
+            }
+            return best;
         }
 
         public void RequestTakeGun()
@@ -1764,7 +1781,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetSkillNote___3895153758(NetworkConnection conn, string key, string arg)
         {
-            GameHud.Announce(Loc.F(key, arg), MessageKind.Bounty);
+            GameHud.Announce(Loc.F(key, arg), MessageKind.Good);
             Sfx.PlayUi(Sfx.Heal, 0.5f);
         }
 
@@ -1903,7 +1920,7 @@ namespace DRAVOLIN
                 if (u == null || !u.Alive || u.Shielded) continue;
                 if (!Factions.AreHostile(Team, u.Team)) continue;
                 // lasso only for the living – not turrets or straw men
-                if (u.Kind != UnitKind.Gunslinger && u.Kind != UnitKind.Guard &&
+                if (u.Kind != UnitKind.Soldier && u.Kind != UnitKind.Guard &&
                     u.Kind != UnitKind.Bandit && u.Kind != UnitKind.Peasant && u.Kind != UnitKind.King) continue;
                 var to = u.transform.position - transform.position; to.y = 0f;
                 float d = to.magnitude;
@@ -1953,7 +1970,7 @@ namespace DRAVOLIN
         {
             // a rooted pose for the roped player, and a note on the HUD
             if (_motor != null) _motor.RopedUntil = Time.time + 3f;
-            GameHud.Announce(Loc.T("Lassoed! You cannot move for a moment"), MessageKind.Warning);
+            GameHud.Announce(Loc.T("Lassoed! You cannot move for a moment"), MessageKind.Alarm);
         }
 
         private void RpcReader___Target_TargetRoped___328543758(PooledReader reader, Channel channel)
@@ -2022,11 +2039,11 @@ namespace DRAVOLIN
             // the remaining cooldown as the gunslinger feels it on his own screen
             int wait = Mathf.CeilToInt(srv.Requests.WaitFor(ObjectId, Time.time));
             string answer =
-                got == SupplyRequests.Result.Sent ? RequestWheelRules.MsgAsked(k) :
-                got == SupplyRequests.Result.Cooldown ? "You can ask again in {0} s" :
-                got == SupplyRequests.Result.TooMany ? "The marshal already has too many requests" :
+                got == SupplyRequests.Result.Ok ? RequestWheelRules.MsgAsked(k) :
+                got == SupplyRequests.Result.TooSoon ? "You can ask again in {0} s" :
+                got == SupplyRequests.Result.Full ? "The marshal already has too many requests" :
                                                        null;
-            if (answer != null) TargetAskAnswer(Owner, answer, wait, got == SupplyRequests.Result.Sent);
+            if (answer != null) TargetAskAnswer(Owner, answer, wait, got == SupplyRequests.Result.Ok);
         }
 
         private void RpcReader___Server_CmdAskFor___1246646286(PooledReader reader, Channel channel, NetworkConnection conn)
@@ -2057,7 +2074,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetAskAnswer___1857913254(NetworkConnection conn, string key, int wait, bool ok)
         {
-            GameHud.Announce(Loc.F(key, wait), ok ? MessageKind.Bounty : MessageKind.Info);
+            GameHud.Announce(Loc.F(key, wait), ok ? MessageKind.Good : MessageKind.Info);
         }
 
         private void RpcReader___Target_TargetAskAnswer___1857913254(PooledReader reader, Channel channel)
@@ -2090,7 +2107,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___CmdNextSquad___2166136261()
         {
-            if (Role != Role.Gunslinger || Squad == SquadRules.Unassigned) return;
+            if (Role != Role.Gunslinger || Squad == SquadRules.None) return;
             int target = SquadRules.NextWithRoom(Squad, Sizes(Team, this));
             if (target == Squad) return;   // everyone's full, nowhere to go
             ServerMoveToSquad(target);
@@ -2127,7 +2144,7 @@ namespace DRAVOLIN
         {
             if (Role != Role.Gunslinger) return;
             var block = SquadRules.CanJoin(squad, Squad, Sizes(Team, this));
-            if (block == SquadRules.JoinBlock.None) ServerMoveToSquad(squad);
+            if (block == SquadRules.JoinBlock.Ok) ServerMoveToSquad(squad);
             else
             {
                 string key = SquadRules.JoinMessageKey(block);
@@ -2179,7 +2196,7 @@ namespace DRAVOLIN
             float nmeD = nme != null ? Flat(pos, nme.transform.position) : float.MaxValue;
             float cd = Campfire.CooldownLeft(Team, Squad);
             var block = SquadRules.CanPlace(SquadLeader, cd, home, foe, nmeD);
-            if (block != SquadRules.PlaceBlock.None)
+            if (block != SquadRules.PlaceBlock.Ok)
             {
                 if (Owner != null && Owner.IsValid)
                     TargetSkillNote(Owner, SquadRules.MessageKey(block), Mathf.CeilToInt(cd).ToString());
@@ -2229,8 +2246,8 @@ namespace DRAVOLIN
             if (!SquadLeader) { TargetSquadNote(Owner, "Only the squad leader talks to the marshal", "", ArgRaw, false); return; }
             var call = (SquadCallKind)kind;
             var res = srv.ServerSquadCall(this, call, out float wait);
-            if (res == SquadLink.Result.Sent) TargetSquadNote(Owner, "Sent to the marshal: {0}", SquadCallRules.Name(call), ArgSquadName, true);
-            else if (res == SquadLink.Result.CoolingDown) TargetSquadNote(Owner, "The marshal heard you – again in {0} s", Mathf.CeilToInt(wait).ToString(), ArgRaw, false);
+            if (res == SquadLink.Result.Ok) TargetSquadNote(Owner, "Sent to the marshal: {0}", SquadCallRules.Name(call), ArgSquadName, true);
+            else if (res == SquadLink.Result.TooSoon) TargetSquadNote(Owner, "The marshal heard you – again in {0} s", Mathf.CeilToInt(wait).ToString(), ArgRaw, false);
         }
 
         private void RpcReader___Server_CmdSquadCall___1246646286(PooledReader reader, Channel channel, NetworkConnection conn)
@@ -2263,7 +2280,7 @@ namespace DRAVOLIN
         private void RpcLogic___TargetSquadNote___943870346(NetworkConnection conn, string key, string arg, byte argKind, bool good)
         {
             string text = argKind == ArgEscortKey ? KeyBindings.Label(GameKey.Posse) : argKind == ArgSquadName ? Loc.T(arg) : arg;
-            GameHud.Announce(Loc.F(key, text), good ? MessageKind.Bounty : MessageKind.Info);
+            GameHud.Announce(Loc.F(key, text), good ? MessageKind.Good : MessageKind.Info);
             if (good) Sfx.PlayUi(Sfx.Bell, 0.25f);
         }
 
@@ -2443,7 +2460,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetClassNote___3895153758(NetworkConnection conn, string key, string className)
         {
-            GameHud.Announce(className.Length > 0 ? Loc.F(key, Loc.T(className)) : Loc.T(key), className.Length > 0 ? MessageKind.Bounty : MessageKind.Info);
+            GameHud.Announce(className.Length > 0 ? Loc.F(key, Loc.T(className)) : Loc.T(key), className.Length > 0 ? MessageKind.Good : MessageKind.Info);
         }
 
         private void RpcReader___Target_TargetClassNote___3895153758(PooledReader reader, Channel channel)
@@ -2470,7 +2487,7 @@ namespace DRAVOLIN
         }
 
         private void RpcLogic___TargetArrested___328543758(NetworkConnection conn) =>
-            GameHud.Announce(Loc.F("Arrested at the sheriff's office: +{0} s to respawn", 5), MessageKind.Warning);
+            GameHud.Announce(Loc.F("Arrested at the sheriff's office: +{0} s to respawn", 5), MessageKind.Alarm);
 
         private void RpcReader___Target_TargetArrested___328543758(PooledReader reader, Channel channel)
         {
@@ -2495,7 +2512,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetRestocked___328543758(NetworkConnection conn)
         {
-            GameHud.Announce(Loc.T("General store: medkit and dynamite restocked"), MessageKind.Bounty);
+            GameHud.Announce(Loc.T("General store: medkit and dynamite restocked"), MessageKind.Good);
             Sfx.PlayUi(Sfx.Bell, 0.25f);
         }
 
@@ -2930,7 +2947,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetOrder___328543758(NetworkConnection conn)
         {
-            GameHud.Announce(Loc.T("Order followed: +1"), MessageKind.Bounty);
+            GameHud.Announce(Loc.T("Order followed: +1"), MessageKind.Good);
             Sfx.PlayUi(Sfx.Bell, 0.2f);
         }
 
@@ -2957,7 +2974,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetOrderReward___328543758(NetworkConnection conn)
         {
-            GameHud.Announce(Loc.T("The marshal's thanks: you are patched up and resupplied"), MessageKind.Bounty);
+            GameHud.Announce(Loc.T("The marshal's thanks: you are patched up and resupplied"), MessageKind.Good);
             Sfx.PlayUi(Sfx.Heal, 0.5f);
         }
 
@@ -2993,11 +3010,11 @@ namespace DRAVOLIN
             var got = srv.ServerAskSupplies(this, RequestKind.Ammo);
             int wait = Mathf.CeilToInt(srv.Requests.WaitFor(ObjectId, Time.time));
             string answer =
-                got == SupplyRequests.Result.Sent ? "Request sent: the marshal sees where you need ammo" :
-                got == SupplyRequests.Result.Cooldown ? "You can ask again in {0} s" :
-                got == SupplyRequests.Result.TooMany ? "The marshal already has too many requests" :
+                got == SupplyRequests.Result.Ok ? "Request sent: the marshal sees where you need ammo" :
+                got == SupplyRequests.Result.TooSoon ? "You can ask again in {0} s" :
+                got == SupplyRequests.Result.Full ? "The marshal already has too many requests" :
                                                        null;
-            if (answer != null) TargetSupplyAnswer(Owner, answer, wait, got == SupplyRequests.Result.Sent);
+            if (answer != null) TargetSupplyAnswer(Owner, answer, wait, got == SupplyRequests.Result.Ok);
         }
 
         private void RpcReader___Server_CmdAskSupplies___2166136261(PooledReader reader, Channel channel, NetworkConnection conn)
@@ -3027,7 +3044,7 @@ namespace DRAVOLIN
 
         private void RpcLogic___TargetSupplyAnswer___1857913254(NetworkConnection conn, string key, int wait, bool ok)
         {
-            GameHud.Announce(Loc.F(key, wait), ok ? MessageKind.Bounty : MessageKind.Info);
+            GameHud.Announce(Loc.F(key, wait), ok ? MessageKind.Good : MessageKind.Info);
         }
 
         private void RpcReader___Target_TargetSupplyAnswer___1857913254(PooledReader reader, Channel channel)
@@ -3096,7 +3113,7 @@ namespace DRAVOLIN
                 KillerName = name,
                 NameIsKey = nameIsKey,
                 KillerKnown = kind != 255,
-                KillerKind = kind == 255 ? UnitKind.Gunslinger : (UnitKind)kind,
+                KillerKind = kind == 255 ? UnitKind.Soldier : (UnitKind)kind,
                 KillerTeam = (Team)team,
                 Cause = (DeathCause)cause,
                 Distance = distance,

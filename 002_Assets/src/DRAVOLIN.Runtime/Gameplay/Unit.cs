@@ -303,7 +303,7 @@ namespace DRAVOLIN
             {
                 case Team.Red: return new Color(0.75f, 0.15f, 0.12f);
                 case Team.Blue: return new Color(0.15f, 0.3f, 0.8f);
-                case Team.Neutral: return new Color(0.25f, 0.22f, 0.18f);
+                case Team.Bandits: return new Color(0.25f, 0.22f, 0.18f);
                 default: return Color.gray;
             }
         }

@@ -300,6 +300,7 @@ namespace DRAVOLIN
             }
 
             // Stopped.
+            if (args.ConnectionState != LocalConnectionState.Stopped) return;
             if (_leaving) return;
             if (!_disconnectReason.IsEmpty) { Fail(_disconnectReason); return; }
             if (State == OnlineState.Connecting)

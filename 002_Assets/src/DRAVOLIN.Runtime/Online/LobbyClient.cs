@@ -68,7 +68,7 @@ namespace DRAVOLIN
         public static LobbyClient Instance { get; private set; }
 
         /// <summary>Remembered across sessions so a reconnect keeps the seat.</summary>
-        public static Team PreferredTeam = Team.Teotihuacan;
+        public static Team PreferredTeam = Team.None;
         /// <summary>The marshal choice, remembered alongside the team.</summary>
         public static bool WantsMarshal = true;
 
@@ -76,7 +76,7 @@ namespace DRAVOLIN
         internal static void ResetStatics()
         {
             Instance = null;
-            PreferredTeam = Team.Teotihuacan;
+            PreferredTeam = Team.None;
             WantsMarshal = true;
         }
 

@@ -73,7 +73,7 @@ namespace DRAVOLIN
         private static bool AtDesk()
         {
             var local = PlayerAvatar.Local;
-            if (local == null || local.Role != Role.ForestKing || MatchState.Instance == null)
+            if (local == null || local.Role != Role.Marshal || MatchState.Instance == null)
                 return false;
             var kingCommand = local.GetComponent<KingCommand>();
             return kingCommand != null && !kingCommand.Descended;
@@ -146,7 +146,7 @@ namespace DRAVOLIN
             var map = GameMap.Instance;
             if (map != null)
             {
-                Add(map.ContestedLode, CapturePointId.ContestedLode, ms);
+                Add(map.ContestedLode, CapturePointId.Lode, ms);
                 Add(map.Ranch, CapturePointId.Ranch, ms);
                 Add(map.Station, CapturePointId.Station, ms);
             }

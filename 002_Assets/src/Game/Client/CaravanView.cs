@@ -37,7 +37,7 @@ namespace DRAVOLIN
             All.Clear();
         }
 
-        public DRAVOLIN.Core.Team Team { get { return _unit != null ? _unit.Team : DRAVOLIN.Core.Team.Neutral; } }
+        public DRAVOLIN.Core.Team Team { get { return _unit != null ? _unit.Team : DRAVOLIN.Core.Team.None; } }
         public bool Alive { get { return _unit != null && _unit.Alive; } }
         public bool Moving { get { return _moving.Value; } }
 
@@ -253,7 +253,7 @@ namespace DRAVOLIN
         /// </summary>
         public DRAVOLIN.Core.OutpostPlacement ServerDeploy()
         {
-            if (!_unit.Alive) return DRAVOLIN.Core.OutpostPlacement.AtTheCap;
+            if (!_unit.Alive) return DRAVOLIN.Core.OutpostPlacement.LimitReached;
             var map = GameMap.Instance;
             var team = _unit.Team;
             var throne = map.Throne(team);
@@ -284,7 +284,7 @@ namespace DRAVOLIN
                 if (at != null) break;
             }
             if (hadCollider) mine.enabled = true;
-            if (at == null) return DRAVOLIN.Core.OutpostPlacement.NoSpace;
+            if (at == null) return DRAVOLIN.Core.OutpostPlacement.Blocked;
 
             var pos = at.Value;
             if (_agent != null && _agent.enabled)
@@ -306,9 +306,9 @@ namespace DRAVOLIN
             switch (v)
             {
                 case DRAVOLIN.Core.OutpostPlacement.Ok: return "Setting up the forward camp";
-                case DRAVOLIN.Core.OutpostPlacement.TooClose: arg = 45.ToString(); return "Too close to the settlement – drive at least {0} m out";
-                case DRAVOLIN.Core.OutpostPlacement.EnemyNear: return "Too close to the enemy settlement";
-                case DRAVOLIN.Core.OutpostPlacement.AtTheCap: return "Only one forward camp or caravan at a time";
+                case DRAVOLIN.Core.OutpostPlacement.TooCloseToHome: arg = 45.ToString(); return "Too close to the settlement – drive at least {0} m out";
+                case DRAVOLIN.Core.OutpostPlacement.TooCloseToEnemy: return "Too close to the enemy settlement";
+                case DRAVOLIN.Core.OutpostPlacement.LimitReached: return "Only one forward camp or caravan at a time";
                 default: return "No room to set up camp here";
             }
         }

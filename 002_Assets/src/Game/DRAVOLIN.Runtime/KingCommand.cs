@@ -59,15 +59,15 @@ namespace DRAVOLIN
                 {
                     if (keyboard.digit1Key.wasPressedThisFrame)
                     {
-                        ChooseDoctrine(Doctrine.Settlers);
+                        ChooseDoctrine(Doctrine.Sheriff);
                     }
                     if (keyboard.digit2Key.wasPressedThisFrame)
                     {
-                        ChooseDoctrine(Doctrine.Warlord);
+                        ChooseDoctrine(Doctrine.Baron);
                     }
                     if (keyboard.digit3Key.wasPressedThisFrame)
                     {
-                        ChooseDoctrine(Doctrine.Railroad);
+                        ChooseDoctrine(Doctrine.Desperado);
                     }
                 }
                 return;
@@ -118,11 +118,11 @@ namespace DRAVOLIN
             bool ctrl = keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed;
             if (keyboard.digit1Key.wasPressedThisFrame && !IsGroupKey(1, ctrl))
             {
-                DoAction(shift ? MarshalAction.Sergeant : MarshalAction.Minuteman);
+                DoAction(shift ? MarshalAction.BarbedWire : MarshalAction.Fence);
             }
             if (keyboard.digit2Key.wasPressedThisFrame && !IsGroupKey(2, ctrl))
             {
-                DoAction(shift ? MarshalAction.Rifleman : MarshalAction.Gunslinger);
+                DoAction(shift ? MarshalAction.StoneWall : MarshalAction.Tower);
             }
             if (keyboard.digit4Key.wasPressedThisFrame && !IsGroupKey(4, ctrl))
             {
@@ -149,7 +149,7 @@ namespace DRAVOLIN
             }
             if (keyboard.kKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Crossbowman : MarshalAction.Tieman);
+                DoAction(shift ? MarshalAction.Stables : MarshalAction.Armory);
             }
             if (keyboard.backspaceKey.wasPressedThisFrame)
             {
@@ -157,11 +157,11 @@ namespace DRAVOLIN
             }
             if (keyboard.uKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Commando : MarshalAction.Ranger);
+                DoAction(shift ? MarshalAction.Militia : MarshalAction.NextAge);
             }
             if (keyboard.gKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Agent : MarshalAction.Cavalry);
+                DoAction(shift ? MarshalAction.FenceGate : MarshalAction.Gate);
             }
             if (keyboard.vKey.wasPressedThisFrame && !shift)
             {
@@ -185,7 +185,7 @@ namespace DRAVOLIN
             }
             if (keyboard.oKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Derringer : MarshalAction.Barricade);
+                DoAction(shift ? MarshalAction.Market : MarshalAction.SheriffOffice);
             }
             if (keyboard.pKey.wasPressedThisFrame)
             {
@@ -193,11 +193,11 @@ namespace DRAVOLIN
             }
             if (keyboard.jKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Outfitter : MarshalAction.Police);
+                DoAction(shift ? MarshalAction.Gatling : MarshalAction.Shotgunner);
             }
             if (keyboard.lKey.wasPressedThisFrame)
             {
-                DoAction(shift ? MarshalAction.Engineer : MarshalAction.Foreman);
+                DoAction(shift ? MarshalAction.Cannon : MarshalAction.Rifleman);
             }
             if (keyboard.deleteKey.wasPressedThisFrame)
             {
@@ -236,7 +236,7 @@ namespace DRAVOLIN
             switch (a)
             {
                 case MarshalAction.Fence:
-                    BeginPlacing(FenceFor(era));
+                    BeginPlacing(EraRules.WallFor(era));
                     break;
                 case MarshalAction.Tower:
                 {
@@ -252,11 +252,11 @@ namespace DRAVOLIN
                     break;
                 }
                 case MarshalAction.Deputy:
-                    _lastQueue = TrainerSlot.Guard;
+                    _lastQueue = TrainerSlot.Saloon;
                     CmdHireGuard();
                     break;
                 case MarshalAction.Doctor:
-                    _lastQueue = TrainerSlot.Healer;
+                    _lastQueue = TrainerSlot.Doctor;
                     CmdHireHealer();
                     break;
                 case MarshalAction.Camp:
@@ -299,19 +299,19 @@ namespace DRAVOLIN
                     break;
                 }
                 case MarshalAction.Shotgunner:
-                    _lastQueue = TrainerSlot.Shotgunner;
-                    CmdHire((int)TrainerSlot.Shotgunner);
+                    _lastQueue = TrainerSlot.Cantina;
+                    CmdHire((int)TrainerSlot.Cantina);
                     break;
                 case MarshalAction.Rifleman:
-                    _lastQueue = TrainerSlot.Rifleman;
-                    CmdHire((int)TrainerSlot.Rifleman);
+                    _lastQueue = TrainerSlot.Sheriff;
+                    CmdHire((int)TrainerSlot.Sheriff);
                     break;
                 case MarshalAction.Cannon:
-                    _lastQueue = TrainerSlot.Rifleman;
+                    _lastQueue = TrainerSlot.Sheriff;
                     CmdOrderCannon();
                     break;
                 case MarshalAction.Gatling:
-                    _lastQueue = TrainerSlot.Rifleman;
+                    _lastQueue = TrainerSlot.Sheriff;
                     CmdOrderGatling();
                     break;
                 case MarshalAction.Demolish:
@@ -363,26 +363,26 @@ namespace DRAVOLIN
                         ShowToast(Loc.T("ordered by telegraph – build the Telegraph office first"));
                         break;
                     }
-                    RequestOrderTech(Tech.MilitiaCall);
+                    RequestOrderTech(Tech.TownMilitia);
                     break;
                 case MarshalAction.StoneWall:
-                    if (EraRules.IsAvailable(BuildingType.PlankWall, era))
+                    if (EraRules.IsAvailable(BuildingType.StoneWall, era))
                     {
-                        BeginPlacing(BuildingType.PlankWall);
+                        BeginPlacing(BuildingType.StoneWall);
                     }
                     else
                     {
-                        ShowToast(Loc.F("{0} needs a later age", Loc.T(NameOf(BuildingType.PlankWall))));
+                        ShowToast(Loc.F("{0} needs a later age", Loc.T(NameOf(BuildingType.StoneWall))));
                     }
                     break;
                 case MarshalAction.BarbedWire:
-                    if (EraRules.IsAvailable(BuildingType.Entrenchment, era))
+                    if (EraRules.IsAvailable(BuildingType.BarbedWire, era))
                     {
-                        BeginPlacing(BuildingType.Entrenchment);
+                        BeginPlacing(BuildingType.BarbedWire);
                     }
                     else
                     {
-                        ShowToast(Loc.F("{0} needs a later age", Loc.T(NameOf(BuildingType.Entrenchment))));
+                        ShowToast(Loc.F("{0} needs a later age", Loc.T(NameOf(BuildingType.BarbedWire))));
                     }
                     break;
                 case MarshalAction.Telegram:
@@ -409,7 +409,7 @@ namespace DRAVOLIN
                     CmdToggleGate();
                     break;
                 case MarshalAction.FenceGate:
-                    BeginPlacing(BuildingType.FenceGate);
+                    BeginPlacing(BuildingType.WallGate);
                     break;
                 case MarshalAction.MarkAttack:
                     _pendingMark = MarkerKind.Attack;
@@ -495,31 +495,6 @@ namespace DRAVOLIN
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdAbility(byte ability, Vector3 at)
-        {
-            MarshalAbility a = (MarshalAbility)ability;
-            MatchState match = MatchState.Instance;
-            if (a == MarshalAbility.Scout)
-            {
-                ServerAnswerAbility(AbilityRules.ScoutBlocked(CurrentEra,
-                    match != null ? match.AbilityLeft(_avatar.Team, a) : 0), CurrentEra, a, at, Vector3.zero, true);
-            }
-            else if (AbilityRules.IsLineAbility(a))
-            {
-                CmdStrikeLine(at, Vector3.zero);
-            }
-            else if (AbilityRules.IsAreaOrders(a))
-            {
-                CmdAreaOrder(at, Vector3.zero, true);
-            }
-            else
-            {
-                ServerAnswerAbility(match != null ? match.TryAbility(_avatar.Id, a, at) : AbilityRules.Block.Gone,
-                    CurrentEra, a, at, Vector3.zero, false);
-            }
-        }
-
         /// <summary>True while a supply crate waits for a map click.</summary>
         public bool CrateArmed
         {
@@ -534,59 +509,26 @@ namespace DRAVOLIN
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdDropCrate(Vector3 at)
-        {
-            GameServer gs = GameServer.Instance;
-            ServerAnswerCrate(gs != null ? gs.RequestCrate(_avatar.Team) : CrateRules.Block.Gone);
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdApproveRequest()
-        {
-            GameServer gs = GameServer.Instance;
-            ServerAnswerCrate(gs != null ? gs.ApproveRequest(_avatar.Team, _avatar.Id) : CrateRules.Block.Gone);
-        }
-
         /// <summary>Sends the crate request's outcome to the owner's HUD.</summary>
         private void ServerAnswerCrate(CrateRules.Block b)
         {
             GameServer gs = GameServer.Instance;
-            string message = b == CrateRules.Block.None ? "Supply crate on the way" : CrateRules.MessageKey(b);
-            string arg = b == CrateRules.Block.Cost ? GameHud.CostText(CrateRules.Cost)
+            string message = b == CrateRules.Block.Ok ? "Supply crate on the way" : CrateRules.MessageKey(b);
+            string arg = b == CrateRules.Block.NoResources ? GameHud.CostText(CrateRules.Cost)
                 : b == CrateRules.Block.Cooldown ? Mathf.CeilToInt(20f - gs.SinceLastCrate(_avatar.Team)).ToString()
-                : b == CrateRules.Block.EraTooLow ? 3.ToString() : "";
+                : b == CrateRules.Block.TooMany ? 3.ToString() : "";
             if (message.Length > 0)
             {
                 TargetCrateToast(Owner, message, arg);
             }
         }
 
-        [TargetRpc]
-        private void TargetCrateToast(NetworkConnection conn, string key, string arg)
-        {
-            if (conn == Owner)
-            {
-                GameHud.CrateAnswer = Loc.F(key, arg);
-            }
-        }
-
         /// <summary>Tells the owner that someone sent a request from a spot on the map.</summary>
-        public void ServerTellRequest(string who, Vector3 at, RequestKind kind = RequestKind.Help)
+        public void ServerTellRequest(string who, Vector3 at, RequestKind kind = RequestKind.Ammo)
         {
             if (Owner != null && Owner.IsValid)
             {
                 TargetRequest(Owner, who, at, (byte)kind);
-            }
-        }
-
-        [TargetRpc]
-        private void TargetRequest(NetworkConnection conn, string who, Vector3 at, byte kind)
-        {
-            if (conn == Owner)
-            {
-                MapState.Instance.MarkRequest(who, at, (RequestKind)kind);
-                ShowToast(Loc.F("{0} sends a request", who));
             }
         }
 
@@ -595,9 +537,9 @@ namespace DRAVOLIN
         {
             switch (k)
             {
-                case RequestKind.Veteran: return new Color(0.95f, 0.95f, 0.92f);
-                case RequestKind.Player:  return new Color(0.35f, 0.62f, 1.00f);
-                case RequestKind.Brave:   return new Color(1.00f, 0.32f, 0.20f);
+                case RequestKind.Medic: return new Color(0.95f, 0.95f, 0.92f);
+                case RequestKind.Backup:  return new Color(0.35f, 0.62f, 1.00f);
+                case RequestKind.Fire:   return new Color(1.00f, 0.32f, 0.20f);
                 default:                  return new Color(0.95f, 0.75f, 0.25f);
             }
         }
@@ -695,40 +637,6 @@ namespace DRAVOLIN
             CmdDismiss(unitIds);
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdDismiss(int[] unitIds)
-        {
-            if (unitIds == null)
-            {
-                return;
-            }
-            List<Unit> crew = new List<Unit>();
-            for (int i = 0; i < unitIds.Length; i++)
-            {
-                GameServer.FindUnit(unitIds[i]);
-                crew.Add(GameServer.FoundUnit);
-            }
-            DismissRules.Reason why;
-            int paid = DismissRules.Pay(crew.Count, _avatar.Team, out why);
-            if (paid == 0)
-            {
-                if (why == DismissRules.Reason.NothingToPay)
-                {
-                    TargetToast(Owner, "The men do not listen because you are broke", "");
-                }
-                return;
-            }
-            for (int i = 0; i < paid; i++)
-            {
-                Unit u = crew[i];
-                if (u != null && u.Team == _avatar.Team && CommandRules.Dismissible((byte)u.Kind, u.Health))
-                {
-                    u.EndLife();
-                }
-            }
-            TargetToast(Owner, "The squad is dismissed", "");
-        }
-
         /// <summary>Text for the next armory unlock; empty without a match.</summary>
         public string NextArmoryText()
         {
@@ -817,23 +725,8 @@ namespace DRAVOLIN
                 ShowToast(Loc.T("Caravan selected – drive it with RMB, C sets up camp where it stands"));
                 return;
             }
-            _lastQueue = TrainerSlot.Caravan;
+            _lastQueue = TrainerSlot.Core;
             CmdOrderCaravan();
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdOrderCaravan()
-        {
-            GameServer gs = GameServer.Instance;
-            if (gs != null && gs.TryOrderCaravan(_avatar.Team))
-            {
-                DepositSync.Instance.ServerDebit(_avatar.Team, CaravanRules.Cost);
-                TargetToast(Owner, "The caravan forms at the trail – it rolls out with the next dawn", "");
-            }
-            else
-            {
-                ToastMissing(CaravanRules.Cost, "A caravan is already hitched");
-            }
         }
 
         /// <summary>Orders a cannon.</summary>
@@ -848,40 +741,8 @@ namespace DRAVOLIN
             CmdOrderGatling();
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdOrderGatling()
-        {
-            GameServer gs = GameServer.Instance;
-            if (gs != null && CannonRules.Available(EraRules.Required(BuildingOf(MarshalAction.Gatling)), CurrentEra, HasDoctrine)
-                && gs.TryOrderCannon(_avatar.Team, CannonKind.Gatling))
-            {
-                DepositSync.Instance.ServerDebit(_avatar.Team, GatlingRules.Cost);
-                TargetToast(Owner, "The falconette is loaded – it rolls out with the next dawn", "");
-            }
-            else
-            {
-                ToastMissing(GatlingRules.Cost, "A falconette is already loaded and waiting");
-            }
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdOrderCannon()
-        {
-            GameServer gs = GameServer.Instance;
-            if (gs != null && CannonRules.Buildable(EraRules.Required(BuildingType.WagonFactory), CurrentEra, HasDoctrine)
-                && gs.TryOrderCannon(_avatar.Team))
-            {
-                DepositSync.Instance.ServerDebit(_avatar.Team, CannonRules.Cost);
-                TargetToast(Owner, "The cannon is limbered – it rolls out with the next dawn", "");
-            }
-            else
-            {
-                ToastMissing(CannonRules.Cost, "A cannon is already loaded and waiting");
-            }
-        }
-
         /// <summary>Tells the owner what was missing, or the given message when nothing was.</summary>
-        private void ToastMissing(Cost cost, string otherwise)
+        private void ToastMissing(Cost cost, string otherwise = null)
         {
             MatchState ms = MatchState.Instance;
             Cost missing = ms != null ? Population.MissingFor(cost, ms.TreasuryOf(_avatar.Team)) : cost;
@@ -895,37 +756,55 @@ namespace DRAVOLIN
             }
         }
 
-        /// <summary>Deploy: the caravan stops driving and becomes a camp where it stands.</summary>
-        [ServerRpc(RequireOwnership = true)]
-        private void CmdDeployCaravan(Unit caravan)
-        {
-            if (caravan == null || !caravan.Alive)
-            {
-                return;
-            }
-            Caravan c = caravan.GetComponent<Caravan>();
-            if (c == null || c.Team != _avatar.Team)
-            {
-                return;
-            }
-            Vector3 at = caravan.transform.position;
-            caravan.EndLife();
-            GameServer gs = GameServer.Instance;
-            Structure home = gs.SpawnStructure(_avatar.Team, BuildingType.PalisadeCamp, at, Quaternion.identity);
-            DepositSync.Instance.ServerCredit(_avatar.Team, home.StoredGold, home.StoredFood, home.StoredWood, home.StoredStone);
-            Unit builder = NaturalProcess.Raised(caravan.GetComponent<NaturalProcess>()).Spawn(at, _avatar.Team);
-            KingPlanner.RadarForBuild(_avatar.Team, builder, home);
-            int nodeId;
-            if (gs.TryFoundIronWorks(_avatar.Team, at, out nodeId))
-            {
-                TargetToast(Owner, "The smithy forge has been willed – found the NO IRON on the ground and raise it: the premium bar follows", "");
-            }
-            TargetToast(Owner, "Camp is set up – its walls raise from its own wood", "");
-        }
-
         public float CameraYaw
         {
             get { return _camYaw; }
+        }
+
+        /// <summary>His team's age; the first one without a match.</summary>
+        public Era CurrentEra
+        {
+            get { return MatchState.Instance != null ? MatchState.Instance.EraOf(_avatar.Team) : Era.Camp; }
+        }
+
+        /// <summary>True while Tab is held: the army overview is open (ArmyOverview reads it).</summary>
+        public static bool LocalOverviewHeld { get; private set; }
+
+        /// <summary>A short Tab press; a held Tab opens the army overview instead. Once the match is over Tab does nothing.</summary>
+        private bool TabTapped(Keyboard keyboard, bool ended)
+        {
+            if (ended)
+            {
+                _tabChord.Cancel();
+                LocalOverviewHeld = false;
+                return false;
+            }
+            TabChord.Event e = _tabChord.Tick(keyboard[Key.Tab].isPressed, Time.unscaledDeltaTime);
+            if (e == TabChord.Event.HoldStart)
+            {
+                LocalOverviewHeld = true;
+            }
+            else if (e == TabChord.Event.HoldEnd)
+            {
+                LocalOverviewHeld = false;
+            }
+            return e == TabChord.Event.Tap;
+        }
+
+        /// <summary>Out of the fight at his desk the marshal mends (KingRules.ThroneRegen).</summary>
+        private void ServerRegen()
+        {
+            Unit unit = _avatar.Unit;
+            if (unit == null || !unit.Alive || unit.Health >= unit.MaxHealth)
+            {
+                _regenCarry = 0f;
+                return;
+            }
+            int heal = KingRules.ThroneRegen(!_descended.Value, Time.time - unit.LastDamagedAt, Time.deltaTime, ref _regenCarry);
+            if (heal > 0)
+            {
+                unit.ServerHeal(heal);
+            }
         }
     }
 }

@@ -45,7 +45,7 @@ namespace DRAVOLIN
                 if (building && !u.AnyoneCanHit) d = Mathf.Max(0f, d - 3f);
                 int dmg = KeroseneRules.Damage(d, building);
                 if (dmg <= 0) continue;
-                if (u.AnyoneCanHit) u.ServerExplosiveDamage(dmg, _lastHitBy);
+                if (u.AnyoneCanHit) u.ServerExplosiveDamage(dmg, _lastHitBy, Team.None);
                 else u.ServerEnvironmentDamage(dmg);
             }
             TownRuins.ServerBlast(c, 5f, KeroseneRules.Damage(0f, true));

@@ -55,14 +55,14 @@ namespace DRAVOLIN
         {
             switch (u.Kind)
             {
-                case UnitKind.Soldier: return DRAVOLIN.Core.SightKind.Soldier;
-                case UnitKind.King:    return DRAVOLIN.Core.SightKind.King;
-                case UnitKind.Guard:   return DRAVOLIN.Core.SightKind.Guard;
-                case UnitKind.Peasant: return DRAVOLIN.Core.SightKind.Peasant;
-                case UnitKind.Healer:  return DRAVOLIN.Core.SightKind.Healer;
+                case UnitKind.Soldier: return DRAVOLIN.Core.SightKind.Gunslinger;
+                case UnitKind.King:    return DRAVOLIN.Core.SightKind.Marshal;
+                case UnitKind.Guard:   return DRAVOLIN.Core.SightKind.Deputy;
+                case UnitKind.Peasant: return DRAVOLIN.Core.SightKind.Settler;
+                case UnitKind.Healer:  return DRAVOLIN.Core.SightKind.Doctor;
             }
             if (u.GetComponent<Outpost>() != null) return DRAVOLIN.Core.SightKind.Outpost;
-            return u.name.Contains("Tower") ? DRAVOLIN.Core.SightKind.Tower : DRAVOLIN.Core.SightKind.Point;
+            return u.name.Contains("Tower") ? DRAVOLIN.Core.SightKind.Tower : DRAVOLIN.Core.SightKind.Building;
         }
 
         private static bool IsFogged(Unit u) { return u.Kind != UnitKind.Building && u.Kind != UnitKind.Gate; }
@@ -98,10 +98,10 @@ namespace DRAVOLIN
             {
                 GameMap map = GameMap.Instance;
                 if (map != null)
-                    sight.Add((map.Throne(team).position, DRAVOLIN.Core.FogRules.SightRadius(DRAVOLIN.Core.SightKind.King) + 15f));
+                    sight.Add((map.Throne(team).position, DRAVOLIN.Core.FogRules.SightRadius(DRAVOLIN.Core.SightKind.Building) + 15f));
                 if (map != null && map.Ranch != null && ms.PointOwner(DRAVOLIN.Core.CapturePointId.Ranch) == team)
                     sight.Add((map.Ranch.position, 45f));
-                if (ms.DistrictOwner(DRAVOLIN.Core.DistrictId.Town) == team)
+                if (ms.DistrictOwner(DRAVOLIN.Core.DistrictId.Church) == team)
                     sight.Add((TownDistrict.TownCentre, 110f));
                 if (ms.ScoutActive(team, out Vector3 scout))
                     sight.Add((scout, 45f));

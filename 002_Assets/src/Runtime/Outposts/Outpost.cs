@@ -40,7 +40,7 @@ namespace DRAVOLIN
             foreach (var o in All)
             {
                 if (o == null || !o.Standing || o.Team != team) continue;
-                var hostile = Unit.FindNearestHostile(o.transform.position, team, 15f);
+                var hostile = Unit.FindNearestHostile(o.transform.position, team, 15f, false);
                 var hostileDist = hostile != null
                     ? Vector3.Distance(hostile.transform.position, o.transform.position) : float.MaxValue;
                 if (!OutpostRules.CanRespawnAt(true, hostileDist)) continue;

@@ -50,29 +50,29 @@ namespace DRAVOLIN
             if (_arrivesIn < 0f || Mathf.Abs(_arrivesIn - eta) > 1.5f) _arrivesIn = eta;
             else if (eta > 0f) _arrivesIn = Mathf.Max(0.01f, _arrivesIn - Time.deltaTime);
 
-            var ph = TrainRoute.Phase.NotYet;
-            float off = TrainRoute.Offset(_arrivesIn, ref ph);
+            var ph = TrainRoute.Phase.Away;
+            float off = TrainRoute.Offset(_arrivesIn, out ph);
             // Stay hidden while ArmoredTrainView is present - both would use the same track.
-            bool show = ph != TrainRoute.Phase.NotYet && ms.Winner == TeamId.None && !ArmoredTrainView.Present;
+            bool show = ph != TrainRoute.Phase.Away && ms.Winner == Team.None && !ArmoredTrainView.Present;
             SetShown(show);
             if (!show) { _whistled = _whistledOut = false; return; }
 
             transform.position = new Vector3(StopX + off, _rest.y, _rest.z);
 
             // Steam belongs to the moving engine; the sitting one is doing nothing but resting.
-            bool moving = ph == TrainRoute.Phase.Arriving || ph == TrainRoute.Phase.Departing;
+            bool moving = ph == TrainRoute.Phase.Approaching || ph == TrainRoute.Phase.Departing;
             if (Smoke != null) { var em = Smoke.emission; em.rateOverTimeMultiplier = moving ? 14f : 3f; }
 
             // Brakes squeal only while actually stopping at the platform.
             if (Brakes != null)
             {
-                bool braking = TrainRoute.Braking(_arrivesIn) && ph == TrainRoute.Phase.Arriving;
+                bool braking = TrainRoute.Braking(_arrivesIn) && ph == TrainRoute.Phase.Approaching;
                 if (braking && !Brakes.isPlaying) Brakes.Play();
                 else if (!braking && Brakes.isPlaying) Brakes.Stop();
             }
 
             // Once, as it comes round the bend, and once more as it goes - the two moments worth hearing.
-            if (ph == TrainRoute.Phase.Arriving && _arrivesIn < 12f && !_whistled)
+            if (ph == TrainRoute.Phase.Approaching && _arrivesIn < 12f && !_whistled)
             {
                 _whistled = true;
                 Sfx.PlayLocal(Sfx.Whistle, transform.position + Vector3.up * 5f, 1f, TrainHearMetres);

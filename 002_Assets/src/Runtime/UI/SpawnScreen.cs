@@ -360,7 +360,7 @@ namespace DRAVOLIN
             {
                 string name = dead.KillerText;
                 string verb = Loc.T(CombatReport.CauseName(dead.Cause));
-                if (dead.Cause == DeathCause.Terrain)
+                if (dead.Cause == DeathCause.Wilderness)
                 {
                     line = Loc.T("You strayed too far from the valley");
                 }
@@ -394,9 +394,9 @@ namespace DRAVOLIN
             Team them = Factions.Enemy(team);
 
             _oursHead.text = Loc.TeamName(team).ToUpperInvariant();
-            _oursHead.EnableInClassList("blue", team == Team.Tribe);
+            _oursHead.EnableInClassList("blue", team == Team.Blue);
             _theirsHead.text = Loc.TeamName(them).ToUpperInvariant();
-            _theirsHead.EnableInClassList("blue", them == Team.Tribe);
+            _theirsHead.EnableInClassList("blue", them == Team.Blue);
 
             Rows(_rosterOurs, team, me, ours: true);
             Rows(_rosterTheirs, them, me, ours: false);
@@ -452,30 +452,30 @@ namespace DRAVOLIN
 
             // A throne or the full kit decides who deploys in the saddle.
             MatchState ms = MatchState.Instance;
-            bool banners = Structure.Count(team, BuildingType.Throne) > 0
+            bool banners = Structure.Count(team, BuildingType.Stables) > 0
                            || (ms != null && ms.FullKit);
 
             for (int i = 0; i < _places.Length; i++)
             {
                 SpawnChoice c = SpawnScreenRules.Order[i];
                 bool avail = SpawnScreenRules.Available(c, outpost != null, fire != null,
-                                                        block == SquadRules.LeaderSpawnBlock.None);
+                                                        block == SquadRules.LeaderSpawnBlock.Ok);
 
                 string name;
                 string mounted = avail && HorseRules.DeploysMounted(c, banners) ? Loc.T("in the saddle") : "";
                 switch (c)
                 {
-                    case SpawnChoice.KingdomCamp:
+                    case SpawnChoice.Camp:
                         name = "⛺ " + Loc.T("Forward camp");
                         if (!avail) { mounted = Loc.T("not standing"); }
                         break;
-                    case SpawnChoice.SquadCampfire:
+                    case SpawnChoice.Campfire:
                         name = "✦ " + Loc.T("Squad campfire");
                         if (!avail) { mounted = Loc.T("not standing"); }
                         break;
-                    case SpawnChoice.AtLeader:
+                    case SpawnChoice.Leader:
                         name = "▲ " + (leader != null ? Loc.F("At the squad leader ({0})", leader.DisplayName) : Loc.T("At the squad leader"));
-                        if (!avail) { mounted = leader != null && block != SquadRules.LeaderSpawnBlock.NotInSquad ? Loc.T(SquadRules.LeaderSpawnNote(block)) : Loc.T("not standing"); }
+                        if (!avail) { mounted = leader != null && block != SquadRules.LeaderSpawnBlock.NoLeader ? Loc.T(SquadRules.LeaderSpawnNote(block)) : Loc.T("not standing"); }
                         break;
                     default:
                         name = "★ " + Loc.T("Settlement (base)");
@@ -582,7 +582,7 @@ namespace DRAVOLIN
 
             (Transform where, CapturePointId id)[] points =
             {
-                (map.ContestedLode, CapturePointId.ContestedLode),
+                (map.ContestedLode, CapturePointId.Lode),
                 (map.Ranch, CapturePointId.Ranch),
                 (map.Station, CapturePointId.Station),
             };
@@ -615,8 +615,8 @@ namespace DRAVOLIN
                 {
                     bool there = o == outpost;
                     Tag(o.transform.position, "⛺", Loc.T("CAMP"),
-                        there ? (want == SpawnChoice.KingdomCamp ? "place picked" : "place") : "place locked",
-                        () => Pick(SpawnChoice.KingdomCamp));
+                        there ? (want == SpawnChoice.Camp ? "place picked" : "place") : "place locked",
+                        () => Pick(SpawnChoice.Camp));
                 }
             }
 
@@ -624,8 +624,8 @@ namespace DRAVOLIN
             if (fire != null)
             {
                 Tag(fire.transform.position, "✦", Loc.T("Squad campfire"),
-                    want == SpawnChoice.SquadCampfire ? "place picked" : "place",
-                    () => Pick(SpawnChoice.SquadCampfire));
+                    want == SpawnChoice.Campfire ? "place picked" : "place",
+                    () => Pick(SpawnChoice.Campfire));
             }
 
             var blocked = me.LeaderSpawn(out PlayerAvatar leader);
@@ -636,11 +636,11 @@ namespace DRAVOLIN
                     continue;
                 }
 
-                if (mate == leader && blocked == SquadRules.LeaderSpawnBlock.None)
+                if (mate == leader && blocked == SquadRules.LeaderSpawnBlock.Ok)
                 {
                     Tag(mate.transform.position, "▲", mate.DisplayName,
-                        want == SpawnChoice.AtLeader ? "mate place picked" : "mate place",
-                        () => Pick(SpawnChoice.AtLeader));
+                        want == SpawnChoice.Leader ? "mate place picked" : "mate place",
+                        () => Pick(SpawnChoice.Leader));
                 }
                 else
                 {
@@ -651,9 +651,9 @@ namespace DRAVOLIN
 
         private static Color Owner(Team t)
         {
-            return t == Team.Tribe
+            return t == Team.Blue
                 ? new Color(0.22f, 0.42f, 0.70f)
-                : t == Team.Monster ? new Color(0.75f, 0.24f, 0.20f) : new Color(0.62f, 0.56f, 0.46f);
+                : t == Team.Red ? new Color(0.75f, 0.24f, 0.20f) : new Color(0.62f, 0.56f, 0.46f);
         }
 
         private void Dot(Vector3 world, float size, Color c)

@@ -157,13 +157,13 @@ namespace DRAVOLIN
             if (co is TerrainCollider tco) return TerrainSurface(tco, hit.point);
             if (Known.TryGetValue(co, out DRAVOLIN.Core.FootSurface memo)) return memo;   // a miss is cached too
             if (Known.Count > 4096) Known.Clear();
-            memo = DRAVOLIN.Core.FootSurface.Grass;
+            memo = DRAVOLIN.Core.FootSurface.Soft;
             string n = co.sharedMaterial != null ? co.sharedMaterial.name : null;
-            bool found = n != null && DRAVOLIN.Core.SoundRules.TryClassify(n, ref memo);
+            bool found = n != null && DRAVOLIN.Core.SoundRules.TryClassify(n, out memo);
             Transform t = co.transform;
             for (int g = 0; !found && t != null && g < 6; g++, t = t.parent)
-                found = DRAVOLIN.Core.SoundRules.TryClassify(t.name, ref memo);
-            if (!found) memo = DRAVOLIN.Core.FootSurface.Grass;
+                found = DRAVOLIN.Core.SoundRules.TryClassify(t.name, out memo);
+            if (!found) memo = DRAVOLIN.Core.FootSurface.Soft;
             Known[co] = memo;
             return memo;
         }
@@ -172,24 +172,24 @@ namespace DRAVOLIN
         private static DRAVOLIN.Core.FootSurface TerrainSurface(TerrainCollider tc, Vector3 point)
         {
             TerrainData td = tc.terrainData;
-            if (td == null || td.alphamapLayers == 0) return DRAVOLIN.Core.FootSurface.Grass;
+            if (td == null || td.alphamapLayers == 0) return DRAVOLIN.Core.FootSurface.Soft;
             if (!Layers.TryGetValue(td, out DRAVOLIN.Core.FootSurface[] surfs))
             {
                 TerrainLayer[] layers = td.terrainLayers;
                 surfs = new DRAVOLIN.Core.FootSurface[layers.Length];
                 for (int i = 0; i < layers.Length; i++)
-                    if (layers[i] == null || !DRAVOLIN.Core.SoundRules.TryClassify(layers[i].name, ref surfs[i]))
-                        surfs[i] = DRAVOLIN.Core.FootSurface.Grass;
+                    if (layers[i] == null || !DRAVOLIN.Core.SoundRules.TryClassify(layers[i].name, out surfs[i]))
+                        surfs[i] = DRAVOLIN.Core.FootSurface.Soft;
                 Layers[td] = surfs;
             }
             Vector3 l = point - tc.transform.position, s = td.size;
-            if (s.x <= 0f || s.z <= 0f) return DRAVOLIN.Core.FootSurface.Grass;
+            if (s.x <= 0f || s.z <= 0f) return DRAVOLIN.Core.FootSurface.Soft;
             int x = Mathf.Clamp(Mathf.RoundToInt(l.x / s.x * (td.alphamapWidth - 1)), 0, td.alphamapWidth - 1);
             int z = Mathf.Clamp(Mathf.RoundToInt(l.z / s.z * (td.alphamapHeight - 1)), 0, td.alphamapHeight - 1);
             float[,,] ws = td.GetAlphamaps(x, z, 1, 1);
             int best = 0;
             for (int i = 1; i < ws.GetLength(2); i++) if (ws[0, 0, i] > ws[0, 0, best]) best = i;
-            return best < surfs.Length ? surfs[best] : DRAVOLIN.Core.FootSurface.Grass;
+            return best < surfs.Length ? surfs[best] : DRAVOLIN.Core.FootSurface.Soft;
         }
 
         // The next source of a pool of its own, built on first use and kept across scenes.

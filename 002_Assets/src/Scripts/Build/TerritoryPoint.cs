@@ -13,7 +13,7 @@ namespace DRAVOLIN
     /// </summary>
     public class TerritoryPoint : NetworkBehaviour
     {
-        public PointKind Kind = PointKind.Supply;
+        public PointKind Kind = PointKind.Sawmill;
 
         public static readonly List<TerritoryPoint> All = new List<TerritoryPoint>();
 
@@ -66,7 +66,7 @@ namespace DRAVOLIN
             {
                 _shown = Owner;
                 _mpb ??= new MaterialPropertyBlock();
-                Color c = Owner == Core.Team.Allies || Owner == Core.Team.Axis
+                Color c = Owner == Core.Team.Red || Owner == Core.Team.Blue
                     ? Unit.TeamColor(Owner) : new Color(0.9f, 0.88f, 0.8f);
                 _mpb.SetColor("_BaseColor", c);
                 Pennant.SetPropertyBlock(_mpb);
@@ -101,7 +101,7 @@ namespace DRAVOLIN
             if (me == null) return;
             bool ours = me.Team == (Core.Team)team;
             GameHud.Announce(Loc.F(ours ? "Territory captured: {0}" : "The enemy took a point: {0}", Loc.T(TerritoryRules.Name(Kind))),
-                ours ? MessageKind.Good : MessageKind.Bad, transform.position);
+                ours ? MessageKind.Good : MessageKind.Alarm, transform.position);
         }
     }
 }

@@ -8,13 +8,13 @@ namespace DRAVOLIN
     /// </summary>
     public static class TowerGeometry
     {
-        public static bool IsTower(BuildingType t) => t == BuildingType.Tower || t == BuildingType.Stronghold;
+        public static bool IsTower(BuildingType t) => t == BuildingType.WoodTower || t == BuildingType.StoneTower;
 
         /// <summary>How far the platform stands above the tower's base.</summary>
-        public static float PlatformHeight(BuildingType t) => t == BuildingType.Stronghold ? 5.4f : 4.2f;
+        public static float PlatformHeight(BuildingType t) => t == BuildingType.StoneTower ? 5.4f : 4.2f;
 
         /// <summary>Half the platform's side.</summary>
-        public static float PlatformHalf(BuildingType t) => t == BuildingType.Stronghold ? 1.5f : 1.1f;
+        public static float PlatformHalf(BuildingType t) => t == BuildingType.StoneTower ? 1.5f : 1.1f;
 
         /// <summary>A world point on the platform for the given slot.</summary>
         public static Vector3 PlatformPoint(Transform tower, BuildingType t, int slot)

@@ -87,7 +87,7 @@ namespace DRAVOLIN
 
             float prog = s.DistrictProgress(Id);
             int lit = Mathf.RoundToInt(Mathf.Abs(prog) * _stakes.Length);
-            var tint = prog > 0f ? Core.Team.Allies : Core.Team.Axis;
+            var tint = prog > 0f ? Core.Team.Red : Core.Team.Blue;
             for (int i = 0; i < _stakes.Length; i++)
             {
                 _mpb.SetColor("_BaseColor", i < lit ? Unit.TeamColor(tint) : LodeView.OwnerColor(Core.Team.None));

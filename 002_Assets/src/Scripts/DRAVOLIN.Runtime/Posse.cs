@@ -52,7 +52,7 @@ namespace DRAVOLIN
             if (IsServerInitialized) ServerPrune();
             if (!IsOwner || _avatar != PlayerAvatar.Local) return;
             LocalCount = _countSeen;
-            LocalAllowed = Verdict() == EscortRules.Block.None;
+            LocalAllowed = Verdict() == EscortRules.Block.Ok;
             LocalCanRecruit = LocalAllowed && _countSeen < MaxRiders &&
                               OnFoot && !_avatar.Dead &&
                               FreeDeputiesNear() > (IsServerInitialized ? 0 : _countSeen);
@@ -92,7 +92,7 @@ namespace DRAVOLIN
         [ServerRpc]
         void CmdRecruit()
         {
-            if (!_avatar.Unit.Alive || Verdict() != EscortRules.Block.None) return;
+            if (!_avatar.Unit.Alive || Verdict() != EscortRules.Block.Ok) return;
             ServerPrune();
             int slots = 0;
             foreach (var r in _riders) slots |= 1 << r.PosseSlot;
@@ -190,7 +190,7 @@ namespace DRAVOLIN
             if (_riders.Count == 0) return;
             // The escort is dropped when the marshal dies or may no longer lead (a granted backup stays).
             if (!_avatar.Unit.Alive) { ServerDisband(NoteNone); return; }
-            if (!_granted && Verdict() != EscortRules.Block.None) { ServerDisband(NoteWithdrawn); return; }
+            if (!_granted && Verdict() != EscortRules.Block.Ok) { ServerDisband(NoteWithdrawn); return; }
             int before = _riders.Count;
             _riders.RemoveAll(g => g == null || !g.GetComponent<Unit>().Alive ||
                                    g.FollowLeader != _avatar.Unit);
@@ -209,9 +209,9 @@ namespace DRAVOLIN
                     if (id >= 0 && ClientManager.Objects.Spawned.TryGetValue(id, out var nob) &&
                         nob != null && nob.TryGetComponent<Unit>(out var u)) LocalRiders.Add(u);
             if (note == NoteBackup && added > 0)
-                GameHud.Announce(Loc.F("The marshal sent you {0} gunmen – they are yours ({1} – fire there, hold {2} 3 s – send back)", added, KeyBindings.Label(GameKey.PosseFire), KeyBindings.Label(GameKey.Posse)), MessageKind.Confirm);
+                GameHud.Announce(Loc.F("The marshal sent you {0} gunmen – they are yours ({1} – fire there, hold {2} 3 s – send back)", added, KeyBindings.Label(GameKey.PosseFire), KeyBindings.Label(GameKey.Posse)), MessageKind.Good);
             if (note == NoteDismissed) GameHud.Announce(Loc.T("Escort dismissed – the deputies ride back to their posts"));
-            if (note == NoteWithdrawn) GameHud.Announce(Loc.T("The marshal withdrew the escort – the deputies ride back"), MessageKind.Event);
+            if (note == NoteWithdrawn) GameHud.Announce(Loc.T("The marshal withdrew the escort – the deputies ride back"), MessageKind.Info);
             if (note != NoteRecruit) return;
             if (added > 0)
                 GameHud.Announce(Loc.F("Escort: {0} deputies ride with you ({1} – fire there, hold {2} 3 s – dismiss)", count, KeyBindings.Label(GameKey.PosseFire), KeyBindings.Label(GameKey.Posse)));

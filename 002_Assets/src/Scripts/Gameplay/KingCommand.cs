@@ -53,13 +53,13 @@ namespace DRAVOLIN
 
             switch (GameServer.Instance.ServerOrderCaravan(_avatar.Team))
             {
-                case OutpostPlacement.Placed:
+                case OutpostPlacement.Ok:
                     TargetToast(Owner, "Caravan ordered at the camp core", "", "");
                     break;
                 case OutpostPlacement.NoResources:
                     ToastMissing(OutpostRules.BuildCost, "The queue is full");
                     break;
-                case OutpostPlacement.ReachLimit:
+                case OutpostPlacement.LimitReached:
                     TargetToast(Owner, "At most {0} forward camps", 3.ToString(), "");
                     break;
                 default:
@@ -80,7 +80,7 @@ namespace DRAVOLIN
 
             var team = _avatar.Team;
             var order = GameServer.Instance.ServerOrderGatling(team);
-            if (order == CannonOrder.NotEnoughRoom)
+            if (order == CannonOrder.PopulationFull)
                 TargetToast(Owner, "Not enough room: the Gatling takes 4 places (population {0}/{1})",
                     GameServer.Instance.PopulationUsed(team).ToString(),
                     GameServer.Instance.PopulationCap(team).ToString());
@@ -101,7 +101,7 @@ namespace DRAVOLIN
 
             var team = _avatar.Team;
             var order = GameServer.Instance.ServerOrderCannon(team);
-            if (order == CannonOrder.NotEnoughRoom)
+            if (order == CannonOrder.PopulationFull)
                 TargetToast(Owner, "Not enough room: the gun takes 5 places (population {0}/{1})",
                     GameServer.Instance.PopulationUsed(team).ToString(),
                     GameServer.Instance.PopulationCap(team).ToString());
@@ -165,7 +165,7 @@ namespace DRAVOLIN
             if (_descended.Value || !_avatar.Unit.Alive) return;
 
             var verdict = GameServer.Instance.ServerSendStagecoach(_avatar.Team);
-            if (verdict == GameServer.CoachVerdict.Sent)
+            if (verdict == GameServer.CoachVerdict.Ok)
                 TargetToast(Owner, "The stagecoach is off to the station", "", "");
             else if (verdict == GameServer.CoachVerdict.NoResources)
                 ToastCost("Not enough resources – missing {0}",
@@ -208,12 +208,12 @@ namespace DRAVOLIN
             if (_descended.Value || !_avatar.Unit.Alive || target == null) return;
 
             var verdict = MatchState.Instance.ServerPostWanted(_avatar.Team, target);
-            if (verdict == WantedBlock.None) return;
+            if (verdict == WantedBlock.Ok) return;
 
             var key = WantedRules.MessageKey(verdict);
             switch (verdict)
             {
-                case WantedBlock.CapOfTwo:
+                case WantedBlock.TooMany:
                     TargetToast(Owner, key, 2.ToString(), "");
                     break;
                 case WantedBlock.NoResources:
@@ -288,7 +288,7 @@ namespace DRAVOLIN
                 }
 
                 var cannon = no.GetComponent<Cannon>();
-                if (cannon != null && cannon.State == CannonState.Idle)
+                if (cannon != null && cannon.State == CannonState.Travel)
                     cannon.ServerMoveTo(cannon.transform.position);
 
                 var healer = no.GetComponent<HealerAI>();

@@ -64,7 +64,7 @@ namespace DRAVOLIN
         public static void Covered(Team team, Vector3 point, Quaternion rot, List<Structure> into)
         {
             into.Clear();
-            float half = KingCommand.Size(BuildingType.Gate).x * 0.5f + 0.2f;
+            float half = KingCommand.Size(BuildingType.WallGate).x * 0.5f + 0.2f;
             Quaternion inv = Quaternion.Inverse(rot);
             foreach (Structure s in Structure.All)
             {

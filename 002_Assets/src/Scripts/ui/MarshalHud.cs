@@ -23,7 +23,7 @@ namespace DRAVOLIN
 
         static readonly UnitSlot[] ArmySlots =
         {
-            UnitSlot.Deputy, UnitSlot.Shotgunner, UnitSlot.Rifleman,
+            UnitSlot.Pistolero, UnitSlot.Shotgunner, UnitSlot.Rifleman,
             UnitSlot.Doctor, UnitSlot.Cannon, UnitSlot.Gatling,
         };
 
@@ -1013,9 +1013,9 @@ namespace DRAVOLIN
 
         private static string PointIcon(PointKind k) => k switch
         {
-            PointKind.Lumber => "bod_pila",
-            PointKind.CoalMine => "bod_dul",
-            PointKind.SilverMine => "bod_zila",
+            PointKind.Sawmill => "bod_pila",
+            PointKind.Mine => "bod_dul",
+            PointKind.Lode => "bod_zila",
             PointKind.Ranch => "bod_ranc",
             PointKind.Farm => "bod_farma",
             PointKind.Quarter => "bod_ctvrt",
@@ -1061,7 +1061,7 @@ namespace DRAVOLIN
             var map = GameMap.Instance;
             if (map != null)
             {
-                AddOld(map.ContestedLode, PointKind.SilverMine, CapturePointId.Lode, ms);
+                AddOld(map.ContestedLode, PointKind.Lode, CapturePointId.Lode, ms);
                 AddOld(map.Ranch, PointKind.Ranch, CapturePointId.Ranch, ms);
                 AddOld(map.Station, PointKind.Station, CapturePointId.Station, ms);
             }

@@ -68,8 +68,8 @@ namespace DRAVOLIN
         public QueueVerdict ServerQueue(OrderStep step, KingCommand from)
         {
             if (from != null) _planFor = from;
-            var r = _queue.Give(step, allowInterrupt: true, busy: QueueBusy);
-            if (r == QueueVerdict.Start)
+            var r = _queue.Give(step, shift: false, busy: QueueBusy);
+            if (r == QueueVerdict.Now)
             {
                 ServerStartStep(step);
             }

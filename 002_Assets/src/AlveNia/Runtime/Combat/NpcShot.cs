@@ -35,7 +35,7 @@ namespace DRAVOLIN
             to.y = 0f;
             FpsMotor fm = target.GetComponent<FpsMotor>();
             bool crouched = fm != null && fm.Crouched;
-            bool king = target.Kind == UnitKind.Player || target.Kind == UnitKind.King;
+            bool king = target.Kind == UnitKind.Soldier || target.Kind == UnitKind.King;
             return NpcAimRules.MissChance(to.magnitude, weapon, targetSpeed, crouched, king, shooterMoving, shotsOnTarget, notches, difficulty);
         }
 

@@ -258,7 +258,7 @@ namespace DRAVOLIN
                     if (FlatDist(transform.position, map.Station.position) < ArriveRadius)
                     {
                         // Holding the train station pays the station bonus.
-                        bool held = match.PointOwner(CapturePointId.TrainStation) == Owner;
+                        bool held = match.PointOwner(CapturePointId.Station) == Owner;
                         _gold.Value = DoctrineRules.CoachReward(
                             Mathf.RoundToInt(BaseReward * (held ? StationBonus : 1f)),
                             match.DoctrineOf(Owner));
@@ -303,7 +303,7 @@ namespace DRAVOLIN
             foreach (Unit u in Unit.All)
             {
                 if (u == null || !u.Alive || (u.Kind != UnitKind.Guard && u.Kind != UnitKind.King)) continue;
-                if (u.Team != Team.North && u.Team != Team.South) continue;
+                if (u.Team != Team.Red && u.Team != Team.Blue) continue;
                 KingCommand kc = u.GetComponent<KingCommand>();
                 if (kc != null && !kc.Descended) continue;
                 if (FlatDist(u.transform.position, transform.position) < PickupRadius) return u;
@@ -354,18 +354,18 @@ namespace DRAVOLIN
                 case 0:  // a coach on the outbound leg got shot up
                     GameHud.Announce(mine ? Loc.T("Our stagecoach was shot up on the way to the station")
                                           : Loc.T("Enemy stagecoach stopped"),
-                        mine ? MessageKind.Danger : MessageKind.Good, transform.position);
+                        mine ? MessageKind.Alarm : MessageKind.Good, transform.position);
                     break;
                 case 1:  // loaded coach down on the road
                     GameHud.Announce(mine
                                 ? Loc.F("Our stagecoach was robbed – the strongbox ({0} $) lies on the road!", gold)
                                 : Loc.F("Enemy strongbox ({0} $) on the road – grab it!", gold),
-                        mine ? MessageKind.Danger : MessageKind.Good, transform.position);
+                        mine ? MessageKind.Alarm : MessageKind.Good, transform.position);
                     break;
                 case 2:  // someone walked off with the box
                     GameHud.Announce(forUs ? Loc.F("We carry a strongbox ({0} $) – get it home!", gold)
                                            : Loc.F("The enemy carries a strongbox ({0} $) – stop them!", gold),
-                        forUs ? MessageKind.Good : MessageKind.Danger, transform.position);
+                        forUs ? MessageKind.Good : MessageKind.Alarm, transform.position);
                     break;
                 case 3:  // the money arrived – tell the receiving team
                     if (forUs) GameHud.Announce(Loc.F("Stagecoach money: +{0} $", gold), MessageKind.Good);

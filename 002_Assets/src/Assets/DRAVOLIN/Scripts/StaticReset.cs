@@ -1,3 +1,4 @@
+using DRAVOLIN.Core;
 using UnityEngine;
 
 namespace DRAVOLIN

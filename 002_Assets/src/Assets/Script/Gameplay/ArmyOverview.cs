@@ -29,8 +29,8 @@ namespace DRAVOLIN
         static readonly HeardCall[] _calls = new HeardCall[4];
 
         /// <summary>The support unit slots counted in the deputies line.</summary>
-        static readonly UnitSlot[] DeputySlots = { UnitSlot.LeaderPost, UnitSlot.Rider, UnitSlot.Leader,
-                                                   UnitSlot.Father, UnitSlot.Praiseman, UnitSlot.Charmer };
+        static readonly UnitSlot[] DeputySlots = { UnitSlot.Pistolero, UnitSlot.Shotgunner, UnitSlot.Rifleman,
+                                                   UnitSlot.Doctor, UnitSlot.Cannon, UnitSlot.Gatling };
 
         public static bool Showing { get { return _instance != null && _instance._showing; } }
         /// <summary>Whether an order is armed and waiting for a click on the map.</summary>
@@ -156,7 +156,7 @@ namespace DRAVOLIN
             b.Root.Add(b.Call);
 
             VisualElement ordersRow = E("ao-row ao-orders");
-            MarkerKind[] kinds = { MarkerKind.Point, MarkerKind.Capture, MarkerKind.Destroy };
+            MarkerKind[] kinds = { MarkerKind.Rally, MarkerKind.Defend, MarkerKind.Attack };
             for (int k = 0; k < kinds.Length; k++)
             {
                 MarkerKind kind = kinds[k];
@@ -212,7 +212,7 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             KingCommand king = me != null ? me.GetComponent<KingCommand>() : null;
             _king = king;
-            bool relevant = king != null && me.Role == Role.King && ms != null && ms.Winner == Team.None;
+            bool relevant = king != null && me.Role == Role.Marshal && ms != null && ms.Winner == Team.None;
             bool otherOverlay = PauseMenu.IsOpen || HowToPlay.IsOpen || SettingsScreen.IsOpen;
             // hidden while the Gunslinger HUD is disabled
             bool want = relevant && !otherOverlay && KingCommand.LocalOverviewHeld && !GunslingerHud.Disabled;
@@ -235,7 +235,7 @@ namespace DRAVOLIN
             _members.Clear();
             foreach (PlayerAvatar p in PlayerAvatar.All)
             {
-                if (p == null || p.Team != myTeam || p.Role != Role.Player) continue;
+                if (p == null || p.Team != myTeam || p.Role != Role.Gunslinger) continue;
                 _members.Add(new SquadMemberInfo
                 {
                     Id = p.ObjectId, Squad = p.Squad, Name = p.DisplayName, Class = p.Class,
@@ -276,10 +276,10 @@ namespace DRAVOLIN
                 b.CallText.text = Loc.F("{0} · {1} s ago", Loc.T(SquadCallRules.Name(call.Kind)), Mathf.FloorToInt(Time.time - call.When));
                 b.Yes.text = Loc.T(SquadCallRules.ButtonYes(call.Kind));
                 b.No.text = Loc.T(SquadCallRules.ButtonNo(call.Kind));
-                SetClass(b.Call, "fire", call.Kind == SquadCallKind.Fire);
+                SetClass(b.Call, "fire", call.Kind == SquadCallKind.UnderFire);
             }
 
-            MarkerKind[] kinds = { MarkerKind.Point, MarkerKind.Capture, MarkerKind.Destroy };
+            MarkerKind[] kinds = { MarkerKind.Rally, MarkerKind.Defend, MarkerKind.Attack };
             for (int k = 0; k < b.Orders.Length; k++)
             {
                 b.Orders[k].text = Loc.T(SquadOrderRules.ButtonName(kinds[k]));

@@ -45,7 +45,7 @@ namespace DRAVOLIN
             if (a == 200)
             {
                 if (gm.MedkitUnlocked(_avatar.Team)) return;
-                if ((int)era < (int)MedkitRules.Era) { TargetToast(Owner, "Needs the {0}", GameHud.EraName(MedkitRules.Era)); return; }
+                if ((int)era < (int)MedkitRules.RequiredEra) { TargetToast(Owner, "Needs the {0}", GameHud.EraName(MedkitRules.RequiredEra)); return; }
                 if (!gm.ServerTryUnlockMedkit(_avatar.Team)) { ToastMissing(MedkitRules.UnlockCost); return; }
                 gm.ServerAnnounceUnlock(_avatar.Team, (WeaponKind)200);
                 return;
@@ -57,10 +57,10 @@ namespace DRAVOLIN
         {
             if (_descended.Value || !_avatar.Unit.Alive) return;
             var block = GameServer.Instance.ServerTryUpgradeEra(_avatar.Team);
-            if (block == AgeBlock.None) return;
+            if (block == AgeBlock.Ok) return;
             var gm = MatchState.Instance;
-            string left = block == AgeBlock.NotBuilt ? 0.ToString()
-                        : block == AgeBlock.Immaturity ? Mathf.CeilToInt((0f - gm.MatchSeconds) / 60f).ToString()
+            string left = block == AgeBlock.NeedsTelegraph ? 0.ToString()
+                        : block == AgeBlock.NeedsRailway ? Mathf.CeilToInt((0f - gm.MatchSeconds) / 60f).ToString()
                         : "";
             TargetCrateToast(Owner, AgeRules.MessageKey(block), left);
         }
@@ -68,14 +68,14 @@ namespace DRAVOLIN
         [ServerRpc]
         void CmdHire(byte kind)
         {
-            if (_descended.Value || !_avatar.Unit.Alive || kind > (byte)RecruitKind.Medic || kind == (byte)RecruitKind.None) return;
+            if (_descended.Value || !_avatar.Unit.Alive || kind > (byte)RecruitKind.Doctor || kind == (byte)RecruitKind.Settler) return;
             var r = (RecruitKind)kind;
             var verdict = GameServer.Instance.ServerHire(_avatar.Team, r);
-            if (verdict.Reason == HireBlock.None) return;
+            if (verdict.Reason == HireBlock.Ok) return;
             string fmt = Population.MessageKey(ref verdict);
-            if (verdict.Reason == HireBlock.AtCap)
+            if (verdict.Reason == HireBlock.PopulationFull)
                 TargetToast(Owner, fmt, verdict.Used.ToString(), verdict.Cap.ToString());
-            else if (verdict.Reason == HireBlock.NeedsSpawn)
+            else if (verdict.Reason == HireBlock.QueueFull)
                 TargetToast(Owner, fmt, 5.ToString(), 5.ToString());
             else if (verdict.Reason == HireBlock.NoResources)
                 ToastCost(fmt, verdict.Missing);
@@ -124,17 +124,17 @@ namespace DRAVOLIN
             if (verdict == GameServer.BuildResult.NoResources)
             {
                 var gm = MatchState.Instance;
-                ToastMissing(type == BuildingType.OutpostCamp ? OutpostRules.BuildCost : gm.BuildCostFor(_avatar.Team, type), "Not enough resources");
+                ToastMissing(type == BuildingType.Outpost ? OutpostRules.BuildCost : gm.BuildCostFor(_avatar.Team, type), "Not enough resources");
             }
-            else if (type == BuildingType.OutpostCamp && verdict == GameServer.BuildResult.LimitReached)
+            else if (type == BuildingType.Outpost && verdict == GameServer.BuildResult.LimitReached)
             {
                 TargetToast(Owner, "Only one forward camp – the old one must fall first");
             }
-            else if (type == BuildingType.VillagerHouse && verdict == GameServer.BuildResult.LimitReached)
+            else if (type == BuildingType.House && verdict == GameServer.BuildResult.LimitReached)
             {
                 TargetToast(Owner, "At most {0} houses – the town has no more room", 12.ToString());
             }
-            else if (type == BuildingType.OutpostCamp && verdict == GameServer.BuildResult.TooClose)
+            else if (type == BuildingType.Outpost && verdict == GameServer.BuildResult.TooClose)
             {
                 TargetToast(Owner, "A forward camp must be at least {0} m from the settlement", 45.ToString());
             }
@@ -180,7 +180,7 @@ namespace DRAVOLIN
                 var server = GameServer.Instance;
                 var gm = MatchState.Instance;
                 if (server == null || gm == null || gm.Winner != default || _avatar == null || !_avatar.Unit.Alive) yield break;
-                WallLineRules.Center(from.x, from.z, yaw, width, i, ref x, ref z);
+                WallLineRules.Center(from.x, from.z, yaw, width, i, out x, out z);
                 var verdict = server.ServerTryBuild(team, type, new Vector3(x, 0f, z), yaw);
                 if (verdict == GameServer.BuildResult.Ok) built++;
                 else if (verdict == GameServer.BuildResult.OutsideArea) outside++;
@@ -196,15 +196,22 @@ namespace DRAVOLIN
             else TargetToast(Owner, key, "", "");
         }
 
+        /// <summary>What the team lacks for one piece of that building.</summary>
+        static Cost MissingFor(Team team, BuildingType type)
+        {
+            var gm = MatchState.Instance;
+            return gm != null ? Population.MissingFor(gm.BuildCostFor(team, type), gm.TreasuryOf(team)) : new Cost(0, 0, 0, 0);
+        }
+
         [ServerRpc]
         void CmdSell(byte good)
         {
-            if (_descended.Value || !_avatar.Unit.Alive || good > (byte)MarketGood.Stone) return;
+            if (_descended.Value || !_avatar.Unit.Alive || good > (byte)MarketGood.Silver) return;
             var g = (MarketGood)good;
             var verdict = MatchState.Instance.ServerSell(_avatar.Team, g, out int gold);
-            if (verdict == SaleVerdict.Sold) TargetToast(Owner, "Sold {0} for ${1}", MarketRules.LotName(g), gold.ToString());
-            else if (verdict == SaleVerdict.NotBuilt) TargetToast(Owner, "Build a market first");
-            else if (verdict == SaleVerdict.Insufficient) TargetToast(Owner, "Not enough to sell {0}", MarketRules.LotName(g));
+            if (verdict == SaleVerdict.Ok) TargetToast(Owner, "Sold {0} for ${1}", MarketRules.LotName(g), gold.ToString());
+            else if (verdict == SaleVerdict.NoMarket) TargetToast(Owner, "Build a market first");
+            else if (verdict == SaleVerdict.NotEnough) TargetToast(Owner, "Not enough to sell {0}", MarketRules.LotName(g));
         }
     }
 }

@@ -233,7 +233,7 @@ namespace DRAVOLIN
                 switch (step)
                 {
                     case 0: return c.King != null && c.King.HasDoctrine;   // picked a charter
-                    case 1: return KingPlanner.CountWithSites(c.Me.Team, BuildingType.TownCenter) > 0;
+                    case 1: return KingPlanner.CountWithSites(c.Me.Team, BuildingType.Saloon) > 0;
                     case 2: return m != null && m.Guards(c.Me.Team) > _baseGuards;
                     default: return PointsHeld(c.Me.Team) > _basePoints;
                 }
@@ -277,7 +277,7 @@ namespace DRAVOLIN
                 PlayerPrefs.SetInt(PrefSteps + (marshal ? "m" : "g"), _steps.Saved);
                 if (ev == FirstStepEvent.Done) Sfx.PlayUi(Sfx.UiPage, 0.45f);
             }
-            if (ev == FirstStepEvent.Graduated)
+            if (ev == FirstStepEvent.Finished)
             {
                 _title.text = Loc.T("Tip");
                 _text.text = Loc.T("That is the basics. The guide (F1) has the rest – good hunting.");

@@ -41,7 +41,7 @@ namespace DRAVOLIN
             PlayerAvatar me = PlayerAvatar.Local;
             MatchState m = MatchState.Instance;
             // Once the match is decided or the soldier's side is voting to give up, F8 no longer toggles.
-            bool declared = m != null && me != null && me.Role == Role.Soldier
+            bool declared = m != null && me != null && me.Role == Role.Gunslinger
                 && ((byte)m.Winner != 0
                     || m.SurrenderVoteOf(me.Team) || m.NoConfidenceVoteOf(me.Team));
             if (kb != null && kb.f8Key.wasPressedThisFrame && !declared) Enabled = !Enabled;
@@ -76,7 +76,7 @@ namespace DRAVOLIN
             {
                 motor.BotMove = Vector3.zero;
                 // A dead soldier picks a random class once, so it comes back.
-                if (me.Dead && me.Role == Role.Soldier && !_classPicked)
+                if (me.Dead && me.Role == Role.Gunslinger && !_classPicked)
                 {
                     _classPicked = true;
                     me.RequestClass((GunslingerClass)(byte)UnityEngine.Random.Range(0, 4));
@@ -100,8 +100,8 @@ namespace DRAVOLIN
             // Prefer the shotgun; a clockwork marksman who cannot use it takes the sniper.
             MatchState m = MatchState.Instance;
             if (motor.CanUse(WeaponKind.Shotgun)) motor.RequestWeapon(WeaponKind.Shotgun);
-            else if (motor.Class == GunslingerClass.ClockworkMarksman && motor.CanUse(WeaponKind.Sniper))
-                motor.RequestWeapon(WeaponKind.Sniper);
+            else if (motor.Class == GunslingerClass.Sharpshooter && motor.CanUse(WeaponKind.Rifle))
+                motor.RequestWeapon(WeaponKind.Rifle);
 
             // Use the field medkit once health is down to 50.
             if (m != null && m.MedkitUnlocked(me.Team) && motor.MedkitReady && !motor.Healing

@@ -202,7 +202,7 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             if (ms == null)
             {
-                return AbilityRules.Block.Unavailable;
+                return AbilityRules.Block.NoMarshal;
             }
 
             return AbilityRules.CanUse(ability, team, ms.EraOf(team), ms.Abilities.Left(team, ability, Time.time), ms.TreasuryOf(team));
@@ -213,13 +213,13 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             if (marshal == null || marshal.Role != Role.Marshal || ms == null || ms.Winner != Team.None)
             {
-                return AbilityRules.Block.Unavailable;
+                return AbilityRules.Block.NoMarshal;
             }
 
             Team team = marshal.Team;
-            if (ability == MarshalAbility.None)
+            if (ability == MarshalAbility.Barrage)
             {
-                return AbilityRules.Block.Unavailable;
+                return AbilityRules.Block.NoMarshal;
             }
 
             AbilityRules.Block block = AbilityBlock(team, ability);
@@ -280,7 +280,7 @@ namespace DRAVOLIN
 
             for (int i = 0; i < 3; i++)
             {
-                NetworkObject rifleman = SpawnGuard(team, GunmanKind.Rifleman);
+                NetworkObject rifleman = SpawnGuard(team, GunmanKind.RifleDeputy);
                 if (rifleman == null)
                 {
                     continue;
@@ -618,7 +618,7 @@ namespace DRAVOLIN
             }
 
             Animal animal = slot.Unit.GetComponent<Animal>();
-            AnimalKind kind = animal != null ? animal.Kind : AnimalKind.Unknown;
+            AnimalKind kind = animal != null ? animal.Kind : AnimalKind.Rat;
             AnimalLoot loot = AnimalRules.LootOf(kind);
             if (!loot.Any)
             {
@@ -701,7 +701,7 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             if (ms == null)
             {
-                return CrateRules.Block.Unavailable;
+                return CrateRules.Block.NoMarshal;
             }
 
             return CrateRules.CanDrop(team, AmmoCrate.CountFor(team), SinceLastCrate(team), ms.TreasuryOf(team));
@@ -813,7 +813,7 @@ namespace DRAVOLIN
 
                     return "Supply crate on the way";
                 }
-                case RequestKind.Doctor:
+                case RequestKind.Medic:
                 {
                     Vector3 where = WhereNow(request, 1.5f);
                     HealerAI nearest = null;
@@ -933,7 +933,7 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             if (who == null || who.Dead || ms == null)
             {
-                return SupplyRequests.Result.Invalid;
+                return SupplyRequests.Result.NoMarshal;
             }
 
             Vector3 at = who.transform.position;
@@ -1166,7 +1166,7 @@ namespace DRAVOLIN
 
         private static string OrderPointName(Vector3 at, PointKind kind)
         {
-            if (kind == PointKind.District)
+            if (kind == PointKind.Quarter)
             {
                 foreach (TownDistrict d in TownDistrict.All)
                 {
@@ -1178,6 +1178,33 @@ namespace DRAVOLIN
             }
 
             return TerritoryRules.Name(kind);
+        }
+
+        /// <summary>The order point (capture point, district, lode …) nearest to a spot, within reach of it.</summary>
+        private bool NearestOrderPoint(MatchState ms, GameMap map, Vector3 at, float reach, out Vector3 point, out Team owner, out PointKind kind)
+        {
+            KingPlanner.CollectPoints(ms, map, _orderPoints);
+            point = at;
+            owner = Team.None;
+            kind = default;
+            bool found = false;
+            float best = reach;
+            foreach ((Vector3, Team, PointKind) p in _orderPoints)
+            {
+                float d = Flat(p.Item1, at);
+                if (d > best)
+                {
+                    continue;
+                }
+
+                best = d;
+                point = p.Item1;
+                owner = p.Item2;
+                kind = p.Item3;
+                found = true;
+            }
+
+            return found;
         }
 
         public bool ServerOrderFromMark(Team team, MarkerKind mark, Vector3 at)
@@ -1262,7 +1289,7 @@ namespace DRAVOLIN
 
                 bool present = GunslingerAt(team, at, 25f);
                 bool threatened = false;
-                if (order.Kind == MarshalOrderKind.Defend)
+                if (order.Kind == MarshalOrderKind.Hold)
                 {
                     CountMenAt(at, 43f, out int red, out int blue);
                     threatened = (team == Team.Red ? blue : red) > 0;
@@ -1350,7 +1377,7 @@ namespace DRAVOLIN
 
                 ms.ServerAdd(team, ResourceType.Gold, MarshalOrderRules.Reward.Gold);
                 ms.ServerAdd(team, ResourceType.Stone, MarshalOrderRules.Reward.Stone);
-                if (kind == MarshalOrderKind.Capture)
+                if (kind == MarshalOrderKind.Take)
                 {
                     ServerSendOrderDeputy(team, at);
                 }
@@ -1450,7 +1477,7 @@ namespace DRAVOLIN
                     continue;
                 }
 
-                Team postOwner = MilitiaRules.PostOwner(owner, owner == Team.None ? 0 : ms.TechMask(owner));
+                Team postOwner = MilitiaRules.PostOwner(owner, owner == Team.None ? (byte)0 : ms.TechMask(owner));
                 GuardAI man = _militiaMen[i];
                 bool alive = man != null && man.IsSpawned && man.GetComponent<Unit>().Alive;
                 if (man != null && !alive)
@@ -1568,7 +1595,7 @@ namespace DRAVOLIN
             }
 
             MatchState ms = MatchState.Instance;
-            if (call.Kind == SquadCallKind.Escort && yes && ms != null && !ms.EscortAllowed(team, squad))
+            if (call.Kind == SquadCallKind.AskEscort && yes && ms != null && !ms.EscortAllowed(team, squad))
             {
                 ServerSetEscort(team, squad, true, true);
                 return true;
@@ -1984,7 +2011,7 @@ namespace DRAVOLIN
             }
 
             _draft.Clear();
-            if (MatchState.Instance != null && MatchState.Instance.Mode == MatchMode.Brawl)
+            if (MatchState.Instance != null && MatchState.Instance.Mode == MatchMode.Posse)
             {
                 foreach (Team team in new[] { Team.Red, Team.Blue })
                 {
@@ -2319,7 +2346,7 @@ namespace DRAVOLIN
         {
             MatchState ms = MatchState.Instance;
             bool hasTelegraph = Structure.Count(team, BuildingType.Telegraph) > 0;
-            Research.OrderVerdict verdict = Research.CanOrder(tech, ms.EraOf(team), ms.TechMask(team), ms.OrderedMask(team), hasTelegraph);
+            Research.OrderVerdict verdict = Research.CanOrder(tech, ms.EraOf(team), ms.TechMask(team), ms.TechsOnTheWay(team), hasTelegraph);
             if (verdict != Research.OrderVerdict.Ok)
             {
                 return verdict;
@@ -2391,7 +2418,7 @@ namespace DRAVOLIN
             Team enemy = Factions.Enemy(team);
             switch (telegram)
             {
-                case Telegram.Federals:
+                case Telegram.FederalReinforcements:
                 {
                     if (map.Station == null)
                     {
@@ -2400,7 +2427,7 @@ namespace DRAVOLIN
 
                     for (int i = 0; i < 4; i++)
                     {
-                        NetworkObject nob = SpawnGuard(team, GunmanKind.Rifleman);
+                        NetworkObject nob = SpawnGuard(team, GunmanKind.RifleDeputy);
                         if (nob == null)
                         {
                             continue;
@@ -2428,7 +2455,7 @@ namespace DRAVOLIN
                     Debug.Log("[DRAVOLIN] Telegram: federal reinforcements for " + team + ".");
                     return true;
                 }
-                case Telegram.BribeOutlaws:
+                case Telegram.Bribe:
                 {
                     int bribed = 0;
                     Vector3 target = map.Throne(enemy).position;
@@ -2449,7 +2476,7 @@ namespace DRAVOLIN
                     Debug.Log("[DRAVOLIN] Telegram: " + bribed + " outlaws bribed by " + team + " ride against " + enemy + ".");
                     return true;
                 }
-                case Telegram.BurnSawmills:
+                case Telegram.BurnGrove:
                 {
                     int burnt = 0;
                     foreach (TerritoryPoint point in TerritoryPoint.All)
@@ -2541,7 +2568,7 @@ namespace DRAVOLIN
                 return CoachVerdict.NoStation;
             }
 
-            if (ms.EraOf(team) == Era.None)
+            if (ms.EraOf(team) == Era.Camp)
             {
                 return CoachVerdict.NeedsEra;
             }
@@ -2627,7 +2654,7 @@ namespace DRAVOLIN
 
         public bool ServerCancelLast(Team team)
         {
-            return ServerCancelLast(team, TrainerSlot.Main);
+            return ServerCancelLast(team, TrainerSlot.Core);
         }
 
         /// <summary>Cancels the last queued item of a slot and refunds its full cost.</summary>
@@ -2709,16 +2736,16 @@ namespace DRAVOLIN
                     NetworkObject nob = null;
                     switch (kind)
                     {
-                        case ProductionKind.Pistolero:
+                        case ProductionKind.Deputy:
                             nob = SpawnGuard(team, GunmanKind.Pistolero);
                             break;
                         case ProductionKind.Shotgunner:
-                            nob = SpawnGuard(team, GunmanKind.Shotgunner);
+                            nob = SpawnGuard(team, GunmanKind.ShotgunMexican);
                             break;
                         case ProductionKind.Rifleman:
-                            nob = SpawnGuard(team, GunmanKind.Rifleman);
+                            nob = SpawnGuard(team, GunmanKind.RifleDeputy);
                             break;
-                        case ProductionKind.Healer:
+                        case ProductionKind.Doctor:
                             nob = SpawnHealer(team);
                             break;
                         case ProductionKind.Caravan:
@@ -2806,7 +2833,7 @@ namespace DRAVOLIN
 
         public int PopulationCap(Team team)
         {
-            return Population.Cap(MatchState.Instance.EraOf(team), Structure.Count(team, BuildingType.Corral));
+            return Population.Cap(MatchState.Instance.EraOf(team), Structure.Count(team, BuildingType.House));
         }
 
         private void PushPopulation(Team team)
@@ -2824,14 +2851,14 @@ namespace DRAVOLIN
             BuildingType? trainer = Roster.TrainerOf(kind);
             bool hasTrainer = !trainer.HasValue || Structure.Count(team, trainer.Value) > 0;
             TrainerSlot slot = ProductionRules.SlotOf(trainer).GetValueOrDefault();
-            return Population.HireCheck(kind, ms.EraOf(team), PopulationUsed(team), Structure.Count(team, BuildingType.Corral), hasTrainer, YardOf(team).Count(slot), ms.TreasuryOf(team));
+            return Population.HireCheck(kind, ms.EraOf(team), PopulationUsed(team), Structure.Count(team, BuildingType.House), hasTrainer, YardOf(team).Count(slot), ms.TreasuryOf(team));
         }
 
         public HireVerdict ServerHire(Team team, RecruitKind kind)
         {
-            if (kind == RecruitKind.None)
+            if (kind == RecruitKind.Settler)
             {
-                return new HireVerdict(HireBlock.Unavailable, kind, null, Era.None, default(Cost), 0, 0);
+                return new HireVerdict(HireBlock.Unavailable, kind, null, Era.Camp, default(Cost), 0, 0);
             }
 
             HireVerdict verdict = HireCheck(team, kind);
@@ -2850,7 +2877,7 @@ namespace DRAVOLIN
 
         public bool ServerHireHealer(Team team)
         {
-            return ServerHire(team, RecruitKind.Healer).Reason == HireBlock.Ok;
+            return ServerHire(team, RecruitKind.Doctor).Reason == HireBlock.Ok;
         }
 
         public OutpostPlacement ServerOrderCaravan(Team team)
@@ -2858,12 +2885,12 @@ namespace DRAVOLIN
             MatchState ms = MatchState.Instance;
             ProductionYard yard = YardOf(team);
             OutpostPlacement verdict = OutpostRules.CanOrderCaravan(Outpost.CountFor(team), Caravan.CountFor(team), yard.Queued(ProductionKind.Caravan), ms.TreasuryOf(team));
-            if (verdict != OutpostPlacement.None)
+            if (verdict != OutpostPlacement.Ok)
             {
                 return verdict;
             }
 
-            if (yard.IsFull(TrainerSlot.Main))
+            if (yard.IsFull(TrainerSlot.Core))
             {
                 return OutpostPlacement.QueueFull;
             }
@@ -2873,7 +2900,7 @@ namespace DRAVOLIN
                 return OutpostPlacement.NoResources;
             }
 
-            return OutpostPlacement.None;
+            return OutpostPlacement.Ok;
         }
 
         private NetworkObject SpawnCaravan(Team team)
@@ -3160,7 +3187,7 @@ namespace DRAVOLIN
                 Debug.Log("[DRAVOLIN] The camp core of " + team + " has fallen.");
                 if (MatchState.Instance != null)
                 {
-                    MatchState.Instance.ServerWin(Factions.Enemy(team), VictoryKind.CoreDestroyed);
+                    MatchState.Instance.ServerWin(Factions.Enemy(team), VictoryKind.Fort);
                 }
 
                 if (u != null && u.IsSpawned)
@@ -3202,7 +3229,7 @@ namespace DRAVOLIN
         /// <summary>Hires the best gunman the team can afford: rifleman, shotgunner, then pistolero.</summary>
         public bool ServerHireGuard(Team team)
         {
-            foreach (RecruitKind kind in new[] { RecruitKind.Rifleman, RecruitKind.Shotgunner, RecruitKind.Pistolero })
+            foreach (RecruitKind kind in new[] { RecruitKind.RifleDeputy, RecruitKind.ShotgunMexican, RecruitKind.Pistolero })
             {
                 if (ServerHire(team, kind).Reason == HireBlock.Ok)
                 {
@@ -3244,8 +3271,8 @@ namespace DRAVOLIN
                 return BuildResult.NotInThisAge;
             }
 
-            if (type == BuildingType.Corral
-                && KingPlanner.CountWithSites(team, BuildingType.Corral) >= 12)
+            if (type == BuildingType.House
+                && KingPlanner.CountWithSites(team, BuildingType.House) >= 12)
             {
                 // At most twelve, standing or under construction.
                 return BuildResult.LimitReached;
@@ -3261,7 +3288,7 @@ namespace DRAVOLIN
                 {
                     return BuildResult.LimitReached;
                 }
-                if (verdict == OutpostPlacement.TooCloseToOwn)
+                if (verdict == OutpostPlacement.TooCloseToHome)
                 {
                     return BuildResult.TooClose;
                 }
@@ -3280,7 +3307,7 @@ namespace DRAVOLIN
                 OutpostPlacement placement = ServerOrderCaravan(team);
                 switch (placement)
                 {
-                    case OutpostPlacement.None:
+                    case OutpostPlacement.Ok:
                         if (team == Team.Blue)
                         {
                             _blueCampSpot = point;
@@ -3310,7 +3337,7 @@ namespace DRAVOLIN
             List<Structure> covered = new List<Structure>();
             if (type != BuildingType.Outpost)
             {
-                if (type == BuildingType.Gateway)
+                if (type == BuildingType.WallGate)
                 {
                     replacing = WallGate.Replaceable(team, point);
                     if (replacing != null)
@@ -3381,7 +3408,7 @@ namespace DRAVOLIN
         {
             GameMap map = GameMap.Instance;
             MatchState ms = MatchState.Instance;
-            return Structure.InfluenceOf(team, map.Throne(team).position, ms != null ? ms.EraOf(team) : Era.None);
+            return Structure.InfluenceOf(team, map.Throne(team).position, ms != null ? ms.EraOf(team) : Era.Camp);
         }
 
         // ---- Capture points ----
@@ -3650,7 +3677,7 @@ namespace DRAVOLIN
                 }
             }
 
-            ms.ServerNews(paid.Tie ? MatchNews.BountyShared : MatchNews.BountyPaid, paid.Winner, paid.Tie ? Bounty.HalfReward.Gold : Bounty.Reward.Gold, paid.Tie ? Bounty.HalfReward.Stone : Bounty.Reward.Stone);
+            ms.ServerNews(paid.Tie ? MatchNews.BountyTie : MatchNews.BountyWon, paid.Winner, paid.Tie ? Bounty.HalfReward.Gold : Bounty.Reward.Gold, paid.Tie ? Bounty.HalfReward.Stone : Bounty.Reward.Stone);
             Debug.Log("[DRAVOLIN] Outlaw camp cleared: winner " + paid.Winner + " (tie " + paid.Tie + ").");
         }
 
@@ -3660,19 +3687,19 @@ namespace DRAVOLIN
             TrainResult r = _train.Tick(Time.deltaTime, _station.Owner, _station.Contested);
             if (r.JustAnnounced)
             {
-                ms.ServerNews(MatchNews.TrainAnnounced, Team.None, 30, 0);
+                ms.ServerNews(MatchNews.TrainIncoming, Team.None, 30, 0);
             }
 
             if (r.Outcome == TrainOutcome.Delivered)
             {
                 ms.ServerAdd(r.Team, ResourceType.Gold, r.Cargo.Gold);
                 ms.ServerAdd(r.Team, ResourceType.Stone, r.Cargo.Stone);
-                ms.ServerNews(MatchNews.TrainArrived, r.Team, r.Cargo.Gold, r.Cargo.Stone);
+                ms.ServerNews(MatchNews.TrainDelivered, r.Team, r.Cargo.Gold, r.Cargo.Stone);
                 Debug.Log("[DRAVOLIN] Supply train delivered to " + r.Team + ".");
             }
-            else if (r.Outcome == TrainOutcome.BlockedNoControl)
+            else if (r.Outcome == TrainOutcome.LeftEmpty)
             {
-                ms.ServerNews(MatchNews.TrainBlocked, Team.None, 0, 0);
+                ms.ServerNews(MatchNews.TrainEmpty, Team.None, 0, 0);
             }
 
             ms.ServerSetTrainIn(Mathf.CeilToInt(r.ArrivesIn));
@@ -3808,7 +3835,7 @@ namespace DRAVOLIN
                     SpawnBandit();
                 }
 
-                MatchState.Instance?.ServerNews(MatchNews.CampRespawned, Team.None, 0, 0);
+                MatchState.Instance?.ServerNews(MatchNews.OutlawsReturned, Team.None, 0, 0);
             }
         }
 

@@ -231,7 +231,7 @@ namespace DRAVOLIN
                 _cardStats.text = Loc.F("Damage {0} · range {1} m · kills {2}",
                     kind.Damage, Mathf.RoundToInt(guard.GunRange), guard.Kills);
 
-                string bench = guard.SitIn != SitIn.None
+                string bench = guard.SitIn != 0
                     ? "  ·  " + Loc.T(guard.SittingInside ? "inside a building" : "on the way to a building")
                     : "";
                 _cardState.text = Loc.F("Stance: {0}", Loc.T(StanceRules.NameOf(guard.Stance))) + bench;
@@ -260,7 +260,7 @@ namespace DRAVOLIN
                     : Loc.T("Click: select the caravan – RMB drives it, C sets up camp where it stands");
                 _cardState.text = cannon != null
                     ? Loc.T(cannon.State == CannonState.Deployed ? "set up, firing at what comes in range"
-                        : cannon.State == CannonState.Mobile ? "on wheels" : "setting up / packing")
+                        : cannon.State == CannonState.Travel ? "on wheels" : "setting up / packing")
                     : "";
                 _cardNote.text = "";
             }
@@ -309,10 +309,10 @@ namespace DRAVOLIN
             Vector3 foe = map.Throne(Factions.Enemy(me.Team)).position;
             switch (OutpostRules.CanDeploy(Outpost.CountFor(me.Team), pos.x, pos.z, own.x, own.z, foe.x, foe.z))
             {
-                case OutpostPlacement.TooCloseToSettlement:
+                case OutpostPlacement.TooCloseToHome:
                     return Loc.F("Too close to the settlement – drive at least {0} m out", 45);
                 case OutpostPlacement.TooCloseToEnemy: return Loc.T("Too close to the enemy settlement");
-                case OutpostPlacement.Taken: return Loc.T("Only one forward camp or caravan at a time");
+                case OutpostPlacement.LimitReached: return Loc.T("Only one forward camp or caravan at a time");
                 default: return null;             // can deploy: no why
             }
         }
@@ -424,9 +424,9 @@ namespace DRAVOLIN
             UnitSlot.Miner => "icon_miner",
             UnitSlot.Shotgunner => "icon_shotgunner",
             UnitSlot.Rifleman => "icon_rifleman",
-            UnitSlot.Outpost => "icon_outpost",
+            UnitSlot.Caravan => "icon_outpost",
             UnitSlot.Cannon => "icon_cannon",
-            UnitSlot.Machinegun => "icon_gatling",
+            UnitSlot.Gatling => "icon_gatling",
             _ => "icon_deputy",
         };
 

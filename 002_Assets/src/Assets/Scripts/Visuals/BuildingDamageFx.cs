@@ -42,7 +42,7 @@ namespace DRAVOLIN
             _nextCheck = Time.time + CheckSeconds;
             if (_structure == null || _unit == null) return;
 
-            var want = DamageLook.Intact;
+            var want = DamageLook.Whole;
             if (_structure.Standing && _unit.MaxHealth > 0)
                 want = DamageLookRules.Of((float)_unit.Health / _unit.MaxHealth, _look);
             bool near = Camera.main == null
@@ -54,7 +54,7 @@ namespace DRAVOLIN
         private void Apply(DamageLook want, bool near)
         {
             _look = want;
-            if (want == DamageLook.Intact || !near)
+            if (want == DamageLook.Whole || !near)
             {
                 Emit(_smoke, false);
                 foreach (var ps in _flames) Emit(ps, false);
@@ -64,12 +64,12 @@ namespace DRAVOLIN
             if (_root == null && !Build()) return;
 
             Emit(_smoke, true);
-            foreach (var ps in _flames) Emit(ps, want == DamageLook.OnFire);
-            if (_glow != null) _glow.enabled = want == DamageLook.OnFire;
+            foreach (var ps in _flames) Emit(ps, want == DamageLook.Burning);
+            if (_glow != null) _glow.enabled = want == DamageLook.Burning;
             if (_smoke != null)
             {
                 var em = _smoke.emission;
-                em.rateOverTime = want == DamageLook.OnFire ? 11f : 6f;
+                em.rateOverTime = want == DamageLook.Burning ? 11f : 6f;
             }
         }
 

@@ -102,7 +102,7 @@ namespace DRAVOLIN
         /// <summary>Convenience for a network unit-reaper kill - no Unit left to ask for an id or
         /// type, so a generic type is used.</summary>
         public static void SpawnFrom(Transform building, int seed)
-            => Spawn(building, seed, BuildingType.Launch);
+            => Spawn(building, seed, BuildingType.House);
 
         private static void Spawn(Transform building, int id, BuildingType type)
         {

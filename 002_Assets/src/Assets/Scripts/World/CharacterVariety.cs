@@ -16,7 +16,7 @@ namespace DRAVOLIN {
     [DisallowMultipleComponent]
     public sealed class CharacterVariety : MonoBehaviour {
         [Tooltip("Who this figure is; decides which models, hats and extras it may get.")]
-        public LookRole Role = LookRole.Infantry;
+        public LookRole Role = LookRole.Pistolero;
         [Tooltip("The Synty body (found automatically when empty: first skinned mesh named Character_*).")]
         public SkinnedMeshRenderer Body;
 
@@ -83,7 +83,7 @@ namespace DRAVOLIN {
 
             Transform head = Bone("Head");
             if (head != null) {
-                string[] pieces = LookRules.BorrowedPieces(in spec);
+                string[] pieces = LookRules.BorrowedPieces(in spec).ToArray();
                 for (int i = 0; i < pieces.Length; i++) {
                     CharacterLibrary.Accessory acc = lib.AccessoryFor(pieces[i]);
                     if (acc == null || acc.mesh == null) {
@@ -98,7 +98,7 @@ namespace DRAVOLIN {
                     }
                 }
                 if (spec.Bandana != BandanaLook.None && lib.bandana != null) {
-                    AddBandana(head, rig, lib, spec.Bandana == BandanaLook.OnFaction ? Unit.TeamColor(team) : lib.darkBandana);
+                    AddBandana(head, rig, lib, spec.Bandana == BandanaLook.Team ? Unit.TeamColor(team) : lib.darkBandana);
                 }
             }
 

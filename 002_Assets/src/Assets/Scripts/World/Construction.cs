@@ -13,13 +13,13 @@ namespace DRAVOLIN {
         public static float SecondsFor(BuildingType t) {
             switch (t) {
                 case BuildingType.Outpost: return 2.5f;
-                case BuildingType.Wall: return 6f;
-                case BuildingType.Sandbag: return 4f;
-                case BuildingType.Armoury: return 18f;
-                case BuildingType.Tower: return 28f;
-                case BuildingType.Stronghold: return 18f;
-                case BuildingType.FactionHq: return 20f;
-                case BuildingType.BoardersPost: return 25f;
+                case BuildingType.Palisade: return 6f;
+                case BuildingType.BarbedWire: return 4f;
+                case BuildingType.SheriffOffice: return 18f;
+                case BuildingType.WoodTower: return 28f;
+                case BuildingType.StoneTower: return 18f;
+                case BuildingType.Saloon: return 20f;
+                case BuildingType.House: return 25f;
                 default: return 30f;
             }
         }

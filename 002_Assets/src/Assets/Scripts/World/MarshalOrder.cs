@@ -46,6 +46,15 @@ namespace DRAVOLIN
             return kind == MarshalOrderKind.Hold ? "H" : "T";
         }
 
+        /// <summary>The order standing for the local player, if any: where and of what kind.</summary>
+        public static bool Current(out Vector3 at, out MarshalOrderKind kind)
+        {
+            bool on = _instance != null && _instance.Standing();
+            at = on ? _instance._at : Vector3.zero;
+            kind = on ? _instance._kind : default;
+            return on;
+        }
+
         /// <summary>The colour a marshal's order gets on the ground</summary>
         public static Color KindColor(MarshalOrderKind kind) =>
             kind == MarshalOrderKind.Hold ? new Color(0.35f, 0.7f, 1f)
@@ -63,7 +72,7 @@ namespace DRAVOLIN
                                    MarshalOrderKind kind, Vector3 at, string nameKey,
                                    int seconds, string who)
         {
-            if (end == MarshalOrderEnd.Fulfilled)
+            if (end == MarshalOrderEnd.Done)
             {
                 if (team == DRAVOLIN.Core.Team.Red)
                     DoneRed++;
@@ -76,7 +85,7 @@ namespace DRAVOLIN
             var inst = Instance;
             string name = Loc.T(nameKey);
             bool marshal = me.Role == DRAVOLIN.Core.Role.Marshal;
-            if (end == MarshalOrderEnd.Posted)
+            if (end == MarshalOrderEnd.None)
             {
                 inst._active = true;
                 inst._kind = kind;
@@ -85,12 +94,12 @@ namespace DRAVOLIN
                 inst._until = Time.time + seconds;
                 inst._match = match;
                 GameHud.Announce(Loc.F(MarshalOrderRules.MsgFor(kind, marshal), name),
-                                 MessageKind.Tactical, at);
+                                 MessageKind.Info, at);
                 Sfx.PlayUi(Sfx.Bell, 0.35f);
                 return;
             }
             inst._active = false;
-            if (end == MarshalOrderEnd.Fulfilled)
+            if (end == MarshalOrderEnd.Done)
             {
                 int gold = MarshalOrderRules.Reward.Gold;
                 int stone = MarshalOrderRules.Reward.Stone;
@@ -100,14 +109,14 @@ namespace DRAVOLIN
                         ? "Order fulfilled: {0} · the camp gets +{1} $ and +{2} silver, a deputy rides out to hold it"
                         : "Order fulfilled: {0} · the camp gets +{1} $ and +{2} silver",
                         name, gold, stone),
-                    MessageKind.Critical, at);
+                    MessageKind.Good, at);
                 Sfx.PlayUi(Sfx.Bell, 0.45f);
                 return;
             }
             string txt = MarshalOrderRules.EndKey(end);
             if (txt.Length > 0)
                 GameHud.Announce(Loc.F(txt, name),
-                    end == MarshalOrderEnd.Expired ? MessageKind.Info : MessageKind.Tactical,
+                    end == MarshalOrderEnd.Expired ? MessageKind.Info : MessageKind.Alarm,
                     at);
         }
 

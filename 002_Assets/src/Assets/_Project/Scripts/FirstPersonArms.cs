@@ -39,7 +39,7 @@ public static class FirstPersonArms
 	public static void Build(Transform pivot, GameObject gun, CharacterModel source, int kind)
 	{
 		if (pivot == null || gun == null || gun.transform.Find("FP Arms") != null) return;
-		int team = source != null && source.TryGetComponent(out Unit unit) ? (byte) unit.Team : (int) Team.Defender;
+		int team = source != null && source.TryGetComponent(out Unit unit) ? (byte) unit.Team : (int) Team.None;
 		Renderer sample = gun.GetComponentInChildren<Renderer>(true);
 		Material cover = sample != null ? sample.sharedMaterial : null;
 		Material skin = FirstPersonHand.Paint(FirstPersonHand.Skin, cover);
@@ -98,7 +98,7 @@ public static class FirstPersonArms
 		}
 	}
 
-	public static Color SleeveColor(Team team) => team == Team.Defender
+	public static Color SleeveColor(Team team) => team == Team.None
 		? new Color(0.55f, 0.45f, 0.35f)
 		: Color.Lerp(Unit.TeamColor(team), new Color(0.9f, 0.85f, 0.75f), 0.15f);
 

@@ -183,8 +183,8 @@ namespace DRAVOLIN
         /// <summary>Clears static state that would otherwise carry over between scenes.</summary>
         internal static void ResetStatics()
         {
-            ServerMarks.Clear(Team.A);
-            ServerMarks.Clear(Team.B);
+            ServerMarks.Clear(Team.Red);
+            ServerMarks.Clear(Team.Blue);
             TestShowPlans = false;
         }
 
@@ -200,51 +200,6 @@ namespace DRAVOLIN
         }
 
         public void RequestMarker(MarkerKind kind, Vector3 point) => CmdPlaceMarker((byte)kind, point);
-
-        [ServerRpc(RequireOwnership = true)]
-        void CmdPlaceMarker(byte kind, Vector3 point)
-        {
-            // Sanity cap only.
-            if (point.sqrMagnitude > 20000f * 20000f)
-            {
-                return;
-            }
-            var marks = ServerMarks.Of(_avatar.Team);
-            var ev = MapMarkers.Place(marks.Markers, (MarkerKind)kind, point.x, point.z, _avatar.Unit.ObjectId, Time.time);
-            if (ev.Outcome != ObeyOutcome.Ok)
-            {
-                return;
-            }
-            marks.Dirty = true;
-            // Team-scoped: only the placing team hears and sees it.
-            RpcMarker((byte)_avatar.Team, kind, point);
-        }
-
-        [ObserversRpc(BufferLast = false)]
-        void RpcMarker(byte team, byte kind, Vector3 point)
-        {
-            if (_avatar == null || _avatar.Team != (Team)team)
-            {
-                return;
-            }
-            var cam = Camera.main;
-            bool seen = cam != null && cam.TryGetComponent<FogCamera>(out var fog) && fog.Visible(point.x, point.z);
-            MarkerView.OnPlaced((Team)team, (MarkerKind)kind, point, seen);
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        void CmdOrder(int[] unitIds, byte kind, Vector3 point, int targetId)
-        {
-            foreach (var nob in Spawner.LoyalCombatUnitsOf(Owner))
-            {
-                var unit = nob.GetComponent<Unit>();
-                if (unit == null || !unitIds.Contains(unit.ObjectId))
-                {
-                    continue;
-                }
-                ServerTakeOrders(nob);
-            }
-        }
 
         /// <summary>Scene object by id.</summary>
         public static Unit ServerFindUnit(int id)
@@ -284,63 +239,13 @@ namespace DRAVOLIN
             }
         }
 
-        /// <summary>Queue an order as the next step of each unit's plan.</summary>
-        [ServerRpc(RequireOwnership = true)]
-        void CmdQueueOrder(int[] unitIds, byte kind, Vector3 point, int target)
-        {
-            int full = 0, afterJob = 0;
-            QueueGuardFormation((StepKind)kind, point, ref full, ref afterJob);
-            int length = Mathf.Min(unitIds.Length, 48);
-            for (int i = 0; i < length; i++)
-            {
-                int unitId = unitIds[i];
-                foreach (var nob in Spawner.LoyalCombatUnitsOf(Owner))
-                {
-                    var unit = nob.GetComponent<Unit>();
-                    if (unit == null || unit.ObjectId != unitId)
-                    {
-                        continue;
-                    }
-                    void Step(OrderStep s) => Tally(unit.ServerQueue(s, this), ref full, ref afterJob);
-                    var guard = nob.GetComponent<GuardAI>();
-                    if (guard != null)
-                    {
-                        Step(new OrderStep((StepKind)kind,
-                            guard.ServerFormationPoint(point.x, point.z), target));
-                        continue;
-                    }
-                    var caravan = nob.GetComponent<Caravan>();
-                    if (caravan != null)
-                    {
-                        Step(new OrderStep((StepKind)kind, point.x, point.y, point.z, target));
-                        continue;
-                    }
-                    var healer = nob.GetComponent<HealerAI>();
-                    if (healer != null)
-                    {
-                        Step(new OrderStep((StepKind)kind, point.x, point.y, point.z, target));
-                        continue;
-                    }
-                    break;
-                }
-            }
-            if (afterJob > 0)
-            {
-                RpcOrderked(Owner, OrderQueueRules.AfterTheJobFleetText(afterJob));
-            }
-            else if (full > 0)
-            {
-                RpcOrderked(Owner, OrderQueueRules.FleetFullText(full));
-            }
-        }
-
         static void Tally(QueueVerdict v, ref int full, ref int afterJob)
         {
             if (v == QueueVerdict.Full)
             {
                 full++;
             }
-            else if (v == QueueVerdict.AfterSameJob)
+            else if (v == QueueVerdict.AfterJob)
             {
                 afterJob++;
             }
@@ -479,7 +384,7 @@ namespace DRAVOLIN
             int at = 0;
             for (int k = 0; k < ids.Length && k < counts.Length; k++)
             {
-                var u = FindLoyal(ids[k]);
+                var u = ServerFindUnit(ids[k]);
                 if (u == null)
                 {
                     at += Mathf.Min(counts[k], 9);
@@ -533,10 +438,8 @@ namespace DRAVOLIN
                 case StepKind.AttackMove:
                     return new Color(1f, 0.45f, 0.15f);
                 case StepKind.Return:
-                case StepKind.MountAndReturn:
                     return new Color(0.55f, 0.85f, 0.4f);
                 case StepKind.Escort:
-                case StepKind.EscortToPoint:
                     return new Color(0.45f, 0.78f, 1f);
                 default:
                     return new Color(0.95f, 0.85f, 0.3f);   // Move, Watch.

@@ -306,7 +306,7 @@ namespace DRAVOLIN
                 }
                 else
                 {
-                    PlaceMarkAt(screen, MarkerKind.Build);
+                    PlaceMarkAt(screen, MarkerKind.Rally);
                 }
             }
             if (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame)
@@ -315,7 +315,7 @@ namespace DRAVOLIN
             }
             if (kb.hKey.wasPressedThisFrame && _selected.Count > 0)
             {
-                SendOrder(OrderKind.Follow, Vector3.zero, -1, addToSel);
+                SendOrder(OrderKind.Return, Vector3.zero, -1, addToSel);
             }
             if (kb.rKey.wasPressedThisFrame && HasSelectedGunmen())
             {
@@ -400,13 +400,6 @@ namespace DRAVOLIN
             CmdChooseDoctrine((byte)d);
         }
 
-        [ServerRpc]
-        private void CmdChooseDoctrine(byte d) =>
-            MarshalOrders.HandleDoctrine(_avatar, (Doctrine)d);
-
-        [ServerRpc]
-        private void CmdTelegram() => MarshalOrders.HandleTelegram(_avatar);
-
         /// <summary>Asks the server to send the stagecoach.</summary>
         public void RequestStagecoach()
         {
@@ -415,10 +408,6 @@ namespace DRAVOLIN
                 CmdSendStagecoach();
             }
         }
-
-        [ServerRpc]
-        private void CmdSendStagecoach() =>
-            MarshalOrders.HandleStagecoach(_avatar, _avatar.Team == Team.Confederate);
 
         // ----- guards: stance ----------------------------------------------------
 
@@ -452,7 +441,7 @@ namespace DRAVOLIN
             {
                 return;
             }
-            var next = mixed ? Stance.Aggressive : StanceRules.Next(current.Value);
+            var next = mixed ? Stance.Pursue : StanceRules.Next(current.Value);
             var ids = new List<int>();
             foreach (var u in _selected)
             {
@@ -472,10 +461,6 @@ namespace DRAVOLIN
         /// <summary>Sets the stance of the given units.</summary>
         public void RequestStance(int[] unitIds, Stance stance) => CmdSetStance(unitIds, (byte)stance);
 
-        [ServerRpc]
-        private void CmdSetStance(int[] unitIds, byte stance) =>
-            MarshalOrders.HandleSetStance(_avatar, unitIds, (Stance)stance);
-
         // ----- marshal: wanted --------------------------------------------------
 
         public bool WantedArmed => _wantedArmed;
@@ -488,9 +473,6 @@ namespace DRAVOLIN
                 CmdPostWanted(target);
             }
         }
-
-        [ServerRpc]
-        private void CmdPostWanted(Unit target) => MarshalOrders.HandlePostWanted(_avatar, target);
 
         // ----- marshal: last alarm, selection queries ------------------------------
 
@@ -630,13 +612,13 @@ namespace DRAVOLIN
             {
                 case UnitKind.Wagon:
                     var cannon = u.GetComponent<Cannon>();
-                    return cannon == null ? UnitSlot.WagonNative
-                           : cannon.Gatling ? UnitSlot.WagonGatling : UnitSlot.WagonCannon;
+                    return cannon == null ? UnitSlot.Caravan
+                           : cannon.Gatling ? UnitSlot.Gatling : UnitSlot.Cannon;
                 case UnitKind.Guard:
                     var ai = u.GetComponent<GuardAI>();
                     return ai == null ? UnitSlot.Settler : UnitPanelRules.SlotOf(ai.Kind);
                 case UnitKind.Healer:
-                    return UnitSlot.Priest;
+                    return UnitSlot.Doctor;
                 default:
                     return null;
             }
@@ -677,6 +659,18 @@ namespace DRAVOLIN
             foreach (var u in Unit.All)
             {
                 if (IsCommandable(u, _avatar.Team) && SlotOf(u) == slot)
+                {
+                    _selected.Add(u);
+                }
+            }
+        }
+
+        /// <summary>Adds every commandable unit of that slot to the selection.</summary>
+        public void AddSlot(UnitSlot slot)
+        {
+            foreach (var u in Unit.All)
+            {
+                if (IsCommandable(u, _avatar.Team) && SlotOf(u) == slot && !_selected.Contains(u))
                 {
                     _selected.Add(u);
                 }
@@ -797,7 +791,7 @@ namespace DRAVOLIN
                 {
                     if (queue)
                     {
-                        CmdQueueOrder(ids.ToArray(), (byte)OrderKind.Garrison,
+                        CmdQueueOrder(ids.ToArray(), (byte)StepKind.Tower,
                                       target.transform.position, target.ObjectId);
                     }
                     else
@@ -832,7 +826,7 @@ namespace DRAVOLIN
                 {
                     if (queue)
                     {
-                        CmdQueueOrder(ids.ToArray(), (byte)OrderKind.HoldStation,
+                        CmdQueueOrder(ids.ToArray(), (byte)StepKind.Hold,
                                       hold.Seat(0), hold.Index);
                     }
                     else
@@ -890,10 +884,6 @@ namespace DRAVOLIN
             }
         }
 
-        [ServerRpc]
-        private void CmdHold(int[] unitIds, byte holdIndex) =>
-            MarshalOrders.HandleHold(_avatar, unitIds, holdIndex);
-
         // ----- marshal UI verbs (same ordering as the hotkeys) ---------------------
 
         /// <summary>Ids of the selected units that pass keep; capped at 48.</summary>
@@ -938,7 +928,7 @@ namespace DRAVOLIN
             var ids = SelectedIds(u => u.GetComponent<GuardAI>() != null);
             if (ids.Length > 0)
             {
-                CmdOrder(ids, (byte)OrderKind.Follow, Vector3.zero, -1);
+                CmdOrder(ids, (byte)OrderKind.Return, Vector3.zero, -1);
             }
         }
 
@@ -951,8 +941,5 @@ namespace DRAVOLIN
         }
 
         public void PanelCamp() => CampAction();
-
-        [ServerRpc]
-        private void CmdStop(int[] unitIds) => MarshalOrders.HandleStop(_avatar, unitIds);
     }
 }

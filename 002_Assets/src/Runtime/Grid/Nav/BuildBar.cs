@@ -214,20 +214,20 @@ namespace DRAVOLIN
         // The researches ordered by telegraph, with their icons.
         private static readonly (Tech T, string Icon)[] TechLayout =
         {
-            (Tech.Tools,     "icon_tech_tools"),
-            (Tech.Homesteads,"icon_tech_homes"),
+            (Tech.SteelTools,     "icon_tech_tools"),
+            (Tech.MailOrderHomes,"icon_tech_homes"),
             (Tech.Cartridges,"icon_tech_cartridges"),
-            (Tech.Vests,     "icon_tech_vests"),
-            (Tech.Loaders,   "icon_tech_loaders"),
-            (Tech.Militia,   "icon_tech_militia"),
+            (Tech.LeatherVests,     "icon_tech_vests"),
+            (Tech.QuickLoaders,   "icon_tech_loaders"),
+            (Tech.TownMilitia,   "icon_tech_militia"),
         };
 
         // The charter cards: three doctrines, one chosen for the match.
         private static readonly (Doctrine D, string Icon)[] DoctrineCards =
         {
-            (Doctrine.Lawman,  "icon_doctrine_sheriff"),
-            (Doctrine.Railroad,"icon_doctrine_baron"),
-            (Doctrine.Hellion, "icon_doctrine_desperado"),
+            (Doctrine.Sheriff,  "icon_doctrine_sheriff"),
+            (Doctrine.Baron,"icon_doctrine_baron"),
+            (Doctrine.Desperado, "icon_doctrine_desperado"),
         };
 
         private struct Slot
@@ -674,10 +674,10 @@ namespace DRAVOLIN
         {
             switch (t)
             {
-                case BuildingType.Barracks: return MarshalAction.Deputy;
-                case BuildingType.Gunsmith: return MarshalAction.Shotgunner;
-                case BuildingType.Armory: return MarshalAction.Rifleman;
-                case BuildingType.Cantina: return MarshalAction.Doctor;
+                case BuildingType.Saloon: return MarshalAction.Deputy;
+                case BuildingType.Cantina: return MarshalAction.Shotgunner;
+                case BuildingType.SheriffOffice: return MarshalAction.Rifleman;
+                case BuildingType.DoctorOffice: return MarshalAction.Doctor;
                 case BuildingType.Telegraph: return MarshalAction.Telegraph;
                 default: return null;
             }
@@ -752,7 +752,7 @@ namespace DRAVOLIN
                         MarketRules.Dollars(g, price)) + "  (" + Mathf.RoundToInt(price * 100f) + " %)";
                     // colour by class rather than disabling the button
                     _sellButtons[i].EnableInClassList("blocked",
-                        MarketRules.Check(true, purse, g, ms.Winner != Team.None) != MarketSell.Allow);
+                        MarketRules.Check(true, purse, g, ms.Winner != Team.None) != SaleVerdict.Ok);
                 }
             }
             _panelInfo.text = sb.ToString();
@@ -782,10 +782,10 @@ namespace DRAVOLIN
                 ms.TechMask(team), ms.TechsOnTheWay(team), ms.TreasurySnapshot(team));
             switch (check.Reason)
             {
-                case ResearchBlock.None:                 return null;
-                case ResearchBlock.ResourceShort:        return Loc.F("Not enough resources – missing {0}", GameHud.CostText(check.Missing));
-                case ResearchBlock.EraTooEarly:          return NeedsAge(check.Era);
-                case ResearchBlock.TrainFull:            return Loc.F("The train is full – wait for the crates on the way ({0})", 2);
+                case ResearchBlock.Ok:                 return null;
+                case ResearchBlock.NoResources:        return Loc.F("Not enough resources – missing {0}", GameHud.CostText(check.Missing));
+                case ResearchBlock.NeedsEra:          return NeedsAge(check.Era);
+                case ResearchBlock.Busy:            return Loc.F("The train is full – wait for the crates on the way ({0})", 2);
                 default:                                 return Loc.T(ResearchRules.MessageKey(check));
             }
         }
@@ -829,7 +829,7 @@ namespace DRAVOLIN
             {
                 case MarshalAction.Fence:
                 {
-                    BuildingType t = KingCommand.FenceFor(era);
+                    BuildingType t = EraRules.WallFor(era);
                     name = Loc.T(KingCommand.NameOf(t)); cost = GameHud.CostText(CostFor(t));
                     break;
                 }
@@ -852,9 +852,9 @@ namespace DRAVOLIN
                           + Loc.F("trains at the camp core ({0} s), then drive it out and press C – at least {1} m from home",
                               20, 45);
                     break;
-                case MarshalAction.Deputy:     Recruit(RecruitKind.Deputy,     out name, out cost); break;
-                case MarshalAction.Shotgunner: Recruit(RecruitKind.Shotgunner, out name, out cost); break;
-                case MarshalAction.Rifleman:   Recruit(RecruitKind.Rifleman,   out name, out cost); break;
+                case MarshalAction.Deputy:     Recruit(RecruitKind.Pistolero,     out name, out cost); break;
+                case MarshalAction.Shotgunner: Recruit(RecruitKind.ShotgunMexican, out name, out cost); break;
+                case MarshalAction.Rifleman:   Recruit(RecruitKind.RifleDeputy,   out name, out cost); break;
                 case MarshalAction.Cannon:     DescribeCannon(out name, out cost); break;
                 case MarshalAction.Gatling:    DescribeGatling(out name, out cost); break;
                 case MarshalAction.Doctor:     Recruit(RecruitKind.Doctor,     out name, out cost); break;
@@ -887,7 +887,7 @@ namespace DRAVOLIN
                 case MarshalAction.Armory:
                     name = Loc.T("Armory"); cost = king.NextArmoryText(); break;
                 case MarshalAction.Militia:
-                    DescribeTech(Tech.Militia, out name, out cost);
+                    DescribeTech(Tech.TownMilitia, out name, out cost);
                     if (PlayerAvatar.Local != null
                         && Structure.Count(PlayerAvatar.Local.Team, BuildingType.Telegraph) == 0)
                         cost += "\n" + Loc.T("ordered by telegraph – build the Telegraph office first");
@@ -900,7 +900,7 @@ namespace DRAVOLIN
                         cost = GameHud.CostText(EraRules.UpgradeCost(era)) + "  ·  " + Loc.T(AgeRules.NeedsKey(era));
                         MatchState ms = MatchState.Instance;
                         PlayerAvatar player = PlayerAvatar.Local;
-                        if (ms != null && player != null && ms.AgeCheck(player.Team) == AgeBlock.None)
+                        if (ms != null && player != null && ms.AgeCheck(player.Team) == AgeBlock.Ok)
                             cost += "\n" + Loc.T("Ready – click to advance");
                     }
                     break;
@@ -908,9 +908,9 @@ namespace DRAVOLIN
                 case MarshalAction.Gate:
                 {
                     Gate main = Gate.ForTeam(PlayerAvatar.Local.Team);
-                    name = era == Era.Wagons ? Loc.T("Gate: none (wagon camp)")
+                    name = era == Era.Camp ? Loc.T("Gate: none (wagon camp)")
                         : main == null ? Loc.T("Gate: destroyed") : main.Closed ? Loc.T("Open the gate") : Loc.T("Close the gate");
-                    if (main == null && era != Era.Wagons)
+                    if (main == null && era != Era.Camp)
                         cost = Loc.F("G rebuild ({0})", GameHud.CostText(EraRules.GateRebuildCost(era)));
                     break;
                 }
@@ -925,8 +925,8 @@ namespace DRAVOLIN
                     cost = Loc.T("Selects every gunman, field gun and Gatling (Shift adds)");
                     break;
                 case MarshalAction.FenceGate:
-                    name = Loc.T(KingCommand.NameOf(BuildingType.FenceGate));
-                    cost = GameHud.CostText(CostFor(BuildingType.FenceGate)) + "  ·  "
+                    name = Loc.T(KingCommand.NameOf(BuildingType.WallGate));
+                    cost = GameHud.CostText(CostFor(BuildingType.WallGate)) + "  ·  "
                         + Loc.T("your people pass, enemies have to break it; put it on a fence piece to replace it");
                     break;
                 case MarshalAction.StoneWall:
@@ -936,7 +936,7 @@ namespace DRAVOLIN
                     break;
                 case MarshalAction.BarbedWire:
                     name = Loc.T("Barbed wire");
-                    cost = GameHud.CostText(CostFor(BuildingType.Razorwire)) + "  ·  "
+                    cost = GameHud.CostText(CostFor(BuildingType.BarbedWire)) + "  ·  "
                         + Loc.T("enemies crossing it: half speed, 2 HP a second");
                     break;
                 case MarshalAction.Telegram:
@@ -950,7 +950,7 @@ namespace DRAVOLIN
                         cost = Loc.T("Choose your charter (1 / 2 / 3)");
                         break;
                     }
-                    Doctrine note = DoctrineRules.TelegramOf(d);
+                    Telegram note = DoctrineRules.TelegramOf(d);
                     name = Loc.T(DoctrineRules.NameOf(note));
                     int left = ms.TelegramLeft(p.Team);
                     cost = (left > 0 ? "" : Loc.T("Ready – click to wire it") + "\n")
@@ -966,8 +966,8 @@ namespace DRAVOLIN
                 case MarshalAction.Wanted:
                     name = Loc.T("Wanted poster");
                     cost = Loc.F("${0} enemy · ${1} gunslinger · ${2} building · ${3} marshal (once)",
-                            WantedRules.PriceOf(WantedTarget.Enemy), WantedRules.PriceOf(WantedTarget.Gunslinger),
-                            WantedRules.PriceOf(WantedTarget.Building), WantedRules.PriceOf(WantedTarget.Ally))
+                            WantedRules.PriceOf(WantedTarget.Npc), WantedRules.PriceOf(WantedTarget.Gunslinger),
+                            WantedRules.PriceOf(WantedTarget.Building), WantedRules.PriceOf(WantedTarget.Marshal))
                         + "\n" + Loc.T("Your gunslingers see the target; whoever brings it down collects");
                     break;
                 case MarshalAction.Scout:
@@ -1014,19 +1014,19 @@ namespace DRAVOLIN
             switch (a)
             {
                 case MarshalAction.Fence:
-                    return Afford(CostFor(KingCommand.FenceFor(era)), purse);
+                    return Afford(CostFor(EraRules.WallFor(era)), purse);
                 case MarshalAction.Tower:
                     BuildingType? tower = EraRules.TowerFor(era);
                     return tower.HasValue ? Afford(CostFor(tower.Value), purse) : NeedsAge(Era.Camp);
                 case MarshalAction.BarbedWire:
                 case MarshalAction.StoneWall:
-                    return BuildingBlock(a == MarshalAction.BarbedWire ? BuildingType.Razorwire : BuildingType.StoneWall, era, purse);
+                    return BuildingBlock(a == MarshalAction.BarbedWire ? BuildingType.BarbedWire : BuildingType.StoneWall, era, purse);
                 case MarshalAction.Militia:
-                    return ResearchRules.Has(ms.TechMask(team), Tech.Militia)
+                    return ResearchRules.Has(ms.TechMask(team), Tech.TownMilitia)
                         ? Loc.T("The town militia is already yours")
-                        : TechBlockedReason(Tech.Militia);
+                        : TechBlockedReason(Tech.TownMilitia);
                 case MarshalAction.FenceGate:
-                    return BuildingBlock(BuildingType.FenceGate, era, purse);
+                    return BuildingBlock(BuildingType.WallGate, era, purse);
                 case MarshalAction.House:
                 case MarshalAction.Saloon:
                 case MarshalAction.Cantina:
@@ -1041,12 +1041,12 @@ namespace DRAVOLIN
                 case MarshalAction.Camp:
                     if (Caravan.Of(team) != null) return null;      // it is already ours to find
                     return OutpostRules.CanOrderCaravan(Outpost.CountFor(team), 0, 0, purse)
-                         == OutpostPlacement.CampCap
+                         == OutpostPlacement.LimitReached
                         ? Loc.F("At most {0} forward camps", 3)
                         : Afford(OutpostRules.BuildCost, purse);
-                case MarshalAction.Deputy: return HireBlockText(RecruitKind.Deputy);
-                case MarshalAction.Shotgunner: return HireBlockText(RecruitKind.Shotgunner);
-                case MarshalAction.Rifleman: return HireBlockText(RecruitKind.Rifleman);
+                case MarshalAction.Deputy: return HireBlockText(RecruitKind.Pistolero);
+                case MarshalAction.Shotgunner: return HireBlockText(RecruitKind.ShotgunMexican);
+                case MarshalAction.Rifleman: return HireBlockText(RecruitKind.RifleDeputy);
                 case MarshalAction.Doctor: return HireBlockText(RecruitKind.Doctor);
                 case MarshalAction.Cannon:
                 case MarshalAction.Gatling:
@@ -1054,13 +1054,13 @@ namespace DRAVOLIN
                     bool gatling = a == MarshalAction.Gatling;
                     KingdomStats ks = ms.Stats(team);
                     CannonOrder check = gatling
-                        ? GatlingRules.CanOrder(era, Structure.Count(team, BuildingType.Armory) > 0,
-                            Cannon.CountFor(team, true), 0, ks.SlotCount(TrainerSlot.Armory), 5, ks.PopUsed, ks.PopCap, purse)
-                        : CannonRules.CanOrder(era, Structure.Count(team, BuildingType.Armory) > 0,
-                            Cannon.CountFor(team, false), 0, ks.SlotCount(TrainerSlot.Armory), 5, ks.PopUsed, ks.PopCap, purse);
+                        ? GatlingRules.CanOrder(era, Structure.Count(team, BuildingType.SheriffOffice) > 0,
+                            Cannon.CountFor(team, true), 0, ks.SlotCount(TrainerSlot.Sheriff), 5, ks.PopUsed, ks.PopCap, purse)
+                        : CannonRules.CanOrder(era, Structure.Count(team, BuildingType.SheriffOffice) > 0,
+                            Cannon.CountFor(team, false), 0, ks.SlotCount(TrainerSlot.Sheriff), 5, ks.PopUsed, ks.PopCap, purse);
                     if (check == CannonOrder.Ok) return null;
-                    if (check == CannonOrder.ResourceShort) return Afford(gatling ? GatlingRules.Cost : CannonRules.Cost, purse);
-                    if (check == CannonOrder.PopulationShort)
+                    if (check == CannonOrder.NoResources) return Afford(gatling ? GatlingRules.Cost : CannonRules.Cost, purse);
+                    if (check == CannonOrder.PopulationFull)
                         return Loc.F(gatling
                             ? "Not enough room: the Gatling takes 4 places (population {0}/{1})"
                             : "Not enough room: the gun takes 5 places (population {0}/{1})", ks.PopUsed, ks.PopCap);
@@ -1076,17 +1076,17 @@ namespace DRAVOLIN
                 {
                     if (EraRules.IsFinal(era)) return Loc.T("Final stage reached");
                     AgeBlock block = ms.AgeCheck(team);
-                    if (block == AgeBlock.None) return null;
-                    if (block == AgeBlock.MissingResources)
+                    if (block == AgeBlock.Ok) return null;
+                    if (block == AgeBlock.NoResources)
                         return Afford(EraRules.UpgradeCost(era), purse)
                             ?? Loc.T(AgeRules.NeedsKey(era));
                     return Loc.F(AgeRules.MessageKey(block),
-                        block == AgeBlock.MissingBuildings
+                        block == AgeBlock.NeedsTelegraph
                             ? 0
                             : Mathf.Max(1, Mathf.CeilToInt((0 - ms.MatchSeconds) / 60f)));
                 }
                 case MarshalAction.Stagecoach:
-                    if (era == Era.Wagons) return NeedsAge(Era.Camp);
+                    if (era == Era.Camp) return NeedsAge(Era.Wood);
                     return Stagecoach.OnTheRoad(team) ? Loc.T("Our stagecoach is already on the road") : Afford(Stagecoach.SendCost, purse);
                 case MarshalAction.Telegram:
                 {
@@ -1102,7 +1102,7 @@ namespace DRAVOLIN
                     MarshalAbility ability = AbilityOf(a);
                     if (era < AbilityRules.EraOf(ability)) return Loc.T(AbilityRules.EraKey(ability));
                     int left = ms.AbilityLeft(team, ability);
-                    return left > 0 ? Loc.F(AbilityRules.MessageKey(AbilityRules.Block.Cooling), left)
+                    return left > 0 ? Loc.F(AbilityRules.MessageKey(AbilityRules.Block.Cooldown), left)
                         : Afford(AbilityRules.CostOf(ability), purse);
                 }
                 case MarshalAction.SupplyCrate:
@@ -1145,12 +1145,12 @@ namespace DRAVOLIN
             KingdomStats ks = ms.Stats(p.Team);
             TrainerSlot slot = ProductionRules.SlotOf(trainer).GetValueOrDefault();
             HireVerdict check = Population.HireCheck(kind, ms.EraOf(p.Team), ks.PopUsed,
-                Structure.Count(p.Team, BuildingType.General), hasTrainer, ks.SlotCount(slot), ms.TreasurySnapshot(p.Team));
+                Structure.Count(p.Team, BuildingType.House), hasTrainer, ks.SlotCount(slot), ms.TreasurySnapshot(p.Team));
             switch (check.Reason)
             {
-                case HireBlock.None:          return null;
-                case HireBlock.ResourceShort: return Loc.F("Not enough resources – missing {0}", GameHud.CostText(check.Missing));
-                case HireBlock.PopulationCap: return Loc.F(Population.MessageKey(check), check.Used, check.Cap);
+                case HireBlock.Ok:          return null;
+                case HireBlock.NoResources: return Loc.F("Not enough resources – missing {0}", GameHud.CostText(check.Missing));
+                case HireBlock.PopulationFull: return Loc.F(Population.MessageKey(check), check.Used, check.Cap);
                 case HireBlock.QueueFull:     return Loc.F("Queue is full ({0}/{1})", 5, 5);
                 default:                      return Loc.T(Population.MessageKey(check));
             }
@@ -1198,10 +1198,10 @@ namespace DRAVOLIN
         {
             switch (t)
             {
-                case BuildingType.General: return "+10 food a minute";
-                case BuildingType.Barracks: return "trains pistoleros";
-                case BuildingType.Gunsmith: return "trains shotgunners";
-                case BuildingType.Armory: return "trains rifle deputies and field guns";
+                case BuildingType.House: return "+10 food a minute";
+                case BuildingType.Saloon: return "trains pistoleros";
+                case BuildingType.Cantina: return "trains shotgunners";
+                case BuildingType.SheriffOffice: return "trains rifle deputies and field guns";
                 case BuildingType.Stables: return "horses at the stables (E) and for gunslingers deploying at the forward camp";
                 case BuildingType.Market: return "sells wood, food and silver for dollars (select it)";
                 default: return "trains doctors";
@@ -1230,10 +1230,10 @@ namespace DRAVOLIN
         {
             switch (s)
             {
-                case TrainerSlot.Barracks: return Icon("icon_saloon");
-                case TrainerSlot.Gunsmith: return Icon("icon_cantina");
-                case TrainerSlot.Armory:   return Icon("icon_sheriff");
-                case TrainerSlot.Cantina:  return Icon("icon_doctor_office");
+                case TrainerSlot.Saloon: return Icon("icon_saloon");
+                case TrainerSlot.Cantina: return Icon("icon_cantina");
+                case TrainerSlot.Sheriff:   return Icon("icon_sheriff");
+                case TrainerSlot.Doctor:  return Icon("icon_doctor_office");
                 default:                   return Icon("icon_next_age");
             }
         }

@@ -22,7 +22,7 @@ namespace DRAVOLIN
         private readonly Button[] _teamBtns = new Button[3];
         private readonly Button[] _aiBtns = new Button[3];
         private readonly Button[] _modeBtns = new Button[4];
-        private Team _team = Team.TeamA;
+        private Team _team = Team.None;
 
         private const float OrbitSpeed = 2.2f; // degrees per second around the pivot
         private bool _showing;
@@ -173,11 +173,11 @@ namespace DRAVOLIN
             _teamLabel = Text("label");
             teamRow.Add(_teamLabel);
             VisualElement seg = Box("seg-row");
-            Team[] teams = { Team.TeamA, Team.TeamB, Team.Independent };
+            Team[] teams = { Team.None, Team.Red, Team.Blue };
             for (int i = 0; i < 3; i++)
             {
                 Team t = teams[i];
-                string cls = "btn seg" + (t == Team.TeamB ? " red" : t == Team.Independent ? " blue" : "") +
+                string cls = "btn seg" + (t == Team.Red ? " red" : t == Team.Blue ? " blue" : "") +
                     (i == 2 ? " last" : "");
                 _teamBtns[i] = C(new Button(() => _team = t), cls);
                 seg.Add(_teamBtns[i]);
@@ -299,7 +299,7 @@ namespace DRAVOLIN
         private static GameHud Hud => FindAnyObjectByType<GameHud>();
         private void PlayAlone()
         {
-            Hud?.PlayAlone(_team, _marshal.value ? Role.Marshal : Role.Commander);
+            Hud?.PlayAlone(_team, _marshal.value ? Role.Marshal : Role.Gunslinger);
         }
 
         private void HostForFriends()
@@ -413,7 +413,7 @@ namespace DRAVOLIN
             OrbitCamera();
             for (int i = 0; i < 3; i++)
             {
-                Team t = i == 0 ? Team.TeamA : i == 1 ? Team.TeamB : Team.Independent;
+                Team t = i == 0 ? Team.None : i == 1 ? Team.Red : Team.Blue;
                 if (_team == t)
                 {
                     _teamBtns[i].AddToClassList("on");

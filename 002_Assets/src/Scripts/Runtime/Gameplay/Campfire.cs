@@ -17,7 +17,7 @@ namespace DRAVOLIN
 		public Renderer Pennant;
 		Unit _unit;
 
-		public Team Team => _unit != null ? _unit.Team : Team.Neutral;
+		public Team Team => _unit != null ? _unit.Team : Team.None;
 		public int Squad => _squad.Value;
 		public bool Standing => _unit != null && _unit.Alive;
 
@@ -48,7 +48,7 @@ namespace DRAVOLIN
 			var c = Of(team, squad);
 			if (c == null)
 				return null;
-			var foe = Unit.FindNearestHostile(c.transform.position, team, 13f, mustBeAlive: false);
+			var foe = Unit.FindNearestHostile(c.transform.position, team, 13f, includeBuildings: false);
 			return foe && Vector3.Distance(foe.transform.position, c.transform.position) <= 12f ? null : c;
 		}
 
@@ -89,7 +89,7 @@ namespace DRAVOLIN
 		{
 			var me = PlayerAvatar.Local;
 			if (me == null || (byte)me.Team != team || me.Squad != squad) return;
-			GameHud.Announce(Loc.T("Our squad's campfire is out!"), MessageKind.Eliminated, transform.position);
+			GameHud.Announce(Loc.T("Our squad's campfire is out!"), MessageKind.Alarm, transform.position);
 		}
 	}
 }

@@ -45,7 +45,7 @@ namespace DRAVOLIN
                 var cannon = obj.GetComponent<Cannon>();
                 if (cannon != null)
                 {
-                    if (orderKind != OrderKind.Guard)
+                    if (orderKind != OrderKind.Return)
                     {
                         if (target != null && Factions.AreHostile(king, target.Team))
                             cannon.ServerAttack(target);
@@ -58,7 +58,7 @@ namespace DRAVOLIN
                 var caravan = obj.GetComponent<Caravan>();
                 if (caravan != null)
                 {
-                    if (orderKind != OrderKind.Guard)
+                    if (orderKind != OrderKind.Return)
                         caravan.ServerMoveTo(target != null ? target.transform.position : point);
                     continue;
                 }
@@ -66,7 +66,7 @@ namespace DRAVOLIN
                 var healer = obj.GetComponent<HealerAI>();
                 if (healer != null)
                 {
-                    if (orderKind == OrderKind.Guard) healer.ServerReturnHome();
+                    if (orderKind == OrderKind.Return) healer.ServerReturnHome();
                     else healer.ServerOrderMove(target != null ? target.transform.position : point);
                     continue;
                 }
@@ -89,7 +89,7 @@ namespace DRAVOLIN
             Team king = _avatar.Team;
             var step = (StepKind)kind;
 
-            Unit unit = step == StepKind.Rally ? null : ServerFindUnit(target);
+            Unit unit = step == StepKind.Hold ? null : ServerFindUnit(target);
             var tower = unit != null ? unit.GetComponent<Structure>() : null;
             switch (step)
             {
@@ -97,17 +97,17 @@ namespace DRAVOLIN
                     if (unit == null || !unit.Alive || !Factions.AreHostile(king, unit.Team)) return;
                     point = unit.transform.position;
                     break;
-                case StepKind.Garrison:
+                case StepKind.Tower:
                     if (tower == null || !unit.Alive || unit.Team != king
                         || Garrison.Capacity(tower.Type) <= 0) return;
                     point = unit.transform.position;
                     break;
-                case StepKind.Rally:
+                case StepKind.Hold:
                     var town = TownHold.ByIndex(target);
                     if (town == null) return;
                     point = town.Seat(0);
                     break;
-                case StepKind.Ferry:
+                case StepKind.Work:
                 case StepKind.Repair:
                     return;
             }
@@ -127,14 +127,14 @@ namespace DRAVOLIN
                 if (cannon != null)
                 {
                     if (step == StepKind.Attack && unit != null) cannon.ServerAttack(unit);
-                    else if (step == StepKind.Move || step == StepKind.MoveAttack) cannon.ServerMoveTo(point);
+                    else if (step == StepKind.Move || step == StepKind.AttackMove) cannon.ServerMoveTo(point);
                     continue;
                 }
 
                 var healer = obj.GetComponent<HealerAI>();
                 if (healer != null)
                 {
-                    if (step != StepKind.Move && step != StepKind.MoveAttack && step != StepKind.Attack)
+                    if (step != StepKind.Move && step != StepKind.AttackMove && step != StepKind.Attack)
                         continue;
                     Tally(healer.ServerQueue(
                         new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref sent, ref pointless);
@@ -144,7 +144,7 @@ namespace DRAVOLIN
                 var caravan = obj.GetComponent<Caravan>();
                 if (caravan != null)
                 {
-                    if (step != StepKind.Move && step != StepKind.MoveAttack && step != StepKind.Attack)
+                    if (step != StepKind.Move && step != StepKind.AttackMove && step != StepKind.Attack)
                         continue;
                     Tally(caravan.ServerQueue(
                         new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref sent, ref pointless);
@@ -158,7 +158,7 @@ namespace DRAVOLIN
             switch (step)
             {
                 case StepKind.Move:
-                case StepKind.MoveAttack:
+                case StepKind.AttackMove:
                     QueueGuardFormation(step, point, ref sent, ref pointless);
                     break;
                 case StepKind.Attack:
@@ -166,16 +166,16 @@ namespace DRAVOLIN
                         Tally(guard.ServerQueue(
                             new OrderStep(StepKind.Attack, point.x, point.y, point.z, target), this), ref sent, ref pointless);
                     break;
-                case StepKind.Guard:
+                case StepKind.Return:
                     foreach (var guard in _qGuards)
                     {
                         Vector3 home = guard.HomePost;
                         Tally(guard.ServerQueue(
-                            new OrderStep(StepKind.Guard, home.x, home.y, home.z, -1), this), ref sent, ref pointless);
+                            new OrderStep(StepKind.Return, home.x, home.y, home.z, -1), this), ref sent, ref pointless);
                     }
                     break;
-                case StepKind.Garrison:
-                case StepKind.Rally:
+                case StepKind.Tower:
+                case StepKind.Hold:
                     foreach (var guard in _qGuards)
                         Tally(guard.ServerQueue(
                             new OrderStep(step, point.x, point.y, point.z, target), this), ref sent, ref pointless);
@@ -190,33 +190,6 @@ namespace DRAVOLIN
             }
             if (pointless > 0)
                 TargetToast(Owner, "Work, repairs and posts end the queue – nothing can follow them");
-        }
-
-        /// <summary>Receive the queued order plans of the owner's units.</summary>
-        [TargetRpc]
-        void TargetPlans(NetworkConnection _, int[] ids, byte[] counts, Vector3[] points, byte[] kinds)
-        {
-            if (ids == null || counts == null || points == null || kinds == null) return;
-            int at = 0;
-            for (int i = 0; i < ids.Length && i < counts.Length; i++)
-            {
-                int taken = counts[i];
-                if (at + taken > points.Length || at + taken > kinds.Length) break;
-
-                var unit = ServerFindUnit(ids[i]);
-                if (unit != null)
-                {
-                    if (taken == 0) _plans.Remove(unit);
-                    else
-                    {
-                        var plan = new Plan { Points = new Vector3[taken], Kinds = new byte[taken] };
-                        System.Array.Copy(points, at, plan.Points, 0, taken);
-                        System.Array.Copy(kinds, at, plan.Kinds, 0, taken);
-                        _plans[unit] = plan;
-                    }
-                }
-                at += taken;
-            }
         }
 
         /// <summary>Put the selected guards inside a watchtower, however far away you stand.</summary>
@@ -298,14 +271,14 @@ namespace DRAVOLIN
             string key = Research.MessageKey(verdict);
             switch (verdict)
             {
-                case Research.OrderVerdict.NotEnough:
+                case Research.OrderVerdict.NoResources:
                     var missing = Population.MissingFor(Research.CostOf(t), MatchState.Instance.TreasuryOf(_avatar.Team));
                     ToastCost(key, missing);
                     break;
-                case Research.OrderVerdict.EraTooLow:
+                case Research.OrderVerdict.NeedsEra:
                     TargetToast(Owner, key, GameHud.EraName(Research.RequiredEra(t)));
                     break;
-                case Research.OrderVerdict.QueueFull:
+                case Research.OrderVerdict.TrainFull:
                     TargetToast(Owner, key, 2.ToString());
                     break;
                 default:

@@ -16,8 +16,21 @@ namespace DRAVOLIN
     /// </summary>
     public partial class KingCommand : NetworkBehaviour
     {
+        private PlayerAvatar _avatar;
+        private FpsMotor _motor;
+        /// <summary>The fraction of a hit point the desk has mended so far (KingRules.ThroneRegen).</summary>
+        private float _regenCarry;
+        private string _toast;
+        private float _toastUntil;
+
+        // ---- through a gunman's eyes ----
+        private bool _eyesOn;
+        private Unit _eyesOf;
         private readonly List<(Renderer r, ShadowCastingMode shadows)> _eyesHidden =
             new List<(Renderer r, ShadowCastingMode shadows)>();
+
+        // ---- on foot, in shelter ----
+        /// <summary>The body's renderers switched off while he hides in a building.</summary>
         private readonly List<Renderer> _hiddenRenderers = new List<Renderer>();
         public readonly SyncVar<bool> _descended = new SyncVar<bool>();
         /// <summary>-1 when outside.</summary>
@@ -29,12 +42,29 @@ namespace DRAVOLIN
         private int _lastClickId = -1;
         private float _lastClickAt = -10f;
         private float _lastSquadOrderAt = -99f;
+        private Vector3 _focus;
+        private float _camYaw;
+        private bool _dragging;
+        private Vector2 _dragFrom, _dragTo;
+        private PlayerAvatar _inspected;
+        private Unit _selectedBuilding;
+        /// <summary>The production slot the last hire or order went to; Backspace cancels there.</summary>
+        private TrainerSlot _lastQueue;
+
+        // ---- the next map click: armed orders and marks ----
+        private bool _attackMoveArmed, _crateArmed, _wantedArmed, _hasPendingMark;
+        private MarshalAbility? _abilityArmed;
+        private MarkerKind _pendingMark;
+        private GameObject _orderMarker, _rallyFlag;
+        private float _orderMarkerUntil;
+        private TrainerSlot? _flagFor;
 
         // ---- selection ----
         private readonly List<Unit> _selected = new List<Unit>();
         private readonly ControlGroups _groups = new ControlGroups();
         private readonly Dictionary<Unit, GameObject> _rings = new Dictionary<Unit, GameObject>();
         private int _lastGroupSlot = -1;
+        private float _lastGroupAt = -10f;
 
         // ---- observer buffers (no allocations) ----
         private readonly List<GuardAI> _qGuards = new List<GuardAI>();
@@ -50,6 +80,8 @@ namespace DRAVOLIN
         static readonly List<Footprint> SnapTargets = new List<Footprint>();
 
         // ---- line-building preview ----
+        private bool _lineDrag;
+        private Vector3 _lineFrom;
         private float _lineWallYaw = float.NaN;
         private readonly List<GameObject> _lineGhosts = new List<GameObject>();
 
@@ -61,7 +93,20 @@ namespace DRAVOLIN
         private readonly List<LineRenderer> _planLines = new List<LineRenderer>();
         private readonly List<Unit> _planDirty = new List<Unit>();
         private readonly List<Vector3> _lineBuf = new List<Vector3>();
+        private Transform _planRoot;
+        private MaterialPropertyBlock _planMpb;
+        /// <summary>Dots are pooled objects: at most the 9 sent steps of each of the 48 drawn lines.</summary>
+        private const int MaxPlanDots = 48 * 9;
+        /// <summary>Tests show the plans without holding Shift.</summary>
+        public static bool TestShowPlans;
         private static readonly Color PlanLineColor = new Color(1f, 0.95f, 0.75f, 0.45f);
+
+        // ---- placement ----
+        private bool _placing;
+        private BuildingType _placeType;
+        private float _placeYaw;
+        private GameObject _ghost;
+        private bool _ghostValid;
         private Renderer[] _ghostRenderers = new Renderer[0];
         private static readonly Color GhostOk = new Color(0.35f, 0.95f, 0.35f, 0.45f);
         private static readonly Color GhostBad = new Color(0.95f, 0.3f, 0.25f, 0.5f);
@@ -134,7 +179,7 @@ namespace DRAVOLIN
             var throne = gameMap != null ? gameMap.Throne(_avatar.Team).position : hit;
             bool inside;
             if (gameMap == null) inside = false;
-            else if (_placeType == BuildingType.ForwardCamp)
+            else if (_placeType == BuildingType.Outpost)
             {
                 var enemy = gameMap.Throne(Factions.Enemy(_avatar.Team)).position;
                 inside = OutpostRules.Check(0,
@@ -165,7 +210,7 @@ namespace DRAVOLIN
             // Say why the ghost is red.
             GhostProblem = _ghostValid || gameMap == null ? null
                 : !ageOk ? Loc.T("Not available in this age yet")
-                : !inside ? Loc.T(_placeType == BuildingType.ForwardCamp
+                : !inside ? Loc.T(_placeType == BuildingType.Outpost
                     ? "Too close to home or to the enemy"
                     : "Outside your land – build inside the blue circles")
                 : pad ? Loc.F("Too steep here – the ground under it differs by more than {0} m",
@@ -204,6 +249,97 @@ namespace DRAVOLIN
             }
             return true;
         }
+
+        public bool Placing => _placing;
+        public BuildingType PlaceType => _placeType;
+        /// <summary>Why the ghost is red, for the cursor card; null while it may stand there.</summary>
+        public string GhostProblem { get; private set; }
+
+        /// <summary>A building's width (x), height (y) and depth (z) in metres: what the ghost, the
+        /// overlap test, the terrain pads and the wall lines measure it by.</summary>
+        public static Vector3 Size(BuildingType type) => type switch
+        {
+            BuildingType.Palisade => new Vector3(PalisadeRules.Length, 2.6f, 0.5f),
+            BuildingType.StoneWall => new Vector3(4f, 3.4f, 1.2f),
+            BuildingType.BarbedWire => new Vector3(BarbedWireRules.Width, BarbedWireRules.Height, BarbedWireRules.Depth),
+            BuildingType.WallGate => new Vector3(WallGateRules.Width, WallGateRules.Height, WallGateRules.Depth),
+            // the platform's side (TowerGeometry.PlatformHalf) and a rail above it
+            BuildingType.WoodTower => new Vector3(2.2f, 5.4f, 2.2f),
+            BuildingType.StoneTower => new Vector3(3f, 6.6f, 3f),
+            BuildingType.Outpost => new Vector3(5f, 3f, 5f),
+            BuildingType.House => new Vector3(6f, 4.5f, 6f),
+            BuildingType.Storehouse => new Vector3(7f, 4.5f, 6f),
+            BuildingType.Stables => new Vector3(10f, 4.5f, 7f),
+            BuildingType.Cannon => new Vector3(2f, 1.6f, 3.5f),
+            _ => new Vector3(9f, 6f, 8f),   // saloon, cantina, the offices, telegraph, market
+        };
+
+        /// <summary>
+        /// Drag walls: LMB down starts a line where the ghost stands (at a wall's end when one is
+        /// near, and then it may run on along that wall), the drag lays it out piece by piece and
+        /// the release orders it. A drag shorter than WallLineRules.MinDrag builds the one piece.
+        /// </summary>
+        private void UpdateWallLine(Mouse mouse, Vector3 raw, Vector3 hit, float yaw, bool overUi)
+        {
+            if (!_lineDrag)
+            {
+                if (!mouse.leftButton.wasPressedThisFrame || overUi) return;
+                WallEnds.Clear();
+                foreach (var s in Structure.All)
+                {
+                    if (s == null || s.Team != _avatar.Team || !Influence.IsDragWall(s.Type)
+                        || s.Unit == null || !s.Unit.Alive) continue;
+                    var p = s.transform.position;
+                    var half = Size(s.Type) * 0.5f;
+                    WallEnds.Add(new Footprint(p.x, p.z, s.transform.eulerAngles.y, half.x, half.z));
+                }
+                bool atEnd = WallLineRules.SnapToEnd(hit.x, hit.z, WallEnds, out float sx, out float sz, out _lineWallYaw);
+                if (!atEnd && !_ghostValid) return;
+                _lineFrom = new Vector3(sx, 0f, sz);
+                _lineDrag = true;
+            }
+            var drag = raw - _lineFrom;
+            drag.y = 0f;
+            bool line = WallLineRules.IsLine(drag.magnitude);
+            float width = Size(_placeType).x;
+            float lineYaw = line ? WallLineRules.Magnet(WallLineRules.YawOf(drag.x, drag.z), _lineWallYaw) : yaw;
+            int count = line ? WallLineRules.Count(drag.magnitude, width) : 1;
+
+            // The pieces stand where the server will put them; the cursor's own ghost steps aside.
+            _ghost.SetActive(!line);
+            while (line && _lineGhosts.Count < count)
+            {
+                var g = BuildGhost(_placeType);
+                Tint(g.GetComponentsInChildren<Renderer>(), GhostOk);
+                _lineGhosts.Add(g);
+            }
+            var rot = Quaternion.Euler(0f, lineYaw, 0f);
+            for (int i = 0; i < _lineGhosts.Count; i++)
+            {
+                bool shown = line && i < count;
+                _lineGhosts[i].SetActive(shown);
+                if (!shown) continue;
+                WallLineRules.Center(_lineFrom.x, _lineFrom.z, lineYaw, width, i, out float x, out float z);
+                _lineGhosts[i].transform.SetPositionAndRotation(new Vector3(x, GameMap.GroundY(x, z), z), rot);
+            }
+
+            if (!mouse.leftButton.wasReleasedThisFrame) return;
+            if (line) CmdBuildWallLine(_placeType, _lineFrom, lineYaw, (byte)count);
+            else if (_ghostValid) CmdBuild(_placeType, hit, yaw);
+            ClearWallLine();
+        }
+
+        /// <summary>Drops the line being dragged and its piece ghosts.</summary>
+        private void ClearWallLine()
+        {
+            _lineDrag = false;
+            _lineWallYaw = float.NaN;
+            foreach (var g in _lineGhosts)
+                if (g != null) Destroy(g);
+            _lineGhosts.Clear();
+            if (_ghost != null) _ghost.SetActive(true);
+        }
+
         public void RequestDescend(bool descend) => CmdSetDescended(descend);
         public void RequestBuild(BuildingType type, Vector3 point, float yaw) => CmdBuild(type, point, yaw);
         public void RequestHireGuard() => CmdHireGuard();
@@ -216,25 +352,23 @@ namespace DRAVOLIN
             MarshalAction.DoctorOffice => BuildingType.DoctorOffice,
             MarshalAction.Stables => BuildingType.Stables,
             MarshalAction.Market => BuildingType.Market,
-            _ => BuildingType.TownHall,
+            _ => BuildingType.SheriffOffice,
         };
         public void RequestHireHealer() => CmdHireHealer();
         public void RequestUpgradeEra() => CmdUpgradeEra();
         public void RequestToggleGate() => CmdToggleGate();
 
-        [ServerRpc] private void CmdGarrison(int[] unitIds, Unit tower) => RpcWriter___Server_CmdGarrison___3073891458(unitIds, tower);
         /// <summary>The building your selection holds open for orders.</summary>
         public Unit SelectedBuilding => _selectedBuilding;
-        [ServerRpc] private void CmdDemolish(Unit building) => RpcWriter___Server_CmdDemolish___2243326137(building);
 
         public static string NameOf(BuildingType t) => t switch
         {
-            BuildingType.LogFence => "Log fence",
-            BuildingType.Watchtower => "Watchtower",
-            BuildingType.FortWall => "Fort wall",
+            BuildingType.Palisade => "Log fence",
+            BuildingType.WoodTower => "Watchtower",
+            BuildingType.StoneWall => "Fort wall",
             BuildingType.Storehouse => "Storehouse",
-            BuildingType.ForwardCamp => "Forward camp",
-            BuildingType.FortTower => "Fort tower",
+            BuildingType.Outpost => "Forward camp",
+            BuildingType.StoneTower => "Fort tower",
             _ => Roster.NameOf(t) ?? t.ToString(),
         };
         /// <summary>Short on-screen message for a few seconds.</summary>
@@ -254,15 +388,12 @@ namespace DRAVOLIN
             _ => "Revolver",
         };
 
-        [ServerRpc] private void CmdCancelProduction(byte slot) => RpcWriter___Server_CmdCancelProduction___1246646286(slot);
-
         /// <summary>Orders a tech from its building.</summary>
         public void RequestOrderTech(Tech tech)
         {
             if (!IsOwner || _descended.Value) return;
             CmdOrderTech((byte)tech);
         }
-        [ServerRpc] private void CmdOrderTech(byte tech) => RpcWriter___Server_CmdOrderTech___1246646286(tech);
 
         // ---- building profile ----
 
@@ -293,7 +424,6 @@ namespace DRAVOLIN
             if (building == null || building.Team != _avatar.Team) return;
             _selected.Clear(); _selectedBuilding = building;
         }
-        [ServerRpc] private void CmdSetBuildingRally(byte slot, Vector3 point) => RpcWriter___Server_CmdSetBuildingRally___3121970569(slot, point);
 
         public void RequestRally(TrainerSlot slot, Vector3 point)
         {
@@ -320,20 +450,23 @@ namespace DRAVOLIN
             ShowRally(p);
         }
 
-        [ServerRpc] private void CmdUnlock(byte kind) => RpcWriter___Server_CmdUnlock___1246646286(kind);
-        [ServerRpc] private void CmdUpgradeEra() => RpcWriter___Server_CmdUpgradeEra___2166136261();
-        [ServerRpc] private void CmdHire(byte kind) => RpcWriter___Server_CmdHire___1246646286(kind);
-
         private void CmdHireHealer() => CmdHire(4);
         private void CmdHireGuard() => CmdHire(1);
 
-        [ServerRpc]
-        private void CmdToggleGate() => RpcWriter___Server_CmdToggleGate___2166136261();
-
         // ---- commands (server) ----
 
-        [ServerRpc]
-        private void CmdSetDescended(bool descend) => RpcWriter___Server_CmdSetDescended___1140765316(descend);
+        /// <summary>True while the marshal is down on foot in the fight.</summary>
+        public bool Descended => _descended.Value;
+
+        /// <summary>True until the marshals' train is in: till then he commands from the camp.</summary>
+        public bool OnTheWay => MatchState.Instance != null && !MatchState.Instance.MarshalsArrived;
+
+        /// <summary>On foot the owner's body has the camera and the input; back up, the command view has them.</summary>
+        private void OnDescendedChanged(bool prev, bool next, bool asServer)
+        {
+            if (asServer || _motor == null) return;
+            _motor.ControlActive = next;
+        }
 
         public void ServerSetDescended(bool descend)
         {
@@ -349,28 +482,66 @@ namespace DRAVOLIN
             _descended.Value = descend;
         }
 
-        [ServerRpc]
-        private void CmdBuild(BuildingType type, Vector3 point, float yaw) => RpcWriter___Server_CmdBuild___527990262(type, point, yaw);
-
         public void RequestSell(MarketGood g)
         {
             if (!IsOwner || _descended.Value) return;
             CmdSell((byte)g);
         }
 
-        [ServerRpc] private void CmdSell(byte good) => RpcWriter___Server_CmdSell___1246646286(good);
-
-        [TargetRpc]
-        private void TargetToast(NetworkConnection conn, string englishFormat, string arg0, string arg1)
-            => RpcWriter___Target_TargetToast___1410895574(conn, englishFormat, arg0, arg1);
-
         private void ToastCost(string englishFormat, Cost c)
             => TargetToastCost(Owner, englishFormat, c.Wood, c.Stone, c.Gold, c.Food);
 
-        /// <summary>The cost line sent to the owner; it is translated on their screen.</summary>
-        [TargetRpc]
-        private void TargetToastCost(NetworkConnection conn, string englishFormat, int wood, int silver, int gold, int food)
-            => RpcWriter___Target_TargetToastCost___2240198766(conn, englishFormat, wood, silver, gold, food);
+        // ---- through a gunman's eyes ----
+
+        /// <summary>True while the camera looks out of a gunman's head.</summary>
+        public bool LookingThroughEyes => _eyesOn;
+
+        /// <summary>R or the panel's eye: the camera goes into the first selected gunman's head.</summary>
+        public void PanelEyes()
+        {
+            foreach (var u in _selected)
+            {
+                if (u == null || !u.Alive || u.GetComponent<GuardAI>() == null) continue;
+                StopEyes(false);
+                _eyesOn = true;
+                _eyesOf = u;
+                // His own body would fill the view: it only casts its shadow meanwhile.
+                foreach (var r in u.GetComponentsInChildren<Renderer>())
+                {
+                    _eyesHidden.Add((r, r.shadowCastingMode));
+                    r.shadowCastingMode = ShadowCastingMode.ShadowsOnly;
+                }
+                ShowToast(Loc.T("Through his eyes – R, Esc or RMB: back to the map"));
+                return;
+            }
+        }
+
+        /// <summary>While on, the camera rides in his head and takes the frame's input; false when off.</summary>
+        private bool UpdateEyes(Keyboard kb, Mouse mouse)
+        {
+            if (!_eyesOn) return false;
+            var cam = Camera.main;
+            if (cam == null || _eyesOf == null || !_eyesOf.Alive || kb.rKey.wasPressedThisFrame
+                || kb.escapeKey.wasPressedThisFrame || mouse.rightButton.wasPressedThisFrame)
+            {
+                StopEyes(true);
+                return true;   // the key that ended it does nothing else this frame
+            }
+            var head = _eyesOf.transform;
+            cam.transform.SetPositionAndRotation(head.position + Vector3.up * 1.6f, head.rotation);
+            return true;
+        }
+
+        /// <summary>Back from his eyes: his body is drawn again; lookAtHim swings the map camera over him.</summary>
+        private void StopEyes(bool lookAtHim)
+        {
+            foreach (var (r, shadows) in _eyesHidden)
+                if (r != null) r.shadowCastingMode = shadows;
+            _eyesHidden.Clear();
+            if (lookAtHim && _eyesOf != null) _focus = _eyesOf.transform.position;
+            _eyesOn = false;
+            _eyesOf = null;
+        }
 
         // ---- lifecycle ----
 

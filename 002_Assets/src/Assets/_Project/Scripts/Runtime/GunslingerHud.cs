@@ -321,11 +321,11 @@ namespace DRAVOLIN
             {
                 string killer = death.KillerText;
                 string cause = Loc.T(CombatReport.CauseName(death.Cause));
-                if (death.Cause == DeathCause.Boundary)
+                if (death.Cause == DeathCause.Wilderness)
                 {
                     killerLine = Loc.T("You strayed too far from the valley");
                 }
-                else if (death.Cause == DeathCause.Wire && killer.Length == 0)
+                else if (death.Cause == DeathCause.BarbedWire && killer.Length == 0)
                 {
                     killerLine = Loc.T("Torn up by barbed wire");
                 }
@@ -355,7 +355,7 @@ namespace DRAVOLIN
             SpawnChoice where = me.RespawnWhere;
             _deathRespawn.text = sec > 0
                 ? Loc.F(where == SpawnChoice.Campfire ? "Respawn at the squad campfire in {0} s"
-                    : where == SpawnChoice.ForwardCamp ? "Respawn at the forward camp in {0} s" : "Respawn at the settlement in {0} s", sec)
+                    : where == SpawnChoice.Camp ? "Respawn at the forward camp in {0} s" : "Respawn at the settlement in {0} s", sec)
                 : Loc.T("Getting back on your feet…");
 
             // 1 = settlement; 2/3 only while this team really has a camp / campfire
@@ -363,15 +363,15 @@ namespace DRAVOLIN
             bool hasCampfire = Campfire.UsableFor(me.Team, me.Squad) != null;
             // 9 is offered while there is a squad leader on the right team
             SquadRules.LeaderSpawnBlock leader = me.LeaderSpawn(out PlayerAvatar leaderAvatar);
-            bool hasLeader = leaderAvatar != null && leader != SquadRules.LeaderSpawnBlock.WrongTeam;
+            bool hasLeader = leaderAvatar != null && leader != SquadRules.LeaderSpawnBlock.NoLeader;
             if (sec > 0 && (hasCamp || hasCampfire || hasLeader))
             {
                 string options = "[1] " + Loc.T("settlement") + (where == SpawnChoice.Settlement ? " ✓" : "");
-                if (hasCamp) options += "   ·   [2] " + Loc.T("forward camp") + (where == SpawnChoice.ForwardCamp ? " ✓" : "");
+                if (hasCamp) options += "   ·   [2] " + Loc.T("forward camp") + (where == SpawnChoice.Camp ? " ✓" : "");
                 if (hasCampfire) options += "   ·   [3] " + Loc.T("campfire") + (where == SpawnChoice.Campfire ? " ✓" : "");
                 if (hasLeader) options += "   ·   [9] " + Loc.F("squad leader {0}", leaderAvatar.DisplayName)
-                        + (leader == SquadRules.LeaderSpawnBlock.None
-                            ? (where == SpawnChoice.SquadLeader ? " ✓" : "")
+                        + (leader == SquadRules.LeaderSpawnBlock.Ok
+                            ? (where == SpawnChoice.Leader ? " ✓" : "")
                             : $" ({Loc.T(SquadRules.LeaderSpawnNote(leader))})");
                 _deathRespawn.text += "\n" + options;
             }
@@ -647,10 +647,10 @@ namespace DRAVOLIN
                 _wheel.style.borderTopColor = _wheel.style.borderBottomColor = new Color(0.79f, 0.63f, 0.31f, 0.9f);
             (RequestKind, float, float)[] spots =
             {
-                (RequestKind.Supplies, 0f, -1f),
-                (RequestKind.DroneSupplies, 1f, 0f),
-                (RequestKind.Medkit, 0f, 1f),
-                (RequestKind.Healer, -1f, 0f),
+                (RequestKind.Ammo, 0f, -1f),
+                (RequestKind.Medic, 1f, 0f),
+                (RequestKind.Fire, 0f, 1f),
+                (RequestKind.Backup, -1f, 0f),
             };
             foreach (var (kind, dx, dy) in spots)
             {
@@ -769,7 +769,7 @@ namespace DRAVOLIN
             AgeBlock block = ms.AgeCheck(team);
             _topNext.text = EraRules.IsFinal(era) ? Loc.T("Final stage reached")
                 : Loc.F("U: advance to {0} ({1})", Loc.T(AgeRules.AgeName(EraRules.Next(era))), GameHud.CostText(EraRules.UpgradeCost(era)))
-                    + (block == AgeBlock.None || block == AgeBlock.TreasuryEmpty ? "" : "\n" + Loc.T(AgeRules.NeedsKey(era)));
+                    + (block == AgeBlock.Ok || block == AgeBlock.NoResources ? "" : "\n" + Loc.T(AgeRules.NeedsKey(era)));
         }
 
         // ── health plate with a lagging bar ──
@@ -799,7 +799,7 @@ namespace DRAVOLIN
                 return;
             }
             SetClass(_zoneWarn, "danger", _zone.State == ZoneState.Outside);
-            _zoneWarn.text = _zone.State == ZoneState.Nearing
+            _zoneWarn.text = _zone.State == ZoneState.Warning
                 ? Loc.T("You are nearing the edge of the valley.")
                 : (_zone.Hurting ? Loc.T("You are outside the valley and losing health!") : Loc.F("Return to the valley! {0} s", Mathf.CeilToInt(_zone.SecondsLeft)));
         }
@@ -949,7 +949,7 @@ namespace DRAVOLIN
                 hints.Add((KeyBindings.Label(GameKey.Climb), Loc.T(PlayerAvatar.LocalHorseHint)));
             }
             // the lasso only exists for the lassoer
-            if (me.Role == Role.Gunslinger && me.Class == GunslingerClass.Lassoer)
+            if (me.Role == Role.Gunslinger && me.Class == GunslingerClass.Rider)
             {
                 hints.Add((KeyBindings.Label(GameKey.Lasso), Loc.T("Lasso")));
             }
@@ -1076,7 +1076,7 @@ namespace DRAVOLIN
                     : motor.MedkitReady ? Loc.F("4 medkit (heals {0} HP)", 50) : Loc.T("No medkit left");
             }
             _weapon.text = Loc.T(KingCommand.WeaponName(motor.CurrentWeapon)).ToUpperInvariant();
-            if (me.Role == Role.Gunslinger && me.Class != GunslingerClass.Boss)
+            if (me.Role == Role.Gunslinger && me.Class != GunslingerClass.Deputy)
             {
                 _weapon.text = $"{Loc.T(ClassRules.Name(me.Class)).ToUpperInvariant()} · {_weapon.text}";
             }
@@ -1132,7 +1132,7 @@ namespace DRAVOLIN
                 var id = (DistrictId)(byte)i;
                 Team owner = ms.DistrictOwner(id);
                 string label = Loc.T(TownDistrictRules.ShortName(id)).ToUpperInvariant();
-                if (id == DistrictId.Marshal)
+                if (id == DistrictId.TownHall)
                 {
                     label = "★ " + label + (showdown.Length > 0 ? $"  · {showdown}" : "");
                 }
@@ -1159,7 +1159,7 @@ namespace DRAVOLIN
                 capOwner = ms.DistrictOwner(id);
                 capContested = ms.DistrictContested(id);
                 cont = Loc.T(TownDistrictRules.Bonus(id));
-                if (id == DistrictId.Marshal && showdown.Length > 0)
+                if (id == DistrictId.TownHall && showdown.Length > 0)
                 {
                     cont = showdown;
                 }
@@ -1172,7 +1172,7 @@ namespace DRAVOLIN
                 capFrac = ms.PointProgress(id);
                 capOwner = ms.PointOwner(id);
                 capContested = ms.PointContested(id);
-                cont = id == CapturePointId.ContestedLode
+                cont = id == CapturePointId.Lode
                     ? Loc.F("ours: +{0} silver, +{1} $ every {2} s", 8, 4, 6)
                     : Loc.T("ours");
             }
@@ -1186,7 +1186,7 @@ namespace DRAVOLIN
                     capOwner = territory.Owner;
                     capContested = territory.Contested;
                     PointBand band = GameMap.Instance != null
-                        ? GameMap.Instance.BandOf(territory.transform.position) : PointBand.Mid;
+                        ? GameMap.Instance.BandOf(territory.transform.position) : PointBand.Middle;
                     // a territory cut off from supply pays nothing
                     cont = territory.Supplied
                         ? Loc.F(MsgPays, GameHud.CostText(TerritoryRules.PerMinute(territory.Kind, band)))
@@ -1217,17 +1217,17 @@ namespace DRAVOLIN
             _lodeBlue.style.width = new StyleLength(Length.Percent(capFrac < 0f ? -capFrac * 100f : 0f));
             _lodeRed.style.width = new StyleLength(Length.Percent(capFrac > 0f ? capFrac * 100f : 0f));
             int lodePct = 0;
-            CaptureState lodeState = CaptureView.State(me.Team, capOwner, capContested, capFrac, ref lodePct);
+            CaptureState lodeState = CaptureView.State(me.Team, capOwner, capContested, capFrac, out lodePct);
             LocalCapture = (int)lodeState;
             string lodeLabel = lodeState switch
             {
                 CaptureState.Contested => Loc.T("contested!"),
-                CaptureState.Pushing => Loc.F("pushing them out: {0} %", lodePct),
+                CaptureState.PushingOut => Loc.F("pushing them out: {0} %", lodePct),
                 CaptureState.Taking => Loc.F("taking it: {0} %", lodePct),
                 _ => cont,
             };
             _lodeTitle.text = $"{Loc.T(capName).ToUpperInvariant()}  ·  {lodeLabel}";
-            SetClass(_capture, "taking", lodeState == CaptureState.Taking || lodeState == CaptureState.Pushing);
+            SetClass(_capture, "taking", lodeState == CaptureState.Taking || lodeState == CaptureState.PushingOut);
             SetClass(_capture, "contested", lodeState == CaptureState.Contested);
         }
 

@@ -30,8 +30,8 @@ namespace DRAVOLIN
             }
             return k switch
             {
-                GunmanKind.Shotgunner => _shotgun ? _shotgun : _pistol,
-                GunmanKind.Rifleman   => _rifle ? _rifle : _pistol,
+                GunmanKind.ShotgunMexican => _shotgun ? _shotgun : _pistol,
+                GunmanKind.RifleDeputy   => _rifle ? _rifle : _pistol,
                 _                     => _pistol
             };
         }

@@ -81,7 +81,7 @@ namespace DRAVOLIN
             if (_me == null || !_me.IsOwner || m == null || m.Winner != Team.None) return false;
 
             // Only a dead trainer, and only once the death look is over.
-            if (_me.Role != Role.Trainer || !_me.Dead || _me.DeadFor < LookSeconds) return false;
+            if (_me.Role != Role.Gunslinger || !_me.Dead || _me.DeadFor < LookSeconds) return false;
             // A bot's camera is left alone.
             if (_me.Motor == null || _me.Motor.BotControlled) return false;
             return cam != null && _me.Motor.Head != null && cam.transform.IsChildOf(_me.Motor.Head);
@@ -101,7 +101,7 @@ namespace DRAVOLIN
                 return false;
             }
 
-            if (_me.Role != Role.Trainer || _me.Motor == null || _me.Motor.BotControlled) return false;
+            if (_me.Role != Role.Gunslinger || _me.Motor == null || _me.Motor.BotControlled) return false;
             if (_me.DeadFor >= LookSeconds && _mates.Count > 0) return false;
             return cam != null && _me.Motor.Head != null && cam.transform.IsChildOf(_me.Motor.Head);
         }
@@ -138,7 +138,7 @@ namespace DRAVOLIN
             {
                 if (p == null || p == _me || p.Team != team || p.Unit == null || !p.Unit.Alive) continue;
                 // A king only counts once descended.
-                if (p.Role == Role.King)
+                if (p.Role == Role.Marshal)
                 {
                     var king = p.GetComponent<KingCommand>();
                     if (king == null || !king.Descended) continue;

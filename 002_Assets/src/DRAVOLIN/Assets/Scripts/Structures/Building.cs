@@ -18,9 +18,9 @@ namespace DRAVOLIN
 
         /// A building that sits ON the ground and is wide enough to NEED one.
         public static bool HasFooting(BuildingType t) =>
-            t == BuildingType.Capitol     || t == BuildingType.Vault
-            || t == BuildingType.Mill     || t == BuildingType.Cabin
-            || t == BuildingType.Silo     || t == BuildingType.Barn;
+            t == BuildingType.Saloon     || t == BuildingType.Market
+            || t == BuildingType.Cantina     || t == BuildingType.House
+            || t == BuildingType.Storehouse     || t == BuildingType.Stables;
 
         /// Where a footprinted building actually STANDS: the floor of its terrain
         /// pad plus `PadHair`. A building that doesn't need a footing is handed back

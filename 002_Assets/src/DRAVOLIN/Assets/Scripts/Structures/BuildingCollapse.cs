@@ -41,7 +41,7 @@ namespace DRAVOLIN
             if (BreakApart)
             {
                 Structure which = u.GetComponent<Structure>();
-                BuildingWreck.SpawnFrom(u, which != null ? which.Type : BuildingType.Capitol);
+                BuildingWreck.SpawnFrom(u, which != null ? which.Type : BuildingType.Saloon);
                 return;
             }
             var root = new GameObject("Ruin_" + u.name);

@@ -56,7 +56,7 @@ namespace DRAVOLIN
             float bestSq = range * range;
             foreach (Unit u in Unit.All)
             {
-                if (u == null || !u.Alive || u.Team == Team.Bandit || u.Team == _spare || u.Team == Team.None) continue;
+                if (u == null || !u.Alive || u.Team == Team.Bandits || u.Team == _spare || u.Team == Team.None) continue;
                 float d = (u.transform.position - transform.position).sqrMagnitude;
                 if (d < bestSq) { bestSq = d; best = u; }
             }
@@ -95,7 +95,7 @@ namespace DRAVOLIN
             if (raiding) camp = _raidTo;
             Unit target = raiding
                 ? NearestNotSpared(Mathf.Max(ai.GunRange, AggroRange * ai.SightScale))
-                : Unit.FindBestHostile(transform.position, Team.Bandit,
+                : Unit.FindBestHostile(transform.position, Team.Bandits,
                       Mathf.Max(ai.GunRange, AggroRange * ai.SightScale), in ai);
             if (target == null) target = _unit.RecentAttacker(4f);   // someone is hurting one of us
 
@@ -123,7 +123,7 @@ namespace DRAVOLIN
                         _nextAttack = Time.time + AttackCooldown * ai.CooldownScale;
                         MatchState.Instance?.ServerShotReveal(_unit);
                         float missChance = NpcShot.MissChance(transform.position, target,
-                            WeaponKind.Sidearm, _aimMotion.Speed, wasMoving, _shotsOnTarget, 0, GameServer.Difficulty);
+                            WeaponKind.Revolver, _aimMotion.Speed, wasMoving, _shotsOnTarget, 0, GameServer.Difficulty);
                         _shotsOnTarget++;
                         bool hit = !NpcAimRules.Misses(UnityEngine.Random.value, missChance);
                         if (hit)

@@ -114,7 +114,7 @@ namespace DRAVOLIN
             {
                 return;
             }
-            if (kind == Core.WeaponKind.Melee)
+            if (kind == Core.WeaponKind.Knife)
             {
                 // Melee: a knife swing instead of a report.
                 PlayNear(Pick(Core.WeaponSoundRules.KnifeSwing), position, 0.7f, 18f);

@@ -83,6 +83,19 @@ namespace DRAVOLIN
             return best;
         }
 
+        /// <summary>What a site still holds: its standing trees, the wood or silver left in all its nodes, and whether it is a mine.</summary>
+        public static void SiteTotals(Transform site, out int trees, out int left, out NodeKind kind)
+        {
+            trees = 0; left = 0; kind = NodeKind.Tree;
+            foreach (ResourceNode n in _all)
+            {
+                if (!n || n.Site != site) continue;
+                if (n.Kind == NodeKind.Mine) kind = NodeKind.Mine;
+                else if (n.HasLeft) trees++;
+                left += n.Left;
+            }
+        }
+
         void OnEnable()
         {
             while (_byId.Count <= Id) _byId.Add(null);

@@ -71,19 +71,19 @@ namespace DRAVOLIN
             if (match == null || map == null || map.ContestedLode == null) return false;
 
             //Cores sit at the thrones and belong to the throne's team.
-            if (map.Throne(Team.Red) != null) pf(PointKind.Throne, map.Throne(Team.Red).position, Team.Red);
-            if (map.Throne(Team.Blue) != null) pf(PointKind.Throne, map.Throne(Team.Blue).position, Team.Blue);
+            if (map.Throne(Team.Red) != null) pf(PointKind.Base, map.Throne(Team.Red).position, Team.Red);
+            if (map.Throne(Team.Blue) != null) pf(PointKind.Base, map.Throne(Team.Blue).position, Team.Blue);
 
-            pf(PointKind.Site, map.ContestedLode.position, match.PointOwner(CapturePointId.ContestedLode));
+            pf(PointKind.Lode, map.ContestedLode.position, match.PointOwner(CapturePointId.Lode));
             if (map.Ranch != null) pf(PointKind.Ranch, map.Ranch.position, match.PointOwner(CapturePointId.Ranch));
             if (map.Station != null) pf(PointKind.Station, map.Station.position, match.PointOwner(CapturePointId.Station));
             if (FarmPoint.Instance != null) pf(PointKind.Farm, FarmPoint.Instance.transform.position, FarmPoint.Instance.Owner);
             //Town halls are labelled with their district names.
             foreach (TownDistrict d in TownDistrict.All)
                 if (d != null)
-                    pf(PointKind.TownHall, d.transform.position, match.DistrictOwner(d.Id),
+                    pf(PointKind.Quarter, d.transform.position, match.DistrictOwner(d.Id),
                         name: TownDistrictRules.Name(d.Id), shortName: TownDistrictRules.ShortName(d.Id),
-                        hall: d.Id == DistrictId.Square);
+                        hall: d.Id == DistrictId.TownHall);
             _sorted.Clear();
             foreach (TerritoryPoint tp in TerritoryPoint.All) if (tp != null) _sorted.Add(tp);
             _sorted.Sort((a, b) =>
@@ -133,7 +133,7 @@ namespace DRAVOLIN
         /// <summary>Panel colour for a point's owner.</summary>
         public static Color FactionColor(Team t) => t switch
         {
-            Team.Contested => new Color(0.20f, 0.18f, 0.15f), //dark bark
+            Team.Bandits => new Color(0.20f, 0.18f, 0.15f), //dark bark
             Team.Blue => BlueMap,
             Team.Red => RedMap,
             _ => NeutralMap,
@@ -189,7 +189,7 @@ namespace DRAVOLIN
                 Color32 c = o == Team.Red ? red32 : o == Team.Blue ? blue32 : neutral32;
                 //Unsupplied holders are striped; supplied ones are filled solid.
                 byte solid = o == Team.Blue ? (byte)95 : (byte)80;
-                byte alpha = o == Team.Neutral ? (byte)55 : SectorLook.Striped(o, suppliedHere) ? Stripe(tx, tz) : solid;
+                byte alpha = o == Team.None ? (byte)55 : SectorLook.Striped(o, suppliedHere) ? Stripe(tx, tz) : solid;
                 c.a = alpha;
                 px[tz * TextureSize + tx] = c;
             }
@@ -220,7 +220,7 @@ namespace DRAVOLIN
 
         public static string IncomeLabel(int i, out Color color)
         {
-            return IncomeLabel(Kinds[i], i < Bands.Count ? Bands[i] : PointBand.Line, out color);
+            return IncomeLabel(Kinds[i], i < Bands.Count ? Bands[i] : PointBand.Middle, out color);
         }
 
         internal static void pf(PointKind k, Vector3 at, Team owner, TerritoryPoint tp = null,

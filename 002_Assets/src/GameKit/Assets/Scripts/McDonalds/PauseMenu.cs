@@ -59,7 +59,7 @@ namespace DRAVOLIN
         void Build()
         {
             var root = _doc.rootVisualElement;
-            UiSounds.Attach(root, intensive: false);
+            UiSounds.Attach(root, pages: false);
             var sheet = Resources.Load<StyleSheet>("UI/Menu");
             if (sheet != null) root.styleSheets.Add(sheet);
 
@@ -171,7 +171,7 @@ namespace DRAVOLIN
             _report.style.display = dedicated ? DisplayStyle.None : DisplayStyle.Flex;
             var me = PlayerAvatar.Local;
             var ms = MatchState.Instance;
-            bool showSurrender = !dedicated && me != null && me.Role == Role.Human
+            bool showSurrender = !dedicated && me != null && me.Role == Role.Marshal
                                  && ms != null && ms.Winner == Team.None;
             _surrender.style.display = showSurrender ? DisplayStyle.Flex : DisplayStyle.None;
             if (dedicated)

@@ -89,7 +89,7 @@ namespace DRAVOLIN
         void Start()
         {
             var root = _doc.rootVisualElement;
-            UiSounds.Attach(root, intensive: false);
+            UiSounds.Attach(root, pages: false);
             var sheet = Resources.Load<StyleSheet>("UI/Menu");
             if (sheet != null) root.styleSheets.Add(sheet);
             var sheet2 = Resources.Load<StyleSheet>("UI/Report");

@@ -251,8 +251,8 @@ namespace DRAVOLIN
             }
             bool menus = PauseMenu.IsOpen || SettingsScreen.IsOpen || HowToPlay.IsOpen
                 || Scoreboard.Showing || SpawnScreen.Showing;
-            bool match = me != null && (me.Team == Team.North || me.Team == Team.South)
-                && ms != null && ms.Winner == Team.Neutral;
+            bool match = me != null && (me.Team == Team.Red || me.Team == Team.Blue)
+                && ms != null && ms.Winner == Team.None;
 
             _root.style.display = match ? DisplayStyle.Flex : DisplayStyle.None;
             _showing = match && !menus && !Minimap.BigOpen;
@@ -349,13 +349,13 @@ namespace DRAVOLIN
                     ObjectiveText.LawMinutes, ObjectiveText.LawDistricts)) + sinceClock;
             _wealthLabel.text = Loc.F("Wealth: keep {0} $ for {1} min",
                 5000, ObjectiveText.WealthMinutes) + sinceClock;
-            var leader = ms.DistrictOwner(DistrictId.DustyCreek);
+            var leader = ms.DistrictOwner(DistrictId.TownHall);
             string who = leader == mine ? "ours" : leader == theirs ? "theirs" : "nobody";
-            string leaderText = "★ " + Loc.T(TownDistrictRules.Name(DistrictId.DustyCreek)) + ": " + Loc.T(who);
+            string leaderText = "★ " + Loc.T(TownDistrictRules.Name(DistrictId.TownHall)) + ": " + Loc.T(who);
             if (_chips[0].text != leaderText) _chips[0].text = leaderText;
             _chips[0].style.backgroundColor = new StyleColor(
-                leader == Team.Neutral ? new Color(0.33f, 0.31f, 0.28f, 0.95f) : Unit.TeamColor(leader));
-            _chips[0].EnableInClassList("contested", ms.DistrictContested(DistrictId.DustyCreek));
+                leader == Team.None ? new Color(0.33f, 0.31f, 0.28f, 0.95f) : Unit.TeamColor(leader));
+            _chips[0].EnableInClassList("contested", ms.DistrictContested(DistrictId.TownHall));
             int mineHeld = ms.DistrictsHeld(mine), theirHeld = ms.DistrictsHeld(theirs);
             string districtsText = Loc.F("Districts: we {0} · they {1} of {2}", mineHeld, theirHeld, 6);
             if (_chips[1].text != districtsText) _chips[1].text = districtsText;

@@ -94,7 +94,7 @@ namespace DRAVOLIN
             bool overPanel = PauseMenu.IsOpen || SettingsScreen.IsOpen || HowToPlay.IsOpen
                              || Scoreboard.Showing;
             _showing = me != null && ms != null && !overPanel && ms.Winner == Team.None
-                       && me.Role == Role.Player && me.Squad != 255
+                       && me.Role == Role.Gunslinger && me.Squad != 255
                        // not shown until you have stepped out into the field
                        && (kc == null || kc.Descended)
                        // the HUD off switch hides this too
@@ -109,7 +109,7 @@ namespace DRAVOLIN
             foreach (bool wantMe in new[] { true, false })
                 foreach (var p in PlayerAvatar.All)
                 {
-                    if (p == null || p.Team != team || p.Role != Role.Player || p.Squad != squad) continue;
+                    if (p == null || p.Team != team || p.Role != Role.Gunslinger || p.Squad != squad) continue;
                     if ((p == me) != wantMe) continue;
                     if (shown >= 5) break;
                     FillRow(shown++, p, me, p == leader);

@@ -21,7 +21,7 @@ namespace DRAVOLIN {
         public const float RallyBehind = 28f;
 
         /// <summary>
-        /// A War King who wants to break out (AiPosture.Flank) doesn't march on the first customer
+        /// A War King who wants to break out (AiPosture.Breakout) doesn't march on the first customer
         /// point — it walks this many metres sideways of home, along a line at right angles to the
         /// way out, so when it comes out it comes out between two of the enemy's points and takes
         /// the one on its flank.
@@ -76,7 +76,7 @@ namespace DRAVOLIN {
         private Vector3 _flankAt;
         private bool _targetIsPoint;
 
-        private static int Ti(Team t) => t == Team.Syndicate ? 1 : 0;
+        private static int Ti(Team t) => t == Team.Blue ? 1 : 0;
 
         public static KingTactics Of(Team team) {
             int i = Ti(team);
@@ -160,7 +160,7 @@ namespace DRAVOLIN {
                 // Only fighters count: wagons and strongboxes aren't units any more, and the steam
                 // engine isn't a fighter — counting either as army made a Blitz King read a mostly
                 // steam enemy as a real army and they sat for nothing.
-                if (u.Kind != UnitKind.Guard && u.Kind != UnitKind.Brawler) continue;
+                if (u.Kind != UnitKind.Guard && u.Kind != UnitKind.Soldier) continue;
                 enemyArmy++;
                 if (Flat(u.transform.position, home) <= 70f) { nearHome++; sumNear += u.transform.position; }
             }
@@ -232,7 +232,7 @@ namespace DRAVOLIN {
                     KingPlanner.NoteDuty(g.GetComponent<Unit>(), goal);
                 }
                 Team? owner = OwnerAt(goal);
-                bool enemy = owner is Team o && o != Team.Neutral && o != team;
+                bool enemy = owner is Team o && o != Team.None && o != team;
                 Send(team, new List<GuardAI> { g }, goal, enemy, 3f);
             }
         }
@@ -288,10 +288,10 @@ namespace DRAVOLIN {
             foreach (var (at, owner, kind) in _points) {
                 if (owner == team) continue;
                 if (taken != null && taken.Exists(t => Flat(t, at) < 3f)) continue;
-                bool mine = owner != Team.Neutral;
+                bool mine = owner != Team.None;
                 int defenders = mine ? KingPlanner.Defenders(at, team) : 0;
                 float dist = Flat(at, from) + 0.3f * Flat(at, home);
-                var band = GameMap.Instance != null ? GameMap.Instance.BandOf(at) : PointBand.Medium;
+                var band = GameMap.Instance != null ? GameMap.Instance.BandOf(at) : PointBand.Middle;
                 float pw = DRAVOLIN.Core.AiTactics.RaidWeight(AiStrategy.PointWeight(kind, band, w, s, g, f),
                     TerritoryRules.PerMinute(kind, band).Gold > 0, poor);
                 float score = DRAVOLIN.Core.AiTactics.RaidScore(dist, mine, defenders, pw);
@@ -305,7 +305,7 @@ namespace DRAVOLIN {
         private void Blob(Team team, AiPlan plan, MatchState ms, GameMap map, Vector3 home, Vector3 enemyHome, Vector3 siege, int enemyNear) {
             if (_blob.Count == 0) return;
             Vector3 c = Centre(_blob);
-            bool flank = _orders.Posture == AiPosture.Flank;
+            bool flank = _orders.Posture == AiPosture.Breakout;
 
             switch (_phase) {
                 case Phase.Gather:

@@ -46,8 +46,8 @@ namespace DRAVOLIN {
 
         public static string TeamName(Team team) {
             switch (team) {
-                case Team.Syndicate: return T("Outfit");
-                case Team.Federal: return T("Lawmen");
+                case Team.Blue: return T("Outfit");
+                case Team.Red: return T("Lawmen");
                 default: return team.ToString();
             }
         }
@@ -55,16 +55,16 @@ namespace DRAVOLIN {
         /// <summary>The short word for a side.</summary>
         public static string TeamShort(Team team) {
             switch (team) {
-                case Team.Syndicate: return Czech ? T("Outfit (short)") : "Outfit";
-                case Team.Federal: return Czech ? T("Lawmen (short)") : "Lawmen";
+                case Team.Blue: return Czech ? T("Outfit (short)") : "Outfit";
+                case Team.Red: return Czech ? T("Lawmen (short)") : "Lawmen";
                 default: return team.ToString();
             }
         }
 
         public static string MarshalName(Team team) {
             switch (team) {
-                case Team.Syndicate: return "Rosa \"Iron\" Delgado";
-                case Team.Federal: return "Elias Crane";
+                case Team.Blue: return "Rosa \"Iron\" Delgado";
+                case Team.Red: return "Elias Crane";
                 default: return "";
             }
         }

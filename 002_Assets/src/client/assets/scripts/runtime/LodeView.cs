@@ -53,7 +53,7 @@ namespace DRAVOLIN {
         }
 
         public static Color OwnerColor(Team owner) {
-            if (owner != Team.Neutral) return Unit.TeamColor(owner);
+            if (owner != Team.None) return Unit.TeamColor(owner);
             return new Color(0.92f, 0.9f, 0.85f);
         }
 
@@ -70,9 +70,9 @@ namespace DRAVOLIN {
             // p in [-1, 1]; colour the first |p| of the stakes in the leading faction's colour,
             // and leave the rest neutral
             int lit = Mathf.RoundToInt(Mathf.Abs(p) * _stakes.Length);
-            Team lead = p > 0 ? Team.Federal : Team.Syndicate;
+            Team lead = p > 0 ? Team.Red : Team.Blue;
             for (int i = 0; i < _stakes.Length; i++) {
-                _mpb.SetColor("_BaseColor", i < lit ? Unit.TeamColor(lead) : OwnerColor(Team.Neutral));
+                _mpb.SetColor("_BaseColor", i < lit ? Unit.TeamColor(lead) : OwnerColor(Team.None));
                 _stakes[i].SetPropertyBlock(_mpb);
             }
         }

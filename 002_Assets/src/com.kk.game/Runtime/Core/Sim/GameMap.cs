@@ -91,7 +91,7 @@ namespace DRAVOLIN
                 Vector3 d = (t.position - at); d.y = 0f;
                 nearest = Mathf.Min(nearest, d.magnitude);
             }
-            return nearest < float.MaxValue ? TerritoryRules.BandAt(nearest) : PointBand.Wild;
+            return nearest < float.MaxValue ? TerritoryRules.BandAt(nearest) : PointBand.Middle;
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace DRAVOLIN
         /// <summary>True when Tab may show the scoreboard: the player is not the marshal and has no
         /// <see cref="KingCommand"/>.</summary>
         private static bool TabIsFree(PlayerAvatar me) =>
-            me != null && me.Role != Role.RedMarshal
+            me != null && me.Role != Role.Marshal
             && me.GetComponent<KingCommand>() == null;
 
         private void Update()
@@ -198,7 +198,7 @@ namespace DRAVOLIN
                     Assists = p.Assists,
                     Captures = p.Captures,
                     Orders = p.Orders,
-                    IsMarshal = p.Role == Role.RedMarshal,
+                    IsMarshal = p.Role == Role.Marshal,
                     IsLocal = p == me,
                     Alive = p.Unit.Alive,
                     Squad = p.Squad,
@@ -235,11 +235,11 @@ namespace DRAVOLIN
                     _title.text = how switch
                     {
                         VictoryKind.Surrender => Loc.F("{0} won – the enemy surrendered", winnerName),
-                        VictoryKind.DestroyedFort => Loc.F("{0} brought down the enemy fort", winnerName),
-                        VictoryKind.Time => Loc.F("{0} held the most of the valley when time ran out", winnerName),
-                        VictoryKind.YellowCard => Loc.F("{0} won the showdown at the town hall", winnerName),
-                        VictoryKind.Gold => Loc.F("{0} bought the valley – {1} dollars in the treasury", winnerName, ms.Gold(winner)),
-                        VictoryKind.Back => Loc.F("{0} rule Dusty Creek – the town hall and most of the town held", winnerName),
+                        VictoryKind.Fort => Loc.F("{0} brought down the enemy fort", winnerName),
+                        VictoryKind.TimeUp => Loc.F("{0} held the most of the valley when time ran out", winnerName),
+                        VictoryKind.Showdown => Loc.F("{0} won the showdown at the town hall", winnerName),
+                        VictoryKind.Wealth => Loc.F("{0} bought the valley – {1} dollars in the treasury", winnerName, ms.Gold(winner)),
+                        VictoryKind.Law => Loc.F("{0} rule Dusty Creek – the town hall and most of the town held", winnerName),
                         _ => Loc.F("{0} wins! The enemy marshal has fallen.", winnerName),
                     };
                 }
@@ -259,7 +259,7 @@ namespace DRAVOLIN
                 _teamMvp.style.display = mvpLine ? DisplayStyle.Flex : DisplayStyle.None;
                 _sub.style.display = DisplayStyle.Flex;
 
-                string rateName = onTeam && me.Role == Role.PlayerMarshal ? PlayerAvatar.PlayerMarshalName(me.Team) : null;
+                string rateName = onTeam && me.Role == Role.Marshal ? PlayerAvatar.PlayerMarshalName(me.Team) : null;
                 _hint.text = rateName == null ? ""
                     : PlayerAvatar.LocalRated ? Loc.T("Thanks – your rating was counted")
                     : Loc.F("Rate your marshal {0}: F7 thumb up, F8 thumb down", rateName);

@@ -117,7 +117,7 @@ namespace DRAVOLIN
             }
             // What is left at the site – and an emptied site says so.
             ResourceNode.SiteTotals(_site, out int trees, out int silver, out NodeKind lode);
-            bool mineSite = lode == NodeKind.Silver;
+            bool mineSite = lode == NodeKind.Mine;
             _title = Loc.T(mineSite ? MineKey : GroveKey);
             _line = silver <= 0 ? Loc.T(mineSite ? MineGoneKey : GroveGoneKey)
                 : mineSite ? Loc.F(SilverLeftKey, silver) : Loc.F(TreesLeftKey, trees, silver);
