@@ -135,6 +135,7 @@ namespace DRAVOLIN
             {
                 _instance._lobby = false;
             }
+            GameServer.LobbyMode = false; // a server started later (the dedicated one) needs no lobby
             var direct = DirectOnlineService.Instance;
             if (direct != null)
             {
