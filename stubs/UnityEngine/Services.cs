@@ -243,6 +243,16 @@ namespace UnityEngine
             {
                 return null;
             }
+            if (type == typeof(Texture2D))
+            {
+                // A texture has at least one pixel: the blank one is a single clear pixel.
+                return new Texture2D(1, 1) { name = name };
+            }
+            if (type == typeof(Material))
+            {
+                // A material needs a shader; the project renders with URP, so the blank one is URP Lit.
+                return new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = name };
+            }
             var o = (Object)NewBlank(type);
             o.name = name;
             return o;
