@@ -2,8 +2,9 @@
 // commands from standard input, one a line, and answers on standard output. `-batchmode` or `-server` makes it the
 // dedicated server, as in Unity. Commands:
 //   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...); press is a tap
-//   click TEXT                                the first shown element whose text is TEXT (else contains it)
+//   click TEXT | click TEXT #N                the first (N-th) shown element whose text is TEXT (else contains it)
 //   type TEXT | type N TEXT                   into the first (or N-th) shown text field
+//   slide VALUE | slide N VALUE               the first (or N-th) shown slider dragged to VALUE (screen shows it as <v>)
 //   mouse X Y | lclick X Y | rclick X Y       the pointer at a screen point (pixels, y up), and a click there
 //   wclick X Z [right]                        a click at the world point (X, ground, Z) as Camera.main sees it
 //   frames N | wait SECONDS                   run frames (1/30 s each)
@@ -99,6 +100,16 @@ namespace DRAVOLIN.Host
                     return "";
                 case "type":
                     return TypeInto(rest);
+                case "slide":
+                    string[] a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Slider slider = Shown().Select(x => x.element).OfType<Slider>().Skip(a.Length > 1 ? int.Parse(a[0], CultureInfo.InvariantCulture) - 1 : 0).FirstOrDefault();
+                    if (slider == null)
+                    {
+                        return "! no such slider is shown\n";
+                    }
+                    slider.value = Num(a[a.Length - 1]);
+                    Stage.Frames(1);
+                    return "";
                 case "mouse":
                     Mouse.current.SetPosition(Point(rest));
                     Stage.Frames(1);
@@ -188,15 +199,23 @@ namespace DRAVOLIN.Host
                 case TextElement t: return t.text;
                 case Toggle t: return "[" + (t.value ? "x" : " ") + "] " + t.text;
                 case TextField f: return "[" + f.value + "]";
+                case Slider s: return "<" + s.value.ToString("0.##", CultureInfo.InvariantCulture) + ">";
                 default: return null;
             }
         }
 
+        // "TEXT #N" is the N-th of the elements reading TEXT.
         public static VisualElement FindByText(string text)
         {
+            int n = 1, hash = text.LastIndexOf(" #", StringComparison.Ordinal);
+            if (hash > 0 && int.TryParse(text.Substring(hash + 2), out int given))
+            {
+                n = given;
+                text = text.Substring(0, hash);
+            }
             var all = Shown().Select(x => x.element).ToList();
-            return all.FirstOrDefault(e => string.Equals(TextOf(e)?.Trim(), text, StringComparison.OrdinalIgnoreCase))
-                ?? all.FirstOrDefault(e => TextOf(e)?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+            return all.Where(e => string.Equals(TextOf(e)?.Trim(), text, StringComparison.OrdinalIgnoreCase)).Skip(n - 1).FirstOrDefault()
+                ?? all.Where(e => TextOf(e)?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).Skip(n - 1).FirstOrDefault();
         }
 
         private static string TypeInto(string rest)
