@@ -75,6 +75,8 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
+            InputSystem.Keyboard.current.Clear();
+            InputSystem.Mouse.current.Clear();
             QuitRequested = false;
         }
 

@@ -45,6 +45,12 @@ namespace UnityEngine.InputSystem
                 if (k != Key.None) _keys[(int)k - 1] = new KeyControl(k);
         }
 
+        // Stand-in only: a new run (EngineLoop.Reset) starts with nothing held and no press of the last run pending.
+        internal void Clear()
+        {
+            foreach (var k in _keys) k.Clear();
+        }
+
         public KeyControl this[Key key] => key > Key.None && (int)key <= _keys.Length ? _keys[(int)key - 1] : throw new ArgumentOutOfRangeException(nameof(key));
         public ReadOnlyArray<KeyControl> allKeys => new ReadOnlyArray<KeyControl>(_keys);
 
@@ -141,6 +147,15 @@ namespace UnityEngine.InputSystem
 
         private Mouse() { }
 
+        internal void Clear()
+        {
+            leftButton.Clear();
+            rightButton.Clear();
+            middleButton.Clear();
+            delta.Clear();
+            scroll.Clear();
+        }
+
         // Stand-in only: the pointer's screen position (pixels, y up from the bottom), kept until moved again.
         public void SetPosition(Vector2 screenPosition) => position.Set(screenPosition);
 
@@ -173,6 +188,12 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasPressedThisFrame => _pressFrame == Time.frameCount;
         public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount;
         public override float ReadValue() => _down ? 1f : 0f;
+
+        internal void Clear()
+        {
+            _down = false;
+            _pressFrame = _releaseFrame = -1;
+        }
 
         // Stand-in only: call between frames.
         public void Press()
@@ -214,6 +235,8 @@ namespace UnityEngine.InputSystem.Controls
         internal Vector2Control(string name, bool perFrame) { this.name = name; displayName = name; _perFrame = perFrame; }
 
         public override Vector2 ReadValue() => !_perFrame || _frame == Time.frameCount ? _value : Vector2.zero;
+
+        internal void Clear() => _frame = -1;
 
         // Stand-in only: call between frames; per-frame values set twice before a frame add up, like motion events do.
         public void Set(Vector2 value)
