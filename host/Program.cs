@@ -28,7 +28,8 @@ namespace DRAVOLIN.Host
 
         public static int Main(string[] args)
         {
-            bool server = args.Contains("-batchmode") || args.Contains("-server");
+            // -server alone is no batch mode in Unity: the window stays, GameServer starts the server itself.
+            bool server = args.Contains("-batchmode");
             EngineLoop.LogToConsole = false;
             Application.logMessageReceived += (text, stack, type) => _log.Add(LogLine(text, stack, type));
             Stage.Boot(server);

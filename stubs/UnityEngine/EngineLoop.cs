@@ -74,7 +74,7 @@ namespace UnityEngine
             Time._unscaledTime = 0;
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
+            // Time.frameCount runs on, as in Unity: a key pressed in the last world must not read as pressed in this one.
             QuitRequested = false;
         }
 

@@ -2220,6 +2220,12 @@ namespace DRAVOLIN
                 return;
             }
 
+            // The world spawned when the server started; a mode picked in the lobby since needs its own.
+            if (MatchState.Instance != null && MatchState.Instance.Mode != Mode)
+            {
+                ServerRestartMatch();
+            }
+
             _awaitingStart = false;
             _draftTimer = 8f;
             _lastDraftSecond = -1;

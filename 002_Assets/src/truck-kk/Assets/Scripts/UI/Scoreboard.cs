@@ -259,7 +259,7 @@ namespace DRAVOLIN
                 _teamMvp.style.display = mvpLine ? DisplayStyle.Flex : DisplayStyle.None;
                 _sub.style.display = DisplayStyle.Flex;
 
-                string rateName = onTeam && me.Role == Role.Marshal ? PlayerAvatar.PlayerMarshalName(me.Team) : null;
+                string rateName = onTeam && me.Role == Role.Gunslinger ? PlayerAvatar.PlayerMarshalName(me.Team) : null;
                 _hint.text = rateName == null ? ""
                     : PlayerAvatar.LocalRated ? Loc.T("Thanks – your rating was counted")
                     : Loc.F("Rate your marshal {0}: F7 thumb up, F8 thumb down", rateName);
