@@ -453,6 +453,48 @@ namespace DRAVOLIN.Tests
             Assert.False(Shown("Rate your marshal"));
         }
 
+        // The victories MatchState's clock asks for each second: law and wealth once armed, the showdown, time up.
+        [Fact]
+        public void TheOtherVictoriesComeOnlyOnceArmedAndHeldLongEnough()
+        {
+            static (Team, VictoryKind, float) RunUntilWon(VictoryTracker v, ValleyHold hold, int redGold, int blueGold)
+            {
+                for (int s = 1; s <= 4000; s++)
+                {
+                    Team won = v.Tick(hold, redGold, blueGold, 1f, out VictoryKind how);
+                    if (won != Team.None)
+                    {
+                        return (won, how, v.Elapsed);
+                    }
+                }
+                return (Team.None, VictoryKind.Marshal, v.Elapsed);
+            }
+
+            MatchClock posse = MatchModeRules.Clock(MatchMode.Posse); // armed at 10:00, showdown 20:00, end 30:00
+            var none = new ValleyHold(Team.None, Team.None, 0, 0, Team.None, Team.None, Team.None);
+            // The second that arms the clock is the first one held: five minutes later the side wins.
+
+            var wealth = new VictoryTracker();
+            wealth.UseClock(posse);
+            Assert.Equal((Team.Blue, VictoryKind.Wealth, 899f), RunUntilWon(wealth, none, 4999, VictoryTracker.WealthGold));
+
+            var law = new VictoryTracker();
+            law.UseClock(posse);
+            var redRules = new ValleyHold(Team.Red, Team.Red, 4, 1, Team.None, Team.None, Team.None);
+            Assert.Equal((Team.Red, VictoryKind.Law, 899f), RunUntilWon(law, redRules, 0, 0));
+
+            var showdown = new VictoryTracker();
+            showdown.UseClock(posse);
+            var hallOnly = new ValleyHold(Team.Blue, Team.None, 0, 1, Team.None, Team.None, Team.None);
+            Assert.Equal((Team.Blue, VictoryKind.Showdown, posse.ShowdownAt + VictoryTracker.ShowdownSeconds - 1f), RunUntilWon(showdown, hallOnly, 0, 0));
+
+            var timeUp = new VictoryTracker();
+            timeUp.UseClock(posse);
+            var points = new ValleyHold(Team.None, Team.None, 1, 1, Team.Red, Team.Blue, Team.Red);
+            Assert.Equal((Team.Red, VictoryKind.TimeUp, posse.TimeLimit), RunUntilWon(timeUp, points, 0, 0));
+            Assert.Equal(Team.None, VictoryTracker.TimeUpLeader(none, 10, 10)); // a dead heat plays on
+        }
+
         // ---- MatchState's rules, through the real class ----
 
         [Fact]
