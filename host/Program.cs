@@ -32,6 +32,7 @@ namespace DRAVOLIN.Host
             EngineLoop.LogToConsole = false;
             Application.logMessageReceived += (text, stack, type) => _log.Add(LogLine(text, stack, type));
             Stage.Boot(server);
+            NetProbe.ApplyArgs(args);
             Stage.Frames(1);
             string line;
             while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)

@@ -75,6 +75,11 @@ namespace DRAVOLIN.Host
             ground.AddComponent<BoxCollider>().size = new Vector3(700f, 1f, 500f);
             ground.AddComponent<GroundMarker>();
 
+            // The developer tools a scene carries: the probe (its switches come from the command line) and the F8 bot.
+            GameObject dev = new GameObject("DevTools");
+            dev.AddComponent<NetProbe>();
+            dev.AddComponent<Autopilot>();
+
             BuildMap(ground);
             BuildTown();
             BuildServer();
@@ -107,8 +112,12 @@ namespace DRAVOLIN.Host
         private static void BuildTown()
         {
             // The old town around the lode: one building troops can enter and the district boards.
+            // It stands in the map's "Old Town" group, where the town ruins look for houses.
             GameObject hold = GameObject.CreatePrimitive(PrimitiveType.Cube);
             hold.name = "SM_Bld_Saloon";
+            GameObject oldTown = new GameObject("Old Town");
+            oldTown.transform.SetParent(new GameObject("Map").transform, false);
+            hold.transform.SetParent(oldTown.transform, false);
             hold.transform.position = new Vector3(18f, 3f, 30f);
             hold.transform.localScale = new Vector3(8f, 6f, 8f);
             hold.AddComponent<TownHold>();
@@ -185,6 +194,7 @@ namespace DRAVOLIN.Host
             s.MinePointPrefab = Point("MinePoint", PointKind.Mine);
             s.RanchPointPrefab = Point("RanchPoint", PointKind.Ranch);
             s.AnimalPrefabs = new[] { Npc("Animal_Cow", UnitKind.Prop, 120, typeof(Animal)).gameObject };
+            s.AnimalPrefabs[0].GetComponent<Animal>().Kind = AnimalKind.Cow;
             BuildingType[] types = (BuildingType[])Enum.GetValues(typeof(BuildingType));
             s.BuildingPrefabs = new NetworkObject[types.Length];
             foreach (BuildingType t in types)
@@ -286,6 +296,10 @@ namespace DRAVOLIN.Host
             if (type == BuildingType.BarbedWire)
             {
                 go.AddComponent<BarbedWire>();
+            }
+            if (type == BuildingType.WallGate)
+            {
+                go.AddComponent<WallGate>();
             }
             BoxCollider box = go.AddComponent<BoxCollider>();
             box.size = new Vector3(4f, 4f, 4f);
