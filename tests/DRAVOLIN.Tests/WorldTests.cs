@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DRAVOLIN.Core;
+using DRAVOLIN.Host;
+using FishNet.Object;
+using UnityEngine;
+using Xunit;
+
+namespace DRAVOLIN.Tests
+{
+    // The world, the AI units and the HUDs, in a match started from the main menu with "Play alone". Timed things
+    // are brought near their moment through the rules' own timers (SupplyTrain.Set, VictoryTracker.ShowdownAt,
+    // CapturePoint.Set, Bounty.Tick); the rest runs by frames and typed commands.
+    public class WorldTests
+    {
+        private static readonly List<string> Log = new List<string>();
+        private static bool _hooked;
+
+        private static PlayerAvatar PlayAlone(out string dataPath)
+        {
+            EngineLoop.LogToConsole = false;
+            if (!_hooked)
+            {
+                _hooked = true;
+                Application.logMessageReceived += (t, s, k) => Log.Add(Program.LogLine(t, s, k));
+            }
+            dataPath = Path.Combine(Path.GetTempPath(), "dravolin-world-" + Guid.NewGuid().ToString("N"));
+            Stage.Boot(server: false, dataPath: dataPath);
+            Log.Clear();
+            Stage.Frames(2);
+            Program.Run("click Play alone");
+            Stage.Frames(300);
+            return PlayerAvatar.Local;
+        }
+
+        private static PlayerAvatar PlayAlone() => PlayAlone(out _);
+
+        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        private static bool Logged(string text) => Log.Any(l => l.Contains(text));
+
+        [Fact]
+        public void HeldPointsAndDistrictsChangeOwnerAndPay()
+        {
+            PlayerAvatar me = PlayAlone();
+            MatchState ms = MatchState.Instance;
+            GameServer gs = GameServer.Instance;
+            gs.Point(CapturePointId.Lode).Set(0.9f, Team.None);
+            me.Motor.Teleport(GameMap.Instance.ContestedLode.position);
+            Stage.Frames(120);
+            Assert.True(Logged("Silver lode: None -> Red"));
+            Assert.Equal(Team.Red, ms.PointOwner(CapturePointId.Lode));
+            Assert.Contains("SILVER LODE  ·  ours: +8 silver, +4 $ every 6 s", Program.Screen());
+
+            ms.Town.Point(DistrictId.Bank).Set(0.9f, Team.None);
+            me.Motor.Teleport(TownDistrict.ById(DistrictId.Bank).transform.position);
+            gs.Point(CapturePointId.Station).Set(1f, Team.Red);
+            Stage.Frames(200);
+            Assert.True(Logged("District Bank: None -> Red"));
+            Assert.Contains("BANK  ·  Silver every few seconds", Program.Screen());
+            // the 6 s territory pay counts the lode (50 silver a minute) and the station's dollars
+            Assert.True(ms.Stats(Team.Red).RateSilver >= 50);
+            Assert.True(ms.Stats(Team.Red).RateGold >= 60);
+            Assert.Equal(0, ms.Stats(Team.Blue).RateSilver);
+        }
+
+        [Fact]
+        public void SupplyTrainDeliversToTheStationsHolderAndTheFortTrainsGatlingChangesSides()
+        {
+            PlayerAvatar me = PlayAlone();
+            MatchState ms = MatchState.Instance;
+            GameServer gs = GameServer.Instance;
+            gs.Point(CapturePointId.Station).Set(1f, Team.Red);
+            int gold = ms.Gold(Team.Red);
+            Field<SupplyTrain>(gs, "_train").Set(1f);
+            Stage.Frames(45);
+            Assert.True(Logged("Supply train delivered to Red."));
+            Assert.Contains("The supply train unloaded for Lawmen: +200 $ and +100 silver", Program.Screen());
+            Assert.True(ms.Gold(Team.Red) >= gold + 100);
+
+            Field<VictoryTracker>(ms, "_victory").ShowdownAt = 0f;
+            Stage.Frames(45);
+            Assert.True(ms.ShowdownOn);
+            Assert.True(Logged("Fort train halted at the station for Red."));
+            Cannon gatling = UnityEngine.Object.FindObjectsByType<Cannon>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Gatling"));
+            Assert.Equal(Team.Red, gatling.Team);
+
+            gs.Point(CapturePointId.Station).Set(-1f, Team.Blue);
+            Stage.Frames(10);
+            Assert.True(Logged("Fort train changes sides: Blue."));
+            Assert.Equal(Team.Blue, gatling.Team);
+            Assert.Contains("The enemy holds the station – the fort train's Gatling fires at us", Program.Screen());
+        }
+
+        [Fact]
+        public void OutlawCampPaysItsBountyAndComesBackAndMilitiaGuardsHeldPoints()
+        {
+            PlayerAvatar me = PlayAlone();
+            MatchState ms = MatchState.Instance;
+            GameServer gs = GameServer.Instance;
+            List<Unit> bandits = Unit.All.Where(u => u.Team == Team.Bandits && u.Alive).ToList();
+            Assert.Equal(5, bandits.Count);
+            Assert.All(bandits, b => Assert.NotNull(b.GetComponent<BanditAI>()));
+            int gold = ms.Gold(Team.Red);
+            foreach (Unit b in bandits)
+            {
+                b.ServerDamage(9999, me.Unit);
+            }
+            Stage.Frames(20);
+            Assert.True(Logged("Outlaw camp cleared: winner Red (tie False)."));
+            Assert.Contains("Lawmen cleared the outlaw camp: +80 $ and +40 silver", Program.Screen());
+            Assert.True(ms.Gold(Team.Red) >= gold + 40);
+
+            Bounty bounty = Field<Bounty>(gs, "_bounty");
+            bounty.Tick(bounty.RespawnIn - 0.5f);
+            Stage.Frames(30);
+            Assert.Equal(5, Unit.All.Count(u => u.Team == Team.Bandits && u.Alive));
+            Assert.Contains("Outlaws have moved back into their camp", Program.Screen());
+
+            // militia: the research, a held lode, and the 20 s occupation clock
+            ms.ServerGrant(Team.Red, Tech.TownMilitia);
+            gs.Point(CapturePointId.Lode).Set(1f, Team.Red);
+            Vector3 lode = GameMap.Instance.ContestedLode.position;
+            Stage.Frames((int)((MilitiaRules.DelaySeconds + 2f) * 30));
+            Assert.Contains(Unit.All, u => u.Team == Team.Red && u.Kind == UnitKind.Guard && u.Alive && Vector3.Distance(u.transform.position, lode) < 15f
+                && u.GetComponent<GuardAI>() != null);
+        }
+
+        [Fact]
+        public void HuntingAShotAnimalIsLootedWithHoldFAndComesBack()
+        {
+            PlayerAvatar me = PlayAlone();
+            MatchState ms = MatchState.Instance;
+            Animal cow = UnityEngine.Object.FindAnyObjectByType<Animal>();
+            Assert.Equal(AnimalKind.Cow, cow.Kind);
+            Program.Run("press f"); // off the horse: it stays at the spawn, out of the carcass's reach
+            me.Motor.Teleport(cow.transform.position + new Vector3(0f, 0f, -4f));
+            for (int i = 0; i < 8 && cow.GetComponent<Unit>().Alive; i++)
+            {
+                me.Motor.BotLookAt(cow.transform.position);
+                Program.Run("lclick 400 300");
+                Stage.Frames(15);
+            }
+            Assert.False(cow.GetComponent<Unit>().Alive);
+            Assert.True(Logged("Cow fell"));
+
+            me.Motor.Teleport(cow.transform.position + new Vector3(1f, 0f, 0f));
+            Stage.Frames(20);
+            int food = ms.Food(Team.Red);
+            Program.Run("hold f");
+            Stage.Frames(55);
+            Program.Run("release f");
+            Stage.Frames(5);
+            Assert.True(Logged("looted a Cow: +40 food, +$0."));
+            Assert.True(ms.Food(Team.Red) >= food + 40);
+            Assert.Contains("Cow", Program.Screen());
+
+            // it comes back once its time is up and nobody stands near its home
+            me.Motor.Teleport(GameMap.Instance.RedSpawn.position);
+            foreach (object slot in Field<System.Collections.IList>(GameServer.Instance, "_animals"))
+            {
+                slot.GetType().GetField("RespawnAt").SetValue(slot, Time.time);
+            }
+            Stage.Frames(60);
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<Animal>(FindObjectsSortMode.None), a => a.GetComponent<Unit>() != null && a.GetComponent<Unit>().Alive);
+        }
+
+        [Fact]
+        public void PropsBlastFallHealSlowHurtOpenAndCollapse()
+        {
+            PlayerAvatar me = PlayAlone();
+            GameServer gs = GameServer.Instance;
+            Unit near = Unit.All.First(u => u.Kind == UnitKind.Guard && u.Team == Team.Blue && u.Alive);
+            KeroseneBarrel barrel = UnityEngine.Object.FindAnyObjectByType<KeroseneBarrel>();
+            near.transform.position = barrel.transform.position + new Vector3(2f, 0f, 0f);
+            barrel.GetComponent<Unit>().ServerDamage(KeroseneRules.Health, me.Unit);
+            Stage.Frames(25);
+            Assert.True(Logged("Kerosene barrel blew up"));
+            Assert.True(near.Health < near.MaxHealth);
+
+            UnityEngine.Object.FindAnyObjectByType<WaterTower>().GetComponent<Unit>().ServerDamage(9999, me.Unit);
+            Stage.Frames(5);
+            Assert.True(Logged("Water tower fell"));
+
+            me.Unit.ServerDamage(50, Team.Blue);
+            int hurt = me.Unit.Health;
+            me.Motor.Teleport(UnityEngine.Object.FindAnyObjectByType<WellSpring>().transform.position + new Vector3(1f, 0f, 0f));
+            Stage.Frames(20);
+            Assert.True(me.Unit.Health > hurt);
+            Assert.Contains("A drink from the well: +", Program.Screen());
+
+            NetworkObject wire = gs.ServerSpawnBuilding(BuildingType.BarbedWire, Team.Blue, me.transform.position + new Vector3(12f, 0f, 0f), Quaternion.identity);
+            Stage.Frames(2);
+            int before = me.Unit.Health;
+            me.Motor.Teleport(wire.transform.position);
+            Stage.Frames(45);
+            Assert.Equal(0.5f, BarbedWire.SpeedMulAt(me.transform.position, Team.Red));
+            Assert.Equal(1f, BarbedWire.SpeedMulAt(me.transform.position, Team.Blue));
+            Assert.True(me.Unit.Health < before);
+
+            NetworkObject gate = gs.ServerSpawnBuilding(BuildingType.WallGate, Team.Red, me.transform.position + new Vector3(0f, 0f, 30f), Quaternion.identity);
+            Stage.Frames(15);
+            Assert.False(gate.GetComponent<WallGate>().Open);
+            me.Motor.Teleport(gate.transform.position + new Vector3(0f, 0f, -3f));
+            Stage.Frames(15);
+            Assert.True(gate.GetComponent<WallGate>().Open);
+
+            // a town building takes blasts until it comes down, for everyone
+            GameObject saloon = GameObject.Find("SM_Bld_Saloon");
+            Assert.Equal(1, TownRuins.Count);
+            TownRuins.ServerBlast(saloon.transform.position, 5f, TownRuins.HealthOf(0));
+            Stage.Frames(3);
+            Assert.True(Logged("Town building SM_Bld_Saloon #0 came down."));
+            Assert.False(saloon.activeSelf);
+        }
+
+        [Fact]
+        public void DustStormWarnsCutsRangeAndCalms()
+        {
+            PlayAlone();
+            ValleyWeather weather = UnityEngine.Object.FindAnyObjectByType<ValleyWeather>();
+            Assert.Equal(ValleyWeather.Phase.Calm, ValleyWeather.Now);
+            typeof(ValleyWeather).GetField("_nextAt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(weather, Time.time);
+            Stage.Frames(3);
+            Assert.Equal(ValleyWeather.Phase.Warning, ValleyWeather.Now);
+            Assert.Contains("A dust storm is coming from the plains!", Program.Screen());
+            Stage.Frames((int)(ValleyWeather.WarningSeconds * 30) + 3);
+            Assert.Equal(ValleyWeather.Phase.Storm, ValleyWeather.Now);
+            Assert.Equal(ValleyWeather.StormRangeMul, ValleyWeather.RangeMul);
+            Assert.Contains("Dust storm! Sight and gun range are cut – a time for raids", Program.Screen());
+            typeof(ValleyWeather).GetField("_phaseUntil", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(weather, Time.time);
+            Stage.Frames(3);
+            Assert.Equal(ValleyWeather.Phase.Calm, ValleyWeather.Now);
+            Assert.Equal(1f, ValleyWeather.RangeMul);
+            Assert.Contains("The dust settles", Program.Screen());
+        }
+
+        [Fact]
+        public void HudsPanelsJournalAndDevToolsShowTheMatch()
+        {
+            PlayerAvatar me = PlayAlone(out string data);
+            string screen = Program.Screen();
+            Assert.Contains("REVOLVER", screen);            // gunslinger HUD: the gun and its rounds
+            Assert.Contains("/ 100", screen);               // health
+            Assert.Contains("TOWN 0 / 6", screen);          // capture plates
+            Assert.Contains("FOUR WAYS TO WIN", screen);    // objectives
+            Assert.Contains("SQUAD COYOTE · 1/5", screen);  // squad strip
+            Assert.Contains("Tip", screen);                 // first-game tips
+            Assert.DoesNotContain("HOW TO WIN  ·  F2", screen);
+            Program.Run("press f2");                        // the objectives panel unfolds
+            screen = Program.Screen();
+            Assert.Contains("HOW TO WIN  ·  F2", screen);
+            Assert.Contains("Districts: we 0 · they 0 of 6", screen);
+            Program.Run("press f2");                        // folded, then bare again as it started
+            Program.Run("press f2");
+
+            // the F8 autopilot drives the gunslinger; the probe's switches come from the command line
+            NetProbe.ApplyArgs(new[] { "-probe", "-boost" });
+            Vector3 from = me.transform.position;
+            Program.Run("press f8");
+            Assert.True(Autopilot.Enabled);
+            Stage.Frames(900);
+            Assert.True(Vector3.Distance(from, me.transform.position) > 20f);
+            Assert.True(Logged("[DRAVOLIN-BOT] Gunslinger Red"));
+            Assert.True(Logged("[DRAVOLIN-PROBE] t=20 side=host role=Gunslinger team=R"));
+            Assert.True(Logged("[DRAVOLIN-PROBE] boost: both sides in Wood"));
+            Program.Run("press f8");
+            Assert.False(Autopilot.Enabled);
+
+
+            string[] journal = Directory.GetFiles(Path.Combine(data, "MatchJournal"));
+            Assert.Single(journal);
+            Assert.Contains("match journal of the HOST", File.ReadAllText(journal[0]));
+        }
+
+        [Fact]
+        public void WorldRulesRefuseWhatIsNotEarned()
+        {
+            // a contested or unheld station sends the train away empty, and the next comes an interval later
+            var train = new SupplyTrain();
+            train.Set(1f);
+            TrainResult r = train.Tick(2f, Team.Red, contested: true);
+            Assert.Equal(TrainOutcome.LeftEmpty, r.Outcome);
+            Assert.True(train.IncomingIn > SupplyTrain.IntervalSeconds - 2f);
+
+            // a tie splits the bounty; a camp cleared by nobody pays nothing; a cleared camp ignores late kills
+            var bounty = new Bounty();
+            bounty.OnBanditKilled(Team.Red);
+            bounty.OnBanditKilled(Team.Blue);
+            BountyResult tie = bounty.OnCampCleared();
+            Assert.True(tie.Tie);
+            Assert.Equal(Bounty.HalfReward.Gold, tie.For(Team.Blue).Gold);
+            bounty.OnBanditKilled(Team.Red);
+            Assert.False(bounty.OnCampCleared().AnyReward);
+            Assert.True(bounty.Tick(Bounty.RespawnSeconds));
+            Assert.False(bounty.OnCampCleared().AnyReward);
+
+            // militia: none without the research; a post spawns once, 20 s after a new owner, and a lost man returns later
+            Assert.Equal(Team.None, MilitiaRules.PostOwner(Team.Red, 0));
+            var posts = new MilitiaPosts();
+            posts.Tick(0, Team.Red, false, 0f, out bool spawn, out _);
+            Assert.False(spawn);
+            posts.Tick(0, Team.Red, false, MilitiaRules.DelaySeconds, out spawn, out _);
+            Assert.True(spawn);
+            posts.Tick(0, Team.Red, false, MilitiaRules.DelaySeconds + 1f, out spawn, out _);
+            Assert.False(spawn);
+            posts.Lost(0, 30f);
+            posts.Tick(0, Team.Red, false, 30f + MilitiaRules.RespawnSeconds, out spawn, out _);
+            Assert.True(spawn);
+            posts.Tick(0, Team.Blue, true, 200f, out spawn, out bool dismiss);
+            Assert.True(dismiss);
+
+            // a capture point needs the full bar and freezes while contested
+            var point = new CapturePoint();
+            point.Tick(1, 0, 19f);
+            Assert.Equal(Team.None, point.Owner);
+            point.Tick(1, 1, 5f);
+            Assert.True(point.Contested);
+            point.Tick(1, 0, 1.5f);
+            Assert.Equal(Team.Red, point.Owner);
+        }
+    }
+}
