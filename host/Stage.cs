@@ -28,6 +28,8 @@ namespace DRAVOLIN.Host
         public static void Boot(bool server, string dataPath = null)
         {
             EngineLoop.Reset();
+            // The pointer rests in the middle of the window (at a corner it would pan the marshal's camera).
+            UnityEngine.InputSystem.Mouse.current.SetPosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
             Application.isBatchMode = server;
             if (dataPath != null)
             {

@@ -159,6 +159,11 @@ namespace DRAVOLIN
 
         void OnGUI()
         {
+            // The short message of the last refusal or order, over the dock.
+            if (IsOwner && !_descended.Value && Time.time < _toastUntil)
+            {
+                GUI.Label(new Rect(0f, Screen.height - 160f, Screen.width, 24f), _toast, GUI.skin.label);
+            }
             if (!IsOwner || !_dragging || _descended.Value)
             {
                 return;
