@@ -170,9 +170,11 @@ namespace DRAVOLIN.Host
             s.HealerPrefab = Npc("Healer", UnitKind.Healer, Balance.HealerHealth, typeof(HealerAI));
             s.FortCorePrefab = Solid("FortCore", UnitKind.Building, FortRules.Health, new Vector3(8f, 8f, 8f), typeof(FortCore));
             s.GatePrefab = Solid("Gate", UnitKind.Gate, 800, new Vector3(6f, 4f, 1f), typeof(Gate));
-            s.CaravanPrefab = Solid("Caravan", UnitKind.Wagon, OutpostRules.CaravanHealth, new Vector3(2f, 2.5f, 4f), typeof(Caravan));
-            s.CannonPrefab = Solid("Cannon", UnitKind.Wagon, CannonRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon));
-            s.GatlingPrefab = Solid("Gatling", UnitKind.Wagon, GatlingRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon));
+            // The wagons that drive: their agent, and the Gatling's flag.
+            s.CaravanPrefab = Solid("Caravan", UnitKind.Wagon, OutpostRules.CaravanHealth, new Vector3(2f, 2.5f, 4f), typeof(Caravan), typeof(NavMeshAgent));
+            s.CannonPrefab = Solid("Cannon", UnitKind.Wagon, CannonRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon), typeof(NavMeshAgent));
+            s.GatlingPrefab = Solid("Gatling", UnitKind.Wagon, GatlingRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon), typeof(NavMeshAgent));
+            s.GatlingPrefab.GetComponent<Cannon>().Gatling = true;
             s.ShipmentPrefab = Solid("Shipment", UnitKind.Wagon, 200, new Vector3(2f, 1.5f, 3f), typeof(Shipment));
             s.StagecoachPrefab = Solid("Stagecoach", UnitKind.Wagon, 300, new Vector3(2f, 2.5f, 4f), typeof(Stagecoach));
             s.DynamitePrefab = Net("Dynamite", typeof(Dynamite));
