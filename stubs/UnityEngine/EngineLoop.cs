@@ -75,6 +75,14 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
+            // Presses are stamped with frame numbers: old stamps would fire again in the new count.
+            foreach (InputSystem.Controls.KeyControl key in InputSystem.Keyboard.current.allKeys)
+            {
+                key.Forget();
+            }
+            InputSystem.Mouse.current.leftButton.Forget();
+            InputSystem.Mouse.current.rightButton.Forget();
+            InputSystem.Mouse.current.middleButton.Forget();
             QuitRequested = false;
         }
 

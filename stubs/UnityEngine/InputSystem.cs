@@ -182,6 +182,13 @@ namespace UnityEngine.InputSystem.Controls
             _pressFrame = Time.frameCount + 1;
         }
 
+        // Stand-in only: up and never pressed, when the world restarts its frame count.
+        internal void Forget()
+        {
+            _down = false;
+            _pressFrame = _releaseFrame = -1;
+        }
+
         // Stand-in only: call between frames; a Press and Release before the same frame read as a tap.
         public void Release()
         {

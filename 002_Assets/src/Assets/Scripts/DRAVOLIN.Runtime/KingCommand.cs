@@ -31,6 +31,7 @@ namespace DRAVOLIN
         {
             _avatar = GetComponent<PlayerAvatar>();
             _motor = GetComponent<FpsMotor>();
+            _motor.ControlActive = false;   // up in the command view; OnDescendedChanged hands the body over on Tab
             _descended.OnChange += OnDescendedChanged;
         }
 
