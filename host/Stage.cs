@@ -122,6 +122,23 @@ namespace DRAVOLIN.Host
 
             new GameObject("Well").AddComponent<WellSpring>().transform.position = new Vector3(0f, 0f, 0f);
 
+            // Each side's castle: its tent, wooden and stone shape, one shown per age.
+            foreach (Team team in new[] { Team.Red, Team.Blue })
+            {
+                GameObject castle = Inactive("Castle " + team);
+                castle.transform.position = new Vector3(team == Team.Red ? -HomeX : HomeX, 0f, 0f);
+                CastleView view = castle.AddComponent<CastleView>();
+                view.Team = team;
+                view.Camp = new GameObject("Camp");
+                view.Wood = new GameObject("Wood");
+                view.Stone = new GameObject("Stone");
+                foreach (GameObject look in new[] { view.Camp, view.Wood, view.Stone })
+                {
+                    look.transform.SetParent(castle.transform, false);
+                }
+                castle.SetActive(true);
+            }
+
             GameObject train = new GameObject("Train");
             train.transform.position = new Vector3(22f, 0f, 156f);
             new GameObject("Engine").transform.SetParent(train.transform, false);

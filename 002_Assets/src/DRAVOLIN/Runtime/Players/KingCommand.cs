@@ -159,6 +159,11 @@ namespace DRAVOLIN
 
         void OnGUI()
         {
+            // The owner's short message (a refusal, a refund) stands over the map while it lasts.
+            if (IsOwner && !string.IsNullOrEmpty(_toast) && Time.time < _toastUntil)
+            {
+                GUI.Label(new Rect(Screen.width * 0.5f - 300f, Screen.height * 0.2f, 600f, 30f), _toast, GUI.skin.label);
+            }
             if (!IsOwner || !_dragging || _descended.Value)
             {
                 return;

@@ -346,6 +346,7 @@ namespace DRAVOLIN
         /// <summary>Marshal hire menu: one building produces only its own marshal kind.</summary>
         public static BuildingType BuildingOf(MarshalAction a) => a switch
         {
+            MarshalAction.House => BuildingType.House,
             MarshalAction.Saloon => BuildingType.Saloon,
             MarshalAction.Cantina => BuildingType.Cantina,
             MarshalAction.SheriffOffice => BuildingType.SheriffOffice,
