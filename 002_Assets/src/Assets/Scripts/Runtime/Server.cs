@@ -3158,7 +3158,26 @@ namespace DRAVOLIN
 
         public GateRebuildResult ServerRebuildGate(Team team)
         {
-            return GateRebuildResult.NoGateThisAge;
+            MatchState ms = MatchState.Instance;
+            Era era = ms.EraOf(team);
+            if (Gate.ForTeam(team) != null)
+            {
+                return GateRebuildResult.Standing;
+            }
+            if (EraRules.GateHealth(era) == 0)
+            {
+                return GateRebuildResult.NoGateThisAge;
+            }
+            if (EnemiesNearGate(team))
+            {
+                return GateRebuildResult.EnemiesNear;
+            }
+            if (!ms.ServerTrySpend(team, EraRules.GateRebuildCost(era)))
+            {
+                return GateRebuildResult.NoResources;
+            }
+            SpawnGate(team, EraRules.GateHealth(era));
+            return GateRebuildResult.Ok;
         }
 
         public static bool EnemiesNearGate(Team team)
