@@ -1,7 +1,7 @@
 // The start: plays the engine's part so the game runs in a console. It boots the scene (Stage), then reads typed
 // commands from standard input, one a line, and answers on standard output. `-batchmode` or `-server` makes it the
 // dedicated server, as in Unity. Commands:
-//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...; left/right: a mouse button); press is a tap
+//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...; leftButton/rightButton: a mouse button); press is a tap
 //   click TEXT                                the first shown element whose text is TEXT (else contains it)
 //   type TEXT | type N TEXT                   into the first (or N-th) shown text field
 //   mouse X Y | lclick X Y | rclick X Y       the pointer at a screen point (pixels, y up), and a click there

@@ -74,7 +74,7 @@ namespace UnityEngine
             Time._unscaledTime = 0;
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
+            // Time.frameCount runs on, as in Unity across scene loads: key presses and GUI labels stamped with a frame stay in the past.
             QuitRequested = false;
         }
 

@@ -1,0 +1,336 @@
+using System;
+using System.IO;
+using System.Linq;
+using DRAVOLIN.Core;
+using DRAVOLIN.Host;
+using UnityEngine;
+using Xunit;
+
+namespace DRAVOLIN.Tests
+{
+    // The Marshal's economy through the start: the main menu as the Marshal, then typed keys, dock buttons and
+    // clicks at world points, as a player plays it; the checks read the screen and the real objects.
+    public class EconomyTests
+    {
+        // Boots, plays alone as Red's Marshal, takes the Sheriff charter during the draft and pans the camera
+        // (WASD, pointer in the middle) over the home ground around (-228, 0).
+        private static KingCommand Marshal()
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-economy-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            Program.Run("click Red");
+            Program.Run("click I want to be the Marshal");
+            Program.Run("click Play alone");
+            Program.Run("mouse 960 540");
+            Stage.Frames(60);
+            Program.Run("press 1");
+            Stage.Frames(240);
+            Program.Run("hold a");
+            Program.Run("wait 5");
+            Program.Run("release a");
+            return PlayerAvatar.Local.GetComponent<KingCommand>();
+        }
+
+        private static Team Red => PlayerAvatar.Local.Team;
+
+        private static Treasury Purse => MatchState.Instance.TreasuryOf(Red);
+
+        // The match's own server call stands in for the silver the points would pay over minutes.
+        private static void Give(int wood, int silver, int dollars)
+        {
+            MatchState.Instance.ServerAdd(Red, ResourceType.Wood, wood);
+            MatchState.Instance.ServerAdd(Red, ResourceType.Stone, silver);
+            MatchState.Instance.ServerAdd(Red, ResourceType.Gold, dollars);
+        }
+
+        private static Structure Built(BuildingType type) => Structure.All.FirstOrDefault(s => s != null && s.Team == Red && s.Type == type);
+
+        // Places from the dock key at a world point, then drops the ghost (RMB).
+        private static Structure Place(float x, float z, BuildingType type, params string[] keys)
+        {
+            foreach (string key in keys)
+            {
+                Program.Run(key);
+            }
+            Program.Run("wclick " + x + " " + z);
+            Program.Run("rclick 960 540");
+            return Built(type);
+        }
+
+        private static void UntilFinished(Structure s)
+        {
+            Construction c = s.GetComponent<Construction>();
+            for (int i = 0; i < 3000 && !c.Finished; i++)
+            {
+                Stage.Frames(1);
+            }
+            Assert.True(c.Finished);
+        }
+
+        [Fact]
+        public void ADockBuildingIsPlacedTurnedPaidAndRisesOrTheGhostSaysWhyNot()
+        {
+            KingCommand king = Marshal();
+            Program.Run("press y");
+            Assert.Contains("gui: Cantina needs a later age", Program.Screen());
+
+            Program.Run("press v");
+            Program.Run("wclick -190 10");
+            Stage.Frames(3);
+            Assert.Contains("gui: Outside your land – build inside the blue circles", Program.Screen());
+            Assert.Null(Built(BuildingType.House));
+
+            int wood = Purse.Wood;
+            Program.Run("press r");
+            Program.Run("wclick -240 10");
+            Structure house = Built(BuildingType.House);
+            Assert.NotNull(house);
+            Assert.Equal(45f, house.transform.eulerAngles.y, 1);
+            Assert.True(Purse.Wood < wood);
+            Stage.Frames(3);
+            Assert.Contains("gui: Something is in the way", Program.Screen());
+
+            Program.Run("wclick -235 -12");
+            Program.Run("wclick -220 -12");
+            Assert.Contains("gui: Not enough resources – missing", Program.Screen());
+            Program.Run("rclick 960 540");
+            Assert.False(king.Placing);
+
+            Construction c = house.GetComponent<Construction>();
+            Assert.False(c.Finished);
+            UntilFinished(house);
+            Assert.Equal(house.Unit.MaxHealth, house.Unit.Health);
+        }
+
+        [Fact]
+        public void DraggingAFenceLaysTheLinePieceByPieceAndSumsItUp()
+        {
+            Marshal();
+            Program.Run("press 1");
+            Program.Run("mouse 900 700");
+            Program.Run("hold leftButton");
+            Program.Run("mouse 1300 700");
+            Stage.Frames(3);
+            Program.Run("release leftButton");
+            Stage.Frames(60);
+            Assert.True(Structure.All.Count(s => s != null && s.Team == Red && s.Type == BuildingType.Palisade) > 1);
+            Assert.Contains("wall pieces", Program.Screen());
+        }
+
+        [Fact]
+        public void DeleteDemolishesAnOwnBuildingAndRefundsHalf()
+        {
+            Marshal();
+            Program.Run("press delete");
+            Assert.Contains("gui: Select your building, then Del", Program.Screen());
+            Structure house = Place(-240, 10, BuildingType.House, "press v");
+            UntilFinished(house);
+            int wood = Purse.Wood;
+            Program.Run("wclick -240 10");
+            Program.Run("press delete");
+            Stage.Frames(2);
+            Assert.Contains("gui: Building demolished – refunded", Program.Screen());
+            Assert.False(house.Unit.Alive);
+            Assert.True(Purse.Wood >= wood + Demolish.Refund(BuildingType.House).Wood - 1);
+        }
+
+        [Fact]
+        public void NextAgeIsRefusedWithoutSilverThenTheEraAndTheCastleChange()
+        {
+            Marshal();
+            Program.Run("press u");
+            Assert.Contains("gui: Not enough silver", Program.Screen());
+            Assert.Equal(Era.Camp, MatchState.Instance.EraOf(Red));
+
+            Give(0, 120, 0);
+            Program.Run("press u");
+            Assert.Equal(Era.Wood, MatchState.Instance.EraOf(Red));
+            CastleView castle = UnityEngine.Object.FindObjectsByType<CastleView>(FindObjectsSortMode.None).First(v => v.Team == Red);
+            Assert.True(castle.Wood.activeSelf);
+            Assert.False(castle.Camp.activeSelf);
+        }
+
+        [Fact]
+        public void TelegraphResearchComesByCartAndTheStagecoachPaysAfterTheStation()
+        {
+            Marshal();
+            Program.Run("hold leftShift");
+            Program.Run("press u");
+            Program.Run("release leftShift");
+            Assert.Contains("gui: ordered by telegraph – build the Telegraph office first", Program.Screen());
+
+            Give(500, 300, 300);
+            Program.Run("press u");
+            UntilFinished(Place(-240, -5, BuildingType.Telegraph, "press i"));
+            Program.Run("hold leftShift");
+            Program.Run("press u");
+            Program.Run("press c");
+            Program.Run("release leftShift");
+            Assert.Contains("gui: The stagecoach is off to the station", Program.Screen());
+            Assert.True(ResearchRules.Has(MatchState.Instance.TechsOnTheWay(Red), Tech.TownMilitia));
+
+            Stagecoach coach = Stagecoach.All.First(s => s.Owner == Red);
+            bool atStation = false;
+            for (int i = 0; i < 9000 && !(ResearchRules.Has(MatchState.Instance.TechMask(Red), Tech.TownMilitia) && !coach.IsSpawned); i++)
+            {
+                Stage.Frames(1);
+                atStation |= coach.IsSpawned && coach.Now == Stagecoach.State.Inbound;
+            }
+            Assert.True(atStation);
+            Assert.False(coach.IsSpawned);
+            Assert.True(ResearchRules.Has(MatchState.Instance.TechMask(Red), Tech.TownMilitia));
+        }
+
+        [Fact]
+        public void TheSheriffsTelegramBringsFederalDeputiesByTrain()
+        {
+            Marshal();
+            int guards = Unit.All.Count(u => u.Team == Red && u.Kind == UnitKind.Guard);
+            Program.Run("hold leftShift");
+            Program.Run("press t");
+            Program.Run("release leftShift");
+            Assert.True(MatchState.Instance.TelegramLeft(Red) > 0);
+            Program.Run("wait 60");
+            Assert.True(Unit.All.Count(u => u.Team == Red && u.Kind == UnitKind.Guard) > guards);
+        }
+
+        [Fact]
+        public void TheMarketSellsALotForDollarsOrSaysWhatIsShort()
+        {
+            Marshal();
+            Give(500, 150, 0);
+            Program.Run("press u");
+            Structure market = Place(-215, -5, BuildingType.Market, "hold leftShift", "press o", "release leftShift");
+            UntilFinished(market);
+            Program.Run("wclick -215 -5");
+            Program.Run("frames 10");
+            Assert.Contains("100 wood → $40", Program.Screen());
+            int wood = Purse.Wood, dollars = Purse.Gold;
+            Program.Run("click 100 wood");
+            Assert.Contains("gui: Sold 100 wood for $40", Program.Screen());
+            Assert.Equal(wood - 100, Purse.Wood);
+            Assert.True(Purse.Gold >= dollars + 40);
+            Program.Run("click 50 silver");
+            Assert.Contains("gui: Not enough to sell 50 silver", Program.Screen());
+        }
+
+        [Fact]
+        public void TheArmoryUnlocksTheMedkitFromTheFrontierTown()
+        {
+            Marshal();
+            Program.Run("press k");
+            Assert.Contains("gui: Needs the frontier town", Program.Screen());
+            Give(500, 500, 500);
+            Program.Run("press u");
+            Program.Run("press k");
+            Assert.True(MatchState.Instance.MedkitUnlocked(Red));
+        }
+
+        [Fact]
+        public void GateIsRebuiltFromTheFrontierTownAndGOpensAndClosesIt()
+        {
+            Marshal();
+            Program.Run("press g");
+            Assert.Null(Gate.ForTeam(Red));
+            Give(200, 120, 0);
+            Program.Run("press u");
+            Program.Run("press g");
+            Assert.Contains("gui: The gate was rebuilt", Program.Screen());
+            Gate gate = Gate.ForTeam(Red);
+            Assert.NotNull(gate);
+            Assert.False(gate.Closed);
+            Program.Run("press g");
+            Assert.True(gate.Closed);
+            Program.Run("press g");
+            Assert.False(gate.Closed);
+        }
+
+        [Fact]
+        public void APointCutOffFromHomePaysNothingAndSaysSo()
+        {
+            Marshal();
+            Program.Run("wait 7");
+            short wood = MatchState.Instance.Stats(Red).RateWood;
+            TerritoryPoint sawmill = TerritoryPoint.All.First(p => p.Kind == PointKind.Sawmill);
+            sawmill._owner.Value = (byte)Red;
+            Program.Run("wait 7");
+            Assert.False(sawmill.Supplied);
+            Assert.Equal(wood, MatchState.Instance.Stats(Red).RateWood);
+            Assert.Contains("Supply line cut – a point pays nothing", Program.Screen());
+        }
+    }
+
+    // The rules the Marshal's building, demolishing, market, gate and income rest on.
+    public class EconomyRuleTests
+    {
+        [Fact]
+        public void DemolishRefusesWhatIsNotOursOrInDangerAndRefundsByHealth()
+        {
+            Assert.Equal(DemolishResult.CampCore, Demolish.Check(Team.Red, Team.Red, true, 100, 99f));
+            Assert.Equal(DemolishResult.NotOwner, Demolish.Check(Team.Blue, Team.Red, false, 100, 99f));
+            Assert.Equal(DemolishResult.AlreadyDestroyed, Demolish.Check(Team.Red, Team.Red, false, 0, 99f));
+            Assert.Equal(DemolishResult.EnemyNearby, Demolish.Check(Team.Red, Team.Red, false, 100, Demolish.SafeRadius - 1f));
+            Assert.Equal(DemolishResult.Ok, Demolish.Check(Team.Red, Team.Red, false, 100, Demolish.SafeRadius));
+            Assert.Equal(new Cost(50, 20, 0, 0), Demolish.Refund(new Cost(100, 40, 0, 0), 100, 100));
+            Assert.Equal(new Cost(20, 8, 0, 0), Demolish.Refund(new Cost(100, 40, 0, 0), 40, 100));
+            Assert.Equal(new Cost(0, 0, 0, 0), Demolish.Refund(new Cost(100, 40, 0, 0), -5, 100));
+        }
+
+        [Fact]
+        public void AWallLineIsCountedByLengthAndReportedByWhatStopped()
+        {
+            Assert.Equal(10, WallLineRules.Count(40f, 4f));
+            Assert.Equal(1, WallLineRules.Count(0.5f, 4f));
+            Assert.Equal(WallLineRules.MaxSegments, WallLineRules.Count(10000f, 4f));
+            Assert.Null(WallLineRules.MessageKey(5, 5, false, false, 0));
+            Assert.Equal(WallLineRules.MsgBuiltPoor, WallLineRules.MessageKey(3, 5, true, false, 0));
+            Assert.Equal(WallLineRules.MsgBuiltBlocked, WallLineRules.MessageKey(3, 5, false, false, 2));
+            Assert.Equal(WallLineRules.MsgNoneAge, WallLineRules.MessageKey(0, 5, false, true, 0));
+            Assert.Equal(WallLineRules.MsgNonePoor, WallLineRules.MessageKey(0, 5, true, false, 0));
+            Assert.Equal(WallLineRules.MsgNoneOutside, WallLineRules.MessageKey(0, 5, false, false, 5));
+            Assert.Equal(WallLineRules.MsgNoneBlocked, WallLineRules.MessageKey(0, 5, false, false, 2));
+        }
+
+        [Fact]
+        public void TheMarketSellsOnlyWhatIsInStockAndEachSaleLowersThePrice()
+        {
+            var purse = new Treasury(wood: 150, gold: 0, stone: 40, food: 0);
+            Assert.Equal(SaleVerdict.Over, MarketRules.Check(true, purse, MarketGood.Wood, true));
+            Assert.Equal(SaleVerdict.NoMarket, MarketRules.Check(false, purse, MarketGood.Wood, false));
+            Assert.Equal(SaleVerdict.NotEnough, MarketRules.Check(true, purse, MarketGood.Silver, false));
+            Assert.Equal(SaleVerdict.Ok, MarketRules.Check(true, purse, MarketGood.Wood, false));
+            Assert.Equal(40, MarketRules.Dollars(MarketGood.Wood, 1f));
+            Assert.Equal(MarketRules.MinPrice, MarketRules.AfterSale(MarketRules.MinPrice + 0.05f), 3);
+            Assert.Equal(1f - MarketRules.DropPerSale, MarketRules.AfterSale(1f), 3);
+            Assert.Equal(1f, MarketRules.Recover(0.5f, 600f), 3);
+        }
+
+        [Fact]
+        public void TheAgeDecidesWhatMayBeBuiltAndWhetherTheGateComesBack()
+        {
+            Assert.True(EraRules.IsAvailable(BuildingType.House, Era.Camp));
+            Assert.False(EraRules.IsAvailable(BuildingType.Telegraph, Era.Camp));
+            Assert.True(EraRules.IsAvailable(BuildingType.Telegraph, Era.Wood));
+            Assert.False(EraRules.IsAvailable(BuildingType.SheriffOffice, Era.Wood));
+            Assert.Equal(BuildingType.StoneWall, EraRules.WallFor(Era.Stone));
+            Assert.Null(EraRules.TowerFor(Era.Camp));
+            Assert.Equal(0, EraRules.GateHealth(Era.Camp));
+            var purse = new Treasury(wood: 80, gold: 0, stone: 0, food: 0);
+            Assert.True(EraRules.CanRebuildGate(Era.Wood, false, purse));
+            Assert.False(EraRules.CanRebuildGate(Era.Wood, true, purse));
+            Assert.False(EraRules.CanRebuildGate(Era.Stone, false, purse));
+        }
+
+        [Fact]
+        public void OnlySuppliedPointsPayTheirIncome()
+        {
+            var kinds = new[] { PointKind.Base, PointKind.Sawmill };
+            var none = new BuildingType[0];
+            Cost held = TeamIncome.PerMinute(kinds, new[] { true, true }, none, 0);
+            Cost cut = TeamIncome.PerMinute(kinds, new[] { true, false }, none, 0);
+            Assert.True(held.Wood > cut.Wood);
+            Assert.Equal(TeamIncome.PerMinute(new[] { PointKind.Base }, new[] { true }, none, 0), cut);
+        }
+    }
+}
