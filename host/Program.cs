@@ -1,7 +1,7 @@
 // The start: plays the engine's part so the game runs in a console. It boots the scene (Stage), then reads typed
 // commands from standard input, one a line, and answers on standard output. `-batchmode` or `-server` makes it the
 // dedicated server, as in Unity. Commands:
-//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...); press is a tap
+//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...; leftButton/rightButton: a mouse button); press is a tap
 //   click TEXT | click TEXT #N                the first (N-th) shown element whose text is TEXT (else contains it)
 //   type TEXT | type N TEXT                   into the first (or N-th) shown text field
 //   slide VALUE | slide N VALUE               the first (or N-th) shown slider dragged to VALUE (screen shows it as <v>)
@@ -154,7 +154,8 @@ namespace DRAVOLIN.Host
             Stage.Frames(1);
         }
 
-        private static KeyControl Key(string name) => Keyboard.current.FindKey(name) ?? throw new ArgumentException("no key named " + name);
+        // A mouse button (left, right, middle) holds too, for a drag.
+        private static ButtonControl Key(string name) => Keyboard.current.FindKey(name) ?? Mouse.current.FindButton(name) ?? throw new ArgumentException("no key named " + name);
 
         private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 

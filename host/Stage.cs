@@ -133,6 +133,23 @@ namespace DRAVOLIN.Host
 
             new GameObject("Well").AddComponent<WellSpring>().transform.position = new Vector3(0f, 0f, 0f);
 
+            // Each side's castle: its tent, wooden and stone shape, one shown per age.
+            foreach (Team team in new[] { Team.Red, Team.Blue })
+            {
+                GameObject castle = Inactive("Castle " + team);
+                castle.transform.position = new Vector3(team == Team.Red ? -HomeX : HomeX, 0f, 0f);
+                CastleView view = castle.AddComponent<CastleView>();
+                view.Team = team;
+                view.Camp = new GameObject("Camp");
+                view.Wood = new GameObject("Wood");
+                view.Stone = new GameObject("Stone");
+                foreach (GameObject look in new[] { view.Camp, view.Wood, view.Stone })
+                {
+                    look.transform.SetParent(castle.transform, false);
+                }
+                castle.SetActive(true);
+            }
+
             GameObject train = new GameObject("Train");
             train.transform.position = new Vector3(22f, 0f, 156f);
             new GameObject("Engine").transform.SetParent(train.transform, false);
@@ -184,8 +201,8 @@ namespace DRAVOLIN.Host
             s.CannonPrefab = Solid("Cannon", UnitKind.Wagon, CannonRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon), typeof(NavMeshAgent));
             s.GatlingPrefab = Solid("Gatling", UnitKind.Wagon, GatlingRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon), typeof(NavMeshAgent));
             s.GatlingPrefab.GetComponent<Cannon>().Gatling = true;
-            s.ShipmentPrefab = Solid("Shipment", UnitKind.Wagon, 200, new Vector3(2f, 1.5f, 3f), typeof(Shipment));
-            s.StagecoachPrefab = Solid("Stagecoach", UnitKind.Wagon, 300, new Vector3(2f, 2.5f, 4f), typeof(Stagecoach));
+            s.ShipmentPrefab = Solid("Shipment", UnitKind.Wagon, 200, new Vector3(2f, 1.5f, 3f), typeof(Shipment), typeof(NavMeshAgent));
+            s.StagecoachPrefab = Solid("Stagecoach", UnitKind.Wagon, 300, new Vector3(2f, 2.5f, 4f), typeof(Stagecoach), typeof(NavMeshAgent));
             s.DynamitePrefab = Net("Dynamite", typeof(Dynamite));
             s.AmmoCratePrefab = Net("AmmoCrate", typeof(AmmoCrate));
             s.CampfirePrefab = Solid("Campfire", UnitKind.Campfire, SquadRules.CampfireHealth, new Vector3(1.5f, 1f, 1.5f), typeof(Campfire)).gameObject;
