@@ -1,5 +1,5 @@
 // The start: plays the engine's part so the game runs in a console. It boots the scene (Stage), then reads typed
-// commands from standard input, one a line, and answers on standard output. `-batchmode` or `-server` makes it the
+// commands from standard input, one a line, and answers on standard output. `-batchmode` makes it the headless
 // dedicated server, as in Unity. Commands:
 //   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...; leftButton/rightButton: a mouse button); press is a tap
 //   click TEXT | click TEXT #N                the first (N-th) shown element whose text is TEXT (else contains it)
