@@ -1,10 +1,12 @@
 // The start: plays the engine's part so the game runs in a console. It boots the scene (Stage), then reads typed
 // commands from standard input, one a line, and answers on standard output. `-batchmode` or `-server` makes it the
 // dedicated server, as in Unity. Commands:
-//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...); press is a tap
+//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...) or a mouse button
+//                                             (leftButton, rightButton, middleButton); press is a tap
 //   click TEXT                                the first shown element whose text is TEXT (else contains it)
 //   type TEXT | type N TEXT                   into the first (or N-th) shown text field
 //   mouse X Y | lclick X Y | rclick X Y       the pointer at a screen point (pixels, y up), and a click there
+//   look DX DY                                the mouse moved by (DX, DY) counts for one frame: turns the view
 //   wclick X Z [right]                        a click at the world point (X, ground, Z) as Camera.main sees it
 //   frames N | wait SECONDS                   run frames (1/30 s each)
 //   screen                                    the visible text of every shown UI document, then the IMGUI labels
@@ -103,6 +105,10 @@ namespace DRAVOLIN.Host
                     Mouse.current.SetPosition(Point(rest));
                     Stage.Frames(1);
                     return "";
+                case "look":
+                    Mouse.current.delta.Set(Point(rest));
+                    Stage.Frames(1);
+                    return "";
                 case "lclick":
                 case "rclick":
                     Mouse.current.SetPosition(Point(rest));
@@ -141,7 +147,8 @@ namespace DRAVOLIN.Host
             Stage.Frames(1);
         }
 
-        private static KeyControl Key(string name) => Keyboard.current.FindKey(name) ?? throw new ArgumentException("no key named " + name);
+        // A key, else a mouse button by its control name (leftButton, rightButton, middleButton).
+        private static ButtonControl Key(string name) => (ButtonControl)Keyboard.current.FindKey(name) ?? Mouse.current.FindButton(name) ?? throw new ArgumentException("no key named " + name);
 
         private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
