@@ -143,6 +143,7 @@ namespace DRAVOLIN.Host
             wild.AddComponent<Wildlife>().Animals = new[]
             {
                 new Wildlife.AnimalSpot { Art = "Cow", Home = new Vector3(-60f, 0f, -110f), Scale = 1f, Wander = 10f, Walk = 1.2f, Run = 4.5f, Shy = 8f, Graze = 0.7f },
+                new Wildlife.AnimalSpot { Art = "Horse", Home = new Vector3(-200f, 0f, -40f), Scale = 1f, Wander = 6f, Walk = 1.2f, Run = 5f, Shy = 0f, Graze = 0.7f },
             };
             wild.SetActive(true);
         }
@@ -184,7 +185,9 @@ namespace DRAVOLIN.Host
             s.SawmillPointPrefab = Point("SawmillPoint", PointKind.Sawmill);
             s.MinePointPrefab = Point("MinePoint", PointKind.Mine);
             s.RanchPointPrefab = Point("RanchPoint", PointKind.Ranch);
-            s.AnimalPrefabs = new[] { Npc("Animal_Cow", UnitKind.Prop, 120, typeof(Animal)).gameObject };
+            NetworkObject horse = Npc("Animal_Horse", UnitKind.Prop, 120, typeof(Animal));
+            horse.GetComponent<Animal>().Kind = AnimalKind.Horse;   // a wild horse a gunslinger can saddle
+            s.AnimalPrefabs = new[] { Npc("Animal_Cow", UnitKind.Prop, 120, typeof(Animal)).gameObject, horse.gameObject };
             BuildingType[] types = (BuildingType[])Enum.GetValues(typeof(BuildingType));
             s.BuildingPrefabs = new NetworkObject[types.Length];
             foreach (BuildingType t in types)

@@ -156,7 +156,7 @@ namespace DRAVOLIN
             why = null;
             Vector3 offset = p.transform.position - transform.position;
             offset.y = 0f;
-            if (!CoachDriveRules.CanTake(!p.Dead && p.Role == Role.Marshal, p.Mounted, p.Team == Owner, Rolling, Driven, offset.magnitude))
+            if (!CoachDriveRules.CanTake(!p.Dead && p.Role == Role.Gunslinger, p.Mounted, p.Team == Owner, Rolling, Driven, offset.magnitude))
             {
                 if (Driven) why = "Someone else already holds the reins";
                 return false;

@@ -1383,6 +1383,12 @@ namespace DRAVOLIN
         private void OnServerHit(Unit.HitInfo h)
         {
             Unit v = h.Victim;
+            PlayerAvatar hurt = v != null ? v.GetComponent<PlayerAvatar>() : null;
+            if (hurt != null)
+            {
+                hurt.ServerReportHit(h);   // the victim's own screen learns where the hit came from and who killed it
+            }
+
             if (v == null || !IsSide(v.Team) || (v.Kind != UnitKind.Building && v.Kind != UnitKind.Gate) || Winner != Team.None)
             {
                 return;
