@@ -75,6 +75,11 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
+            foreach (InputSystem.Controls.KeyControl key in InputSystem.Keyboard.current.allKeys)
+            {
+                key.Forget();   // a press stamped on frame N of the old world must not fire on frame N of the new one
+            }
+            InputSystem.Mouse.current.Forget();
             QuitRequested = false;
         }
 

@@ -144,6 +144,16 @@ namespace UnityEngine.InputSystem
         // Stand-in only: the pointer's screen position (pixels, y up from the bottom), kept until moved again.
         public void SetPosition(Vector2 screenPosition) => position.Set(screenPosition);
 
+        // Stand-in only: every button up and the motion spent, for a new world whose frames count from 0 again.
+        internal void Forget()
+        {
+            leftButton.Forget();
+            rightButton.Forget();
+            middleButton.Forget();
+            delta.Forget();
+            scroll.Forget();
+        }
+
         // Stand-in only: "left", "right", "middle" (or the control names); null if unknown.
         public ButtonControl FindButton(string buttonName)
         {
@@ -182,6 +192,13 @@ namespace UnityEngine.InputSystem.Controls
             _pressFrame = Time.frameCount + 1;
         }
 
+        // Stand-in only: up, with no press or release stamped on any frame.
+        internal void Forget()
+        {
+            _down = false;
+            _pressFrame = _releaseFrame = -1;
+        }
+
         // Stand-in only: call between frames; a Press and Release before the same frame read as a tap.
         public void Release()
         {
@@ -214,6 +231,8 @@ namespace UnityEngine.InputSystem.Controls
         internal Vector2Control(string name, bool perFrame) { this.name = name; displayName = name; _perFrame = perFrame; }
 
         public override Vector2 ReadValue() => !_perFrame || _frame == Time.frameCount ? _value : Vector2.zero;
+
+        internal void Forget() => _frame = -1;
 
         // Stand-in only: call between frames; per-frame values set twice before a frame add up, like motion events do.
         public void Set(Vector2 value)

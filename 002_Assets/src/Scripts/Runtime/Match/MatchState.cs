@@ -1353,11 +1353,6 @@ namespace DRAVOLIN
         [ObserversRpc]
         private void RpcSpot(byte team, int unitId, float seconds, bool shot)
         {
-            if (IsServerInitialized)
-            {
-                return;   // the host's own fog reads the server's boards
-            }
-
             (shot ? FogView.Shots : FogView.Spots).Spot((Team)team, unitId, Time.time, seconds);
         }
 
