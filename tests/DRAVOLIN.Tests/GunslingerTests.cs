@@ -305,6 +305,13 @@ namespace DRAVOLIN.Tests
             Assert.True(me.Mounted);
             Program.Run("press f");
             Assert.False(me.Mounted);
+
+            // The rider is a retired class (ClassRules.IsRetired): no key reaches it; put on, C ropes the foe ahead.
+            me.ServerSetClass(GunslingerClass.Rider);
+            Unit foe = FoeAhead(me, 6f);
+            Program.Run("press c");
+            Assert.Contains(_log, l => l.Contains("lassoed"));
+            Assert.True(foe.Stunned);
         }
 
         [Fact]
@@ -462,6 +469,126 @@ namespace DRAVOLIN.Tests
             Assert.True(me.transform.position.y > 3.5f);
             Program.Run("press f");
             Assert.True(me.transform.position.y < 0.5f);
+        }
+    }
+
+    // The rules the gunslinger's play rests on, called directly.
+    public class GunslingerRulesTests
+    {
+        [Fact]
+        public void GunplayDamageHeadshotFalloffPoseAndRewind()
+        {
+            Assert.Equal(68, GunplayRules.Damage(34, true, WeaponKind.Revolver));
+            Assert.Equal(34, GunplayRules.Damage(34, false, WeaponKind.Revolver));
+            Assert.Equal(15, GunplayRules.Damage(10, true, WeaponKind.Shotgun));      // ×1.5 for the shotgun
+            Assert.Equal(34, GunplayRules.AtDistance(34, WeaponKind.Revolver, 30f));
+            Assert.Equal(26, GunplayRules.AtDistance(34, WeaponKind.Revolver, 50f));  // halfway down to half
+            Assert.Equal(17, GunplayRules.AtDistance(34, WeaponKind.Revolver, 200f));
+            Assert.Equal(34, GunplayRules.AtDistance(34, WeaponKind.Rifle, 200f));    // only the revolver falls off
+            Assert.Equal(1, GunplayRules.AtDistance(1, WeaponKind.Revolver, 200f));
+
+            byte pose = GunplayRules.PackPose(true, GunplayRules.LeanOf(false, true));
+            Assert.True(GunplayRules.PoseCrouched(pose));
+            Assert.Equal(1, GunplayRules.PoseLean(pose));
+            Assert.Equal(0, GunplayRules.LeanOf(true, true));
+            Assert.Equal(-1, GunplayRules.PoseLean(GunplayRules.PackPose(false, -1)));
+
+            Assert.Equal(98u, GunplayRules.RewindTick(100, 100, 2));
+            Assert.Equal(100u - GunplayRules.MaxRewindTicks, GunplayRules.RewindTick(100, 50, 2));   // never further than the cap
+            Assert.Equal(100u, GunplayRules.RewindTick(100, 120, 2));                             // a tick from the future is ignored
+        }
+
+        [Fact]
+        public void ReloadAndRefillTakeOnlyWhatThePouchHoldsAndClassesCarryTheirGuns()
+        {
+            Assert.Equal(4, AmmoRules.ReloadTake(2, 6, 36));
+            Assert.Equal(3, AmmoRules.ReloadTake(0, 6, 3));
+            Assert.Equal(0, AmmoRules.ReloadTake(6, 6, 36));
+            Assert.Equal(0, AmmoRules.ReloadTake(0, 6, 0));
+            float carry = 0f;
+            int given = 0;
+            for (int i = 0; i < 100; i++)
+            {
+                given += AmmoRules.RefillFor(0.5f, 30 + given, 36, ref carry);
+            }
+            Assert.Equal(6, given);                       // up to the cap, never past it
+            Assert.Equal(0, AmmoRules.RefillFor(0.5f, 36, 36, ref carry));
+
+            Assert.True(ClassRules.Carries(GunslingerClass.Deputy, WeaponKind.Revolver, true));
+            Assert.False(ClassRules.Carries(GunslingerClass.Deputy, WeaponKind.Rifle, true));
+            Assert.False(ClassRules.Carries(GunslingerClass.Shotgunner, WeaponKind.Revolver, false));   // the armory must have it
+            Assert.True(ClassRules.Carries(GunslingerClass.Shotgunner, WeaponKind.Shotgun, false));
+            Assert.False(ClassRules.Carries(GunslingerClass.Dynamiter, WeaponKind.Revolver, true));
+            Assert.True(ClassRules.IsRetired(GunslingerClass.Rider));
+            Assert.True(ClassRules.IsRetired(GunslingerClass.Carpenter));
+        }
+
+        [Fact]
+        public void SupplyRequestsWaitTheirCooldownAndTheMarshalTakesOnlySoMany()
+        {
+            var asks = new SupplyRequests();
+            Assert.Equal(SupplyRequests.Result.Ok, asks.Ask(Team.Red, 1, 0f, 0f, 10f));
+            Assert.Equal(SupplyRequests.Result.TooSoon, asks.Ask(Team.Red, 1, 0f, 0f, 10f + SupplyRequests.CooldownSeconds - 1f));
+            Assert.Equal(1f, asks.WaitFor(1, 10f + SupplyRequests.CooldownSeconds - 1f));
+            Assert.Equal(SupplyRequests.Result.Ok, asks.Ask(Team.Red, 1, 5f, 5f, 10f + SupplyRequests.CooldownSeconds));
+            Assert.Equal(1, asks.Count(Team.Red, 41f));   // one open request per player
+            for (int p = 2; p <= SupplyRequests.MaxPerTeam; p++)
+            {
+                Assert.Equal(SupplyRequests.Result.Ok, asks.Ask(Team.Red, p, 0f, 0f, 41f));
+            }
+            Assert.Equal(SupplyRequests.Result.Full, asks.Ask(Team.Red, 99, 0f, 0f, 41f));
+            Assert.Equal(SupplyRequests.Result.Ok, asks.Ask(Team.Blue, 99, 0f, 0f, 41f));
+            Assert.Equal(SupplyRequests.Result.NoMarshal, asks.Ask(Team.Bandits, 100, 0f, 0f, 41f));
+
+            Assert.Null(RequestWheelRules.Pick(1f, 1f));   // inside the dead zone nothing is picked
+            Assert.Equal(RequestKind.Ammo, RequestWheelRules.Pick(0f, 100f));
+            Assert.Equal(RequestKind.Fire, RequestWheelRules.Pick(10f, -100f));
+            Assert.Equal(RequestKind.Medic, RequestWheelRules.Pick(100f, 10f));
+            Assert.Equal(RequestKind.Backup, RequestWheelRules.Pick(-100f, 10f));
+        }
+
+        [Fact]
+        public void SpawnPlacesSkipWhatIsNotStandingAndCampfiresKeepTheirDistance()
+        {
+            Assert.Equal(SpawnChoice.Campfire, SpawnScreenRules.Step(SpawnChoice.Settlement, 1, false, true, false));
+            Assert.Equal(SpawnChoice.Settlement, SpawnScreenRules.Step(SpawnChoice.Campfire, 1, false, true, false));   // wraps round
+            Assert.Equal(SpawnChoice.Leader, SpawnScreenRules.Step(SpawnChoice.Settlement, -1, true, true, true));
+            Assert.Equal(SpawnChoice.Settlement, SpawnScreenRules.Step(SpawnChoice.Settlement, 1, false, false, false));
+            Assert.Equal(SpawnChoice.Camp, SquadRules.Resolve(SpawnChoice.Leader, true, false, false));
+            Assert.Equal(SpawnChoice.Settlement, SquadRules.Resolve(SpawnChoice.Campfire, false, false, false));
+
+            Assert.Equal(SquadRules.PlaceBlock.NotLeader, SquadRules.CanPlace(false, 5f, 10f, 10f, 1f));
+            Assert.Equal(SquadRules.PlaceBlock.Cooldown, SquadRules.CanPlace(true, 5f, 10f, 10f, 1f));
+            Assert.Equal(SquadRules.PlaceBlock.TooCloseToHome, SquadRules.CanPlace(true, 0f, SquadRules.MinFromHome - 1f, 500f, 500f));
+            Assert.Equal(SquadRules.PlaceBlock.EnemyHome, SquadRules.CanPlace(true, 0f, 500f, SquadRules.MinFromEnemyHome - 1f, 500f));
+            Assert.Equal(SquadRules.PlaceBlock.EnemyNear, SquadRules.CanPlace(true, 0f, 500f, 500f, SquadRules.MinFromEnemy - 1f));
+            Assert.Equal(SquadRules.PlaceBlock.Ok, SquadRules.CanPlace(true, 0f, 500f, 500f, 500f));
+        }
+
+        [Fact]
+        public void ReinsEscortAndTheWildHorseAskForTheRightMan()
+        {
+            Assert.True(CoachDriveRules.CanTake(true, false, true, true, false, 2f));
+            Assert.False(CoachDriveRules.CanTake(true, true, true, true, false, 2f));    // not from the saddle
+            Assert.False(CoachDriveRules.CanTake(true, false, false, true, false, 2f));  // not the other side's coach
+            Assert.False(CoachDriveRules.CanTake(true, false, true, true, true, 2f));    // someone holds the reins
+            Assert.False(CoachDriveRules.CanTake(true, false, true, true, false, CoachDriveRules.ReachRadius + 1f));
+
+            Assert.Equal(EscortRules.Block.NotInSquad, EscortRules.CanLead(false, false, true));
+            Assert.Equal(EscortRules.Block.NotLeader, EscortRules.CanLead(true, false, true));
+            Assert.Equal(EscortRules.Block.NotAllowed, EscortRules.CanLead(true, true, false));
+            Assert.Equal(EscortRules.Block.Ok, EscortRules.CanLead(true, true, true));
+
+            var key = new PosseInput();
+            Assert.Equal(PosseKeyAction.None, key.Tick(true, 0.1f, true));
+            Assert.Equal(PosseKeyAction.Recruit, key.Tick(false, 0.1f, true));     // a tap recruits
+            key.Tick(true, 0.1f, true);
+            Assert.Equal(PosseKeyAction.Disband, key.Tick(true, PosseInput.HoldSeconds, true));
+            Assert.Equal(PosseKeyAction.None, key.Tick(false, 0.1f, true));        // the hold was spent on disbanding
+
+            Assert.True(HorseRules.CanCatchWild(HorseRules.WildReach, false));
+            Assert.False(HorseRules.CanCatchWild(HorseRules.WildReach + 0.5f, false));
+            Assert.True(HorseRules.CanCatchWild(HorseRules.WildReach + 0.5f, true));   // the server allows some slack
         }
     }
 }
