@@ -243,6 +243,16 @@ namespace UnityEngine
             {
                 return null;
             }
+            if (type == typeof(UIElements.StyleSheet))
+            {
+                // Of a style sheet only the class rules that set display: none are read.
+                var sheet = new UIElements.StyleSheet { name = name };
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\.([\w-]+)\s*\{[^}]*display\s*:\s*none"))
+                {
+                    sheet._noDisplay.Add(m.Groups[1].Value);
+                }
+                return sheet;
+            }
             if (type == typeof(Texture2D))
             {
                 // A texture has at least one pixel: the blank one is a single clear pixel.

@@ -209,6 +209,15 @@ namespace UnityEngine.UIElements
 
         public bool ClassListContains(string className) => _classes.Contains(className);
 
+        // Stand-in only: a class of this element is hidden by a style sheet on it or an ancestor.
+        internal bool HiddenBySheet()
+        {
+            for (var e = this; e != null; e = e.parent)
+                foreach (StyleSheet sheet in e._styleSheets)
+                    if (_classes.Exists(sheet._noDisplay.Contains)) return true;
+            return false;
+        }
+
         // ---- enabled state ----
         public bool enabledInHierarchy => _enabledSelf && (parent == null || parent.enabledInHierarchy);
         public void SetEnabled(bool value) => _enabledSelf = value;
@@ -480,7 +489,11 @@ namespace UnityEngine.UIElements
     }
 
     // ---- assets and documents ----
-    public class StyleSheet : ScriptableObject { }
+    public class StyleSheet : ScriptableObject
+    {
+        // Stand-in only: the classes whose rule sets display: none (the one rule of a sheet that is read).
+        internal readonly HashSet<string> _noDisplay = new HashSet<string>();
+    }
     public class PanelSettings : ScriptableObject { }
 
     public class UIDocument : MonoBehaviour

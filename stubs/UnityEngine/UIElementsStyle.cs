@@ -270,14 +270,14 @@ namespace UnityEngine.UIElements
         float opacity { get; }
     }
 
-    // Computed from the inline style (no style sheets are parsed here).
+    // Computed from the inline style; of the style sheets only a class's display: none is read.
     internal sealed class ResolvedStyle : IResolvedStyle
     {
         private readonly VisualElement _owner;
 
         public ResolvedStyle(VisualElement owner) { _owner = owner; }
 
-        public DisplayStyle display => _owner.style.display._set ? _owner.style.display.value : DisplayStyle.Flex;
+        public DisplayStyle display => _owner.style.display._set ? _owner.style.display.value : _owner.HiddenBySheet() ? DisplayStyle.None : DisplayStyle.Flex;
         public float width => _owner.layout.width;
         public float height => _owner.layout.height;
         public float opacity => _owner.style.opacity._set ? _owner.style.opacity.value : 1f;

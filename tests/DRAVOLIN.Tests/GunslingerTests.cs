@@ -120,8 +120,10 @@ namespace DRAVOLIN.Tests
             Shows("REVOLVER");
 
             Program.Run("press r");
+            Shows("Reloading…");
             Program.Run("wait 3");
             Assert.Equal(6, me.Motor.Ammo);
+            Assert.DoesNotContain("Reloading…", Screen());
 
             me.Motor.Teleport(GameMap.Instance.Spawn(me.Team).position);
             // K at home: the next class (every class is open in Posse); the shotgunner carries 1 and 3.
