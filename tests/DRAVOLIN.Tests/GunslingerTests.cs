@@ -255,12 +255,18 @@ namespace DRAVOLIN.Tests
             string screen = Screen();
             Assert.Contains("WHERE TO DEPLOY", screen);
             Assert.Contains("needs a cantina", screen);   // the shotgun man is locked and says why
-            Program.Run("press 2");
-            Assert.Equal(GunslingerClass.Deputy, me.NextClass);
-
-            Program.Run("press down");
-            Program.Run("press down");
+            // The lit campfire is already the squad's pick; ↓/↑ walk the standing places, a click picks one.
             Assert.Equal(SpawnChoice.Campfire, me.RespawnWhere);
+            Program.Run("press down");
+            Assert.Equal(SpawnChoice.Settlement, me.RespawnWhere);
+            Program.Run("press up");
+            Assert.Equal(SpawnChoice.Campfire, me.RespawnWhere);
+            Program.Run("click ★ Settlement (base)");
+            Assert.Equal(SpawnChoice.Settlement, me.RespawnWhere);
+            Program.Run("click ✦ Squad campfire");
+            Assert.Equal(SpawnChoice.Campfire, me.RespawnWhere);
+            Program.Run("press 2");
+            Assert.Equal(GunslingerClass.Deputy, me.NextClass);   // locked: stays
             Program.Run("press space");
             Shows("READY ✓");
             Program.Run("wait 14");
