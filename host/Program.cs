@@ -1,11 +1,13 @@
 // The start: plays the engine's part so the game runs in a console. It boots the scene (Stage), then reads typed
 // commands from standard input, one a line, and answers on standard output. `-batchmode` makes it the headless
 // dedicated server, as in Unity. Commands:
-//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...; leftButton/rightButton: a mouse button); press is a tap
+//   press KEY | hold KEY | release KEY        a key by its name (a, space, esc, leftShift, f1 ...) or a mouse button
+//                                             (leftButton, rightButton, middleButton); press is a tap
 //   click TEXT | click TEXT #N                the first (N-th) shown element whose text is TEXT (else contains it)
 //   type TEXT | type N TEXT                   into the first (or N-th) shown text field
 //   slide VALUE | slide N VALUE               the first (or N-th) shown slider dragged to VALUE (screen shows it as <v>)
 //   mouse X Y | lclick X Y | rclick X Y       the pointer at a screen point (pixels, y up), and a click there
+//   look DX DY                                the mouse moved by (DX, DY) counts for one frame: turns the view
 //   wclick X Z [right]                        a click at the world point (X, ground, Z) as Camera.main sees it
 //   frames N | wait SECONDS                   run frames (1/30 s each)
 //   screen                                    the visible text of every shown UI document, then the IMGUI labels
@@ -114,6 +116,10 @@ namespace DRAVOLIN.Host
                     return "";
                 case "mouse":
                     Mouse.current.SetPosition(Point(rest));
+                    Stage.Frames(1);
+                    return "";
+                case "look":
+                    Mouse.current.delta.Set(Point(rest));
                     Stage.Frames(1);
                     return "";
                 case "lclick":

@@ -1353,11 +1353,6 @@ namespace DRAVOLIN
         [ObserversRpc]
         private void RpcSpot(byte team, int unitId, float seconds, bool shot)
         {
-            if (IsServerInitialized)
-            {
-                return;   // the host's own fog reads the server's boards
-            }
-
             (shot ? FogView.Shots : FogView.Spots).Spot((Team)team, unitId, Time.time, seconds);
         }
 
@@ -1383,6 +1378,12 @@ namespace DRAVOLIN
         private void OnServerHit(Unit.HitInfo h)
         {
             Unit v = h.Victim;
+            PlayerAvatar hurt = v != null ? v.GetComponent<PlayerAvatar>() : null;
+            if (hurt != null)
+            {
+                hurt.ServerReportHit(h);   // the victim's own screen learns where the hit came from and who killed it
+            }
+
             if (v == null || !IsSide(v.Team) || (v.Kind != UnitKind.Building && v.Kind != UnitKind.Gate) || Winner != Team.None)
             {
                 return;
