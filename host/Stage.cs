@@ -180,8 +180,8 @@ namespace DRAVOLIN.Host
             s.CaravanPrefab = Solid("Caravan", UnitKind.Wagon, OutpostRules.CaravanHealth, new Vector3(2f, 2.5f, 4f), typeof(Caravan));
             s.CannonPrefab = Solid("Cannon", UnitKind.Wagon, CannonRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon));
             s.GatlingPrefab = Solid("Gatling", UnitKind.Wagon, GatlingRules.Health, new Vector3(2f, 1.5f, 3f), typeof(Cannon));
-            s.ShipmentPrefab = Solid("Shipment", UnitKind.Wagon, 200, new Vector3(2f, 1.5f, 3f), typeof(Shipment));
-            s.StagecoachPrefab = Solid("Stagecoach", UnitKind.Wagon, 300, new Vector3(2f, 2.5f, 4f), typeof(Stagecoach));
+            s.ShipmentPrefab = Solid("Shipment", UnitKind.Wagon, 200, new Vector3(2f, 1.5f, 3f), typeof(Shipment), typeof(NavMeshAgent));
+            s.StagecoachPrefab = Solid("Stagecoach", UnitKind.Wagon, 300, new Vector3(2f, 2.5f, 4f), typeof(Stagecoach), typeof(NavMeshAgent));
             s.DynamitePrefab = Net("Dynamite", typeof(Dynamite));
             s.AmmoCratePrefab = Net("AmmoCrate", typeof(AmmoCrate));
             s.CampfirePrefab = Solid("Campfire", UnitKind.Campfire, SquadRules.CampfireHealth, new Vector3(1.5f, 1f, 1.5f), typeof(Campfire)).gameObject;

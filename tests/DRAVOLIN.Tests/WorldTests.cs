@@ -267,8 +267,6 @@ namespace DRAVOLIN.Tests
             Assert.True(Logged("[DRAVOLIN-BOT] Gunslinger Red"));
             Assert.True(Logged("[DRAVOLIN-PROBE] t=20 side=host role=Gunslinger team=R"));
             Assert.True(Logged("[DRAVOLIN-PROBE] boost: both sides in Wood"));
-            Program.Run("press f8");
-            Assert.False(Autopilot.Enabled);
 
 
             string[] journal = Directory.GetFiles(Path.Combine(data, "MatchJournal"));
@@ -321,6 +319,126 @@ namespace DRAVOLIN.Tests
             Assert.True(point.Contested);
             point.Tick(1, 0, 1.5f);
             Assert.Equal(Team.Red, point.Owner);
+        }
+    }
+}
+
+namespace DRAVOLIN.Tests
+{
+    // The rest of the world's jobs: the shipment cart and the stagecoach, the AI units, and the Marshal's screens.
+    public class WorldTests2
+    {
+        private static readonly List<string> Log = new List<string>();
+        private static bool _hooked;
+
+        private static PlayerAvatar Play(params string[] menu)
+        {
+            EngineLoop.LogToConsole = false;
+            if (!_hooked)
+            {
+                _hooked = true;
+                Application.logMessageReceived += (t, s, k) => Log.Add(Program.LogLine(t, s, k));
+            }
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-world2-" + Guid.NewGuid().ToString("N")));
+            Log.Clear();
+            Stage.Frames(2);
+            foreach (string line in menu)
+            {
+                Program.Run(line);
+            }
+            Program.Run("click Play alone");
+            Stage.Frames(300);
+            return PlayerAvatar.Local;
+        }
+
+        private static bool Logged(string text) => Log.Any(l => l.Contains(text));
+
+        // Keeps 4 m off the target, aims down the sights (right button held), turns to it and drags the mouse down onto it,
+        // then clicks, as often as it takes (at most n shots).
+        private static void ShootAt(PlayerAvatar me, Func<Vector3> at, Func<bool> done, int n)
+        {
+            UnityEngine.InputSystem.Controls.ButtonControl aim = UnityEngine.InputSystem.Mouse.current.FindButton("right");
+            aim.Press();
+            for (int i = 0; i < n && !done(); i++)
+            {
+                me.Motor.Teleport(at() + new Vector3(-4f, 0f, 0f));
+                me.Motor.BotLookAt(at());
+                Vector3 eye = me.Motor.Head.position;
+                float down = Mathf.Atan2(eye.y - at().y, 4f) * Mathf.Rad2Deg;
+                UnityEngine.InputSystem.Mouse.current.delta.Set(new Vector2(0f, -down / (me.Motor.MouseSensitivity * GameSettings.MouseSensitivity * GameSettings.AimSensitivity)));
+                Program.Run("lclick 400 300");
+                Stage.Frames(12);
+            }
+            aim.Release();
+            Stage.Frames(1);
+        }
+
+        [Fact]
+        public void ShipmentCartAndStagecoachAreRobbedAndTheirLootCarriedHome()
+        {
+            // a match left with the F8 bot on: the next one's keys and shots are the player's again
+            Play();
+            Program.Run("press f8");
+            Stage.Frames(30);
+            PlayerAvatar me = Play();
+            MatchState ms = MatchState.Instance;
+            GameServer gs = GameServer.Instance;
+            Program.Run("press f"); // off the horse
+
+            gs.ServerShipNow(Team.Blue, Tech.Cartridges);
+            Stage.Frames(5);
+            Shipment cart = Shipment.All.Single();
+            Vector3 from = cart.transform.position;
+            Stage.Frames(150);
+            Assert.True(Vector3.Distance(from, cart.transform.position) > 10f); // on its way to their stockpile
+            ShootAt(me, () => cart.transform.position + Vector3.up, () => cart.Now != Shipment.State.Cart, 40);
+            Assert.Equal(Shipment.State.Ground, cart.Now);
+            Assert.Contains("Enemy shipment (", Program.Screen());
+            me.Motor.Teleport(cart.transform.position);
+            Stage.Frames(5);
+            Assert.Equal(Shipment.State.Carried, cart.Now);
+            Assert.Contains("We stole the enemy crate (", Program.Screen());
+            me.Motor.Teleport(GameMap.Instance.RedStockpile.position + new Vector3(3f, 0f, 0f));
+            Stage.Frames(5);
+            Assert.True(Logged("Shipment Cartridges of Blue delivered to Red (stolen)."));
+            Assert.True(ResearchRules.Has(ms.TechMask(Team.Red), Tech.Cartridges));
+
+            // their stagecoach, loaded at the station and on its way home with two escorts riding it
+            ms.ServerSetEra(Team.Blue, Era.Wood);
+            ms.ServerAdd(Team.Blue, ResourceType.Wood, 100);
+            ms.ServerAdd(Team.Blue, ResourceType.Gold, 100);
+            Assert.Equal(GameServer.CoachVerdict.Ok, gs.ServerSendStagecoach(Team.Blue));
+            Stagecoach coach = Stagecoach.All.Single();
+            coach.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(GameMap.Instance.Station.position + new Vector3(6f, 0f, 0f));
+            Stage.Frames(60);
+            Assert.Equal(Stagecoach.State.Inbound, coach.Now);
+            Assert.True(coach.Gold >= Stagecoach.BaseReward);
+            foreach (GuardAI escort in GuardAI.All.Where(g => g.RidingCoach).ToList())
+            {
+                escort.Self.ServerDamage(9999, me.Unit);
+            }
+            ShootAt(me, () => coach.transform.position + Vector3.up, () => coach.Now != Stagecoach.State.Inbound, 40);
+            Assert.Equal(Stagecoach.State.Ground, coach.Now);
+            Assert.Contains("Enemy strongbox (", Program.Screen());
+
+            // a gunslinger cannot lift it; a deputy sent there can, and carries it home
+            me.Motor.Teleport(coach.transform.position);
+            Stage.Frames(5);
+            Assert.Equal(Stagecoach.State.Ground, coach.Now);
+            me.Motor.Teleport(coach.transform.position + new Vector3(-5f, 0f, 5f));
+            GuardAI deputy = GuardAI.All.First(g => g.Self.Team == Team.Red && g.Self.Alive);
+            deputy.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(coach.transform.position + new Vector3(-10f, 0f, 0f));
+            GameServer.ServerApplyOrder(Team.Red, OrderKind.Move, coach.transform.position, null, new List<GuardAI> { deputy }, out _);
+            Stage.Frames(120);
+            Assert.Equal(Stagecoach.State.Carried, coach.Now);
+            Assert.Contains("We carry a strongbox (", Program.Screen());
+            int loot = coach.Gold;
+            Vector3 home = GameMap.Instance.RedStockpile.position;
+            deputy.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(home + new Vector3(20f, 0f, 0f));
+            GameServer.ServerApplyOrder(Team.Red, OrderKind.Move, home, null, new List<GuardAI> { deputy }, out _);
+            Stage.Frames(120);
+            Assert.True(Logged("Stagecoach of Blue brought " + loot + " $ to Red (robbed)."));
+            Assert.Contains("Stagecoach money: +" + loot + " $", Program.Screen());
         }
     }
 }
