@@ -440,5 +440,26 @@ namespace DRAVOLIN.Tests
             Assert.True(Logged("Stagecoach of Blue brought " + loot + " $ to Red (robbed)."));
             Assert.Contains("Stagecoach money: +" + loot + " $", Program.Screen());
         }
+
+        [Fact]
+        public void MarshalSeesHisResourcesArmyCardsAndTheUnitPanel()
+        {
+            Play("click I want to be the Marshal", "mouse " + Screen.width / 2 + " " + Screen.height / 2); // the pointer mid-screen: at an edge it pans
+            MatchState ms = MatchState.Instance;
+            Program.Run("press 1");
+            Stage.Frames(280);
+            Assert.Equal(0, ms.DraftSeconds);
+            string screen = Program.Screen();
+            Assert.Contains("ARMY · 2 units", screen);      // army cards
+            Assert.Contains("×2", screen);
+            Assert.Contains("MARSHAL  ·  LAWMEN", screen);
+            Assert.Contains(ms.Gold(Team.Red).ToString(), screen);   // resources
+
+            // the card selects the deputies: the unit panel
+            Program.Run("click ×2");
+            screen = Program.Screen();
+            Assert.Contains("Pistoleros: 2 · health 100 %", screen);
+            Assert.Contains("Stance: Hold", screen);
+        }
     }
 }
