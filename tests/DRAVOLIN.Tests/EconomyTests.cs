@@ -26,9 +26,6 @@ namespace DRAVOLIN.Tests
             Stage.Frames(60);
             Program.Run("press 1");
             Stage.Frames(240);
-            Program.Run("hold a");
-            Program.Run("wait 5");
-            Program.Run("release a");
             return PlayerAvatar.Local.GetComponent<KingCommand>();
         }
 

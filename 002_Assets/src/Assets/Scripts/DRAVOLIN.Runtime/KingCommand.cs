@@ -32,6 +32,7 @@ namespace DRAVOLIN
             _avatar = GetComponent<PlayerAvatar>();
             _motor = GetComponent<FpsMotor>();
             _motor.ControlActive = false;   // up in the command view; OnDescendedChanged hands the body over on Tab
+            _focus = transform.position;    // the command camera opens over his own seat
             _descended.OnChange += OnDescendedChanged;
         }
 
