@@ -28,6 +28,7 @@ namespace DRAVOLIN.Host
         public static void Boot(bool server, string dataPath = null)
         {
             EngineLoop.Reset();
+            UnityEngine.Random.InitState(1);   // every run deals the same dice, so a session or a test repeats
             // The pointer rests in the middle of the window (at a corner it would pan the marshal's camera).
             UnityEngine.InputSystem.Mouse.current.SetPosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
             Application.isBatchMode = server;

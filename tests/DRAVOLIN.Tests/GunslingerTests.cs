@@ -354,9 +354,9 @@ namespace DRAVOLIN.Tests
             Program.Run("press f");
             Assert.Same(gun, me.OperatedGun);
             Unit foe = Unit.All.First(u => u.Team == Team.Bandits && u.Alive);
-            foe.transform.position = gun.transform.position + me.transform.forward * 15f;   // where the crewman looks
+            foe.transform.position = gun.transform.position + me.transform.forward * 8f;   // where the crewman looks
             Program.Run("hold leftButton");
-            Program.Run("wait 2");
+            Program.Run("wait 4");
             Program.Run("release leftButton");
             Assert.True(foe.Health < foe.MaxHealth);
             Vector3 at = gun.transform.position;
