@@ -46,7 +46,8 @@ namespace DRAVOLIN
                     || m.SurrenderVoteOf(me.Team) || m.NoConfidenceVoteOf(me.Team));
             if (kb != null && kb.f8Key.wasPressedThisFrame && !declared) Enabled = !Enabled;
             if (me == null) return;
-            me.Motor.BotControlled = Enabled;
+            // Off, it lets go of the body only on the toggle: the marshal's seat drives it otherwise.
+            if (Enabled || (kb != null && kb.f8Key.wasPressedThisFrame)) me.Motor.BotControlled = Enabled;
             if (!Enabled) return;
             if (Time.time >= _logAt)
             {
