@@ -259,3 +259,321 @@ namespace DRAVOLIN.Tests
         }
     }
 }
+
+namespace DRAVOLIN.Tests
+{
+    // The rest of the Marshal's jobs: guns firing, holds and towers, shelter, requests, marks,
+    // the army overview, selection and queued orders, and the AI marshal over time.
+    public class ArmyTests2
+    {
+        private static KingCommand _king;
+
+        // The menu (a mode first where given), the Marshal's box, Play alone, charter 1, the draft;
+        // then the army is group 0 and the camera looks at it at home.
+        private static MatchState Start(string mode = null, bool marshal = true)
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-army2-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            if (mode != null)
+            {
+                Say("click " + mode);
+            }
+            if (marshal)
+            {
+                Say("click I want to be the Marshal");
+            }
+            Say("click Play alone");
+            Stage.Frames(30);
+            if (!marshal)
+            {
+                Say("wait 31");
+                return MatchState.Instance;
+            }
+            Say("press 1");
+            Say("wait 31");
+            Say("press z");
+            Chord("ctrl", "0");
+            Say("press 0");
+            Say("press 0");
+            Say("press esc");
+            _king = PlayerAvatar.Local.GetComponent<KingCommand>();
+            return MatchState.Instance;
+        }
+
+        private static void Say(string command) => Program.Run(command);
+
+        private static void Chord(string modifier, string key)
+        {
+            Say("hold " + modifier);
+            Say("press " + key);
+            Say("release " + modifier);
+        }
+
+        private static string Said() => string.Join(" | ", GUI.Labels);
+
+        private static bool Shown(string text) => Program.Screen().Contains(text);
+
+        private static Unit[] Army(Team team) =>
+            Unit.All.Where(u => u != null && u.Alive && u.Team == team && u.Kind == UnitKind.Guard && !u.Militia).ToArray();
+
+        private static void Rich(MatchState ms, Team team)
+        {
+            foreach (ResourceType t in Enum.GetValues(typeof(ResourceType)))
+            {
+                ms.ServerAdd(team, t, 5000);
+            }
+        }
+
+        private static void Build(string key, float x, float z, int waitSeconds)
+        {
+            Say("press " + key);
+            Say("wclick " + x + " " + z);
+            Say("rclick 960 540");
+            Say("wait " + waitSeconds);
+        }
+
+        // A gunslinger of a side: no second client can run here, so he is spawned as the server
+        // spawns the AI marshal's body, without an owner.
+        private static PlayerAvatar Gunslinger(Team team, Vector3 at)
+        {
+            FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.SoldierPrefab, at, Quaternion.identity);
+            FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);
+            PlayerAvatar p = nob.GetComponent<PlayerAvatar>();
+            p.ServerInit(team, Role.Gunslinger);
+            Stage.Frames(2);
+            return p;
+        }
+
+        private static void Click(Vector3 at, string button = "")
+        {
+            Say("wclick " + at.x + " " + at.z + (button.Length > 0 ? " " + button : ""));
+        }
+
+        [Fact]
+        public void TheFieldGunAndTheGatlingAreOrderedAndFireOnAnEnemyBuildingInRange()
+        {
+            MatchState ms = StartAsMarshalWithTheFort();
+            Build("o", -245f, 40f, 60);
+            Chord("shift", "l");
+            Assert.Contains("Field gun ordered", Said());
+            Chord("shift", "j");
+            Assert.Contains("Gatling", Said());
+            Say("wait 90");
+            Cannon gun = Cannon.All.Single(c => c.Team == Team.Red && !c.Gatling);
+            Cannon gatling = Cannon.All.Single(c => c.Team == Team.Red && c.Gatling);
+
+            // An enemy house in reach of the camp (the other side's building, skipped to).
+            Unit house = GameServer.Instance.ServerSpawnBuilding(BuildingType.House, Team.Blue, new Vector3(-200f, 0f, -10f), Quaternion.identity).GetComponent<Unit>();
+            Stage.Frames(2);
+            int health = house.Health;
+            // The two stand together: the field gun (picked first) is moved aside, then the Gatling alone chips the house.
+            Click(gatling.transform.position);
+            Assert.Equal(new[] { gun.GetComponent<Unit>() }, _king.Selected);
+            Click(gun.transform.position + new Vector3(-8f, 0f, 12f), "right");
+            Say("wait 8");
+            Click(gatling.transform.position);
+            Assert.Equal(new[] { gatling.GetComponent<Unit>() }, _king.Selected);
+            Click(house.transform.position, "right");
+            Say("wait 12");
+            Assert.Equal(CannonState.Deployed, gatling.State);
+            Assert.InRange(house.Health, 1, health - 1);
+            // Then the field gun joins: a shell takes a big bite.
+            health = house.Health;
+            Say("hold shift");
+            Click(gun.transform.position);
+            Say("release shift");
+            Assert.Equal(2, _king.Selected.Count);
+            Click(house.transform.position, "right");
+            Say("wait 16");
+            Assert.Equal(CannonState.Deployed, gun.State);
+            Assert.True(house.Health <= health - 100);
+        }
+
+        [Fact]
+        public void TheArmyGarrisonsATowerThenHoldsAnOldTownBuilding()
+        {
+            MatchState ms = StartAsMarshalWithTheFort();
+            Build("2", -235f, 25f, 45);
+            Structure tower = Structure.All.Single(s => s != null && s.Team == Team.Red && Garrison.Capacity(s.Type) > 0);
+            GuardAI[] men = Army(Team.Red).Select(u => u.GetComponent<GuardAI>()).ToArray();
+
+            Say("press z");
+            Click(tower.transform.position, "right");
+            Say("wait 8");
+            Assert.All(men, g => Assert.True(g.SittingInside));
+
+            // The old-town saloon by the lode: its seats are taken at once, then the men walk in.
+            TownHold hold = TownHold.All.Single();
+            Say("press z");
+            Click(hold.transform.position, "right");
+            Assert.Equal(Team.Red, hold.State.Holder);
+            Assert.Equal(men.Length, hold.State.Count);
+            Say("wait 70");
+            Assert.All(men, g => Assert.Same(hold, g.Hold));
+        }
+
+        [Fact]
+        public void TheMarshalHidesInAHouseWhenShotAndComesOutWhenAllIsQuiet()
+        {
+            // Commander duel: the marshals are on the ground from the start.
+            MatchState ms = Start("Commander duel");
+            Assert.True(ms.MarshalsArrived);
+            Build("v", -262f, 16f, 30);
+            Unit house = Structure.All.Single(s => s != null && s.Team == Team.Red && s.Type == BuildingType.House).Unit;
+            PlayerAvatar me = PlayerAvatar.Local;
+            Assert.True(me.GetComponent<MarshalSeat>().Seated);
+
+            me.Unit.ServerDamage(10, Team.Blue);
+            Say("wait 4");
+            Assert.True(_king.Sheltered);
+            Assert.Same(house, _king.ShelterUnit);
+            Say("wait 8");
+            Assert.False(_king.Sheltered);
+            Say("wait 6");
+            Assert.True(me.GetComponent<MarshalSeat>().Seated);
+        }
+
+        [Fact]
+        public void EnterAnswersTheGunslingersRequestsWithACrateBackupOrTheReason()
+        {
+            MatchState ms = Start();
+            PlayerAvatar ann = Gunslinger(Team.Red, new Vector3(-225f, 0f, 10f));
+            PlayerAvatar bob = Gunslinger(Team.Red, new Vector3(-225f, 0f, -10f));
+            PlayerAvatar cid = Gunslinger(Team.Red, new Vector3(-230f, 0f, 0f));
+            GameServer server = GameServer.Instance;
+
+            // The server's side of the request wheel, as PlayerAvatar calls it.
+            Assert.Equal(SupplyRequests.Result.Ok, server.ServerAskSupplies(ann, RequestKind.Ammo));
+            Stage.Frames(2);
+            Assert.True(Shown("needs ammo"));
+            Assert.Equal(1, ms.RequestsOpen(Team.Red));
+            Say("press enter");
+            Assert.Contains("Supply crate on the way", Said());
+            Assert.Equal(SupplyRequests.Result.TooSoon, server.ServerAskSupplies(ann, RequestKind.Ammo));
+
+            Assert.Equal(SupplyRequests.Result.Ok, server.ServerAskSupplies(bob, RequestKind.Backup));
+            Say("press enter");
+            Assert.Contains("ride with", Said());
+            Assert.Equal(2, Posse.MaxRiders - bob.GetComponent<Posse>().FreeSlots);
+
+            Assert.Equal(SupplyRequests.Result.Ok, server.ServerAskSupplies(cid, RequestKind.Medic));
+            Say("press enter");
+            Assert.Contains("No doctor to send", Said());
+            Say("wait 4");
+            Assert.Equal(0, ms.RequestsOpen(Team.Red));
+        }
+
+        [Fact]
+        public void TheAiMarshalsOrderIsFulfilledByItsGunslingerAndPays()
+        {
+            // A gunslinger of Red under the AI marshal; F8 lets the bot play him.
+            MatchState ms = Start(marshal: false);
+            Say("press f8");
+            for (int i = 0; i < 12 && MarshalOrderView.DoneRed == 0; i++)
+            {
+                Say("wait 10");
+            }
+            Assert.Equal(1, MarshalOrderView.DoneRed);
+            Assert.True(Shown("fulfilled"));
+        }
+
+        [Fact]
+        public void TheArmyOverviewAllowsAnEscortAnswersASquadCallAndOrdersASquad()
+        {
+            MatchState ms = Start();
+            PlayerAvatar ann = Gunslinger(Team.Red, new Vector3(-225f, 0f, 10f));
+            int squad = ann.Squad;
+            Say("hold tab");
+            Say("frames 10");
+            Assert.True(Shown("ARMY OVERVIEW"));
+            Assert.True(Shown(ann.DisplayName));
+            Say("click Allow escort");
+            Say("frames 3");
+            Assert.True(ms.EscortAllowed(Team.Red, squad));
+
+            Assert.Equal(SquadLink.Result.Ok, GameServer.Instance.ServerSquadCall(ann, SquadCallKind.UnderFire, out _));
+            Say("frames 3");
+            Say("click " + Loc.T(SquadCallRules.ButtonYes(SquadCallKind.UnderFire)));
+            Assert.False(GameServer.Instance.ServerAnswerSquadCall(Team.Red, squad, true));
+
+            Say("click " + Loc.T(SquadOrderRules.ButtonName(MarkerKind.Attack)));
+            Say("release tab");
+            Say("wclick 0 40");
+            Assert.Contains("Order for squad", Said());
+        }
+
+        [Fact]
+        public void BoxDoubleAndCtrlClicksSelectAndQueuedOrdersAreFollowedThrough()
+        {
+            MatchState ms = Start();
+            Unit[] army = Army(Team.Red);
+            // A saloon goes up meanwhile, for the hiring at the end.
+            Rich(ms, Team.Red);
+            Say("press f");
+            Say("wclick -245 40");
+            Say("rclick 960 540");
+            // Out from behind the camp core first, where the camera sees them plainly.
+            Say("press z");
+            Click(new Vector3(-225f, 0f, -25f), "right");
+            Say("wait 8");
+            Say("press 0");
+            Say("press 0");
+            Say("frames 30");
+            Say("press esc");
+            Assert.Empty(_king.Selected);
+            // A box around the army.
+            Vector3 a = Camera.main.WorldToScreenPoint(army[0].transform.position);
+            Vector3 b = Camera.main.WorldToScreenPoint(army[1].transform.position);
+            Say("mouse " + (Mathf.Min(a.x, b.x) - 40f) + " " + (Mathf.Min(a.y, b.y) - 40f));
+            Say("hold leftButton");
+            Say("mouse " + (Mathf.Max(a.x, b.x) + 40f) + " " + (Mathf.Max(a.y, b.y) + 40f));
+            Say("release leftButton");
+            Assert.Equal(2, _king.Selected.Count);
+            // Ctrl-click takes one out, a double-click brings its kind back.
+            Say("hold ctrl");
+            Click(army[0].transform.position);
+            Say("release ctrl");
+            Assert.Equal(new[] { army[1] }, _king.Selected);
+            Say("wait 1");
+            Click(army[0].transform.position);
+            Click(army[0].transform.position);
+            Assert.Equal(2, _king.Selected.Count);
+
+            // Shift queues: two stops, then on.
+            Say("hold shift");
+            Click(new Vector3(-225f, 0f, 20f), "right");
+            Click(new Vector3(-210f, 0f, -20f), "right");
+            Say("release shift");
+            Assert.All(army, u => Assert.True(u.GetComponent<GuardAI>().QueuedOrders >= 1));
+            Say("wait 20");
+            Assert.All(army, u => Assert.True(Vector3.Distance(u.transform.position, new Vector3(-210f, 0f, -20f)) < 6f));
+
+            // The camp full: hiring is refused.
+            Say("wait 10");
+            Assert.Equal(1, Structure.Count(Team.Red, BuildingType.Saloon));
+            ms.ServerChangeGuards(Team.Red, GameServer.Instance.PopulationCap(Team.Red) - GameServer.Instance.PopulationUsed(Team.Red));
+            Say("press 4");
+            Assert.Contains("Population 25/25", Said());
+        }
+
+        [Fact]
+        public void TheAiMarshalAdvancesAnAgeResearchesAndSendsTheArmoredTrainByItself()
+        {
+            MatchState ms = Start();
+            Rich(ms, Team.Blue);
+            Say("wait 40");
+            Assert.True(ms.EraOf(Team.Blue) > Era.Camp);
+            Assert.NotEqual(0, ms.TechMask(Team.Blue) | ms.TechsOnTheWay(Team.Blue));
+            Assert.True(ms.AbilityLeft(Team.Blue, MarshalAbility.ArmoredTrain) > 0);
+        }
+
+        private static MatchState StartAsMarshalWithTheFort()
+        {
+            MatchState ms = Start();
+            ms.ServerSetEra(Team.Red, Era.Stone);
+            Rich(ms, Team.Red);
+            return ms;
+        }
+    }
+}
