@@ -203,7 +203,8 @@ namespace DRAVOLIN.Host
                 case Toggle t: return "[" + (t.value ? "x" : " ") + "] " + t.text;
                 case TextField f: return "[" + f.value + "]";
                 case Slider s: return "<" + s.value.ToString("0.##", CultureInfo.InvariantCulture) + ">";
-                default: return null;
+                // An icon reads as its picture's name, so an icon-only button can be seen and clicked.
+                default: return e.style.backgroundImage.value.texture?.name;
             }
         }
 

@@ -28,6 +28,8 @@ namespace DRAVOLIN.Host
         public static void Boot(bool server, string dataPath = null)
         {
             EngineLoop.Reset();
+            // A new start opens the window in the display's own mode (an earlier boot may have switched it).
+            Screen.SetResolution(Screen.currentResolution.width, Screen.currentResolution.height, true);
             // The pointer rests in the middle of the window (at a corner it would pan the marshal's camera).
             UnityEngine.InputSystem.Mouse.current.SetPosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
             Application.isBatchMode = server;
@@ -77,6 +79,12 @@ namespace DRAVOLIN.Host
             ground.AddComponent<BoxCollider>().size = new Vector3(700f, 1f, 500f);
             ground.AddComponent<GroundMarker>();
 
+            // One steep bank of ground in a corner of Red's camp: no building may stand on it.
+            GameObject bank = new GameObject("Bank");
+            bank.transform.SetPositionAndRotation(new Vector3(-HomeX - 10f, 0f, 28f), Quaternion.Euler(0f, 0f, 40f));
+            bank.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 12f);
+            bank.AddComponent<GroundMarker>();
+
             // The developer tools a scene carries: the probe (its switches come from the command line) and the F8 bot.
             GameObject dev = new GameObject("DevTools");
             dev.AddComponent<NetProbe>();
@@ -106,7 +114,8 @@ namespace DRAVOLIN.Host
             map.ContestedLode = Spot("ContestedLode", 0f, 40f, Vector3.back);
             map.Ranch = Spot("Ranch", -60f, -120f, Vector3.forward);
             map.Station = Spot("Station", 22f, 150f, Vector3.back);
-            map.Forests = new[] { Spot("Forest", -140f, 130f, Vector3.back), Spot("Forest", 140f, 130f, Vector3.back) };
+            // The second grove stands by the sawmill's spot (the prop row below), where a fire at the sawmill reaches it.
+            map.Forests = new[] { Spot("Forest", -140f, 130f, Vector3.back), Spot("Forest", 30f, -90f, Vector3.forward) };
             map.Quarries = new[] { Spot("Quarry", -140f, -130f, Vector3.forward), Spot("Quarry", 140f, -130f, Vector3.forward) };
             go.SetActive(true);
         }

@@ -333,4 +333,142 @@ namespace DRAVOLIN.Tests
             Assert.Equal(TeamIncome.PerMinute(new[] { PointKind.Base }, new[] { true }, none, 0), cut);
         }
     }
+
+    // More of the economy through the start: a point taken by the army, the Baron's and the Desperado's telegrams,
+    // the ghost on the steep bank and research clicked in the telegraph menu.
+    public class EconomyTests2
+    {
+        // Boots, plays alone as Red's Marshal, takes the charter (1 Sheriff, 2 Baron, 3 Desperado) during the
+        // draft and pans the camera over the home ground.
+        private static void Marshal(string charter)
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-economy2-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            Program.Run("click Red");
+            Program.Run("click I want to be the Marshal");
+            Program.Run("click Play alone");
+            Program.Run("mouse 960 540");
+            Stage.Frames(60);
+            Program.Run("press " + charter);
+            Stage.Frames(240);
+            Program.Run("hold a");
+            Program.Run("wait 5");
+            Program.Run("release a");
+        }
+
+        private static Team Red => PlayerAvatar.Local.Team;
+
+        private static void Chord(string key)
+        {
+            Program.Run("hold leftShift");
+            Program.Run("press " + key);
+            Program.Run("release leftShift");
+        }
+
+        [Fact]
+        public void TheFarmTakenByTheArmyIsSuppliedFromHomeAndPaysEveryTick()
+        {
+            Marshal("1");
+            short food = MatchState.Instance.Stats(Red).RateFood;
+            Program.Run("press z");
+            Program.Run("hold d");
+            Program.Run("wait 4");
+            Program.Run("release d");
+            Program.Run("wclick -30 -60 right");
+            for (int i = 0; i < 4000 && FarmPoint.Instance.Owner != Red; i++)
+            {
+                Stage.Frames(1);
+            }
+            Assert.Equal(Red, FarmPoint.Instance.Owner);
+            Program.Run("wait 7");
+            int farm = SectorView.Kinds.IndexOf(PointKind.Farm);
+            Assert.True(SectorView.Supplied(Red)[farm]);
+            short paid = MatchState.Instance.Stats(Red).RateFood;
+            Assert.True(paid > food);
+            Assert.Contains("+" + paid, Program.Screen());
+            int stock = MatchState.Instance.TreasuryOf(Red).Food;
+            Program.Run("wait 12");
+            Assert.True(MatchState.Instance.TreasuryOf(Red).Food >= stock + 2 * (paid / 10) - 2);
+        }
+
+        [Fact]
+        public void TheBaronsTelegramSendsTheOutlawsAgainstTheEnemyCamp()
+        {
+            Marshal("2");
+            Assert.Equal(Doctrine.Baron, MatchState.Instance.DoctrineOf(Red));
+            Vector3 camp = GameMap.Instance.Throne(Factions.Enemy(Red)).position;
+            Unit[] outlaws = Unit.All.Where(u => u != null && u.Alive && u.Kind == UnitKind.Bandit).ToArray();
+            float far = outlaws.Average(u => Vector3.Distance(u.transform.position, camp));
+            Chord("t");
+            Assert.Contains("Telegram sent", Program.Screen());
+            Program.Run("wait 20");
+            Assert.True(outlaws.Average(u => Vector3.Distance(u.transform.position, camp)) < far - 40f);
+        }
+
+        [Fact]
+        public void TheDesperadosTelegramBurnsTheEnemysSawmillAndItsPay()
+        {
+            Marshal("3");
+            Team blue = Factions.Enemy(Red);
+            // Blue holds a chain of points from its camp out to the sawmill.
+            foreach (TerritoryPoint p in TerritoryPoint.All)
+            {
+                p._owner.Value = (byte)blue;
+            }
+            Program.Run("wait 7");
+            TerritoryPoint sawmill = TerritoryPoint.All.First(p => p.Kind == PointKind.Sawmill);
+            Assert.True(sawmill.Supplied);
+            short wood = MatchState.Instance.Stats(blue).RateWood;
+            Chord("t");
+            Assert.Contains("Telegram sent", Program.Screen());
+            Program.Run("wait 7");
+            Assert.True(MatchState.Instance.Stats(blue).RateWood < wood);
+            Assert.Contains(GameMap.Instance.Forests, ResourceNode.IsBurning);
+        }
+
+        [Fact]
+        public void TheGhostOnTheSteepBankIsRefused()
+        {
+            Marshal("1");
+            int wood = MatchState.Instance.TreasuryOf(Red).Wood;
+            Program.Run("press v");
+            Program.Run("wclick -270 28");
+            Stage.Frames(3);
+            Assert.Contains("gui: Too steep here", Program.Screen());
+            Assert.DoesNotContain(Structure.All, s => s != null && s.Team == Red && s.Type == BuildingType.House);
+            Assert.Equal(wood, MatchState.Instance.TreasuryOf(Red).Wood);
+        }
+
+        [Fact]
+        public void ResearchIsClickedInTheTelegraphMenuAndRefusedTooEarly()
+        {
+            Marshal("1");
+            MatchState.Instance.ServerAdd(Red, ResourceType.Wood, 500);
+            MatchState.Instance.ServerAdd(Red, ResourceType.Stone, 300);
+            MatchState.Instance.ServerAdd(Red, ResourceType.Gold, 300);
+            Program.Run("press u");
+            Program.Run("press i");
+            Program.Run("wclick -240 -5");
+            Program.Run("rclick 960 540");
+            Construction telegraph = Structure.All.First(s => s != null && s.Team == Red && s.Type == BuildingType.Telegraph).GetComponent<Construction>();
+            for (int i = 0; i < 3000 && !telegraph.Finished; i++)
+            {
+                Stage.Frames(1);
+            }
+            Program.Run("press i");
+            Assert.Contains("icon_tech_militia", Program.Screen());
+
+            Program.Run("click icon_tech_loaders");
+            Assert.Contains("gui: Needs the fort", Program.Screen());
+            Assert.False(ResearchRules.Has(MatchState.Instance.TechsOnTheWay(Red), Tech.QuickLoaders));
+
+            int silver = MatchState.Instance.TreasuryOf(Red).Stone;
+            Program.Run("click icon_tech_militia");
+            Stage.Frames(2);
+            Assert.True(ResearchRules.Has(MatchState.Instance.TechsOnTheWay(Red), Tech.TownMilitia));
+            Assert.True(MatchState.Instance.TreasuryOf(Red).Stone < silver);
+            Assert.Contains("…", Program.Screen());
+        }
+    }
 }
