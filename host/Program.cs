@@ -8,7 +8,7 @@
 //   mouse X Y | lclick X Y | rclick X Y       the pointer at a screen point (pixels, y up), and a click there
 //   wclick X Z [right]                        a click at the world point (X, ground, Z) as Camera.main sees it
 //   frames N | wait SECONDS                   run frames (1/30 s each)
-//   screen                                    the visible text of every shown UI document, then the IMGUI labels
+//   screen                                    the visible text of every shown UI document (an icon: its picture's name), then the IMGUI labels
 //   log                                       the log lines since the last `log` (DRAVOLIN_STACKS=1: whole stacks)
 //   quit                                      (also the end of the input)
 using System;
