@@ -10,7 +10,7 @@
 //   look DX DY                                the mouse moved by (DX, DY) counts for one frame: turns the view
 //   wclick X Z [right]                        a click at the world point (X, ground, Z) as Camera.main sees it
 //   frames N | wait SECONDS                   run frames (1/30 s each)
-//   screen                                    the visible text of every shown UI document, then the IMGUI labels
+//   screen                                    the visible text of every shown UI document (an icon: its picture's name), then the IMGUI labels
 //   log                                       the log lines since the last `log` (DRAVOLIN_STACKS=1: whole stacks)
 //   quit                                      (also the end of the input)
 using System;
@@ -209,7 +209,8 @@ namespace DRAVOLIN.Host
                 case Toggle t: return "[" + (t.value ? "x" : " ") + "] " + t.text;
                 case TextField f: return "[" + f.value + "]";
                 case Slider s: return "<" + s.value.ToString("0.##", CultureInfo.InvariantCulture) + ">";
-                default: return null;
+                // An icon reads as its picture's name, so an icon-only button can be seen and clicked.
+                default: return e.style.backgroundImage.value.texture?.name;
             }
         }
 
