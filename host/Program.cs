@@ -115,6 +115,7 @@ namespace DRAVOLIN.Host
                     Stage.Frames(1);
                     return "";
                 case "mouse":
+                    UiDriver.Hover(null); // a pointer put on a point leaves the panel it was over (the UI is clicked by text)
                     Mouse.current.SetPosition(Point(rest));
                     Stage.Frames(1);
                     return "";
@@ -124,6 +125,7 @@ namespace DRAVOLIN.Host
                     return "";
                 case "lclick":
                 case "rclick":
+                    UiDriver.Hover(null);
                     Mouse.current.SetPosition(Point(rest));
                     Tap(Mouse.current.FindButton(verb == "lclick" ? "left" : "right"));
                     return "";
@@ -131,6 +133,7 @@ namespace DRAVOLIN.Host
                     string[] p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     Vector3 world = GameMap.OnGround(new Vector3(Num(p[0]), 0f, Num(p[1])));
                     Vector3 screen = Camera.main.WorldToScreenPoint(world);
+                    UiDriver.Hover(null);
                     Mouse.current.SetPosition(new Vector2(screen.x, screen.y));
                     Tap(Mouse.current.FindButton(p.Length > 2 && p[2] == "right" ? "right" : "left"));
                     return "";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -460,6 +461,184 @@ namespace DRAVOLIN.Tests
             screen = Program.Screen();
             Assert.Contains("Pistoleros: 2 · health 100 %", screen);
             Assert.Contains("Stance: Hold", screen);
+        }
+    }
+}
+namespace DRAVOLIN.Tests
+{
+    // The AI units at work and the Marshal's screens still unchecked, from "Play alone" as the Marshal of Red (his deputies
+    // stand at home on Hold, not under an AI marshal's orders); then the rules they rest on, called directly.
+    public class WorldTests3
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        private static MatchState Marshal(string charter)
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-world3-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            Program.Run("click I want to be the Marshal");
+            Program.Run("click Play alone");
+            Stage.Frames(30);
+            Program.Run("press " + charter);
+            return MatchState.Instance;
+        }
+
+        private static void Chord(string modifier, string key)
+        {
+            Program.Run("hold " + modifier);
+            Program.Run("press " + key);
+            Program.Run("release " + modifier);
+        }
+
+        private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
+
+        // The units whose tag the Marshal's HUD shows now (the tags are drawn over the camera, so their state is what he sees).
+        private static List<Unit> Tagged()
+        {
+            MarshalHud hud = UnityEngine.Object.FindAnyObjectByType<MarshalHud>();
+            var pool = (System.Collections.IList)typeof(MarshalHud).GetField("_tagPool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hud);
+            var shown = new List<Unit>();
+            foreach (object t in pool)
+            {
+                if ((bool)t.GetType().GetField("Shown").GetValue(t))
+                {
+                    shown.Add((Unit)t.GetType().GetField("Unit").GetValue(t));
+                }
+            }
+            return shown;
+        }
+
+        private static Rect MapRect() => (Rect)typeof(Minimap).GetField("_rect", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        // The screen point (y up) of a world point on the minimap as it is shown now.
+        private static string OnMap(float x, float z)
+        {
+            Rect r = MapRect();
+            float sx = r.x + (x / Minimap.HalfWorld + 1f) * 0.5f * r.width;
+            float sy = r.y + (1f - z / Minimap.HalfWorld) * 0.5f * r.height;
+            return sx.ToString(Inv) + " " + (Screen.height - sy).ToString(Inv);
+        }
+
+        private static float FogAlpha(Vector3 p) => ExploredFog.Texture.GetPixel((int)((p.x + 720f) / 5f), (int)((p.z + 720f) / 5f)).a;
+
+        [Fact]
+        public void DeputiesKeepPostsFollowOrdersTakeCoverBanditsRaidDoctorsHealAnimalsRoam()
+        {
+            MatchState ms = Marshal("2"); // the Silver baron: his telegram bribes the outlaws
+            Dictionary<Animal, Vector3> grazing = Animal.Everyone.ToDictionary(a => a, a => a.transform.position);
+            GuardAI deputy = GuardAI.All.First(g => g.Self.Team == Team.Red);
+            GuardAI other = GuardAI.All.Last(g => g.Self.Team == Team.Red);
+
+            // the marshal's order (the call his right click ends in) gives the deputy a new post, where he stops
+            Vector3 post = new Vector3(-215f, 0f, -30f);
+            GameServer.ServerApplyOrder(Team.Red, OrderKind.Move, post, null, new List<GuardAI> { deputy }, out _);
+            Stage.Frames(450);
+            Assert.False(deputy.HasOrder);
+            Assert.True(Flat(deputy.transform.position, post) < 1.2f);
+
+            // shot at across open ground, he gets a wall between himself and the gunman; when the gunman falls he is back on post
+            GameObject wall = new GameObject("Wall");
+            wall.transform.position = post + new Vector3(3f, 0f, -5f);
+            BoxCollider box = wall.AddComponent<BoxCollider>();
+            box.size = new Vector3(4f, 3f, 1f);
+            box.center = new Vector3(0f, 1.5f, 0f);
+            GuardAI gunman = GuardAI.All.First(g => g.Self.Team == Team.Blue);
+            Vector3 from = post + new Vector3(0f, 0f, -24f);
+            gunman.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(from);
+            gunman.ServerOrderMove(from, Vector3.forward);
+            bool covered = false;
+            for (int i = 0; i < 8 && !covered; i++)
+            {
+                Stage.Frames(15);
+                covered = Physics.Linecast(gunman.transform.position + Vector3.up * 1.5f, deputy.transform.position + Vector3.up * 1.1f, out RaycastHit hit)
+                    && hit.collider == box;
+            }
+            Assert.True(covered);
+            Assert.True(Flat(deputy.transform.position, post) > 2f);
+            gunman.Self.ServerDamage(9999, Team.Red);
+            Stage.Frames(150);
+            Assert.True(Flat(deputy.transform.position, post) < 1f);
+
+            // the telegram (Shift+T) sends the outlaws off their camp toward the enemy's throne
+            Unit bandit = Unit.All.First(u => u.Team == Team.Bandits && u.Alive);
+            Vector3 theirs = GameMap.Instance.Throne(Team.Blue).position;
+            float before = Flat(bandit.transform.position, theirs);
+            Chord("leftShift", "t");
+            Assert.Contains("Telegram sent: Bribe", Program.Screen());
+            Stage.Frames(300);
+            Assert.True(Flat(bandit.transform.position, theirs) < before - 25f);
+
+            // a doctor heals the wounded deputy at her post
+            typeof(GameServer).GetMethod("SpawnHealer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(GameServer.Instance, new object[] { Team.Red });
+            other.Self.ServerDamage(60, Team.Blue);
+            int hurt = other.Self.Health;
+            Stage.Frames(150);
+            Assert.True(other.Self.Health >= hurt + 20);
+
+            // the herd has wandered meanwhile
+            Assert.All(grazing, a => Assert.True(Flat(a.Key.transform.position, a.Value) > 1f));
+        }
+
+        [Fact]
+        public void MarshalSeesTagsMinimapFogOrdersArmyOverviewAndWantedLabels()
+        {
+            Marshal("1");
+            Program.Run("wait 31");
+            PlayerAvatar me = PlayerAvatar.Local;
+            List<Unit> mine = Unit.All.Where(u => u.Team == Team.Red && u.Kind == UnitKind.Guard).ToList();
+            Assert.Equal(2, mine.Count);
+            Assert.Equal(mine.OrderBy(u => u.ObjectId), Tagged().OrderBy(u => u.ObjectId));
+
+            // the minimap sits in the console's radar plate; M spreads the big map over the screen and folds it again
+            float small = MapRect().width;
+            Assert.True(small > 0f);
+            Program.Run("press m");
+            Assert.True(Minimap.BigOpen);
+            Assert.True(MapRect().width > 3f * small);
+            Program.Run("press m");
+            Assert.False(Minimap.BigOpen);
+
+            // an enemy gunman out in the fog: a left click on the minimap looks there, and he is neither drawn, tagged nor sent
+            GuardAI foe = GuardAI.All.First(g => g.Self.Team == Team.Blue);
+            Vector3 at = new Vector3(-175f, 0f, 0f);
+            foe.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(at);
+            foe.ServerOrderMove(at, Vector3.forward);
+            Program.Run("click ×2");
+            Assert.Equal(2, me.GetComponent<KingCommand>().Selected.Count);
+            Program.Run("lclick " + OnMap(at.x, at.z));
+            Stage.Frames(10);
+            Assert.True(Mathf.Abs(Camera.main.transform.position.x - at.x) < 8f);
+            Assert.False(FogView.IsVisible(foe.Self));
+            Assert.False(ServerFog.CanSee(me.Owner, foe.Self));
+            Assert.DoesNotContain(foe.Self, Tagged());
+            Assert.True(FogAlpha(at) > FogAlpha(GameMap.Instance.Throne(Team.Red).position));
+
+            // a right click on the minimap marches the selected men within sight of him (out of his gun's reach)
+            Program.Run("rclick " + OnMap(-207f, 0f));
+            Program.Run("wait 12");
+            Assert.All(mine, u => Assert.True(Flat(u.transform.position, new Vector3(-207f, 0f, 0f)) < 4f));
+            Assert.True(FogView.IsVisible(foe.Self));
+            Assert.True(ServerFog.CanSee(me.Owner, foe.Self));
+            Assert.Contains(foe.Self, Tagged());
+
+            // a poster on him (Shift+M, then a click on him): the label over his head
+            Program.Run("mouse 960 540");
+            Chord("leftShift", "m");
+            Program.Run("wclick " + foe.transform.position.x.ToString(Inv) + " " + foe.transform.position.z.ToString(Inv));
+            Assert.Single(MatchState.Instance.Wanted);
+            Assert.Contains("gui: WANTED $" + WantedRules.PriceOf(WantedTarget.Npc), Program.Screen());
+
+            // Tab held past its threshold: the army overview and the marshal's men
+            Program.Run("hold tab");
+            Program.Run("frames 12");
+            string screen = Program.Screen();
+            Assert.Contains("ARMY OVERVIEW", screen);
+            Assert.Contains("MARSHAL'S MEN", screen);
+            Assert.Contains("Pistoleros 2  ·  health", screen);
+            Program.Run("release tab");
+            Program.Run("frames 1");
+            Assert.DoesNotContain("ARMY OVERVIEW", Program.Screen());
         }
     }
 }
