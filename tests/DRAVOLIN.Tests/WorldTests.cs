@@ -640,5 +640,149 @@ namespace DRAVOLIN.Tests
             Program.Run("frames 1");
             Assert.DoesNotContain("ARMY OVERVIEW", Program.Screen());
         }
+
+        [Fact]
+        public void StancesCycleStretchTheLeashAndCoverOnlyShieldsTheStanding()
+        {
+            Assert.Equal(Stance.Pursue, StanceRules.Next(Stance.Hold));
+            Assert.Equal(Stance.Cover, StanceRules.Next(Stance.Pursue));
+            Assert.Equal(Stance.Hold, StanceRules.Next(Stance.Cover));
+            Assert.True(StanceRules.IsValid(2));
+            Assert.False(StanceRules.IsValid(3));
+
+            Assert.Equal(2.5f, StanceRules.LeashMul(Stance.Pursue));
+            Assert.Equal(0f, StanceRules.LeashMul(Stance.Cover));
+            Assert.Equal(1f, StanceRules.LeashMul(Stance.Hold));
+            Assert.Equal(140f, StanceRules.AnswerFireRadius(Stance.Pursue));
+            Assert.Equal(0f, StanceRules.AnswerFireRadius(Stance.Cover));   // cover answers nobody
+            Assert.Equal(70f, StanceRules.AnswerFireRadius(Stance.Hold));
+
+            Assert.Equal(75, StanceRules.DamageTaken(Stance.Cover, true, 100));
+            Assert.Equal(8, StanceRules.DamageTaken(Stance.Cover, true, 10));     // rounded half up
+            Assert.Equal(100, StanceRules.DamageTaken(Stance.Cover, false, 100)); // on the move: all of it
+            Assert.Equal(100, StanceRules.DamageTaken(Stance.Hold, true, 100));
+            Assert.Equal(0, StanceRules.DamageTaken(Stance.Cover, true, 0));      // a hit turned to nothing stays nothing
+        }
+
+        [Fact]
+        public void OnlyAnIdleDeputyUnderFireFromAFairDistanceRunsForCover()
+        {
+            Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, 20f, 32f));
+            Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Cover, 20f, 32f));
+            Assert.False(NpcCoverRules.ShouldSeek(false, false, false, Stance.Hold, 20f, 32f));   // nobody shoots
+            Assert.False(NpcCoverRules.ShouldSeek(true, true, false, Stance.Hold, 20f, 32f));     // an order comes first
+            Assert.False(NpcCoverRules.ShouldSeek(true, false, true, Stance.Hold, 20f, 32f));     // so does the posse
+            Assert.False(NpcCoverRules.ShouldSeek(true, false, false, Stance.Pursue, 20f, 32f));  // pursuers chase instead
+
+            // too close is answered on the spot; beyond a quarter past the gun's range is not worth the run
+            Assert.False(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, NpcCoverRules.MinShooterDistance - 0.1f, 32f));
+            Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, NpcCoverRules.MinShooterDistance, 32f));
+            Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, 40f, 32f));
+            Assert.False(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, 40.1f, 32f));
+        }
+
+        [Fact]
+        public void CoachGuardsRideStandByTheBoxOrGoHome()
+        {
+            Assert.Equal(CoachGuardRules.Duty.Ride, CoachGuardRules.DutyOf(true, true));
+            Assert.Equal(CoachGuardRules.Duty.GuardBox, CoachGuardRules.DutyOf(true, false));
+            Assert.Equal(CoachGuardRules.Duty.GoHome, CoachGuardRules.DutyOf(false, true));   // a lost coach is lost, rolling or not
+            Assert.Equal(CoachGuardRules.Duty.GoHome, CoachGuardRules.DutyOf(false, false));
+            Assert.Equal(GunmanKind.ShotgunMexican, CoachGuardRules.KindOf(0));
+            Assert.Equal(GunmanKind.RifleDeputy, CoachGuardRules.KindOf(1));
+        }
+
+        [Fact]
+        public void TheReinsRefuseTheDeadAndAStandingCoachAndTheGaitFollowsTheThrottle()
+        {
+            Assert.False(CoachDriveRules.CanTake(false, false, true, true, false, 2f));
+            Assert.False(CoachDriveRules.CanTake(true, false, true, false, false, 2f));
+            Assert.True(CoachDriveRules.CanTake(true, false, true, true, false, CoachDriveRules.ReachRadius));
+
+            Assert.Equal(CoachDriveRules.DriveSpeed, CoachDriveRules.TargetSpeed(2f, false));   // clamped to full
+            Assert.Equal(CoachDriveRules.WhipSpeed, CoachDriveRules.TargetSpeed(1f, true));
+            Assert.Equal(-CoachDriveRules.ReverseSpeed, CoachDriveRules.TargetSpeed(-1f, true)); // the whip does not hurry a reversing team
+            Assert.Equal(0f, CoachDriveRules.TargetSpeed(0f, true));
+
+            Assert.Equal(3f, CoachDriveRules.Approach(0f, 6.5f, 1f));
+            Assert.Equal(3f, CoachDriveRules.Approach(6f, 0f, 0.5f));    // slowing is twice as quick
+            Assert.Equal(-1f, CoachDriveRules.Approach(2f, -2f, 0.5f));  // so is turning the gait round
+            Assert.Equal(0f, CoachDriveRules.Approach(6f, 0f, 1f));      // and it stops on the target
+            Assert.Equal(4f, CoachDriveRules.Approach(4f, 0f, 0f));
+
+            Assert.Equal(32.5f, CoachDriveRules.Turn(1f, 1f, 1f));       // half lock at half the full-turn speed
+            Assert.Equal(-65f, CoachDriveRules.Turn(1f, -4f, 1f));       // reversing steers the other way
+            Assert.Equal(0f, CoachDriveRules.Turn(1f, 0f, 1f));
+        }
+
+        [Fact]
+        public void TabTappedIsATapTabHeldOpensAndClosesTheOverviewOnce()
+        {
+            var tab = new TabChord();
+            Assert.Equal(TabChord.Event.None, tab.Tick(true, 5f));     // the press frame's time does not count
+            Assert.Equal(TabChord.Event.Tap, tab.Tick(false, 0.02f));
+            Assert.Equal(TabChord.Event.None, tab.Tick(false, 0.02f)); // nothing is held
+
+            tab.Tick(true, 0.02f);
+            Assert.Equal(TabChord.Event.None, tab.Tick(true, -1f));    // a clock going back does not count either
+            Assert.Equal(TabChord.Event.None, tab.Tick(true, 0.2f));
+            Assert.Equal(TabChord.Event.HoldStart, tab.Tick(true, 0.1f));
+            Assert.True(tab.Holding);
+            Assert.Equal(TabChord.Event.None, tab.Tick(true, 1f));     // opened once
+            Assert.Equal(TabChord.Event.HoldEnd, tab.Tick(false, 0.02f));
+
+            tab.Tick(true, 0.02f);
+            tab.Tick(true, TabChord.HoldSeconds);
+            tab.Cancel();                                              // the match ended under the held key
+            Assert.False(tab.Holding);
+            Assert.Equal(TabChord.Event.None, tab.Tick(false, 0.02f)); // neither a close nor a tap follows
+        }
+
+        [Fact]
+        public void SightReachesItsRadiusSpotsLastAndOnlyExtend()
+        {
+            Assert.Equal(70f, FogRules.SightRadius(SightKind.Tower));
+            Assert.Equal(55f, FogRules.SightRadius(SightKind.Gunslinger));
+            Assert.Equal(25f, FogRules.SightRadius(SightKind.Settler));
+            Assert.Equal(0f, FogRules.SightRadius((SightKind)99));
+            Assert.True(FogRules.InSight(3f, 4f, 5f));                 // the rim is in sight
+            Assert.False(FogRules.InSight(3f, 4.01f, 5f));
+            Assert.False(FogRules.InSight(0f, 0f, 0f));                // no sight, not even underfoot
+            Assert.True(FogRules.CanSpot(FogRules.SpotRange, 0f));
+            Assert.False(FogRules.CanSpot(0f, FogRules.SpotRange + 0.1f));
+            Assert.True(FogRules.ShotRevealDue(5f, -1f));              // never revealed yet
+            Assert.False(FogRules.ShotRevealDue(5f, 4.5f));
+            Assert.True(FogRules.ShotRevealDue(5f, 4f));
+
+            var board = new SpotBoard();
+            board.Spot(Team.Bandits, 7, 0f);                           // only the two sides spot
+            Assert.False(board.IsSpotted(Team.Bandits, 7, 1f));
+            board.Spot(Team.Red, 7, 0f, 30f);
+            board.Spot(Team.Red, 7, 1f);                               // a shorter re-spot does not cut the first
+            Assert.True(board.IsSpotted(Team.Red, 7, 20f));
+            Assert.False(board.IsSpotted(Team.Blue, 7, 20f));          // per side
+            Assert.False(board.IsSpotted(Team.Red, 7, 30f));           // over at its end
+            board.Spot(Team.Red, 7, 40f);
+            board.Spot(Team.Blue, 7, 40f);
+            board.Spot(Team.Red, 8, 40f);
+            board.Forget(7);                                           // gone for every side; the others stay
+            Assert.False(board.IsSpotted(Team.Red, 7, 41f));
+            Assert.False(board.IsSpotted(Team.Blue, 7, 41f));
+            Assert.True(board.IsSpotted(Team.Red, 8, 41f));
+        }
+
+        [Fact]
+        public void TheKillFeedNamesPeopleAndOutlawsOnlyWhenAPlayerShotThem()
+        {
+            Assert.True(KillFeed.Worth(UnitKind.Bandit, UnitKind.Soldier));
+            Assert.True(KillFeed.Worth(UnitKind.Bandit, UnitKind.King));
+            Assert.False(KillFeed.Worth(UnitKind.Bandit, UnitKind.Guard));
+            Assert.False(KillFeed.Worth(UnitKind.Bandit, null));
+            Assert.True(KillFeed.Worth(UnitKind.Guard, UnitKind.Bandit));
+            Assert.True(KillFeed.Worth(UnitKind.Healer, null));
+            Assert.True(KillFeed.Worth(UnitKind.Soldier, UnitKind.Bandit));
+            Assert.False(KillFeed.Worth(UnitKind.Building, UnitKind.Soldier));   // no buildings, whoever burnt them
+            Assert.False(KillFeed.Worth(UnitKind.Gate, UnitKind.King));
+        }
     }
 }
