@@ -409,7 +409,10 @@ namespace DRAVOLIN.Tests
             Click(hold.transform.position, "right");
             Assert.Equal(Team.Red, hold.State.Holder);
             Assert.Equal(men.Length, hold.State.Count);
-            Say("wait 70");
+            for (int i = 0; i < 12 && !men.All(g => g.Hold == hold); i++)
+            {
+                Say("wait 10");
+            }
             Assert.All(men, g => Assert.Same(hold, g.Hold));
         }
 
