@@ -5,6 +5,7 @@ using DRAVOLIN.Core;
 using DRAVOLIN.Host;
 using UnityEngine;
 using Xunit;
+using static DRAVOLIN.Tests.ArmyTests;
 
 namespace DRAVOLIN.Tests
 {
@@ -37,9 +38,9 @@ namespace DRAVOLIN.Tests
             return MatchState.Instance;
         }
 
-        private static void Say(string command) => Program.Run(command);
+        internal static void Say(string command) => Program.Run(command);
 
-        private static void Chord(string modifier, string key)
+        internal static void Chord(string modifier, string key)
         {
             Say("hold " + modifier);
             Say("press " + key);
@@ -47,12 +48,12 @@ namespace DRAVOLIN.Tests
         }
 
         // What the command view says now (its toast and cards).
-        private static string Said() => string.Join(" | ", GUI.Labels);
+        internal static string Said() => string.Join(" | ", GUI.Labels);
 
-        private static Unit[] Army(Team team) =>
+        internal static Unit[] Army(Team team) =>
             Unit.All.Where(u => u != null && u.Alive && u.Team == team && u.Kind == UnitKind.Guard && !u.Militia).ToArray();
 
-        private static void Build(string key, float x, float z, int waitSeconds)
+        internal static void Build(string key, float x, float z, int waitSeconds)
         {
             Say("press " + key);
             Say("wclick " + x + " " + z);
@@ -301,21 +302,7 @@ namespace DRAVOLIN.Tests
             return MatchState.Instance;
         }
 
-        private static void Say(string command) => Program.Run(command);
-
-        private static void Chord(string modifier, string key)
-        {
-            Say("hold " + modifier);
-            Say("press " + key);
-            Say("release " + modifier);
-        }
-
-        private static string Said() => string.Join(" | ", GUI.Labels);
-
         private static bool Shown(string text) => Program.Screen().Contains(text);
-
-        private static Unit[] Army(Team team) =>
-            Unit.All.Where(u => u != null && u.Alive && u.Team == team && u.Kind == UnitKind.Guard && !u.Militia).ToArray();
 
         private static void Rich(MatchState ms, Team team)
         {
@@ -323,14 +310,6 @@ namespace DRAVOLIN.Tests
             {
                 ms.ServerAdd(team, t, 5000);
             }
-        }
-
-        private static void Build(string key, float x, float z, int waitSeconds)
-        {
-            Say("press " + key);
-            Say("wclick " + x + " " + z);
-            Say("rclick 960 540");
-            Say("wait " + waitSeconds);
         }
 
         // A gunslinger of a side: no second client can run here, so he is spawned as the server
