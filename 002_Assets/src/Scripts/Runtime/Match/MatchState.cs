@@ -953,22 +953,6 @@ namespace DRAVOLIN
             ServerSyncAbilities();
         }
 
-        /// <summary>The marshal's ability, decided by GameServer's rules.</summary>
-        public AbilityRules.Block TryAbility(int avatarId, MarshalAbility a, Vector3 at)
-        {
-            PlayerAvatar marshal = null;
-            foreach (PlayerAvatar p in PlayerAvatar.All)
-            {
-                if (p != null && p.ObjectId == avatarId)
-                {
-                    marshal = p;
-                }
-            }
-
-            GameServer server = GameServer.Instance;
-            return server != null ? server.ServerUseAbility(marshal, a, at) : AbilityRules.Block.NoMarshal;
-        }
-
         /// <summary>The scout rides out: the fog lifts around the spot for a while.</summary>
         public void ServerScout(Team team, Vector3 at)
         {
