@@ -78,7 +78,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => _floats[id] = value;
         public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
         public void SetBool(int id, bool value) => _bools[id] = value;
-        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
 
         // No state machine consumes it, so a trigger stays set and reads back as a true bool.
         public void SetTrigger(int id) => _bools[id] = true;

@@ -38,14 +38,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
-            Array.Copy(_data, start, data, 0, Math.Min(data.Length, _data.Length - start));
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour

@@ -178,12 +178,6 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= _positions.Length) throw new ArgumentOutOfRangeException(nameof(index));
-            return _positions[index];
-        }
-
         // Fills as many points as both the line and the array have.
         public void SetPositions(Vector3[] positions)
         {
@@ -236,7 +230,6 @@ namespace UnityEngine
         public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out Color v) ? v : Color.white;
 
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture v) ? v : null;
@@ -254,7 +247,6 @@ namespace UnityEngine
         public bool isEmpty => _colors.Count == 0 && _floats.Count == 0;
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out Color v) ? v : new Color(0f, 0f, 0f, 0f);
 
         public void SetFloat(string name, float value) => _floats[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
@@ -323,11 +315,8 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) => _globalFloats[nameID] = value;
-        public static float GetGlobalFloat(int nameID) => _globalFloats.TryGetValue(nameID, out float v) ? v : 0f;
         public static void SetGlobalColor(int nameID, Color value) => _globalColors[nameID] = value;
-        public static Color GetGlobalColor(int nameID) => _globalColors.TryGetValue(nameID, out Color v) ? v : new Color(0f, 0f, 0f, 0f);
         public static void SetGlobalTexture(int nameID, Texture value) => _globalTextures[nameID] = value;
-        public static Texture GetGlobalTexture(int nameID) => _globalTextures.TryGetValue(nameID, out Texture v) ? v : null;
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -386,7 +375,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
 
         // No GPU copy to upload to: the pixels set are already what is read back.
         public void Apply() { }
