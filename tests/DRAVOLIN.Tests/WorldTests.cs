@@ -642,6 +642,38 @@ namespace DRAVOLIN.Tests
         }
 
         [Fact]
+        public void MinimapDrawsKnownUnitsPinsPlanPipsAndPointNames()
+        {
+            MatchState ms = Marshal("1");
+            Program.Run("mouse 960 540");
+            while (ms.DraftSeconds > 0) Stage.Frames(30); // he takes command after the draft
+            Program.Run("wait 1");
+            int Drawn(string cls) => Program.Shown().Count(s => s.element.ClassListContains(cls));
+            string[] Lines() => Program.Screen().Split('\n').Select(l => l.Trim()).ToArray();
+
+            // a dot for each unit the fog lets the map show; the enemy's men out of sight have none
+            Assert.Equal(Unit.All.Count(u => u.Alive && FogView.KnownOnMap(u)), Drawn("minimap-unit"));
+            Assert.Contains(Unit.All, u => u.Alive && u.Team == Team.Blue && !FogView.KnownOnMap(u));
+            Assert.Contains("Station", Lines());   // the radar's names
+
+            // X pins the point under the mouse; Shift+right clicks queue the deputies' orders: their pips
+            Program.Run("press x");
+            Program.Run("click ×2");
+            Program.Run("hold leftShift");
+            Program.Run("rclick 900 500");
+            Program.Run("rclick 1000 500");
+            Program.Run("release leftShift");
+            Program.Run("wait 1");
+            Assert.Equal(1, Drawn("minimap-pin"));
+            Assert.True(Drawn("minimap-pip") >= 2);
+
+            // the big map names every point but the bases
+            Program.Run("press m");
+            Program.Run("wait 1");
+            Assert.Contains("Sheriff's office", Lines());
+        }
+
+        [Fact]
         public void StancesCycleStretchTheLeashAndCoverOnlyShieldsTheStanding()
         {
             Assert.Equal(Stance.Pursue, StanceRules.Next(Stance.Hold));

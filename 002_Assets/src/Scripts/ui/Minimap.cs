@@ -24,23 +24,14 @@ namespace DRAVOLIN
         private const float SmallShare = 0.22f; // the corner map's side, of the screen height
         private const float BigShare = 0.86f;   // the big map's side, of the shorter screen side
         private const float Margin = 16f;
-        private const int MaxPings = 24;
-
-        private struct Mark
-        {
-            public Vector3 At;
-            public Color Color;
-            public bool Ring;
-            public float Since, Until;
-        }
 
         private static Minimap _instance;
-        private static readonly List<Mark> _pings = new List<Mark>();
+        private static readonly MapPings _pings = new MapPings();
         private static bool _bigOpen;
         private static Rect _rect; // where the map is on screen now, top-left origin; empty while hidden
 
         private UIDocument _doc;
-        private VisualElement _map, _sectors, _pingLayer, _me;
+        private VisualElement _map, _sectors, _marks, _pingLayer, _me;
         private readonly List<VisualElement> _pingDots = new List<VisualElement>();
         private float _nextSectors;
 
@@ -60,8 +51,8 @@ namespace DRAVOLIN
         /// <summary>Marks a point for a few seconds; a ring is a teammate's ping.</summary>
         public static void Ping(Vector3 at, Color color, bool ring = false, float seconds = 6f)
         {
-            if (_pings.Count >= MaxPings) _pings.RemoveAt(0); // the oldest gives way
-            _pings.Add(new Mark { At = at, Color = color, Ring = ring, Since = Time.time, Until = Time.time + seconds });
+            Color32 c = color; // the core keeps a colour as one RGBA number
+            _pings.Add(at.x, at.z, (uint)(c.r << 24 | c.g << 16 | c.b << 8 | c.a), ring, Time.time, seconds);
         }
 
         /// <summary>Is this screen point (pixels, y up) on the map as it is shown now?</summary>
@@ -129,10 +120,12 @@ namespace DRAVOLIN
             var picture = Resources.Load<Texture2D>("UI/MapTopDown");
             if (picture != null) _map.style.backgroundImage = new StyleBackground(picture);
             _sectors = Layer("minimap-sectors", true);
+            _marks = Layer("minimap-marks", true);
             _pingLayer = Layer("minimap-pings", true);
             _me = Dot("minimap-me", 6f);
             _me.style.backgroundColor = Color.white;
             _map.Add(_sectors);
+            _map.Add(_marks);
             _map.Add(_pingLayer);
             _map.Add(_me);
             _map.style.display = DisplayStyle.None;
@@ -153,7 +146,7 @@ namespace DRAVOLIN
         {
             if (_map == null) return;
             float now = Time.time;
-            _pings.RemoveAll(p => now >= p.Until);
+            _pings.Expire(now);
 
             var me = PlayerAvatar.Local;
             bool blocked = PauseMenu.IsOpen || SettingsScreen.IsOpen || HowToPlay.IsOpen || Scoreboard.Showing || SpawnScreen.Showing;
@@ -175,6 +168,7 @@ namespace DRAVOLIN
                 _nextSectors = now + 0.5f;
                 var tex = SectorView.Texture();
                 _sectors.style.backgroundImage = tex != null ? new StyleBackground(tex) : new StyleBackground(StyleKeyword.None);
+                DrawMarks(me);
             }
             Put(_me, me.transform.position);
             DrawPings(now);
@@ -232,15 +226,57 @@ namespace DRAVOLIN
                     dot.style.display = DisplayStyle.None;
                     continue;
                 }
-                Mark p = _pings[i];
+                MapPings.Ping p = _pings.Items[i];
                 dot.style.display = DisplayStyle.Flex;
-                dot.EnableInClassList("ring", p.Ring);
-                dot.style.backgroundColor = p.Color;
-                // Full strength for the first half of its time, then fading.
-                float left = (p.Until - now) / Mathf.Max(0.01f, p.Until - p.Since);
-                dot.style.opacity = Mathf.Clamp01(left * 2f);
-                Put(dot, p.At);
+                dot.EnableInClassList("ring", p.Big);
+                dot.style.backgroundColor = (Color)new Color32((byte)(p.Color >> 24), (byte)(p.Color >> 16), (byte)(p.Color >> 8), (byte)p.Color);
+                // Fading over its last second; a teammate's ring pulses.
+                dot.style.opacity = MapPings.Strength(p, now);
+                dot.style.scale = new Scale(Vector3.one * (p.Big ? 1f + MapPings.Pulse(p, now) : 1f));
+                Put(dot, new Vector3(p.X, 0f, p.Z));
             }
+        }
+
+        // What the game lets the map show: the units fog allows (a pip per queued order of the marshal's
+        // plan under each), the team's pins, and the points' names in their owner's colour.
+        private void DrawMarks(PlayerAvatar me)
+        {
+            _marks.Clear();
+            var king = me.GetComponent<KingCommand>();
+            foreach (var u in Unit.All)
+            {
+                if (!u.Alive || !FogView.KnownOnMap(u)) continue;
+                var dot = Mark("minimap-unit", 4f, u.transform.position, SectorView.FactionColor(u.Team));
+                for (int i = 0, n = king != null ? king.PlanLength(u) : 0; i < n; i++)
+                {
+                    var pip = Dot("minimap-pip", 2f);
+                    pip.style.backgroundColor = Color.white;
+                    pip.style.left = 3f * i;
+                    pip.style.top = 6f;
+                    dot.Add(pip);
+                }
+            }
+            foreach (var m in MarkerView.CurrentMarks())
+                Mark("minimap-pin", 8f, new Vector3(m.X, 0f, m.Z), MarkerView.KindColor(m.Kind));
+            for (int i = 0; i < SectorView.Kinds.Count; i++)
+            {
+                if (_bigOpen ? !MapLabels.OnBigMap(SectorView.Kinds[i]) : !MapLabels.OnRadar(SectorView.Kinds[i])) continue;
+                var name = new Label(_bigOpen ? SectorView.Names[i] : SectorView.ShortNames[i]);
+                name.pickingMode = PickingMode.Ignore;
+                name.style.position = Position.Absolute;
+                name.style.color = SectorView.FactionColor(SectorView.Owners[i]);
+                Put(name, new Vector3(SectorView.Positions[i].x, 0f, SectorView.Positions[i].z));
+                _marks.Add(name);
+            }
+        }
+
+        private VisualElement Mark(string cls, float size, Vector3 at, Color color)
+        {
+            var dot = Dot(cls, size);
+            dot.style.backgroundColor = color;
+            Put(dot, at);
+            _marks.Add(dot);
+            return dot;
         }
     }
 }
