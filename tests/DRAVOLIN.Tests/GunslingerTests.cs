@@ -171,6 +171,32 @@ namespace DRAVOLIN.Tests
         }
 
         [Fact]
+        public void OutlawShotDeadShowsInTheKillFeed()
+        {
+            PlayerAvatar me = Play();
+            me.Motor.Teleport(new Vector3(-150f, 0f, 60f));
+            Unit foe = FoeAhead(me, 8f);
+            for (int i = 0; i < 6 && foe.Alive; i++)
+            {
+                Program.Run("press leftButton");
+                Program.Run("wait 1");
+            }
+            Shows("gui: " + me.PlayerName + "\ngui: Outlaw\n");   // killer, then victim
+        }
+
+        [Fact]
+        public void MiddleMousePingIsLabelledWithNameAndRangeUntilItFades()
+        {
+            PlayerAvatar me = Play();
+            Program.Run("look 0 -300");
+            Program.Run("wait 1");
+            Program.Run("press middleButton");
+            Shows("gui: ★ " + me.PlayerName + " · 2 m");
+            Program.Run("wait 8");
+            Assert.DoesNotContain("★ " + me.PlayerName + " ·", Screen());
+        }
+
+        [Fact]
         public void RequestWheelReachesTheMarshalThenWaits()
         {
             PlayerAvatar me = Play();

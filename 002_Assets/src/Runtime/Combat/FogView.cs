@@ -196,6 +196,29 @@ namespace DRAVOLIN
                 if (s.z <= 0f) continue;
                 GUI.Label(new Rect(s.x - 15, Screen.height - s.y - 15, 30, 30), "◆", _style);
             }
+
+            // The team's pings and tags, and the kill feed, are set out for 1080 lines like the HUD's other overlays.
+            float f = Screen.height / 1080f;
+            Matrix4x4 keep = GUI.matrix;
+            GUI.matrix = Matrix4x4.Scale(new Vector3(f, f, 1f));
+            TeamPings.Draw(me, f);
+            // The kill feed sits top right, under the corner map (16 px off the edge, 0.22 of the height): newest
+            // last, killer then victim, each in their team's colour; a death nobody is named for shows the victim alone.
+            float y = 16f / f + 0.22f * 1080f + 12f;
+            foreach (KillFeed.Entry e in KillFeed.Entries)
+            {
+                float w = GUI.skin.label.CalcSize(new GUIContent(e.VictimText)).x, x = (Screen.width - 16f) / f - w;
+                if (e.KillerKnown)
+                {
+                    float kw = GUI.skin.label.CalcSize(new GUIContent(e.KillerText)).x;
+                    GUI.color = KillFeed.TeamTextColor(e.KillerTeam);
+                    GUI.Label(new Rect(x - kw - 14f, y, kw, 22f), e.KillerText, GUI.skin.label);
+                }
+                GUI.color = KillFeed.TeamTextColor(e.VictimTeam);
+                GUI.Label(new Rect(x, y, w, 22f), e.VictimText, GUI.skin.label);
+                y += 22f;
+            }
+            GUI.matrix = keep;
             GUI.color = prev;
         }
     }
