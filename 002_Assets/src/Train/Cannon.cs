@@ -221,7 +221,7 @@ namespace DRAVOLIN
                 if (BodyDistance(u.transform.position) > 4f) continue;
                 if (u.Team == Team.Blue) blue++; else if (u.Team == Team.Red) red++;
             }
-            Team claim = CrewRules.Claimant(blue, red);
+            Team claim = CrewRules.Claimant(red, blue);
             if (claim != _claimant) { _claimant = claim; _claimSince = Time.time; }
             if (claim == Team.None || Time.time - _claimSince < 3f) return;
 
