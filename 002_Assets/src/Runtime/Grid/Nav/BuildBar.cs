@@ -1017,7 +1017,7 @@ namespace DRAVOLIN
                     return Afford(CostFor(EraRules.WallFor(era)), purse);
                 case MarshalAction.Tower:
                     BuildingType? tower = EraRules.TowerFor(era);
-                    return tower.HasValue ? Afford(CostFor(tower.Value), purse) : NeedsAge(Era.Camp);
+                    return tower.HasValue ? Afford(CostFor(tower.Value), purse) : NeedsAge(Era.Wood);
                 case MarshalAction.BarbedWire:
                 case MarshalAction.StoneWall:
                     return BuildingBlock(a == MarshalAction.BarbedWire ? BuildingType.BarbedWire : BuildingType.StoneWall, era, purse);
