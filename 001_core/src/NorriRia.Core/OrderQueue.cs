@@ -101,6 +101,12 @@ namespace DRAVOLIN.Core
         /// <summary>What adding a move order past a job says.</summary>
         public const string MsgAfterJob = "Work, repairs and posts end the queue – nothing can follow them";
 
+        /// <summary>What the marshal hears when <paramref name="count"/> of the ordered men could not queue past a job.</summary>
+        public static string AfterTheJobFleetText(int count) { return count + " × " + MsgAfterJob; }
+
+        /// <summary>What the marshal hears when <paramref name="count"/> of the ordered men have a full queue.</summary>
+        public static string FleetFullText(int count) { return count + " × " + string.Format(MsgFull, OrderQueue.MaxLength); }
+
         /// <summary>The steps that hand the horse a job: nothing can follow them in the queue.</summary>
         public static bool EndsQueue(StepKind kind)
         {
