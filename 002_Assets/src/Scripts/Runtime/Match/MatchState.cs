@@ -1103,7 +1103,7 @@ namespace DRAVOLIN
 
         public bool EscortAllowed(Team team, int squad)
         {
-            return SquadRules.IsSquad(squad) && squad < 8 && (TeamOf(team).Escorts & (1 << squad)) != 0;
+            return EscortRules.Allowed(TeamOf(team).Escorts, squad);
         }
 
         public void ServerSetEscortPermit(Team team, int squad, bool on)
