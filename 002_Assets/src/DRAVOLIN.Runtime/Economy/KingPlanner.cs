@@ -302,6 +302,13 @@ namespace DRAVOLIN
                     return new KingAction { Type = KingAction.Kind.ToggleGate };
                 }
             }
+            else if (Time.time >= _nextGateRebuild[ti] && EraRules.CanRebuildGate(era, false, purse))
+            {
+                // ServerRebuildGate may still refuse (enemies at the gate): try again later, not every think
+                _nextGateRebuild[ti] = Time.time + GateRebuildRetrySeconds;
+                _why[ti] = "rebuild gate";
+                return new KingAction { Type = KingAction.Kind.RebuildGate };
+            }
 
             bool tactics = KingTactics.Active(team);
             bool warEconomy = tactics && KingTactics.WarEconomy(team);
