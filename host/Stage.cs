@@ -252,7 +252,7 @@ namespace DRAVOLIN.Host
 
         private static NetworkObject Configured(NetworkObject nob, UnitKind kind, int health)
         {
-            nob.GetComponent<Unit>().Configure(kind, health, new Renderer[0]);
+            nob.GetComponent<Unit>().Configure(kind, health, new Renderer[] { nob.gameObject.AddComponent<MeshRenderer>() });
             return nob;
         }
 
