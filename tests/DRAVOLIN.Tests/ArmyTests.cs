@@ -182,6 +182,20 @@ namespace DRAVOLIN.Tests
         }
 
         [Fact]
+        public void TheUnitPanelsStopButtonStopsTheSelectedMen()
+        {
+            StartAsMarshal();
+            Unit[] army = Army(Team.Red);
+            Say("press z");
+            Say("wclick -120 -30 right");
+            Say("wait 2");
+            Say("click cmd_stop");
+            Vector3 at = army[0].transform.position;
+            Say("wait 5");
+            Assert.True(Vector3.Distance(army[0].transform.position, at) < 2f);
+        }
+
+        [Fact]
         public void MarksCratesWantedAndAbilitiesAnswerTheMarshal()
         {
             MatchState ms = StartAsMarshal();
@@ -548,6 +562,50 @@ namespace DRAVOLIN.Tests
             Assert.True(ms.EraOf(Team.Blue) > Era.Camp);
             Assert.NotEqual(0, ms.TechMask(Team.Blue) | ms.TechsOnTheWay(Team.Blue));
             Assert.True(ms.AbilityLeft(Team.Blue, MarshalAbility.ArmoredTrain) > 0);
+        }
+
+        [Fact]
+        public void MenByAnAbandonedEnemyGunManItForTheirSide()
+        {
+            Start();
+            // A Blue Gatling by our army (the enemy's gun, skipped to), its crew shot down.
+            Vector3 at = Army(Team.Red)[0].transform.position + new Vector3(2f, 0f, 0f);
+            FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.GatlingPrefab, at, Quaternion.identity);
+            FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);
+            nob.GetComponent<Unit>().ServerSetTeam(Team.Blue);
+            nob.GetComponent<Unit>().ServerDamage(1000, Team.Red);
+            Cannon gun = nob.GetComponent<Cannon>();
+            Assert.Equal(0, gun.CrewAlive);
+            Say("wait 5");
+            Assert.Equal(Team.Red, gun.Team);
+        }
+
+        [Fact]
+        public void TheAiMarshalRebuildsAMissingGateOnceTheAgeAndPurseAllow()
+        {
+            MatchState ms = Start();
+            Assert.Null(Gate.ForTeam(Team.Blue));
+            ms.ServerSetEra(Team.Blue, Era.Wood);
+            Rich(ms, Team.Blue);
+            for (int i = 0; i < 8 && Gate.ForTeam(Team.Blue) == null; i++)
+            {
+                Say("wait 5");
+            }
+            Assert.NotNull(Gate.ForTeam(Team.Blue));
+        }
+
+        [Fact]
+        public void TheWantedLabelOfAnEnemyOutOfSightIsDrawnOnlyOnceHeIsSeen()
+        {
+            MatchState ms = Start();
+            Rich(ms, Team.Red);
+            PlayerAvatar bob = Gunslinger(Team.Blue, new Vector3(-140f, 0f, -30f));
+            Assert.Equal(WantedBlock.Ok, ms.ServerPostWanted(Team.Red, bob.Unit));
+            Say("frames 10");
+            Assert.DoesNotContain("WANTED", Said());
+            bob.transform.position = Army(Team.Red)[0].transform.position + new Vector3(3f, 0f, 0f);
+            Say("frames 10");
+            Assert.Contains("WANTED", Said());
         }
 
         private static MatchState StartAsMarshalWithTheFort()
