@@ -558,7 +558,11 @@ namespace DRAVOLIN.Tests
         {
             MatchState ms = Start();
             Rich(ms, Team.Blue);
-            Say("wait 40");
+            // The research waits on the telegraph office going up: its time varies with what the AI does first.
+            for (int i = 0; i < 12 && (ms.TechMask(Team.Blue) | ms.TechsOnTheWay(Team.Blue)) == 0; i++)
+            {
+                Say("wait 5");
+            }
             Assert.True(ms.EraOf(Team.Blue) > Era.Camp);
             Assert.NotEqual(0, ms.TechMask(Team.Blue) | ms.TechsOnTheWay(Team.Blue));
             Assert.True(ms.AbilityLeft(Team.Blue, MarshalAbility.ArmoredTrain) > 0);
