@@ -70,7 +70,10 @@ namespace DRAVOLIN
                 {
                     Gate gate = Gate.ForTeam(team);
                     if (gate != null) gate.ServerSetClosed(!gate.Closed);
-                    else server.ServerRebuildGate(team);
+                    else if (server.ServerRebuildGate(team) == GameServer.GateRebuildResult.Ok)
+                    {
+                        MatchJournal.Note(team, "rebuilds the gate");
+                    }
                     break;
                 }
                 case KingAction.Kind.Unlock:
