@@ -356,6 +356,20 @@ namespace DRAVOLIN.Tests
 
         private static Team Red => PlayerAvatar.Local.Team;
 
+        // Boots and plays alone with the menu's clicks, taking no charter, to just past the draft.
+        private static void Alone(params string[] clicks)
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-economy2-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            foreach (string click in clicks)
+            {
+                Program.Run(click);
+            }
+            Program.Run("click Play alone");
+            Program.Run("wait 9");
+        }
+
         private static void Chord(string key)
         {
             Program.Run("hold leftShift");
@@ -466,6 +480,25 @@ namespace DRAVOLIN.Tests
             Assert.True(ResearchRules.Has(MatchState.Instance.TechsOnTheWay(Red), Tech.TownMilitia));
             Assert.True(MatchState.Instance.TreasuryOf(Red).Stone < silver);
             Assert.Contains("…", Program.Screen());
+        }
+
+        [Fact]
+        public void AnAiMarshalAnnouncesItsCharterAndWiresItsTelegram()
+        {
+            Alone("click Red", "click Easy");
+            Assert.Contains("Sheriff marshal: ", Program.Screen());
+            Program.Run("wait 4");
+            Assert.Contains("Telegram sent: Federal reinforcements", Program.Screen());
+        }
+
+        [Fact]
+        public void AMarshalWhoPicksNoCharterGetsOneByLotAfterTheGraceTime()
+        {
+            Alone("click Red", "click I want to be the Marshal");
+            Assert.Equal(Doctrine.None, MatchState.Instance.DoctrineOf(Red));
+            Program.Run("wait " + DoctrineRules.ChooseGraceSeconds);
+            Assert.True(DoctrineRules.IsValid(MatchState.Instance.DoctrineOf(Red)));
+            Assert.Contains(" marshal: ", Program.Screen());
         }
     }
 }

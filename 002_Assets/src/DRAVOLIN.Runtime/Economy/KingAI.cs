@@ -42,6 +42,8 @@ namespace DRAVOLIN
             _active = true;
             _plan = AiStrategy.Plan(GameServer.Difficulty);
             _thinkAt = Time.time + _plan.ThinkSeconds;
+            // The charter comes with the seat; a side that already has one keeps it.
+            MatchState.Instance.ServerChooseDoctrine(_avatar.Team, DoctrineRules.ChooseForAi(GameServer.Difficulty, Random.Range(0, int.MaxValue)));
         }
 
         private void Update()
@@ -58,6 +60,7 @@ namespace DRAVOLIN
             }
             if (Time.time < _thinkAt) return;
             _thinkAt = Time.time + Mathf.Max(0.25f, _plan.ThinkSeconds);
+            ms.ServerSendTelegram(team); // wired whenever the line is free and the telegram has something to do
             Carry(team, KingPlanner.Decide(team, ms, ms.TreasurySnapshot(team), ms.MatchSeconds, _plan), ms, server);
         }
 

@@ -15,6 +15,11 @@ namespace DRAVOLIN
             if (IsServerInitialized)
             {
                 ServerRegen();
+                if (MatchState.Instance != null && !HasDoctrine && MatchState.Instance.MatchSeconds >= DoctrineRules.ChooseGraceSeconds)
+                {
+                    // The choice stayed open long enough: a marshal who did not choose gets a charter by lot.
+                    MatchState.Instance.ServerChooseDoctrine(_avatar.Team, DoctrineRules.ByLot(Random.Range(0, int.MaxValue)));
+                }
             }
             if (!IsOwner || !_avatar.Unit.Alive)
             {
