@@ -500,5 +500,16 @@ namespace DRAVOLIN.Tests
             Assert.True(DoctrineRules.IsValid(MatchState.Instance.DoctrineOf(Red)));
             Assert.Contains(" marshal: ", Program.Screen());
         }
+
+        [Fact]
+        public void ARestartedMatchStartsWithAnEmptyFeed()
+        {
+            Marshal("1");
+            Chord("t");
+            Assert.Contains("Telegram sent", Program.Screen());
+            GameServer.Instance.ServerRestartMatch();
+            Stage.Frames(2);
+            Assert.Empty(MessageFeed.Lines);
+        }
     }
 }

@@ -193,6 +193,8 @@ namespace DRAVOLIN
             LastRed = LastBlue = null;
             LastMvpKey = LastMvpValue = "";
             LastAlarmAt = null;
+            MessageFeed.ClearForNewMatch();
+            MarkerView.ClearAll();
         }
 
         private void OnWinnerChanged(byte prev, byte next, bool asServer)
