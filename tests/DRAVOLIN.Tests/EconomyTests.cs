@@ -256,6 +256,26 @@ namespace DRAVOLIN.Tests
             Assert.Equal(wood, MatchState.Instance.Stats(Red).RateWood);
             Assert.Contains("Supply line cut – a point pays nothing", Program.Screen());
         }
+
+        [Fact]
+        public void AnAnsweredSquadCallLeavesTheArmyOverview()
+        {
+            Marshal();
+            // No second client can run here: the gunslinger is spawned as the server spawns the AI marshal's body.
+            FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.SoldierPrefab, new Vector3(-225f, 0f, 10f), Quaternion.identity);
+            FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);
+            PlayerAvatar ann = nob.GetComponent<PlayerAvatar>();
+            ann.ServerInit(Red, Role.Gunslinger);
+            Stage.Frames(2);
+            GameServer.Instance.ServerSquadCall(ann, SquadCallKind.NeedOrders, out _);
+            Program.Run("hold tab");
+            Program.Run("frames 10");
+            string yes = Loc.T(SquadCallRules.ButtonYes(SquadCallKind.NeedOrders));
+            Assert.Contains(yes, Program.Screen());
+            Program.Run("click " + yes);
+            Program.Run("frames 3");
+            Assert.DoesNotContain(yes, Program.Screen());
+        }
     }
 
     // The rules the Marshal's building, demolishing, market, gate and income rest on.

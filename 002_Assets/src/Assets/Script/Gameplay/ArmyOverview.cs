@@ -195,6 +195,7 @@ namespace DRAVOLIN
         void Answer(int squad, bool yes)
         {
             if (_king != null) _king.RequestAnswerSquadCall(squad, yes);
+            ForgetCall(squad);
         }
         void Arm(int squad, MarkerKind kind)
         {
