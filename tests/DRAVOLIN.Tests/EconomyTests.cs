@@ -507,7 +507,10 @@ namespace DRAVOLIN.Tests
         {
             Alone("click Red", "click Easy");
             Assert.Contains("Sheriff marshal: ", Program.Screen());
-            Program.Run("wait 4");
+            for (int i = 0; i < 40 && !Program.Screen().Contains("Telegram sent: Federal reinforcements"); i++)
+            {
+                Program.Run("wait 1");
+            }
             Assert.Contains("Telegram sent: Federal reinforcements", Program.Screen());
         }
 

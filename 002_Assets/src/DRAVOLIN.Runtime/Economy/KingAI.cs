@@ -60,7 +60,6 @@ namespace DRAVOLIN
             }
             if (Time.time < _thinkAt) return;
             _thinkAt = Time.time + Mathf.Max(0.25f, _plan.ThinkSeconds);
-            ms.ServerSendTelegram(team); // wired whenever the line is free and the telegram has something to do
             Carry(team, KingPlanner.Decide(team, ms, ms.TreasurySnapshot(team), ms.MatchSeconds, _plan), ms, server);
         }
 

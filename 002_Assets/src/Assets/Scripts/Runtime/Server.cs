@@ -390,6 +390,10 @@ namespace DRAVOLIN
                         : GameMap.Instance.ContestedLode.position;
                     ServerUseAbility(marshal, MarshalAbility.Scout, WithinReach(team, target));
                 }
+                else
+                {
+                    ms.ServerSendTelegram(team); // nothing is wired while the line is busy or the telegram has nothing to do
+                }
             }
         }
 
