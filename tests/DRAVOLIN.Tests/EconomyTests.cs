@@ -256,6 +256,26 @@ namespace DRAVOLIN.Tests
             Assert.Equal(wood, MatchState.Instance.Stats(Red).RateWood);
             Assert.Contains("Supply line cut – a point pays nothing", Program.Screen());
         }
+
+        [Fact]
+        public void AnAnsweredSquadCallLeavesTheArmyOverview()
+        {
+            Marshal();
+            // No second client can run here: the gunslinger is spawned as the server spawns the AI marshal's body.
+            FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.SoldierPrefab, new Vector3(-225f, 0f, 10f), Quaternion.identity);
+            FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);
+            PlayerAvatar ann = nob.GetComponent<PlayerAvatar>();
+            ann.ServerInit(Red, Role.Gunslinger);
+            Stage.Frames(2);
+            GameServer.Instance.ServerSquadCall(ann, SquadCallKind.NeedOrders, out _);
+            Program.Run("hold tab");
+            Program.Run("frames 10");
+            string yes = Loc.T(SquadCallRules.ButtonYes(SquadCallKind.NeedOrders));
+            Assert.Contains(yes, Program.Screen());
+            Program.Run("click " + yes);
+            Program.Run("frames 3");
+            Assert.DoesNotContain(yes, Program.Screen());
+        }
     }
 
     // The rules the Marshal's building, demolishing, market, gate and income rest on.
@@ -355,6 +375,20 @@ namespace DRAVOLIN.Tests
         }
 
         private static Team Red => PlayerAvatar.Local.Team;
+
+        // Boots and plays alone with the menu's clicks, taking no charter, to just past the draft.
+        private static void Alone(params string[] clicks)
+        {
+            EngineLoop.LogToConsole = false;
+            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-economy2-" + Guid.NewGuid().ToString("N")));
+            Stage.Frames(5);
+            foreach (string click in clicks)
+            {
+                Program.Run(click);
+            }
+            Program.Run("click Play alone");
+            Program.Run("wait 9");
+        }
 
         private static void Chord(string key)
         {
@@ -466,6 +500,39 @@ namespace DRAVOLIN.Tests
             Assert.True(ResearchRules.Has(MatchState.Instance.TechsOnTheWay(Red), Tech.TownMilitia));
             Assert.True(MatchState.Instance.TreasuryOf(Red).Stone < silver);
             Assert.Contains("…", Program.Screen());
+        }
+
+        [Fact]
+        public void AnAiMarshalAnnouncesItsCharterAndWiresItsTelegram()
+        {
+            Alone("click Red", "click Easy");
+            Assert.Contains("Sheriff marshal: ", Program.Screen());
+            for (int i = 0; i < 40 && !Program.Screen().Contains("Telegram sent: Federal reinforcements"); i++)
+            {
+                Program.Run("wait 1");
+            }
+            Assert.Contains("Telegram sent: Federal reinforcements", Program.Screen());
+        }
+
+        [Fact]
+        public void AMarshalWhoPicksNoCharterGetsOneByLotAfterTheGraceTime()
+        {
+            Alone("click Red", "click I want to be the Marshal");
+            Assert.Equal(Doctrine.None, MatchState.Instance.DoctrineOf(Red));
+            Program.Run("wait " + DoctrineRules.ChooseGraceSeconds);
+            Assert.True(DoctrineRules.IsValid(MatchState.Instance.DoctrineOf(Red)));
+            Assert.Contains(" marshal: ", Program.Screen());
+        }
+
+        [Fact]
+        public void ARestartedMatchStartsWithAnEmptyFeed()
+        {
+            Marshal("1");
+            Chord("t");
+            Assert.Contains("Telegram sent", Program.Screen());
+            GameServer.Instance.ServerRestartMatch();
+            Stage.Frames(2);
+            Assert.Empty(MessageFeed.Lines);
         }
     }
 }

@@ -42,6 +42,8 @@ namespace DRAVOLIN
             _active = true;
             _plan = AiStrategy.Plan(GameServer.Difficulty);
             _thinkAt = Time.time + _plan.ThinkSeconds;
+            // The charter comes with the seat; a side that already has one keeps it.
+            MatchState.Instance.ServerChooseDoctrine(_avatar.Team, DoctrineRules.ChooseForAi(GameServer.Difficulty, Random.Range(0, int.MaxValue)));
         }
 
         private void Update()
