@@ -556,7 +556,8 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheAiMarshalAdvancesAnAgeResearchesAndSendsTheArmoredTrainByItself()
         {
-            MatchState ms = Start();
+            // Hard: the AI's charter is the Baron's or the Desperado's, whose telegrams leave the station to the train.
+            MatchState ms = Start("Hard");
             Rich(ms, Team.Blue);
             // The research waits on the telegraph office going up: its time varies with what the AI does first.
             for (int i = 0; i < 12 && (ms.TechMask(Team.Blue) | ms.TechsOnTheWay(Team.Blue)) == 0; i++)
