@@ -36,7 +36,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method, Inherited = true)]
     public class ServerRpcAttribute : Attribute
     {
-        public bool RequireOwnership = true;
     }
 
     [AttributeUsage(AttributeTargets.Method, Inherited = true)]

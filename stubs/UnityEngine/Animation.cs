@@ -76,7 +76,6 @@ namespace UnityEngine
         }
 
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
         public void SetBool(int id, bool value) => _bools[id] = value;
 
         // No state machine consumes it, so a trigger stays set and reads back as a true bool.

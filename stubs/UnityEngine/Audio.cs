@@ -12,7 +12,7 @@ namespace UnityEngine
         private AudioClip() { }
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
+        private int _channels;
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
@@ -24,7 +24,7 @@ namespace UnityEngine
             {
                 name = name,
                 samples = lengthSamples,
-                channels = channels,
+                _channels = channels,
                 frequency = frequency,
                 _data = new float[(long)lengthSamples * channels],
             };
@@ -34,7 +34,7 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
+            int start = offsetSamples * _channels;
             Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
             return true;
         }

@@ -457,14 +457,6 @@ namespace UnityEngine
             _coroutines.RemoveAll(c => c._done);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine is not null && ReferenceEquals(routine._owner, owner))
-            {
-                Finish(routine);
-            }
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in _coroutines)
@@ -495,18 +487,6 @@ namespace UnityEngine
                     e.Cancelled = true;
                 }
             }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in _invokes)
-            {
-                if (!e.Cancelled && ReferenceEquals(e.Owner, owner) && (method is null || e.Method == method))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         private static void RunInvokes()

@@ -29,8 +29,6 @@ namespace UnityEngine.AI
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
-        public Vector3[] corners => (Vector3[])_corners.Clone();
-
         internal void Set(Vector3[] corners, NavMeshPathStatus s)
         {
             _corners = corners;

@@ -31,8 +31,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] _data;
 
-        public byte[] data => _data;
-
         public string text => _data == null ? null : Encoding.UTF8.GetString(_data);
 
         public void Dispose()
@@ -51,7 +49,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
 
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };

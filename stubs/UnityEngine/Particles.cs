@@ -65,11 +65,6 @@ namespace UnityEngine
             get { Advance(); return _playing; }
         }
 
-        public int particleCount
-        {
-            get { Advance(); return _deaths.Count; }
-        }
-
         private void Awake()
         {
             if (_playOnAwake) Play();
@@ -100,8 +95,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps._deaths.Clear();
             }
         }
-
-        public void Clear() => Clear(true);
 
         public void Clear(bool withChildren)
         {
@@ -305,11 +298,6 @@ namespace UnityEngine
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
-            public float constant => _max;
-            public float constantMin => _min;
-            public float constantMax => _max;
-            public AnimationCurve curve => _curve;
-
             internal float Multiplier
             {
                 get => _multiplier;
@@ -357,11 +345,6 @@ namespace UnityEngine
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-
-            public Color color => _colorMax;
-            public Color colorMin => _colorMin;
-            public Color colorMax => _colorMax;
-            public Gradient gradient => _gradient;
         }
     }
 }

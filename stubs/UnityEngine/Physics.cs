@@ -256,9 +256,6 @@ namespace UnityEngine
             return (closest(p) - p).magnitude;
         }
 
-        public static Vector3 Div(Vector3 a, Vector3 s) =>
-            new Vector3(s.x != 0f ? a.x / s.x : 0f, s.y != 0f ? a.y / s.y : 0f, s.z != 0f ? a.z / s.z : 0f);
-
         public static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));
     }
 
@@ -432,9 +429,7 @@ namespace UnityEngine
         public float height = 2f;
         public float radius = 0.5f;
         public Vector3 center;
-        public float slopeLimit = 45f;
         public float stepOffset = 0.3f;
-        public float skinWidth = 0.08f;
 
         bool _grounded;
         Vector3 _velocity;
@@ -558,9 +553,6 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) =>
-            OverlapBox(center, halfExtents, Quaternion.identity);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -56,21 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++)
-                    if (_materials[i] != null) _materials[i] = Own(_materials[i]);
-                return (Material[])_materials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                foreach (Material m in _materials) if (m != null) _owned.Add(m);
-            }
-        }
-
         private Material Own(Material m)
         {
             if (_owned.Contains(m)) return m;
@@ -227,34 +212,25 @@ namespace UnityEngine
             || (shader != null && shader.Declares(name));
 
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
 
         public void SetColor(string name, Color value) => _colors[name] = value;
 
         public void SetTexture(string name, Texture value) => _textures[name] = value;
-        public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture v) ? v : null;
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
 
-        public bool isEmpty => _colors.Count == 0 && _floats.Count == 0;
+        public bool isEmpty => _colors.Count == 0;
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
 
         public void Clear()
         {
             _colors.Clear();
-            _floats.Clear();
         }
 
         internal void CopyFrom(MaterialPropertyBlock other)
@@ -262,7 +238,6 @@ namespace UnityEngine
             if (ReferenceEquals(other, this)) return;
             Clear();
             foreach (var kv in other._colors) _colors[kv.Key] = kv.Value;
-            foreach (var kv in other._floats) _floats[kv.Key] = kv.Value;
         }
     }
 
@@ -325,8 +300,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width => 0;
-        public virtual int height => 0;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -348,8 +321,6 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
         }
 
-        public override int width => _width;
-        public override int height => _height;
         public TextureFormat format { get; }
 
         // A small all-white texture, shared like Unity's built-in one.
@@ -414,8 +385,6 @@ namespace UnityEngine
                 RecalculateBounds();
             }
         }
-
-        public Vector3[] normals => (Vector3[])_normals.Clone();
 
         public int[] triangles
         {
@@ -540,57 +509,12 @@ namespace UnityEngine
         [SerializeField] private GradientColorKey[] _colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         [SerializeField] private GradientAlphaKey[] _alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])_colorKeys.Clone();
-            set => SetKeys(value, _alphaKeys);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])_alphaKeys.Clone();
-            set => SetKeys(_colorKeys, value);
-        }
-
-        // Keys are kept sorted by time so Evaluate can walk them.
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             if (colorKeys == null || colorKeys.Length == 0 || alphaKeys == null || alphaKeys.Length == 0)
                 throw new ArgumentException("A gradient needs at least one colour key and one alpha key");
             _colorKeys = (GradientColorKey[])colorKeys.Clone();
             _alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
-            Array.Sort(_colorKeys, (p, q) => p.time.CompareTo(q.time));
-            Array.Sort(_alphaKeys, (p, q) => p.time.CompareTo(q.time));
-        }
-
-        // Colour and alpha are each blended linearly between their neighbouring keys.
-        public Color Evaluate(float time)
-        {
-            Color c = _colorKeys[0].color;
-            if (time >= _colorKeys[_colorKeys.Length - 1].time) c = _colorKeys[_colorKeys.Length - 1].color;
-            else
-            {
-                for (int i = 1; i < _colorKeys.Length; i++)
-                {
-                    if (time > _colorKeys[i].time) continue;
-                    GradientColorKey p = _colorKeys[i - 1], q = _colorKeys[i];
-                    c = time <= p.time ? p.color : Color.Lerp(p.color, q.color, (time - p.time) / (q.time - p.time));
-                    break;
-                }
-            }
-            float a = _alphaKeys[0].alpha;
-            if (time >= _alphaKeys[_alphaKeys.Length - 1].time) a = _alphaKeys[_alphaKeys.Length - 1].alpha;
-            else
-            {
-                for (int i = 1; i < _alphaKeys.Length; i++)
-                {
-                    if (time > _alphaKeys[i].time) continue;
-                    GradientAlphaKey p = _alphaKeys[i - 1], q = _alphaKeys[i];
-                    a = time <= p.time ? p.alpha : p.alpha + (q.alpha - p.alpha) * (time - p.time) / (q.time - p.time);
-                    break;
-                }
-            }
-            return new Color(c.r, c.g, c.b, a);
         }
     }
 
@@ -626,8 +550,6 @@ namespace UnityEngine
                 Array.Sort(_keys, (p, q) => p.time.CompareTo(q.time));
             }
         }
-
-        public int length => _keys.Length;
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));

@@ -78,12 +78,6 @@ namespace UnityEngine
 
         public int detailResolution => _detailRes;
 
-        public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
-        {
-            _detailRes = Math.Max(0, detailResolution);
-            for (int l = 0; l < _details.Count; l++) _details[l] = new int[_detailRes, _detailRes];
-        }
-
         public DetailPrototype[] detailPrototypes
         {
             get => (DetailPrototype[])_detailPrototypes.Clone();
@@ -115,17 +109,6 @@ namespace UnityEngine
                     int x = xBase + i, z = yBase + j;
                     if (x >= 0 && z >= 0 && x < _detailRes && z < _detailRes) dst[z, x] = details[j, i];
                 }
-        }
-
-        // Setting the resolution resets the splat weights to all-first-layer.
-        public int alphamapResolution
-        {
-            get => _alphaRes;
-            set
-            {
-                _alphaRes = Math.Max(1, value);
-                ResetAlphas();
-            }
         }
 
         public int alphamapWidth => _alphaRes;

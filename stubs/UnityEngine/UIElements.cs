@@ -11,7 +11,6 @@ namespace UnityEngine.UIElements
     public abstract class EventBase
     {
         public CallbackEventHandler target { get; internal set; }
-        public CallbackEventHandler currentTarget { get; internal set; }
         public bool isPropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
@@ -34,7 +33,6 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 
@@ -60,15 +58,8 @@ namespace UnityEngine.UIElements
             _callbacks.Add(new Entry { Type = typeof(TEventType), Original = callback, Invoke = evt => callback((TEventType)evt), Phase = useTrickleDown });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            _callbacks.RemoveAll(e => e.Type == typeof(TEventType) && e.Phase == useTrickleDown && e.Original.Equals(callback));
-        }
-
         internal void InvokeCallbacks(EventBase evt, TrickleDown phase)
         {
-            evt.currentTarget = this;
             // Copied so a callback may (un)register others while it runs.
             foreach (var e in _callbacks.ToArray())
                 if (e.Phase == phase && e.Type == evt.GetType()) e.Invoke(evt);
@@ -86,7 +77,6 @@ namespace UnityEngine.UIElements
 
         internal VisualElementStyleSheetSet(List<StyleSheet> sheets) { _sheets = sheets; }
 
-        public int count => _sheets.Count;
         public void Add(StyleSheet styleSheet)
         {
             if (styleSheet != null && !_sheets.Contains(styleSheet)) _sheets.Add(styleSheet);
@@ -161,11 +151,6 @@ namespace UnityEngine.UIElements
             child.RemoveFromHierarchy();
             host._children.Insert(Mathf.Clamp(index, 0, host._children.Count), child);
             child.parent = host;
-        }
-
-        public void Remove(VisualElement child)
-        {
-            if (child != null && child.parent == contentContainer) child.RemoveFromHierarchy();
         }
 
         public void RemoveFromHierarchy()
@@ -335,12 +320,6 @@ namespace UnityEngine.UIElements
             return list;
         }
 
-        public T First()
-        {
-            var list = ToList();
-            return list.Count > 0 ? list[0] : null;
-        }
-
         // Depth-first in tree order, the root included.
         private void Collect(VisualElement e, List<T> into)
         {
@@ -408,9 +387,8 @@ namespace UnityEngine.UIElements
             {
                 var v = Coerce(value);
                 if (EqualityComparer<TValueType>.Default.Equals(_value, v)) return;
-                var previous = _value;
                 _value = v;
-                if (panel != null) Dispatch(new ChangeEvent<TValueType> { previousValue = previous, newValue = v }, this, true);
+                if (panel != null) Dispatch(new ChangeEvent<TValueType> { newValue = v }, this, true);
             }
         }
 
@@ -456,14 +434,12 @@ namespace UnityEngine.UIElements
         public float lowValue { get; set; }
         public float highValue { get; set; }
         public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
 
         public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
         {
             lowValue = start;
             highValue = end;
             this.direction = direction;
-            this.pageSize = pageSize;
             SetValueWithoutNotify(start);
         }
 
@@ -476,7 +452,6 @@ namespace UnityEngine.UIElements
 
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public override VisualElement contentContainer => _content;
 
         public ScrollView() : this(ScrollViewMode.Vertical) { }

@@ -43,7 +43,6 @@ namespace UnityEngine.UIElements
         public Angle(float degrees) { value = degrees; }
 
         public static Angle Degrees(float value) => new Angle(value);
-        public float ToDegrees() => value;
     }
 
     public struct Scale
