@@ -546,5 +546,51 @@ namespace DRAVOLIN.Tests
             ms.ServerResetDistricts();
             Assert.Equal(0, ms.DistrictsHeld(Team.Red));
         }
+
+        // ---- kills, hits and captures credited ----
+
+        [Fact]
+        public void KillsDeathsAndAssistsAreTalliedOnTheScoreboardTheEndScreenAndTheJournal()
+        {
+            string data = Boot();
+            Run("click Red", "click Play alone");
+            Stage.Frames(10 * Second);
+            PlayerAvatar me = PlayerAvatar.Local;
+            Unit ours = GuardAI.All.First(g => g.Self.Team == Team.Red).Self, theirs = GuardAI.All.First(g => g.Self.Team == Team.Blue).Self;
+            List<Unit> outlaws = Unit.All.Where(u => u.Team == Team.Bandits && u.Alive).Take(3).ToList();
+            outlaws[0].ServerDamage(1, me.Unit);
+            outlaws[0].ServerDamage(1000, ours);   // my hit in the window: an assist
+            outlaws[1].ServerDamage(1000, me.Unit);
+            outlaws[2].ServerDamage(1000, me.Unit);
+            me.Unit.ServerDamage(1000, theirs);
+            Assert.Equal((2, 1, 1), (me.Kills, me.Deaths, me.Assists));
+
+            Run("hold tab");
+            Assert.True(Shown("SCOREBOARD") && Shown("2 kills"));
+            Run("release tab");
+            MatchState.Instance.ServerWin(Team.Red, VictoryKind.Wealth);
+            Stage.Frames(3);
+            Assert.True(Shown("MVP: Player 0  · Coyote – 2 kills"));
+            string journal = File.ReadAllText(Directory.GetFiles(Path.Combine(data, "MatchJournal"))[0]);
+            Assert.Contains("kill: Player 0 (Red", journal);
+            Assert.Contains("=== Red won (Wealth)", journal);
+        }
+
+        [Fact]
+        public void AnAiGunmanWhoKillsThreeMenCutsANotchAndIsAnnounced()
+        {
+            Boot();
+            Run("click Red", "click Play alone");
+            Stage.Frames(10 * Second);
+            GuardAI gunman = GuardAI.All.First(g => g.Self.Team == Team.Red);
+            foreach (Unit foe in Unit.All.Where(u => u.Team == Team.Bandits && u.Alive).Take(3).ToList())
+            {
+                foe.ServerDamage(1000, gunman.Self);
+            }
+
+            Stage.Frames(3);
+            Assert.Equal(1, gunman.Notches);
+            Assert.True(Shown(Loc.F(VeteranRules.MsgNotch1, gunman.Nickname)));
+        }
     }
 }

@@ -958,6 +958,7 @@ namespace DRAVOLIN
             WeaponStats gun = Gun;
             _serverNextAttack = Time.time + gun.Cooldown * ClassRules.CooldownMul(Class, CurrentWeapon) * 0.8f;
             MatchState.Instance?.ServerShotReveal(_unit);
+            NetProbe.NoteShot(_unit.Team);
             Vector3 eye = Head != null ? Head.position : transform.position;
             if ((origin - eye).sqrMagnitude > 9f) origin = eye;   // the shot must start at the shooter
             dir = dir.normalized;

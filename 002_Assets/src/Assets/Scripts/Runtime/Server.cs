@@ -3515,6 +3515,7 @@ namespace DRAVOLIN
                     if (point.Owner != Team.None)
                     {
                         ms.ServerAnnouncePoint(id, point.Owner);
+                        CreditCapture(place.position, 13f, point.Owner);
                     }
                 }
 
@@ -3586,12 +3587,32 @@ namespace DRAVOLIN
                 if (cp.Owner != before)
                 {
                     Debug.Log("[DRAVOLIN] District " + d.Id + ": " + before + " -> " + cp.Owner);
+                    CreditCapture(d.transform.position, 5f, cp.Owner);
                 }
 
                 ms.ServerSetDistrict(d.Id, cp.Progress, cp.Owner, cp.Contested);
             }
 
             ServerStoreRestock(ms);
+        }
+
+        /// <summary>A point or district changed hands: each gunslinger of the taking side standing on it scores a capture.</summary>
+        private static void CreditCapture(Vector3 at, float radius, Team taker)
+        {
+            foreach (PlayerAvatar who in PlayerAvatar.All)
+            {
+                if (who == null || who.Dead || who.Team != taker || who.Role != Role.Gunslinger)
+                {
+                    continue;
+                }
+
+                Vector3 d = who.transform.position - at;
+                d.y = 0f;
+                if (d.sqrMagnitude <= radius * radius)
+                {
+                    who.ServerAddCapture();
+                }
+            }
         }
 
         /// <summary>
@@ -3663,6 +3684,7 @@ namespace DRAVOLIN
             if (_lode.Owner != before)
             {
                 Debug.Log("[DRAVOLIN] Silver lode: " + before + " -> " + _lode.Owner);
+                CreditCapture(map.ContestedLode.position, 13f, _lode.Owner);
             }
 
             ms.ServerSetLode(_lode.Progress, _lode.Owner, _lode.Contested);

@@ -98,6 +98,8 @@ namespace DRAVOLIN
         private readonly VictoryTracker _victory = new VictoryTracker();
         private readonly RallyBoard _rallies = new RallyBoard();
         private readonly AlarmBoard _alarms = new AlarmBoard();
+        private readonly AssistTracker _assists = new AssistTracker();
+        private readonly List<int> _assisters = new List<int>();
         private readonly SurrenderVote[] _surrender = { new SurrenderVote(), new SurrenderVote() };
         private readonly SurrenderVote[] _noConfidence =
         {
@@ -1358,7 +1360,8 @@ namespace DRAVOLIN
             }
         }
 
-        // A side's building under fire raises its alarm, once per area and cooldown (AlarmBoard).
+        // Every hit is journaled and kept for assists; a killing hit credits the killer, the fallen player and the
+        // assisters. A side's building under fire raises its alarm, once per area and cooldown (AlarmBoard).
         private void OnServerHit(Unit.HitInfo h)
         {
             Unit v = h.Victim;
@@ -1366,6 +1369,17 @@ namespace DRAVOLIN
             if (hurt != null)
             {
                 hurt.ServerReportHit(h);   // the victim's own screen learns where the hit came from and who killed it
+            }
+
+            MatchJournal.Hit(h);
+            if (v != null && h.Attacker != null)
+            {
+                _assists.Record(v.ObjectId, h.Attacker.ObjectId, Time.time);
+            }
+
+            if (v != null && h.Killed && KillFeed.IsPerson(v.Kind))
+            {
+                ServerCreditKill(h, hurt);
             }
 
             if (v == null || !IsSide(v.Team) || (v.Kind != UnitKind.Building && v.Kind != UnitKind.Gate) || Winner != Team.None)
@@ -1378,6 +1392,40 @@ namespace DRAVOLIN
             {
                 RpcAlarm((byte)v.Team, at);
             }
+        }
+
+        // The killer (a player or an AI gunman) scores the kill, a fallen player his death, every other player who
+        // hit the victim within the window an assist; the probe notes the kill.
+        private void ServerCreditKill(Unit.HitInfo h, PlayerAvatar fallen)
+        {
+            Unit killer = h.Attacker;
+            PlayerAvatar killerAvatar = killer != null ? killer.GetComponent<PlayerAvatar>() : null;
+            GuardAI gunman = killer != null ? killer.GetComponent<GuardAI>() : null;
+            if (killerAvatar != null)
+            {
+                killerAvatar.ServerAddKill();
+            }
+            else if (gunman != null)
+            {
+                gunman.ServerAddKill();
+            }
+
+            if (fallen != null)
+            {
+                fallen.ServerAddDeath();
+            }
+
+            _assisters.Clear();
+            _assists.Resolve(h.Victim.ObjectId, killer != null ? killer.ObjectId : -1, Time.time, _assisters);
+            foreach (PlayerAvatar p in PlayerAvatar.All)
+            {
+                if (p != null && _assisters.Contains(p.ObjectId))
+                {
+                    p.ServerAddAssist();
+                }
+            }
+
+            NetProbe.NoteKill(h.Victim.Team, h.AttackerTeam);
         }
 
         [ObserversRpc]
@@ -1572,6 +1620,7 @@ namespace DRAVOLIN
             _winner.Value = (byte)winner;
             _matchSeconds.Value = Mathf.FloorToInt(_elapsed);
             GameServer.Instance?.ServerSendFinalStats();
+            MatchJournal.End(winner, how.ToString());
             Debug.Log("[DRAVOLIN] " + winner + " won the match (" + how + ") after " + MatchStats.Clock(_elapsed) + ".");
         }
 
