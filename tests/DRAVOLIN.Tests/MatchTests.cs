@@ -592,5 +592,56 @@ namespace DRAVOLIN.Tests
             Assert.Equal(1, gunman.Notches);
             Assert.True(Shown(Loc.F(VeteranRules.MsgNotch1, gunman.Nickname)));
         }
+
+        // ---- the match's own news and safeguards ----
+
+        [Fact]
+        public void TheMarshalTakesNoDamageBeforeTheMarshalsArriveNorWhileHeHides()
+        {
+            Boot();
+            Run("click Play alone");
+            Stage.Frames(10 * Second);
+            Unit marshal = PlayerAvatar.All.First(p => p.Role == Role.Marshal).Unit;
+            marshal.ServerDamage(10, Factions.Enemy(marshal.Team));
+            Assert.Equal(marshal.MaxHealth, marshal.Health);
+
+            // Commander duel: the marshals are there from the start; shot, he runs into his new house.
+            Boot();
+            Run("click Red", "click Commander duel", "click I want to be the Marshal", "click Play alone", "frames 30", "press 1", "wait 31");
+            Run("press v", "wclick -262 16", "rclick 960 540", "wait 30");
+            Unit me = PlayerAvatar.Local.Unit;
+            me.ServerDamage(10, Team.Blue);
+            Assert.True(me.Health < me.MaxHealth);
+            Run("wait 4");
+            Assert.True(PlayerAvatar.Local.GetComponent<KingCommand>().Sheltered);
+            int health = me.Health;
+            me.ServerDamage(10, Team.Blue);
+            Assert.Equal(health, me.Health);
+        }
+
+        [Fact]
+        public void AShotAtTheMarshalAlarmsHisTeamOncePerCooldown()
+        {
+            Boot();
+            Run("click Red", "click Play alone", "wait 190"); // the marshals arrive at 3:00
+            Unit marshal = PlayerAvatar.All.First(p => p.Team == Team.Red && p.Role == Role.Marshal).Unit;
+            marshal.ServerDamage(10, Team.Blue);
+            Stage.Frames(3);
+            Assert.True(Shown(MarshalAlarm.MsgUnderFire));
+            Run("wait 8");
+            marshal.ServerDamage(10, Team.Blue);
+            Stage.Frames(3);
+            Assert.False(Shown(MarshalAlarm.MsgUnderFire));
+        }
+
+        [Fact]
+        public void AWinClockThatStartsIsAnnounced()
+        {
+            Boot();
+            Run("click Red", "click Posse", "click Play alone", "wait 620"); // law and wealth count from 10:00
+            MatchState.Instance.ServerAdd(Team.Red, ResourceType.Gold, VictoryTracker.WealthGold * 2);
+            Stage.Frames(2 * Second);
+            Assert.True(Shown("and we buy the valley!"));
+        }
     }
 }

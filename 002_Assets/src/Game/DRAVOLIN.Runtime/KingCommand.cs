@@ -15,6 +15,7 @@ namespace DRAVOLIN
             if (IsServerInitialized)
             {
                 ServerRegen();
+                _avatar.Unit.Shielded = OnTheWay || Sheltered;   // nobody can shoot him before the marshals arrive, nor while he hides
             }
             if (!IsOwner || !_avatar.Unit.Alive)
             {

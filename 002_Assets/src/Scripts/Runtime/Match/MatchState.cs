@@ -100,6 +100,8 @@ namespace DRAVOLIN
         private readonly AlarmBoard _alarms = new AlarmBoard();
         private readonly AssistTracker _assists = new AssistTracker();
         private readonly List<int> _assisters = new List<int>();
+        private readonly MarshalAlarm _marshalAlarm = new MarshalAlarm();
+        private readonly VictoryClockWatch _clocks = new VictoryClockWatch();
         private readonly SurrenderVote[] _surrender = { new SurrenderVote(), new SurrenderVote() };
         private readonly SurrenderVote[] _noConfidence =
         {
@@ -1382,6 +1384,11 @@ namespace DRAVOLIN
                 ServerCreditKill(h, hurt);
             }
 
+            if (hurt != null && hurt.Role == Role.Marshal && Winner == Team.None && _marshalAlarm.Raise(v.Team, Time.time))
+            {
+                RpcMarshalAlarm((byte)v.Team, v.transform.position);
+            }
+
             if (v == null || !IsSide(v.Team) || (v.Kind != UnitKind.Building && v.Kind != UnitKind.Gate) || Winner != Team.None)
             {
                 return;
@@ -1439,6 +1446,20 @@ namespace DRAVOLIN
 
             LastAlarmAt = at;
             GameHud.Announce(Loc.F(AlarmBoard.MsgBuilding, Loc.T(AlarmBoard.SomeBuilding)), MessageKind.Alarm, at);
+        }
+
+        // His team hears that their marshal is under fire, he hears it of himself; the screen flashes red.
+        [ObserversRpc]
+        private void RpcMarshalAlarm(byte team, Vector3 at)
+        {
+            PlayerAvatar me = PlayerAvatar.Local;
+            if (me == null || (byte)me.Team != team)
+            {
+                return;
+            }
+
+            GameHud.Announce(Loc.T(me.Role == Role.Marshal ? MarshalAlarm.MsgYouUnderFire : MarshalAlarm.MsgUnderFire), MessageKind.Alarm, at);
+            ObjectivesPanel.FlashDanger();
         }
 
         // ---- surrender and no confidence ----
@@ -1650,6 +1671,30 @@ namespace DRAVOLIN
             LastBlue = blue;
         }
 
+        // A law, wealth or showdown clock that starts, reaches half, enters its last stretch or stops: once, to both sides.
+        private void ServerClockNews(Team team, bool wealth, ClockEvent e, int left)
+        {
+            if (e != ClockEvent.None)
+            {
+                RpcClock((byte)team, wealth, _victory.Showdown, (byte)e, left, Gold(team));
+            }
+        }
+
+        [ObserversRpc]
+        private void RpcClock(byte team, bool wealth, bool showdown, byte e, int left, int gold)
+        {
+            PlayerAvatar me = PlayerAvatar.Local;
+            if (me == null)
+            {
+                return;
+            }
+
+            bool ours = (byte)me.Team == team;
+            string key = ObjectiveText.ClockKey((ClockEvent)e, wealth, showdown, ours);
+            GameHud.Announce(Loc.F(key, ObjectiveText.Clock(left), gold, VictoryTracker.WealthGold),
+                ours == ((ClockEvent)e != ClockEvent.Stopped) ? MessageKind.Good : MessageKind.Alarm);
+        }
+
         // ---- the server's clock ----
 
         private void Update()
@@ -1686,6 +1731,8 @@ namespace DRAVOLIN
                 KingdomStats s = Stats(t);
                 s.LawLeft = (short)Mathf.CeilToInt(_victory.LawLeft(t));
                 s.WealthLeft = (short)Mathf.CeilToInt(_victory.WealthLeft(t));
+                ServerClockNews(t, false, _clocks.Update(t, false, _victory.LawLeft(t), _victory.LawNeeded), s.LawLeft);
+                ServerClockNews(t, true, _clocks.Update(t, true, _victory.WealthLeft(t), VictoryTracker.WealthSeconds), s.WealthLeft);
                 s.TelegramLeft = (short)TelegramLeft(t);
                 WriteStats(t, s);
                 SyncPrices(t);
