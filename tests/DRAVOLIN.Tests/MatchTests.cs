@@ -546,5 +546,102 @@ namespace DRAVOLIN.Tests
             ms.ServerResetDistricts();
             Assert.Equal(0, ms.DistrictsHeld(Team.Red));
         }
+
+        // ---- kills, hits and captures credited ----
+
+        [Fact]
+        public void KillsDeathsAndAssistsAreTalliedOnTheScoreboardTheEndScreenAndTheJournal()
+        {
+            string data = Boot();
+            Run("click Red", "click Play alone");
+            Stage.Frames(10 * Second);
+            PlayerAvatar me = PlayerAvatar.Local;
+            Unit ours = GuardAI.All.First(g => g.Self.Team == Team.Red).Self, theirs = GuardAI.All.First(g => g.Self.Team == Team.Blue).Self;
+            List<Unit> outlaws = Unit.All.Where(u => u.Team == Team.Bandits && u.Alive).Take(3).ToList();
+            outlaws[0].ServerDamage(1, me.Unit);
+            outlaws[0].ServerDamage(1000, ours);   // my hit in the window: an assist
+            outlaws[1].ServerDamage(1000, me.Unit);
+            outlaws[2].ServerDamage(1000, me.Unit);
+            me.Unit.ServerDamage(1000, theirs);
+            Assert.Equal((2, 1, 1), (me.Kills, me.Deaths, me.Assists));
+
+            Run("hold tab");
+            Assert.True(Shown("SCOREBOARD") && Shown("2 kills"));
+            Run("release tab");
+            MatchState.Instance.ServerWin(Team.Red, VictoryKind.Wealth);
+            Stage.Frames(3);
+            Assert.True(Shown("MVP: Player 0  · Coyote – 2 kills"));
+            string journal = File.ReadAllText(Directory.GetFiles(Path.Combine(data, "MatchJournal"))[0]);
+            Assert.Contains("kill: Player 0 (Red", journal);
+            Assert.Contains("=== Red won (Wealth)", journal);
+        }
+
+        [Fact]
+        public void AnAiGunmanWhoKillsThreeMenCutsANotchAndIsAnnounced()
+        {
+            Boot();
+            Run("click Red", "click Play alone");
+            Stage.Frames(10 * Second);
+            GuardAI gunman = GuardAI.All.First(g => g.Self.Team == Team.Red);
+            foreach (Unit foe in Unit.All.Where(u => u.Team == Team.Bandits && u.Alive).Take(3).ToList())
+            {
+                foe.ServerDamage(1000, gunman.Self);
+            }
+
+            Stage.Frames(3);
+            Assert.Equal(1, gunman.Notches);
+            Assert.True(Shown(Loc.F(VeteranRules.MsgNotch1, gunman.Nickname)));
+        }
+
+        // ---- the match's own news and safeguards ----
+
+        [Fact]
+        public void TheMarshalTakesNoDamageBeforeTheMarshalsArriveNorWhileHeHides()
+        {
+            Boot();
+            Run("click Play alone");
+            Stage.Frames(10 * Second);
+            Unit marshal = PlayerAvatar.All.First(p => p.Role == Role.Marshal).Unit;
+            marshal.ServerDamage(10, Factions.Enemy(marshal.Team));
+            Assert.Equal(marshal.MaxHealth, marshal.Health);
+
+            // Commander duel: the marshals are there from the start; shot, he runs into his new house.
+            Boot();
+            Run("click Red", "click Commander duel", "click I want to be the Marshal", "click Play alone", "frames 30", "press 1", "wait 31");
+            Run("press v", "wclick -262 16", "rclick 960 540", "wait 30");
+            Unit me = PlayerAvatar.Local.Unit;
+            me.ServerDamage(10, Team.Blue);
+            Assert.True(me.Health < me.MaxHealth);
+            Run("wait 4");
+            Assert.True(PlayerAvatar.Local.GetComponent<KingCommand>().Sheltered);
+            int health = me.Health;
+            me.ServerDamage(10, Team.Blue);
+            Assert.Equal(health, me.Health);
+        }
+
+        [Fact]
+        public void AShotAtTheMarshalAlarmsHisTeamOncePerCooldown()
+        {
+            Boot();
+            Run("click Red", "click Play alone", "wait 190"); // the marshals arrive at 3:00
+            Unit marshal = PlayerAvatar.All.First(p => p.Team == Team.Red && p.Role == Role.Marshal).Unit;
+            marshal.ServerDamage(10, Team.Blue);
+            Stage.Frames(3);
+            Assert.True(Shown(MarshalAlarm.MsgUnderFire));
+            Run("wait 8");
+            marshal.ServerDamage(10, Team.Blue);
+            Stage.Frames(3);
+            Assert.False(Shown(MarshalAlarm.MsgUnderFire));
+        }
+
+        [Fact]
+        public void AWinClockThatStartsIsAnnounced()
+        {
+            Boot();
+            Run("click Red", "click Posse", "click Play alone", "wait 620"); // law and wealth count from 10:00
+            MatchState.Instance.ServerAdd(Team.Red, ResourceType.Gold, VictoryTracker.WealthGold * 2);
+            Stage.Frames(2 * Second);
+            Assert.True(Shown("and we buy the valley!"));
+        }
     }
 }

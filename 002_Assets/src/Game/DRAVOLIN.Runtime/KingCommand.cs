@@ -20,6 +20,7 @@ namespace DRAVOLIN
                     // The choice stayed open long enough: a marshal who did not choose gets a charter by lot.
                     MatchState.Instance.ServerChooseDoctrine(_avatar.Team, DoctrineRules.ByLot(Random.Range(0, int.MaxValue)));
                 }
+                _avatar.Unit.Shielded = OnTheWay || Sheltered;   // nobody can shoot him before the marshals arrive, nor while he hides
             }
             if (!IsOwner || !_avatar.Unit.Alive)
             {

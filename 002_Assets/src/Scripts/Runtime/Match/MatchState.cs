@@ -98,6 +98,10 @@ namespace DRAVOLIN
         private readonly VictoryTracker _victory = new VictoryTracker();
         private readonly RallyBoard _rallies = new RallyBoard();
         private readonly AlarmBoard _alarms = new AlarmBoard();
+        private readonly AssistTracker _assists = new AssistTracker();
+        private readonly List<int> _assisters = new List<int>();
+        private readonly MarshalAlarm _marshalAlarm = new MarshalAlarm();
+        private readonly VictoryClockWatch _clocks = new VictoryClockWatch();
         private readonly SurrenderVote[] _surrender = { new SurrenderVote(), new SurrenderVote() };
         private readonly SurrenderVote[] _noConfidence =
         {
@@ -1360,7 +1364,8 @@ namespace DRAVOLIN
             }
         }
 
-        // A side's building under fire raises its alarm, once per area and cooldown (AlarmBoard).
+        // Every hit is journaled and kept for assists; a killing hit credits the killer, the fallen player and the
+        // assisters. A side's building under fire raises its alarm, once per area and cooldown (AlarmBoard).
         private void OnServerHit(Unit.HitInfo h)
         {
             Unit v = h.Victim;
@@ -1368,6 +1373,22 @@ namespace DRAVOLIN
             if (hurt != null)
             {
                 hurt.ServerReportHit(h);   // the victim's own screen learns where the hit came from and who killed it
+            }
+
+            MatchJournal.Hit(h);
+            if (v != null && h.Attacker != null)
+            {
+                _assists.Record(v.ObjectId, h.Attacker.ObjectId, Time.time);
+            }
+
+            if (v != null && h.Killed && KillFeed.IsPerson(v.Kind))
+            {
+                ServerCreditKill(h, hurt);
+            }
+
+            if (hurt != null && hurt.Role == Role.Marshal && Winner == Team.None && _marshalAlarm.Raise(v.Team, Time.time))
+            {
+                RpcMarshalAlarm((byte)v.Team, v.transform.position);
             }
 
             if (v == null || !IsSide(v.Team) || (v.Kind != UnitKind.Building && v.Kind != UnitKind.Gate) || Winner != Team.None)
@@ -1382,6 +1403,40 @@ namespace DRAVOLIN
             }
         }
 
+        // The killer (a player or an AI gunman) scores the kill, a fallen player his death, every other player who
+        // hit the victim within the window an assist; the probe notes the kill.
+        private void ServerCreditKill(Unit.HitInfo h, PlayerAvatar fallen)
+        {
+            Unit killer = h.Attacker;
+            PlayerAvatar killerAvatar = killer != null ? killer.GetComponent<PlayerAvatar>() : null;
+            GuardAI gunman = killer != null ? killer.GetComponent<GuardAI>() : null;
+            if (killerAvatar != null)
+            {
+                killerAvatar.ServerAddKill();
+            }
+            else if (gunman != null)
+            {
+                gunman.ServerAddKill();
+            }
+
+            if (fallen != null)
+            {
+                fallen.ServerAddDeath();
+            }
+
+            _assisters.Clear();
+            _assists.Resolve(h.Victim.ObjectId, killer != null ? killer.ObjectId : -1, Time.time, _assisters);
+            foreach (PlayerAvatar p in PlayerAvatar.All)
+            {
+                if (p != null && _assisters.Contains(p.ObjectId))
+                {
+                    p.ServerAddAssist();
+                }
+            }
+
+            NetProbe.NoteKill(h.Victim.Team, h.AttackerTeam);
+        }
+
         [ObserversRpc]
         private void RpcAlarm(byte team, Vector3 at)
         {
@@ -1393,6 +1448,20 @@ namespace DRAVOLIN
 
             LastAlarmAt = at;
             GameHud.Announce(Loc.F(AlarmBoard.MsgBuilding, Loc.T(AlarmBoard.SomeBuilding)), MessageKind.Alarm, at);
+        }
+
+        // His team hears that their marshal is under fire, he hears it of himself; the screen flashes red.
+        [ObserversRpc]
+        private void RpcMarshalAlarm(byte team, Vector3 at)
+        {
+            PlayerAvatar me = PlayerAvatar.Local;
+            if (me == null || (byte)me.Team != team)
+            {
+                return;
+            }
+
+            GameHud.Announce(Loc.T(me.Role == Role.Marshal ? MarshalAlarm.MsgYouUnderFire : MarshalAlarm.MsgUnderFire), MessageKind.Alarm, at);
+            ObjectivesPanel.FlashDanger();
         }
 
         // ---- surrender and no confidence ----
@@ -1574,6 +1643,7 @@ namespace DRAVOLIN
             _winner.Value = (byte)winner;
             _matchSeconds.Value = Mathf.FloorToInt(_elapsed);
             GameServer.Instance?.ServerSendFinalStats();
+            MatchJournal.End(winner, how.ToString());
             Debug.Log("[DRAVOLIN] " + winner + " won the match (" + how + ") after " + MatchStats.Clock(_elapsed) + ".");
         }
 
@@ -1601,6 +1671,30 @@ namespace DRAVOLIN
             LastMvpValue = mvpValue ?? "";
             LastRed = red;
             LastBlue = blue;
+        }
+
+        // A law, wealth or showdown clock that starts, reaches half, enters its last stretch or stops: once, to both sides.
+        private void ServerClockNews(Team team, bool wealth, ClockEvent e, int left)
+        {
+            if (e != ClockEvent.None)
+            {
+                RpcClock((byte)team, wealth, _victory.Showdown, (byte)e, left, Gold(team));
+            }
+        }
+
+        [ObserversRpc]
+        private void RpcClock(byte team, bool wealth, bool showdown, byte e, int left, int gold)
+        {
+            PlayerAvatar me = PlayerAvatar.Local;
+            if (me == null)
+            {
+                return;
+            }
+
+            bool ours = (byte)me.Team == team;
+            string key = ObjectiveText.ClockKey((ClockEvent)e, wealth, showdown, ours);
+            GameHud.Announce(Loc.F(key, ObjectiveText.Clock(left), gold, VictoryTracker.WealthGold),
+                ours == ((ClockEvent)e != ClockEvent.Stopped) ? MessageKind.Good : MessageKind.Alarm);
         }
 
         // ---- the server's clock ----
@@ -1639,6 +1733,8 @@ namespace DRAVOLIN
                 KingdomStats s = Stats(t);
                 s.LawLeft = (short)Mathf.CeilToInt(_victory.LawLeft(t));
                 s.WealthLeft = (short)Mathf.CeilToInt(_victory.WealthLeft(t));
+                ServerClockNews(t, false, _clocks.Update(t, false, _victory.LawLeft(t), _victory.LawNeeded), s.LawLeft);
+                ServerClockNews(t, true, _clocks.Update(t, true, _victory.WealthLeft(t), VictoryTracker.WealthSeconds), s.WealthLeft);
                 s.TelegramLeft = (short)TelegramLeft(t);
                 WriteStats(t, s);
                 SyncPrices(t);
