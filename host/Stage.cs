@@ -28,7 +28,6 @@ namespace DRAVOLIN.Host
         public static void Boot(bool server, string dataPath = null)
         {
             EngineLoop.Reset();
-            UnityEngine.Random.InitState(1);   // every run deals the same dice, so a session or a test repeats
             // A new start opens the window in the display's own mode (an earlier boot may have switched it).
             Screen.SetResolution(Screen.currentResolution.width, Screen.currentResolution.height, true);
             // The pointer rests in the middle of the window (at a corner it would pan the marshal's camera).
