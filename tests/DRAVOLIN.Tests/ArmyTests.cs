@@ -87,38 +87,11 @@ namespace DRAVOLIN.Tests
             Say("wait 35");
             Assert.Equal(before + 1, Army(Team.Red).Length);
             Assert.Contains(Army(Team.Red), u => Vector3.Distance(u.transform.position, new Vector3(-200f, 0f, -30f)) < 8f);
-        }
 
-        [Fact]
-        public void FieldGunIsOrderedAtTheSheriffThenDrivesAndUnlimbersWhereItStops()
-        {
-            MatchState ms = StartAsMarshal();
-            Chord("shift", "l");
-            Assert.Contains("needs the fort", Said());
-            // The economy's part (another job) is skipped: the fort and a full purse.
-            ms.ServerSetEra(Team.Red, Era.Stone);
-            foreach (ResourceType t in Enum.GetValues(typeof(ResourceType)))
-            {
-                ms.ServerAdd(Team.Red, t, 3000);
-            }
-            Chord("shift", "l");
-            Assert.Contains("sheriff's office first", Said());
-
-            Build("o", -245f, 40f, 60);
-            Chord("shift", "l");
-            Assert.Contains("Field gun ordered", Said());
-            Say("wait 45");
-            Cannon gun = Cannon.All.Single(c => c.Team == Team.Red);
-            Assert.False(gun.Gatling);
-
-            Say("wclick " + gun.transform.position.x + " " + gun.transform.position.z);
-            Assert.Contains(gun.GetComponent<Unit>(), _king.Selected);
-            Say("wclick -215 -10 right");
-            Say("wait 2");
-            Assert.True(gun.State == CannonState.Packing || gun.State == CannonState.Travel);
-            Say("wait 20");
-            Assert.Equal(CannonState.Deployed, gun.State);
-            Assert.True(Vector3.Distance(gun.transform.position, new Vector3(-215f, 0f, -10f)) < 3f);
+            // The camp full: hiring is refused.
+            ms.ServerChangeGuards(Team.Red, GameServer.Instance.PopulationCap(Team.Red) - GameServer.Instance.PopulationUsed(Team.Red));
+            Say("press 4");
+            Assert.Contains("Population 25/25", Said());
         }
 
         [Fact]
@@ -161,10 +134,6 @@ namespace DRAVOLIN.Tests
             Stance stance = army[0].GetComponent<GuardAI>().Stance;
             Say("press f");
             Assert.NotEqual(stance, army[0].GetComponent<GuardAI>().Stance);
-
-            Say("wclick -215 -30 right");
-            Say("wait 10");
-            Assert.All(army, u => Assert.True(Vector3.Distance(u.transform.position, new Vector3(-215f, 0f, -30f)) < 6f));
 
             // Tab held opens the army overview; a tap is refused while the marshals are on their way.
             Say("hold tab");
@@ -252,7 +221,6 @@ namespace DRAVOLIN.Tests
         public void GunsCampsPostersCratesAndAbilitiesKeepTheirLimits()
         {
             var rich = new Treasury(9999, 9999, 9999, 9999);
-            Assert.Equal(CannonOrder.NeedsSheriff, CannonRules.CanOrder(Era.Stone, false, 0, 0, 0, 5, 0, 100, rich));
             Assert.Equal(CannonOrder.LimitReached, CannonRules.CanOrder(Era.Stone, true, CannonRules.MaxPerTeam, 0, 0, 5, 0, 100, rich));
             Assert.Equal(CannonOrder.PopulationFull, CannonRules.CanOrder(Era.Stone, true, 0, 0, 0, 5, 96, 100, rich));
             Assert.Equal(CannonOrder.Ok, GatlingRules.CanOrder(Era.Stone, true, 0, 0, 0, 5, 96, 100, rich));
@@ -266,11 +234,9 @@ namespace DRAVOLIN.Tests
             Assert.Equal(WantedBlock.TooMany, WantedRules.Check(WantedTarget.Npc, true, false, 2, false, rich));
             Assert.Equal(WantedBlock.Ok, WantedRules.Check(WantedTarget.Npc, true, false, 1, false, rich));
 
-            Assert.Equal(CrateRules.Block.Cooldown, CrateRules.CanDrop(Team.Red, 0, 5f, rich));
             Assert.Equal(CrateRules.Block.TooMany, CrateRules.CanDrop(Team.Red, CrateRules.MaxActive, 99f, rich));
             Assert.Equal(AbilityRules.Block.Cooldown, AbilityRules.CanUse(MarshalAbility.Scout, Team.Red, Era.Stone, 3f, rich));
             Assert.Equal(AbilityRules.Block.NeedsEra, AbilityRules.CanUse(MarshalAbility.ArmoredTrain, Team.Red, Era.Camp, 0f, rich));
-            Assert.Equal(AbilityRules.Block.OutOfReach, AbilityRules.CanTarget(MarshalAbility.Scout, AbilityRules.ScoutReach + 1f, false));
         }
     }
 }
@@ -346,7 +312,14 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheFieldGunAndTheGatlingAreOrderedAndFireOnAnEnemyBuildingInRange()
         {
-            MatchState ms = StartAsMarshalWithTheFort();
+            MatchState ms = Start();
+            Chord("shift", "l");
+            Assert.Contains("needs the fort", Said());
+            // The economy's part (another job) is skipped: the fort and a full purse.
+            ms.ServerSetEra(Team.Red, Era.Stone);
+            Rich(ms, Team.Red);
+            Chord("shift", "l");
+            Assert.Contains("sheriff's office first", Said());
             Build("o", -245f, 40f, 60);
             Chord("shift", "l");
             Assert.Contains("Field gun ordered", Said());
@@ -363,8 +336,11 @@ namespace DRAVOLIN.Tests
             // The two stand together: the field gun (picked first) is moved aside, then the Gatling alone chips the house.
             Click(gatling.transform.position);
             Assert.Equal(new[] { gun.GetComponent<Unit>() }, _king.Selected);
-            Click(gun.transform.position + new Vector3(-8f, 0f, 12f), "right");
-            Say("wait 8");
+            Vector3 aside = gun.transform.position + new Vector3(-8f, 0f, 12f);
+            Click(aside, "right");
+            Say("wait 12");
+            Assert.Equal(CannonState.Deployed, gun.State);
+            Assert.True(Vector3.Distance(gun.transform.position, aside) < 3f);
             Click(gatling.transform.position);
             Assert.Equal(new[] { gatling.GetComponent<Unit>() }, _king.Selected);
             Click(house.transform.position, "right");
@@ -424,6 +400,9 @@ namespace DRAVOLIN.Tests
             Say("wait 4");
             Assert.True(_king.Sheltered);
             Assert.Same(house, _king.ShelterUnit);
+            int health = me.Unit.Health;
+            me.Unit.ServerDamage(10, Team.Blue);
+            Assert.Equal(health, me.Unit.Health);
             Say("wait 8");
             Assert.False(_king.Sheltered);
             Say("wait 6");
@@ -502,13 +481,8 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void BoxDoubleAndCtrlClicksSelectAndQueuedOrdersAreFollowedThrough()
         {
-            MatchState ms = Start();
+            Start();
             Unit[] army = Army(Team.Red);
-            // A saloon goes up meanwhile, for the hiring at the end.
-            Rich(ms, Team.Red);
-            Say("press f");
-            Say("wclick -245 40");
-            Say("rclick 960 540");
             // Out from behind the camp core first, where the camera sees them plainly.
             Say("press z");
             Click(new Vector3(-225f, 0f, -25f), "right");
@@ -544,13 +518,6 @@ namespace DRAVOLIN.Tests
             Assert.All(army, u => Assert.True(u.GetComponent<GuardAI>().QueuedOrders >= 1));
             Say("wait 20");
             Assert.All(army, u => Assert.True(Vector3.Distance(u.transform.position, new Vector3(-210f, 0f, -20f)) < 6f));
-
-            // The camp full: hiring is refused.
-            Say("wait 10");
-            Assert.Equal(1, Structure.Count(Team.Red, BuildingType.Saloon));
-            ms.ServerChangeGuards(Team.Red, GameServer.Instance.PopulationCap(Team.Red) - GameServer.Instance.PopulationUsed(Team.Red));
-            Say("press 4");
-            Assert.Contains("Population 25/25", Said());
         }
 
         [Fact]

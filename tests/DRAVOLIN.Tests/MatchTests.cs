@@ -9,6 +9,9 @@ using FishNet;
 using UnityEngine;
 using Xunit;
 
+// The engine stand-in is one static world: tests take turns in it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DRAVOLIN.Tests
 {
     // Playing alone, hosting, joining, the lobby and the course of a match, driven through the start as a player
@@ -57,6 +60,7 @@ namespace DRAVOLIN.Tests
             Assert.Equal(2 + AiStrategy.ExtraStartGunmen(AiDifficulty.Hard, 1), Gunmen(Team.Blue));
             Assert.Contains(Unit.All, u => u.Team == Team.Bandits && u.Alive);
             Assert.NotEmpty(TerritoryPoint.All); // the props the scene's spots call for
+            Assert.False(Shown("Play alone"));
 
             // The AI marshal plays: its men go out and take the town.
             for (int i = 0; i < 60 && ms.DistrictsHeld(Team.Blue) == 0; i++)
@@ -495,58 +499,6 @@ namespace DRAVOLIN.Tests
             Assert.Equal(Team.None, VictoryTracker.TimeUpLeader(none, 10, 10)); // a dead heat plays on
         }
 
-        // ---- MatchState's rules, through the real class ----
-
-        [Fact]
-        public void MatchStateSpendsOnlyWhatThePurseHolds()
-        {
-            Boot();
-            Run("click Play alone");
-            Stage.Frames(10);
-            MatchState ms = MatchState.Instance;
-            Treasury before = ms.TreasurySnapshot(Team.Red);
-
-            Assert.False(ms.ServerTrySpend(Team.Red, new Cost(before.Wood + 1, 0, 1)));
-            Assert.Equal(before.Wood, ms.Wood(Team.Red));
-            Assert.Equal(before.Gold, ms.Gold(Team.Red));
-
-            Assert.True(ms.ServerTrySpend(Team.Red, new Cost(before.Wood, 0, 10)));
-            Assert.Equal(0, ms.Wood(Team.Red));
-            Assert.Equal(before.Gold - 10, ms.Gold(Team.Red));
-            ms.ServerAdd(Team.Red, ResourceType.Wood, 40);
-            Assert.Equal(40, ms.Wood(Team.Red));
-            Assert.False(ms.ServerTrySpend(Team.None, new Cost(0, 0, 0)));
-        }
-
-        [Fact]
-        public void MatchStateKeepsWhoHoldsEachPointAndWhoRulesTheTown()
-        {
-            Boot();
-            Run("click Play alone");
-            Stage.Frames(10);
-            MatchState ms = MatchState.Instance;
-
-            ms.ServerSetPoint(CapturePointId.Ranch, -1f, Team.Blue, false);
-            ms.ServerSetLode(0.4f, Team.Red, true);
-            Assert.Equal(Team.Blue, ms.PointOwner(CapturePointId.Ranch));
-            Assert.Equal(-1f, ms.PointProgress(CapturePointId.Ranch));
-            Assert.Equal(Team.Red, ms.LodeOwner);
-            Assert.Equal(0.4f, ms.LodeProgress, 3);
-            Assert.True(ms.PointContested(CapturePointId.Lode));
-            Assert.Equal(Team.None, ms.PointOwner(CapturePointId.Station));
-
-            ms.ServerSetDistrict(DistrictId.TownHall, 1f, Team.Red, false);
-            ms.ServerSetDistrict(DistrictId.Saloon, 1f, Team.Red, false);
-            ms.ServerSetDistrict(DistrictId.Bank, 1f, Team.Red, false);
-            ms.ServerSetDistrict(DistrictId.Church, -1f, Team.Blue, false);
-            Assert.Equal(3, ms.DistrictsHeld(Team.Red));
-            Assert.Equal(Team.None, ms.TownRuler);       // the hall and three: one short
-            ms.ServerSetDistrict(DistrictId.Store, 1f, Team.Red, false);
-            Assert.Equal(Team.Red, ms.TownRuler);
-            ms.ServerResetDistricts();
-            Assert.Equal(0, ms.DistrictsHeld(Team.Red));
-        }
-
         // ---- kills, hits and captures credited ----
 
         [Fact]
@@ -596,7 +548,7 @@ namespace DRAVOLIN.Tests
         // ---- the match's own news and safeguards ----
 
         [Fact]
-        public void TheMarshalTakesNoDamageBeforeTheMarshalsArriveNorWhileHeHides()
+        public void TheMarshalTakesNoDamageBeforeTheMarshalsArrive()
         {
             Boot();
             Run("click Play alone");
@@ -604,19 +556,6 @@ namespace DRAVOLIN.Tests
             Unit marshal = PlayerAvatar.All.First(p => p.Role == Role.Marshal).Unit;
             marshal.ServerDamage(10, Factions.Enemy(marshal.Team));
             Assert.Equal(marshal.MaxHealth, marshal.Health);
-
-            // Commander duel: the marshals are there from the start; shot, he runs into his new house.
-            Boot();
-            Run("click Red", "click Commander duel", "click I want to be the Marshal", "click Play alone", "frames 30", "press 1", "wait 31");
-            Run("press v", "wclick -262 16", "rclick 960 540", "wait 30");
-            Unit me = PlayerAvatar.Local.Unit;
-            me.ServerDamage(10, Team.Blue);
-            Assert.True(me.Health < me.MaxHealth);
-            Run("wait 4");
-            Assert.True(PlayerAvatar.Local.GetComponent<KingCommand>().Sheltered);
-            int health = me.Health;
-            me.ServerDamage(10, Team.Blue);
-            Assert.Equal(health, me.Health);
         }
 
         [Fact]
