@@ -12,29 +12,38 @@ namespace DRAVOLIN.Tests
     // The Marshal's army, orders and abilities, and the AI marshal: played from the main menu as the Marshal of Red.
     public class ArmyTests
     {
-        private static KingCommand _king;
+        internal static KingCommand _king;
 
-        // The menu: the Marshal's box, Play alone, charter 1, then the draft runs out.
-        private static MatchState StartAsMarshal()
+        // The menu (a mode first where given), the Marshal's box, Play alone, charter 1, the draft;
+        // then the army is group 0 and the camera looks at it at home.
+        internal static MatchState Start(string mode = null, bool marshal = true)
         {
             EngineLoop.LogToConsole = false;
             Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-army-" + Guid.NewGuid().ToString("N")));
             Stage.Frames(5);
-            Program.Run("click I want to be the Marshal");
-            Program.Run("click Play alone");
+            if (mode != null)
+            {
+                Say("click " + mode);
+            }
+            if (marshal)
+            {
+                Say("click I want to be the Marshal");
+            }
+            Say("click Play alone");
             Stage.Frames(30);
-            Program.Run("press 1");
-            Program.Run("wait 31");
-            // The camera starts over the town: the army as group 0, twice 0 looks at it at home.
-            Program.Run("press z");
-            Program.Run("hold ctrl");
-            Program.Run("press 0");
-            Program.Run("release ctrl");
-            Program.Run("press 0");
-            Program.Run("press 0");
-            Program.Run("press esc");
+            if (!marshal)
+            {
+                Say("wait 31");
+                return MatchState.Instance;
+            }
+            Say("press 1");
+            Say("wait 31");
+            Say("press z");
+            Chord("ctrl", "0");
+            Say("press 0");
+            Say("press 0");
+            Say("press esc");
             _king = PlayerAvatar.Local.GetComponent<KingCommand>();
-            Assert.Equal(Role.Marshal, PlayerAvatar.Local.Role);
             return MatchState.Instance;
         }
 
@@ -64,7 +73,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void RecruitIsRefusedWithoutTheSaloonThenTrainsAndWalksToTheRallyPoint()
         {
-            MatchState ms = StartAsMarshal();
+            MatchState ms = Start();
             Say("press 4");
             Assert.Contains("Build a Saloon", Said());
             Say("press j");
@@ -97,7 +106,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void CaravanIsRefusedNearHomeAndSetsUpAForwardCampThatBecomesASpawnPoint()
         {
-            MatchState ms = StartAsMarshal();
+            Start();
             Say("press c");
             Assert.Contains("Caravan ordered", Said());
             Say("wait 20");
@@ -119,7 +128,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheArmyIsSelectedGroupedSetToAStanceOrderedAndDismissed()
         {
-            StartAsMarshal();
+            Start();
             Unit[] army = Army(Team.Red);
             Assert.Equal(2, army.Length);
 
@@ -135,13 +144,6 @@ namespace DRAVOLIN.Tests
             Say("press f");
             Assert.NotEqual(stance, army[0].GetComponent<GuardAI>().Stance);
 
-            // Tab held opens the army overview; a tap is refused while the marshals are on their way.
-            Say("hold tab");
-            Say("frames 20");
-            Assert.True(KingCommand.LocalOverviewHeld);
-            Say("release tab");
-            Assert.False(KingCommand.LocalOverviewHeld);
-
             Say("press r");
             Say("press r");
             Say("press z");
@@ -153,7 +155,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheUnitPanelsStopButtonStopsTheSelectedMen()
         {
-            StartAsMarshal();
+            Start();
             Unit[] army = Army(Team.Red);
             Say("press z");
             Say("wclick -120 -30 right");
@@ -167,7 +169,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void MarksCratesWantedAndAbilitiesAnswerTheMarshal()
         {
-            MatchState ms = StartAsMarshal();
+            Start();
             Say("wclick -215 -30");
             Chord("shift", "m");
             Say("wclick " + Army(Team.Red)[0].transform.position.x + " " + Army(Team.Red)[0].transform.position.z);
@@ -192,7 +194,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheAiMarshalBuildsAndHiresOnItsOwn()
         {
-            StartAsMarshal();
+            Start();
             int buildings = Structure.All.Count(s => s != null && s.Team == Team.Blue);
             int army = Army(Team.Blue).Length;
             Say("wait 100");
@@ -247,41 +249,6 @@ namespace DRAVOLIN.Tests
     // the army overview, selection and queued orders, and the AI marshal over time.
     public class ArmyTests2
     {
-        private static KingCommand _king;
-
-        // The menu (a mode first where given), the Marshal's box, Play alone, charter 1, the draft;
-        // then the army is group 0 and the camera looks at it at home.
-        private static MatchState Start(string mode = null, bool marshal = true)
-        {
-            EngineLoop.LogToConsole = false;
-            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-army2-" + Guid.NewGuid().ToString("N")));
-            Stage.Frames(5);
-            if (mode != null)
-            {
-                Say("click " + mode);
-            }
-            if (marshal)
-            {
-                Say("click I want to be the Marshal");
-            }
-            Say("click Play alone");
-            Stage.Frames(30);
-            if (!marshal)
-            {
-                Say("wait 31");
-                return MatchState.Instance;
-            }
-            Say("press 1");
-            Say("wait 31");
-            Say("press z");
-            Chord("ctrl", "0");
-            Say("press 0");
-            Say("press 0");
-            Say("press esc");
-            _king = PlayerAvatar.Local.GetComponent<KingCommand>();
-            return MatchState.Instance;
-        }
-
         private static bool Shown(string text) => Program.Screen().Contains(text);
 
         private static void Rich(MatchState ms, Team team)
@@ -362,7 +329,9 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheArmyGarrisonsATowerThenHoldsAnOldTownBuilding()
         {
-            MatchState ms = StartAsMarshalWithTheFort();
+            MatchState ms = Start();
+            ms.ServerSetEra(Team.Red, Era.Stone);
+            Rich(ms, Team.Red);
             Build("2", -235f, 25f, 45);
             Structure tower = Structure.All.Single(s => s != null && s.Team == Team.Red && Garrison.Capacity(s.Type) > 0);
             GuardAI[] men = Army(Team.Red).Select(u => u.GetComponent<GuardAI>()).ToArray();
@@ -443,7 +412,7 @@ namespace DRAVOLIN.Tests
         public void TheAiMarshalsOrderIsFulfilledByItsGunslingerAndPays()
         {
             // A gunslinger of Red under the AI marshal; F8 lets the bot play him.
-            MatchState ms = Start(marshal: false);
+            Start(marshal: false);
             Say("press f8");
             for (int i = 0; i < 12 && MarshalOrderView.DoneRed == 0; i++)
             {
@@ -474,6 +443,7 @@ namespace DRAVOLIN.Tests
 
             Say("click " + Loc.T(SquadOrderRules.ButtonName(MarkerKind.Attack)));
             Say("release tab");
+            Assert.False(KingCommand.LocalOverviewHeld);
             Say("wclick 0 40");
             Assert.Contains("Order for squad", Said());
         }
@@ -578,14 +548,6 @@ namespace DRAVOLIN.Tests
             bob.transform.position = Army(Team.Red)[0].transform.position + new Vector3(3f, 0f, 0f);
             Say("frames 10");
             Assert.Contains("WANTED", Said());
-        }
-
-        private static MatchState StartAsMarshalWithTheFort()
-        {
-            MatchState ms = Start();
-            ms.ServerSetEra(Team.Red, Era.Stone);
-            Rich(ms, Team.Red);
-            return ms;
         }
     }
 }

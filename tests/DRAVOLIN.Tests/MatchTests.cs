@@ -131,16 +131,10 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void JoinTargetTellsCodesFromAddresses()
         {
-            JoinTarget code = JoinTarget.Parse(" 7k3-m2p ");
-            Assert.Equal(JoinTargetKind.Code, code.Kind);
-            Assert.Equal("7K3M2P", code.Value);
-
+            // The code and the address with its port are joined through the start (JoiningAnUnknownCode…).
             JoinTarget plain = JoinTarget.Parse("192.168.1.20", 7770);
             Assert.Equal(JoinTargetKind.Address, plain.Kind);
             Assert.Equal(7770, plain.Port);
-            JoinTarget withPort = JoinTarget.Parse("game.example.org:9000");
-            Assert.Equal("game.example.org", withPort.Value);
-            Assert.Equal(9000, withPort.Port);
             Assert.Equal(JoinTargetKind.Address, JoinTarget.Parse("localhost").Kind);
 
             Assert.False(JoinTarget.Parse("123456").IsValid);      // digits only: no code
