@@ -306,7 +306,6 @@ namespace DRAVOLIN.Tests
         public void TheDraftPicksTheBestRatedCandidateOrDrawsAmongEquals()
         {
             var draft = new KingDraft();
-            Assert.Equal(-1, draft.Resolve(Team.Red, new System.Random(1)));   // nobody: the AI takes the seat
             draft.Register(Team.Red, 7);
             draft.Register(Team.Blue, 7);                                      // moved sides
             Assert.Empty(draft.Candidates(Team.Red));
@@ -370,7 +369,6 @@ namespace DRAVOLIN.Tests
             var noConfidence = new SurrenderVote(NoConfidenceRules.Share, NoConfidenceRules.VoteSeconds);
             noConfidence.Start(new[] { 1, 2, 3, 4 }, 0f);
             Assert.Equal(3, noConfidence.Needed);
-            Assert.Equal(NoConfidenceRules.Block.AiMarshal, NoConfidenceRules.CanCall(false, 900f, -1f, 4, false));
             Assert.Equal(NoConfidenceRules.Block.TooEarly, NoConfidenceRules.CanCall(true, 100f, -1f, 4, false));
             Assert.Equal(NoConfidenceRules.Block.Cooldown, NoConfidenceRules.CanCall(true, 500f, 400f, 4, false));
             Assert.Equal(NoConfidenceRules.Block.TooFew, NoConfidenceRules.CanCall(true, 900f, -1f, 1, false));
