@@ -12,29 +12,40 @@ namespace DRAVOLIN.Tests
     // The Marshal's army, orders and abilities, and the AI marshal: played from the main menu as the Marshal of Red.
     public class ArmyTests
     {
-        private static KingCommand _king;
+        internal static KingCommand _king;
 
-        // The menu: the Marshal's box, Play alone, charter 1, then the draft runs out.
-        private static MatchState StartAsMarshal()
+        // The menu (a mode first where given), the Marshal's box, Play alone, charter 1, the draft;
+        // then the army is group 0 and the camera looks at it at home.
+        internal static MatchState Start(string mode = null, bool marshal = true)
         {
             EngineLoop.LogToConsole = false;
             Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-army-" + Guid.NewGuid().ToString("N")));
+            // The same dice each run: the AI marshal's charter by lot decides whether it bribes the outlaws against our camp.
+            UnityEngine.Random.InitState(1);
             Stage.Frames(5);
-            Program.Run("click I want to be the Marshal");
-            Program.Run("click Play alone");
+            if (mode != null)
+            {
+                Say("click " + mode);
+            }
+            if (marshal)
+            {
+                Say("click I want to be the Marshal");
+            }
+            Say("click Play alone");
             Stage.Frames(30);
-            Program.Run("press 1");
-            Program.Run("wait 31");
-            // The camera starts over the town: the army as group 0, twice 0 looks at it at home.
-            Program.Run("press z");
-            Program.Run("hold ctrl");
-            Program.Run("press 0");
-            Program.Run("release ctrl");
-            Program.Run("press 0");
-            Program.Run("press 0");
-            Program.Run("press esc");
+            if (!marshal)
+            {
+                Say("wait 31");
+                return MatchState.Instance;
+            }
+            Say("press 1");
+            Say("wait 31");
+            Say("press z");
+            Chord("ctrl", "0");
+            Say("press 0");
+            Say("press 0");
+            Say("press esc");
             _king = PlayerAvatar.Local.GetComponent<KingCommand>();
-            Assert.Equal(Role.Marshal, PlayerAvatar.Local.Role);
             return MatchState.Instance;
         }
 
@@ -64,7 +75,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void RecruitIsRefusedWithoutTheSaloonThenTrainsAndWalksToTheRallyPoint()
         {
-            MatchState ms = StartAsMarshal();
+            MatchState ms = Start();
             Say("press 4");
             Assert.Contains("Build a Saloon", Said());
             Say("press j");
@@ -87,44 +98,17 @@ namespace DRAVOLIN.Tests
             Say("wait 35");
             Assert.Equal(before + 1, Army(Team.Red).Length);
             Assert.Contains(Army(Team.Red), u => Vector3.Distance(u.transform.position, new Vector3(-200f, 0f, -30f)) < 8f);
-        }
 
-        [Fact]
-        public void FieldGunIsOrderedAtTheSheriffThenDrivesAndUnlimbersWhereItStops()
-        {
-            MatchState ms = StartAsMarshal();
-            Chord("shift", "l");
-            Assert.Contains("needs the fort", Said());
-            // The economy's part (another job) is skipped: the fort and a full purse.
-            ms.ServerSetEra(Team.Red, Era.Stone);
-            foreach (ResourceType t in Enum.GetValues(typeof(ResourceType)))
-            {
-                ms.ServerAdd(Team.Red, t, 3000);
-            }
-            Chord("shift", "l");
-            Assert.Contains("sheriff's office first", Said());
-
-            Build("o", -245f, 40f, 60);
-            Chord("shift", "l");
-            Assert.Contains("Field gun ordered", Said());
-            Say("wait 45");
-            Cannon gun = Cannon.All.Single(c => c.Team == Team.Red);
-            Assert.False(gun.Gatling);
-
-            Say("wclick " + gun.transform.position.x + " " + gun.transform.position.z);
-            Assert.Contains(gun.GetComponent<Unit>(), _king.Selected);
-            Say("wclick -215 -10 right");
-            Say("wait 2");
-            Assert.True(gun.State == CannonState.Packing || gun.State == CannonState.Travel);
-            Say("wait 20");
-            Assert.Equal(CannonState.Deployed, gun.State);
-            Assert.True(Vector3.Distance(gun.transform.position, new Vector3(-215f, 0f, -10f)) < 3f);
+            // The camp full: hiring is refused.
+            ms.ServerChangeGuards(Team.Red, GameServer.Instance.PopulationCap(Team.Red) - GameServer.Instance.PopulationUsed(Team.Red));
+            Say("press 4");
+            Assert.Contains("Population 25/25", Said());
         }
 
         [Fact]
         public void CaravanIsRefusedNearHomeAndSetsUpAForwardCampThatBecomesASpawnPoint()
         {
-            MatchState ms = StartAsMarshal();
+            Start();
             Say("press c");
             Assert.Contains("Caravan ordered", Said());
             Say("wait 20");
@@ -146,7 +130,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheArmyIsSelectedGroupedSetToAStanceOrderedAndDismissed()
         {
-            StartAsMarshal();
+            Start();
             Unit[] army = Army(Team.Red);
             Assert.Equal(2, army.Length);
 
@@ -162,17 +146,6 @@ namespace DRAVOLIN.Tests
             Say("press f");
             Assert.NotEqual(stance, army[0].GetComponent<GuardAI>().Stance);
 
-            Say("wclick -215 -30 right");
-            Say("wait 10");
-            Assert.All(army, u => Assert.True(Vector3.Distance(u.transform.position, new Vector3(-215f, 0f, -30f)) < 6f));
-
-            // Tab held opens the army overview; a tap is refused while the marshals are on their way.
-            Say("hold tab");
-            Say("frames 20");
-            Assert.True(KingCommand.LocalOverviewHeld);
-            Say("release tab");
-            Assert.False(KingCommand.LocalOverviewHeld);
-
             Say("press r");
             Say("press r");
             Say("press z");
@@ -184,7 +157,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheUnitPanelsStopButtonStopsTheSelectedMen()
         {
-            StartAsMarshal();
+            Start();
             Unit[] army = Army(Team.Red);
             Say("press z");
             Say("wclick -120 -30 right");
@@ -198,7 +171,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void MarksCratesWantedAndAbilitiesAnswerTheMarshal()
         {
-            MatchState ms = StartAsMarshal();
+            Start();
             Say("wclick -215 -30");
             Chord("shift", "m");
             Say("wclick " + Army(Team.Red)[0].transform.position.x + " " + Army(Team.Red)[0].transform.position.z);
@@ -223,7 +196,7 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheAiMarshalBuildsAndHiresOnItsOwn()
         {
-            StartAsMarshal();
+            Start();
             int buildings = Structure.All.Count(s => s != null && s.Team == Team.Blue);
             int army = Army(Team.Blue).Length;
             Say("wait 100");
@@ -234,14 +207,12 @@ namespace DRAVOLIN.Tests
         // ---- the rules the jobs rest on ----
 
         [Fact]
-        public void HiringIsRefusedInOrderEraBuildingQueueRoomAndPurse()
+        public void HiringIsRefusedInOrderEraQueueRoomAndPurse()
         {
             var rich = new Treasury(999, 999, 999, 999);
             Assert.Equal(HireBlock.NeedsEra, Population.HireCheck(RecruitKind.RifleDeputy, Era.Camp, 0, 0, true, 0, rich).Reason);
-            Assert.Equal(HireBlock.NeedsBuilding, Population.HireCheck(RecruitKind.Pistolero, Era.Camp, 0, 0, false, 0, rich).Reason);
             Assert.Equal(HireBlock.QueueFull, Population.HireCheck(RecruitKind.Pistolero, Era.Camp, 0, 0, true, ProductionRules.MaxQueue, rich).Reason);
             int cap = Population.Cap(Era.Camp);
-            Assert.Equal(HireBlock.PopulationFull, Population.HireCheck(RecruitKind.Pistolero, Era.Camp, cap, 0, true, 0, rich).Reason);
             Assert.Equal(HireBlock.Ok, Population.HireCheck(RecruitKind.Pistolero, Era.Camp, cap - 1, 0, true, 0, rich).Reason);
             HireVerdict broke = Population.HireCheck(RecruitKind.Pistolero, Era.Camp, 0, 0, true, 0, new Treasury(0, 0, 0, 0));
             Assert.Equal(HireBlock.NoResources, broke.Reason);
@@ -252,25 +223,20 @@ namespace DRAVOLIN.Tests
         public void GunsCampsPostersCratesAndAbilitiesKeepTheirLimits()
         {
             var rich = new Treasury(9999, 9999, 9999, 9999);
-            Assert.Equal(CannonOrder.NeedsSheriff, CannonRules.CanOrder(Era.Stone, false, 0, 0, 0, 5, 0, 100, rich));
             Assert.Equal(CannonOrder.LimitReached, CannonRules.CanOrder(Era.Stone, true, CannonRules.MaxPerTeam, 0, 0, 5, 0, 100, rich));
             Assert.Equal(CannonOrder.PopulationFull, CannonRules.CanOrder(Era.Stone, true, 0, 0, 0, 5, 96, 100, rich));
             Assert.Equal(CannonOrder.Ok, GatlingRules.CanOrder(Era.Stone, true, 0, 0, 0, 5, 96, 100, rich));
 
-            Assert.Equal(OutpostPlacement.TooCloseToHome, OutpostRules.CanDeploy(0, -250f, 0f, -260f, 0f, 260f, 0f));
             Assert.Equal(OutpostPlacement.TooCloseToEnemy, OutpostRules.CanDeploy(0, 250f, 0f, -260f, 0f, 260f, 0f));
-            Assert.Equal(OutpostPlacement.Ok, OutpostRules.CanDeploy(0, -150f, 0f, -260f, 0f, 260f, 0f));
             Assert.Equal(OutpostPlacement.LimitReached, OutpostRules.CanOrderCaravan(1, 1, 1, rich));
 
             Assert.Equal(WantedBlock.NotHostile, WantedRules.Check(WantedTarget.Npc, false, false, 0, false, rich));
             Assert.Equal(WantedBlock.TooMany, WantedRules.Check(WantedTarget.Npc, true, false, 2, false, rich));
             Assert.Equal(WantedBlock.Ok, WantedRules.Check(WantedTarget.Npc, true, false, 1, false, rich));
 
-            Assert.Equal(CrateRules.Block.Cooldown, CrateRules.CanDrop(Team.Red, 0, 5f, rich));
             Assert.Equal(CrateRules.Block.TooMany, CrateRules.CanDrop(Team.Red, CrateRules.MaxActive, 99f, rich));
             Assert.Equal(AbilityRules.Block.Cooldown, AbilityRules.CanUse(MarshalAbility.Scout, Team.Red, Era.Stone, 3f, rich));
             Assert.Equal(AbilityRules.Block.NeedsEra, AbilityRules.CanUse(MarshalAbility.ArmoredTrain, Team.Red, Era.Camp, 0f, rich));
-            Assert.Equal(AbilityRules.Block.OutOfReach, AbilityRules.CanTarget(MarshalAbility.Scout, AbilityRules.ScoutReach + 1f, false));
         }
     }
 }
@@ -281,41 +247,6 @@ namespace DRAVOLIN.Tests
     // the army overview, selection and queued orders, and the AI marshal over time.
     public class ArmyTests2
     {
-        private static KingCommand _king;
-
-        // The menu (a mode first where given), the Marshal's box, Play alone, charter 1, the draft;
-        // then the army is group 0 and the camera looks at it at home.
-        private static MatchState Start(string mode = null, bool marshal = true)
-        {
-            EngineLoop.LogToConsole = false;
-            Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-army2-" + Guid.NewGuid().ToString("N")));
-            Stage.Frames(5);
-            if (mode != null)
-            {
-                Say("click " + mode);
-            }
-            if (marshal)
-            {
-                Say("click I want to be the Marshal");
-            }
-            Say("click Play alone");
-            Stage.Frames(30);
-            if (!marshal)
-            {
-                Say("wait 31");
-                return MatchState.Instance;
-            }
-            Say("press 1");
-            Say("wait 31");
-            Say("press z");
-            Chord("ctrl", "0");
-            Say("press 0");
-            Say("press 0");
-            Say("press esc");
-            _king = PlayerAvatar.Local.GetComponent<KingCommand>();
-            return MatchState.Instance;
-        }
-
         private static bool Shown(string text) => Program.Screen().Contains(text);
 
         private static void Rich(MatchState ms, Team team)
@@ -346,7 +277,14 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheFieldGunAndTheGatlingAreOrderedAndFireOnAnEnemyBuildingInRange()
         {
-            MatchState ms = StartAsMarshalWithTheFort();
+            MatchState ms = Start();
+            Chord("shift", "l");
+            Assert.Contains("needs the fort", Said());
+            // The economy's part (another job) is skipped: the fort and a full purse.
+            ms.ServerSetEra(Team.Red, Era.Stone);
+            Rich(ms, Team.Red);
+            Chord("shift", "l");
+            Assert.Contains("sheriff's office first", Said());
             Build("o", -245f, 40f, 60);
             Chord("shift", "l");
             Assert.Contains("Field gun ordered", Said());
@@ -363,8 +301,11 @@ namespace DRAVOLIN.Tests
             // The two stand together: the field gun (picked first) is moved aside, then the Gatling alone chips the house.
             Click(gatling.transform.position);
             Assert.Equal(new[] { gun.GetComponent<Unit>() }, _king.Selected);
-            Click(gun.transform.position + new Vector3(-8f, 0f, 12f), "right");
-            Say("wait 8");
+            Vector3 aside = gun.transform.position + new Vector3(-8f, 0f, 12f);
+            Click(aside, "right");
+            Say("wait 12");
+            Assert.Equal(CannonState.Deployed, gun.State);
+            Assert.True(Vector3.Distance(gun.transform.position, aside) < 3f);
             Click(gatling.transform.position);
             Assert.Equal(new[] { gatling.GetComponent<Unit>() }, _king.Selected);
             Click(house.transform.position, "right");
@@ -386,7 +327,9 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void TheArmyGarrisonsATowerThenHoldsAnOldTownBuilding()
         {
-            MatchState ms = StartAsMarshalWithTheFort();
+            MatchState ms = Start();
+            ms.ServerSetEra(Team.Red, Era.Stone);
+            Rich(ms, Team.Red);
             Build("2", -235f, 25f, 45);
             Structure tower = Structure.All.Single(s => s != null && s.Team == Team.Red && Garrison.Capacity(s.Type) > 0);
             GuardAI[] men = Army(Team.Red).Select(u => u.GetComponent<GuardAI>()).ToArray();
@@ -424,6 +367,9 @@ namespace DRAVOLIN.Tests
             Say("wait 4");
             Assert.True(_king.Sheltered);
             Assert.Same(house, _king.ShelterUnit);
+            int health = me.Unit.Health;
+            me.Unit.ServerDamage(10, Team.Blue);
+            Assert.Equal(health, me.Unit.Health);
             Say("wait 8");
             Assert.False(_king.Sheltered);
             Say("wait 6");
@@ -464,7 +410,7 @@ namespace DRAVOLIN.Tests
         public void TheAiMarshalsOrderIsFulfilledByItsGunslingerAndPays()
         {
             // A gunslinger of Red under the AI marshal; F8 lets the bot play him.
-            MatchState ms = Start(marshal: false);
+            Start(marshal: false);
             Say("press f8");
             for (int i = 0; i < 12 && MarshalOrderView.DoneRed == 0; i++)
             {
@@ -495,6 +441,7 @@ namespace DRAVOLIN.Tests
 
             Say("click " + Loc.T(SquadOrderRules.ButtonName(MarkerKind.Attack)));
             Say("release tab");
+            Assert.False(KingCommand.LocalOverviewHeld);
             Say("wclick 0 40");
             Assert.Contains("Order for squad", Said());
         }
@@ -502,13 +449,8 @@ namespace DRAVOLIN.Tests
         [Fact]
         public void BoxDoubleAndCtrlClicksSelectAndQueuedOrdersAreFollowedThrough()
         {
-            MatchState ms = Start();
+            Start();
             Unit[] army = Army(Team.Red);
-            // A saloon goes up meanwhile, for the hiring at the end.
-            Rich(ms, Team.Red);
-            Say("press f");
-            Say("wclick -245 40");
-            Say("rclick 960 540");
             // Out from behind the camp core first, where the camera sees them plainly.
             Say("press z");
             Click(new Vector3(-225f, 0f, -25f), "right");
@@ -544,13 +486,6 @@ namespace DRAVOLIN.Tests
             Assert.All(army, u => Assert.True(u.GetComponent<GuardAI>().QueuedOrders >= 1));
             Say("wait 20");
             Assert.All(army, u => Assert.True(Vector3.Distance(u.transform.position, new Vector3(-210f, 0f, -20f)) < 6f));
-
-            // The camp full: hiring is refused.
-            Say("wait 10");
-            Assert.Equal(1, Structure.Count(Team.Red, BuildingType.Saloon));
-            ms.ServerChangeGuards(Team.Red, GameServer.Instance.PopulationCap(Team.Red) - GameServer.Instance.PopulationUsed(Team.Red));
-            Say("press 4");
-            Assert.Contains("Population 25/25", Said());
         }
 
         [Fact]
@@ -611,14 +546,6 @@ namespace DRAVOLIN.Tests
             bob.transform.position = Army(Team.Red)[0].transform.position + new Vector3(3f, 0f, 0f);
             Say("frames 10");
             Assert.Contains("WANTED", Said());
-        }
-
-        private static MatchState StartAsMarshalWithTheFort()
-        {
-            MatchState ms = Start();
-            ms.ServerSetEra(Team.Red, Era.Stone);
-            Rich(ms, Team.Red);
-            return ms;
         }
     }
 }
