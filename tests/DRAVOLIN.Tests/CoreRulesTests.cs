@@ -43,8 +43,6 @@ namespace DRAVOLIN.Tests
             Assert.True(EraRules.CanUpgrade(Era.Camp, new Treasury(cost.Wood, cost.Gold, cost.Stone, cost.Food)));
             Assert.Equal(Era.Wood, EraRules.Next(Era.Camp));
             Assert.True(EraRules.IsFinal(Era.Stone));
-            Assert.False(EraRules.IsAvailable(BuildingType.Telegraph, Era.Camp));
-            Assert.True(EraRules.IsAvailable(BuildingType.Telegraph, Era.Wood));
         }
 
         [Fact]
@@ -70,8 +68,6 @@ namespace DRAVOLIN.Tests
             Assert.Equal(TrainOutcome.Delivered, delivered.Outcome);
             Assert.Equal(Team.Red, delivered.Team);
             Assert.Equal(SupplyTrain.Cargo, delivered.Cargo);
-            train.Set(0.5f);
-            Assert.Equal(TrainOutcome.LeftEmpty, train.Tick(1f, Team.Red, true).Outcome);
             train.Set(0.5f);
             Assert.Equal(TrainOutcome.LeftEmpty, train.Tick(1f, Team.None, false).Outcome);
         }

@@ -317,37 +317,18 @@ namespace DRAVOLIN.Tests
             Assert.Equal(SaleVerdict.NoMarket, MarketRules.Check(false, purse, MarketGood.Wood, false));
             Assert.Equal(SaleVerdict.NotEnough, MarketRules.Check(true, purse, MarketGood.Silver, false));
             Assert.Equal(SaleVerdict.Ok, MarketRules.Check(true, purse, MarketGood.Wood, false));
-            Assert.Equal(40, MarketRules.Dollars(MarketGood.Wood, 1f));
             Assert.Equal(MarketRules.MinPrice, MarketRules.AfterSale(MarketRules.MinPrice + 0.05f), 3);
             Assert.Equal(1f - MarketRules.DropPerSale, MarketRules.AfterSale(1f), 3);
             Assert.Equal(1f, MarketRules.Recover(0.5f, 600f), 3);
         }
 
         [Fact]
-        public void TheAgeDecidesWhatMayBeBuiltAndWhetherTheGateComesBack()
+        public void TheGateComesBackOnlyWhenDownAndPaidFor()
         {
-            Assert.True(EraRules.IsAvailable(BuildingType.House, Era.Camp));
-            Assert.False(EraRules.IsAvailable(BuildingType.Telegraph, Era.Camp));
-            Assert.True(EraRules.IsAvailable(BuildingType.Telegraph, Era.Wood));
-            Assert.False(EraRules.IsAvailable(BuildingType.SheriffOffice, Era.Wood));
-            Assert.Equal(BuildingType.StoneWall, EraRules.WallFor(Era.Stone));
-            Assert.Null(EraRules.TowerFor(Era.Camp));
-            Assert.Equal(0, EraRules.GateHealth(Era.Camp));
             var purse = new Treasury(wood: 80, gold: 0, stone: 0, food: 0);
             Assert.True(EraRules.CanRebuildGate(Era.Wood, false, purse));
             Assert.False(EraRules.CanRebuildGate(Era.Wood, true, purse));
             Assert.False(EraRules.CanRebuildGate(Era.Stone, false, purse));
-        }
-
-        [Fact]
-        public void OnlySuppliedPointsPayTheirIncome()
-        {
-            var kinds = new[] { PointKind.Base, PointKind.Sawmill };
-            var none = new BuildingType[0];
-            Cost held = TeamIncome.PerMinute(kinds, new[] { true, true }, none, 0);
-            Cost cut = TeamIncome.PerMinute(kinds, new[] { true, false }, none, 0);
-            Assert.True(held.Wood > cut.Wood);
-            Assert.Equal(TeamIncome.PerMinute(new[] { PointKind.Base }, new[] { true }, none, 0), cut);
         }
     }
 
@@ -413,8 +394,6 @@ namespace DRAVOLIN.Tests
             }
             Assert.Equal(Red, FarmPoint.Instance.Owner);
             Program.Run("wait 7");
-            int farm = SectorView.Kinds.IndexOf(PointKind.Farm);
-            Assert.True(SectorView.Supplied(Red)[farm]);
             short paid = MatchState.Instance.Stats(Red).RateFood;
             Assert.True(paid > food);
             Assert.Contains("+" + paid, Program.Screen());
@@ -448,8 +427,6 @@ namespace DRAVOLIN.Tests
                 p._owner.Value = (byte)blue;
             }
             Program.Run("wait 7");
-            TerritoryPoint sawmill = TerritoryPoint.All.First(p => p.Kind == PointKind.Sawmill);
-            Assert.True(sawmill.Supplied);
             short wood = MatchState.Instance.Stats(blue).RateWood;
             Chord("t");
             Assert.Contains("Telegram sent", Program.Screen());

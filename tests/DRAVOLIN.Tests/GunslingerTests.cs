@@ -155,7 +155,7 @@ namespace DRAVOLIN.Tests
         }
 
         [Fact]
-        public void SpotMarksTheFoeAndPingShowsOnTheMinimap()
+        public void SpotMarksTheFoeAndTheMiddleMousePingIsLabelledOnTheMinimapUntilItFades()
         {
             PlayerAvatar me = Play();
             Unit foe = FoeAhead(me, 10f);
@@ -168,6 +168,9 @@ namespace DRAVOLIN.Tests
             Program.Run("press middleButton");
             Program.Run("frames 2");
             Assert.Contains(Program.Shown(), x => x.element.ClassListContains("minimap-ping"));
+            Shows("gui: ★ " + me.PlayerName + " · 2 m");
+            Program.Run("wait 8");
+            Assert.DoesNotContain("★ " + me.PlayerName + " ·", Screen());
         }
 
         [Fact]
@@ -182,18 +185,6 @@ namespace DRAVOLIN.Tests
                 Program.Run("wait 1");
             }
             Shows("gui: " + me.PlayerName + "\ngui: Outlaw\n");   // killer, then victim
-        }
-
-        [Fact]
-        public void MiddleMousePingIsLabelledWithNameAndRangeUntilItFades()
-        {
-            PlayerAvatar me = Play();
-            Program.Run("look 0 -300");
-            Program.Run("wait 1");
-            Program.Run("press middleButton");
-            Shows("gui: ★ " + me.PlayerName + " · 2 m");
-            Program.Run("wait 8");
-            Assert.DoesNotContain("★ " + me.PlayerName + " ·", Screen());
         }
 
         [Fact]
@@ -306,11 +297,9 @@ namespace DRAVOLIN.Tests
         public void ClassSwitchAtHomeAndTheDocRevivesAFallenTeammate()
         {
             PlayerAvatar me = Play("Posse");
-            Program.Run("press k");
-            Assert.Equal(GunslingerClass.Shotgunner, me.Class);
             me.Motor.Teleport(new Vector3(-150f, 0f, 60f));
             Program.Run("press k");
-            Assert.Equal(GunslingerClass.Shotgunner, me.Class);
+            Assert.Equal(GunslingerClass.Deputy, me.Class);
             Shows("Change the class in your settlement or at a forward camp");
 
             // A teammate falls beside a Field Doc; holding F brings him back.
@@ -603,6 +592,8 @@ namespace DRAVOLIN.Tests
         public void ReinsEscortAndTheWildHorseAskForTheRightMan()
         {
             Assert.True(CoachDriveRules.CanTake(true, false, true, true, false, 2f));
+            Assert.False(CoachDriveRules.CanTake(false, false, true, true, false, 2f));  // not the dead
+            Assert.False(CoachDriveRules.CanTake(true, false, true, false, false, 2f));  // not a standing coach
             Assert.False(CoachDriveRules.CanTake(true, true, true, true, false, 2f));    // not from the saddle
             Assert.False(CoachDriveRules.CanTake(true, false, false, true, false, 2f));  // not the other side's coach
             Assert.False(CoachDriveRules.CanTake(true, false, true, true, true, 2f));    // someone holds the reins
