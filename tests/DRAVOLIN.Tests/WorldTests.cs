@@ -536,7 +536,7 @@ namespace DRAVOLIN.Tests
             Assert.False(deputy.HasOrder);
             Assert.True(Flat(deputy.transform.position, post) < 1.2f);
 
-            // shot at across open ground, he gets a wall between himself and the gunman; when the gunman falls he is back on post
+            // hit by a gunman across open ground, he gets a wall between himself and the gunman; when the gunman falls he is back on post
             GameObject wall = new GameObject("Wall");
             wall.transform.position = post + new Vector3(3f, 0f, -5f);
             BoxCollider box = wall.AddComponent<BoxCollider>();
@@ -549,6 +549,7 @@ namespace DRAVOLIN.Tests
             bool covered = false;
             for (int i = 0; i < 40 && !covered; i++)
             {
+                deputy.Self.ServerDamage(1, gunman.Self);   // the gunman's hit, whatever the dice make of his aim
                 Stage.Frames(15);
                 covered = Physics.Linecast(gunman.transform.position + Vector3.up * 1.5f, deputy.transform.position + Vector3.up * 1.1f, out RaycastHit hit)
                     && hit.collider == box;
