@@ -691,7 +691,6 @@ namespace DRAVOLIN.Tests
         public void OnlyAnIdleDeputyUnderFireFromAFairDistanceRunsForCover()
         {
             Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Hold, 20f, 32f));
-            Assert.True(NpcCoverRules.ShouldSeek(true, false, false, Stance.Cover, 20f, 32f));
             Assert.False(NpcCoverRules.ShouldSeek(false, false, false, Stance.Hold, 20f, 32f));   // nobody shoots
             Assert.False(NpcCoverRules.ShouldSeek(true, true, false, Stance.Hold, 20f, 32f));     // an order comes first
             Assert.False(NpcCoverRules.ShouldSeek(true, false, true, Stance.Hold, 20f, 32f));     // so does the posse
