@@ -96,11 +96,6 @@ namespace UnityEngine
             }
         }
 
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren)) ps._deaths.Clear();
-        }
-
         public void Emit(int count)
         {
             Advance();

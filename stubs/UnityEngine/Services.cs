@@ -286,10 +286,6 @@ namespace UnityEngine
     {
         private readonly string _text;
 
-        public TextAsset() : this("")
-        {
-        }
-
         public TextAsset(string text)
         {
             _text = text ?? "";
