@@ -259,7 +259,7 @@ namespace DRAVOLIN.Tests
 
         // A gunslinger of a side: no second client can run here, so he is spawned as the server
         // spawns the AI marshal's body, without an owner.
-        private static PlayerAvatar Gunslinger(Team team, Vector3 at)
+        internal static PlayerAvatar Gunslinger(Team team, Vector3 at)
         {
             FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.SoldierPrefab, at, Quaternion.identity);
             FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);

@@ -261,12 +261,7 @@ namespace DRAVOLIN.Tests
         public void AnAnsweredSquadCallLeavesTheArmyOverview()
         {
             Marshal();
-            // No second client can run here: the gunslinger is spawned as the server spawns the AI marshal's body.
-            FishNet.Object.NetworkObject nob = UnityEngine.Object.Instantiate(GameServer.Instance.SoldierPrefab, new Vector3(-225f, 0f, 10f), Quaternion.identity);
-            FishNet.InstanceFinder.NetworkManager.ServerManager.Spawn(nob.gameObject, null);
-            PlayerAvatar ann = nob.GetComponent<PlayerAvatar>();
-            ann.ServerInit(Red, Role.Gunslinger);
-            Stage.Frames(2);
+            PlayerAvatar ann = ArmyTests2.Gunslinger(Red, new Vector3(-225f, 0f, 10f));
             GameServer.Instance.ServerSquadCall(ann, SquadCallKind.NeedOrders, out _);
             Program.Run("hold tab");
             Program.Run("frames 10");
