@@ -3603,9 +3603,18 @@ namespace DRAVOLIN
         /// <summary>A point or district changed hands: each gunslinger of the taking side standing on it scores a capture.</summary>
         private static void CreditCapture(Vector3 at, float radius, Team taker)
         {
+            foreach (PlayerAvatar who in GunslingersOn(at, radius, taker))
+            {
+                who.ServerAddCapture();
+            }
+        }
+
+        /// <summary>The living gunslingers of a side standing within the radius of a spot (flat distance).</summary>
+        private static IEnumerable<PlayerAvatar> GunslingersOn(Vector3 at, float radius, Team team)
+        {
             foreach (PlayerAvatar who in PlayerAvatar.All)
             {
-                if (who == null || who.Dead || who.Team != taker || who.Role != Role.Gunslinger)
+                if (who == null || who.Dead || who.Team != team || who.Role != Role.Gunslinger)
                 {
                     continue;
                 }
@@ -3614,7 +3623,7 @@ namespace DRAVOLIN
                 d.y = 0f;
                 if (d.sqrMagnitude <= radius * radius)
                 {
-                    who.ServerAddCapture();
+                    yield return who;
                 }
             }
         }
@@ -3633,20 +3642,8 @@ namespace DRAVOLIN
             }
 
             const float restockRadius = 5f;
-            foreach (PlayerAvatar who in PlayerAvatar.All)
+            foreach (PlayerAvatar who in GunslingersOn(store.transform.position, restockRadius, holder))
             {
-                if (who == null || who.Dead || who.Team != holder || who.Role != Role.Gunslinger)
-                {
-                    continue;
-                }
-
-                Vector3 d = who.transform.position - store.transform.position;
-                d.y = 0f;
-                if (d.sqrMagnitude > restockRadius * restockRadius)
-                {
-                    continue;
-                }
-
                 int id = who.ObjectId;
                 if (_storeRestockAt.TryGetValue(id, out float next) && Time.time < next)
                 {
