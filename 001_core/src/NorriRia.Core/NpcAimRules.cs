@@ -164,7 +164,7 @@ namespace DRAVOLIN.Core
             float elapsed = time - _t;
             // Shots come close together – measuring faster than this only adds noise.
             if (elapsed < SampleSeconds) return;
-            if (elapsed > StaleSeconds) { _x = x; _z = z; _t = time; return; }
+            if (elapsed > StaleSeconds) { _x = x; _z = z; _t = time; Speed = 0f; return; }
             float dx = x - _x, dz = z - _z;
             float speed = (float)System.Math.Sqrt(dx * dx + dz * dz) / elapsed;
             // With no earlier reading there is nothing to average, so the new one is taken.
