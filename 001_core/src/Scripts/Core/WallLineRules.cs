@@ -147,7 +147,7 @@ namespace DRAVOLIN.Core
 
         /// <summary>What the line costs together.</summary>
         public static Cost Total(Cost each, int count) =>
-            new Cost(each.Wood * count, each.Stone * count, each.Gold * count, 0);
+            new Cost(each.Wood * count, each.Stone * count, each.Gold * count, each.Food * count);
 
 
         // ===== what goes in the journal when a line does not finish itself =====
