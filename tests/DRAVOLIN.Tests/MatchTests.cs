@@ -61,6 +61,7 @@ namespace DRAVOLIN.Tests
             Assert.Contains(Unit.All, u => u.Team == Team.Bandits && u.Alive);
             Assert.NotEmpty(TerritoryPoint.All); // the props the scene's spots call for
             Assert.False(Shown("Play alone"));
+            Assert.True(Shown("Camp core: "));   // the top bar of a match in play
 
             // The AI marshal plays: its men go out and take the town.
             for (int i = 0; i < 60 && ms.DistrictsHeld(Team.Blue) == 0; i++)

@@ -733,7 +733,7 @@ namespace DRAVOLIN
         void UpdateTopBar(PlayerAvatar me, MatchState ms)
         {
             _topShowing = me != null && ms != null && !Disabled && ms.Winner == Team.None;
-            _top.style.display = DisplayStyle.None;
+            _top.style.display = _topShowing ? DisplayStyle.Flex : DisplayStyle.None;
             if (!_topShowing)
             {
                 return;
