@@ -58,7 +58,6 @@ namespace DRAVOLIN
             {
                 return _data != null;
             }
-            _ready = true;
             Terrain best = null;
             foreach (Terrain t in Terrain.activeTerrains)
             {
@@ -75,6 +74,7 @@ namespace DRAVOLIN
             {
                 return false;
             }
+            _ready = true;
             _terrain = best;
             _data = Object.Instantiate(best.terrainData);
             _data.name = best.terrainData.name + " (play)";
@@ -95,7 +95,7 @@ namespace DRAVOLIN
             {
                 return;
             }
-            if (_data == null)
+            if (!Prepare())
             {
                 return;
             }
