@@ -157,6 +157,7 @@ namespace DRAVOLIN.Tests
             Run("click Join Outfit", "click Squad: any", "click Posse", "click Easy");
             Stage.Frames(3);
             Assert.True(Shown("▶ Player · Coyote · host"));
+            Assert.Equal(Team.Blue, LobbyClient.PreferredTeam);   // a reconnect's hello asks for this seat again
 
             Run("click Start the match");
             Stage.Frames(10);

@@ -180,6 +180,7 @@ namespace DRAVOLIN
 
         public void RequestTeam(Team team)
         {
+            PreferredTeam = team;
             _peer.RequestTeam(team);
         }
 
