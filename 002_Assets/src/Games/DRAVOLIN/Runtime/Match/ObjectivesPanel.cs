@@ -32,7 +32,7 @@ namespace DRAVOLIN
         VisualElement _lawBlock, _wealthBlock, _ourGold, _theirGold, _card, _vignette;
         VisualElement _alert, _alertFill, _hpPair;
         Label _arrive, _clock, _theirHp, _lawLabel, _wealthLabel, _ourGoldText, _theirGoldText, _foot, _alertLabel;
-        bool _pointerOver, _showing, _cardShowing, _folded;
+        bool _pointerOver, _showing, _cardShowing, _folded, _cardAgain;
         MatchState _cardFor;
         float _cardUntil, _kingScanAt;
         Unit _ourKing, _theirKing;
@@ -60,7 +60,7 @@ namespace DRAVOLIN
         /// a watcher who wants to know what the players are after.</summary>
         public static void ShowCardAgain()
         {
-            if (_instance != null) { _instance._cardFor = null; _instance._cardUntil = 0; }
+            if (_instance != null) { _instance._cardFor = null; _instance._cardUntil = 0; _instance._cardAgain = true; }
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -450,7 +450,8 @@ namespace DRAVOLIN
                 && me.Unit != null && me.Unit.Alive)
             {
                 _cardFor = ms;
-                _cardUntil = FirstGameTips.Enabled ? Time.time + CardSeconds : 0;
+                _cardUntil = FirstGameTips.Enabled || _cardAgain ? Time.time + CardSeconds : 0;
+                _cardAgain = false;
                 var clock = ms.Clock;
                 SetCardClock(clock);
             }
