@@ -117,6 +117,18 @@ namespace DRAVOLIN.Tests
             Assert.True(FpsMotor.HitMarkerHead);
             Assert.Equal(Math.Max(0, other.MaxHealth - GunplayRules.Damage(revolver.Damage, true, WeaponKind.Revolver)), other.Health);
             Assert.Equal(4, me.Motor.Ammo);
+            // A crouched gunslinger's head sits lower, and a shot there is still a headshot.
+            Program.Run("wait 1");
+            PlayerAvatar low = Spawn<PlayerAvatar>(GameServer.Instance.SoldierPrefab, me.transform.position, Team.Blue);
+            low.ServerInit(Team.Blue, Role.Gunslinger);
+            low.Motor.Teleport(me.transform.position + me.transform.forward * 8f);
+            low.Motor.ServerSetPose(true, 0);
+            Program.Run("look 0 -28");
+            Program.Run("hold rightButton");
+            Program.Run("press leftButton");
+            Program.Run("release rightButton");
+            Assert.True(low.Unit.Health < low.Unit.MaxHealth);
+            Assert.True(FpsMotor.HitMarkerHead);
             Shows("REVOLVER");
 
             Program.Run("press r");

@@ -1002,7 +1002,7 @@ namespace DRAVOLIN
                 if (target == null || !target.Alive) continue;
                 if (!hitAny && MatchState.Instance != null && !target.AnyoneCanHit) MatchState.Instance.ServerSpot(_unit.Team, target, false);
                 hitAny = true;
-                bool head = ImpactFx.IsPerson(target) && hit.point.y - target.transform.position.y >= 1.5f;
+                bool head = ImpactFx.IsPerson(target) && hit.point.y - target.transform.position.y >= HeadHeight(target);
                 if (head) headshot = true;
                 int damage = Mathf.RoundToInt(GunplayRules.Damage(gun.Damage, head, kind) * ClassRules.DamageMul(Class, kind));
                 damage = GunplayRules.AtDistance(damage, kind, Vector3.Distance(origin, hit.point));
@@ -1033,7 +1033,7 @@ namespace DRAVOLIN
             if (!struck) return;
             ObserversImpacts(null, new Vector3[] { hit.point }, new Vector3[] { hit.normal }, new byte[] { (byte)ImpactFx.SurfaceOf(hit.collider) });
             if (target == null || !target.Alive) return;
-            bool head = ImpactFx.IsPerson(target) && hit.point.y - target.transform.position.y >= 1.5f;
+            bool head = ImpactFx.IsPerson(target) && hit.point.y - target.transform.position.y >= HeadHeight(target);
             int damage = GunplayRules.Damage(knife.Damage, head, WeaponKind.Knife);
             if (ImpactFx.IsPerson(target)) ObserversStabHit(hit.point);
             bool killed = target.ServerDamage(damage, _unit);
@@ -1174,6 +1174,13 @@ namespace DRAVOLIN
         private void ObserversStabHit(Vector3 at)
         {
             Sfx.PlayNear(Sfx.Pick(WeaponSoundRules.KnifeHit), at, 0.85f, 20f);
+        }
+
+        /// <summary>Height above the feet where the head starts; lower while crouched.</summary>
+        private static float HeadHeight(Unit target)
+        {
+            FpsMotor motor = target.GetComponent<FpsMotor>();
+            return motor != null && motor.Crouched ? 1.5f * 1.25f / 1.85f : 1.5f;
         }
 
         private void SetShotSound()
