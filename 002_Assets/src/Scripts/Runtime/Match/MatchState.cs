@@ -740,6 +740,7 @@ namespace DRAVOLIN
                 ushort packed = _claims[i].Packed;
                 if (packed != _claimState[i])
                 {
+                    _claimState[i] = packed;
                     RpcClaim(i, packed);
                 }
             }
