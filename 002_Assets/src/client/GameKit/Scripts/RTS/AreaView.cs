@@ -19,6 +19,7 @@ namespace DRAVOLIN
         /// <summary>Drop the area outline so a restarted match starts clean.</summary>
         internal static void ResetStatics()
         {
+            if (_root != null) Object.Destroy(_root.gameObject);
             _rings.Clear();
             _root = null;
             _sig = 0;
