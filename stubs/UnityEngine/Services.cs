@@ -153,13 +153,13 @@ namespace UnityEngine
         }
     }
 
-    // Assets under 002_Assets/Resources: a file whose name matches the path gives a blank object of the asked type.
+    // Assets under Assets/Resources: a file whose name matches the path gives a blank object of the asked type.
     public static class Resources
     {
         private static readonly Dictionary<(string, Type), Object> _loaded = new Dictionary<(string, Type), Object>();
         private static string _folder;
 
-        // The start may point this elsewhere; by default it is found by walking up to the folder holding 002_Assets.
+        // The start may point this elsewhere; by default it is found by walking up to the folder holding Assets/Resources.
         public static string folder
         {
             get => _folder ??= FindFolder();
@@ -172,13 +172,13 @@ namespace UnityEngine
             {
                 for (DirectoryInfo d = new DirectoryInfo(start); d is not null; d = d.Parent)
                 {
-                    if (Directory.Exists(Path.Combine(d.FullName, "002_Assets")))
+                    if (Directory.Exists(Path.Combine(d.FullName, "Assets", "Resources")))
                     {
-                        return Path.Combine(d.FullName, "002_Assets", "Resources");
+                        return Path.Combine(d.FullName, "Assets", "Resources");
                     }
                 }
             }
-            return Path.Combine(Directory.GetCurrentDirectory(), "002_Assets", "Resources");
+            return Path.Combine(Directory.GetCurrentDirectory(), "Assets", "Resources");
         }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
