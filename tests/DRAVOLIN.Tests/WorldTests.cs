@@ -519,7 +519,7 @@ namespace DRAVOLIN.Tests
             return sx.ToString(Inv) + " " + (Screen.height - sy).ToString(Inv);
         }
 
-        private static float FogAlpha(Vector3 p) => ExploredFog.Texture.GetPixel((int)((p.x + 720f) / 5f), (int)((p.z + 720f) / 5f)).a;
+        private static float FogAlpha(Vector3 p) => ExploredFog.Texture.GetPixel((int)((p.x + ExploredMap.DefaultHalfWorld) / ExploredMap.DefaultCell), (int)((p.z + ExploredMap.DefaultHalfWorld) / ExploredMap.DefaultCell)).a;
 
         [Fact]
         public void DeputiesKeepPostsFollowOrdersTakeCoverDoctorsHealAnimalsRoam()
