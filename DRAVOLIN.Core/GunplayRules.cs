@@ -10,7 +10,7 @@ namespace DRAVOLIN.Core
     public static class GunplayRules
     {
         /// <summary>Headshot multiplier for the shotgun.</summary>
-        public const float HeadFrom = 1.5f;
+        public const float ShotgunHeadshotMul = 1.5f;
         /// <summary>Revolver damage steps from full to half between these distances, in metres.</summary>
         public const float RevolverFullTo = 30f;
         public const float RevolverHalfAt = 70f;
@@ -33,7 +33,7 @@ namespace DRAVOLIN.Core
         public const int MaxRewindTicks = 12;
 
         /// <summary>Headshot multiplier by weapon: ×2 everywhere, ×1.5 for the shotgun.</summary>
-        public static float HeadshotMul(WeaponKind kind) => kind == WeaponKind.Shotgun ? HeadFrom : 2f;
+        public static float HeadshotMul(WeaponKind kind) => kind == WeaponKind.Shotgun ? ShotgunHeadshotMul : 2f;
 
         /// <summary>Hitscan hit damage in hearts.</summary>
         public static int Damage(int baseDamage, bool headshot, WeaponKind kind) =>
