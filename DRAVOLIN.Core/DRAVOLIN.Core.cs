@@ -32,7 +32,7 @@ public sealed class SupplyTrain {
  public const string DeliveredTheirsKey = "The enemy took the supply train's cargo.";
  public const string LeftEmptyKey = "The supply train left empty: nobody held the station.";
 
- public static readonly Cost Cargo = new Cost(0, 100, 200, 0);
+ public static readonly Cost Cargo = new Cost(0, CargoSilver, CargoDollars, 0);
 
  private float _left = FirstArrivalSeconds;
 
@@ -92,7 +92,7 @@ public sealed class SurrenderVote {
  private readonly List<int> _yes = new List<int>();
  private readonly List<int> _no = new List<int>();
 
- public SurrenderVote(float share = 0f, float seconds = 30f)  {
+ public SurrenderVote(float share = 0f, float seconds = SurrenderRules.VoteSeconds)  {
   _share = share;
   _seconds = seconds;
  }

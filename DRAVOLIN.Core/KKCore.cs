@@ -24,7 +24,7 @@ public sealed class SquadLink {
  public Result Call(Team team, int squad, SquadCallKind kind, int leader, float x, float z, float now)  {
   if ((team != Team.Red && team != Team.Blue) || !SquadRules.IsSquad(squad))
    return SquadLink.Result.NoSquad;
-  if (_last.TryGetValue(Key(team, squad), out float t0) && now - t0 < 15f)
+  if (_last.TryGetValue(Key(team, squad), out float t0) && now - t0 < SquadCallRules.CooldownSeconds)
    return SquadLink.Result.TooSoon;
   Prune(now);
   // One live call per squad: a new one replaces the old.
@@ -37,7 +37,7 @@ public sealed class SquadLink {
  public float WaitFor(Team team, int squad, float now)  {
   if (!_last.TryGetValue(Key(team, squad), out float t0))
    return 0f;
-  return Math.Max(0f, 15f - (now - t0));
+  return Math.Max(0f, SquadCallRules.CooldownSeconds - (now - t0));
  }
  // The open call of this squad; false when none. Expired ones are pruned.
  public bool Peek(Team team, int squad, float now, out SquadCall call)  {
@@ -73,7 +73,7 @@ public sealed class SquadLink {
  }
  // Calls older than two minutes are dropped.
  private void Prune(float now)  {
-  _open.RemoveAll(c => now - c.At >= 120f);
+  _open.RemoveAll(c => now - c.At >= SquadCallRules.ExpireSeconds);
  }
 }
 
