@@ -291,8 +291,8 @@ namespace DRAVOLIN.Core {
             if (purse == null) return null;
             for (int i = 0; i < plan.Count; i++) {
                 var kind = plan[i];
-                var slots = ProductionRules.SlotOf(Roster.ToProduction(kind));
-                if (!CanQueue(in s, slots, p)
+                var trainer = ProductionRules.SlotOf(Roster.ToProduction(kind));
+                if (!CanQueue(in s, trainer, p)
                     || s.PopUsed + Population.SlotsOf(kind) > Cap(in s)) continue;
                 var cost = Roster.StatsOf(kind).Cost;
                 if (purse.CanAfford(cost)) return kind;
@@ -427,7 +427,7 @@ namespace DRAVOLIN.Core {
             };
 
             var completed = new List<ProductionKind>();
-            var income_ = new IncomeCarry();
+            var incomeCarry = new IncomeCarry();
             float step = 0.5f, perMinTimer = 0f, thinkTimer = 0f;
 
             var kind = new List<PointKind>();
@@ -447,7 +447,7 @@ namespace DRAVOLIN.Core {
                     perMinTimer -= 6f;
                     var reach = SupplyNet.Connected(kind, squareAt, ownerList, Team.Red, 420f);
                     var pm = TeamIncome.PerMinute(kind, reach, placed, slots + yard.QueuedSlots, owned, income);
-                    purse.Add(income_.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, 6f));
                 }
 
                 for (int i = 0; i < 6; i++) {
@@ -539,7 +539,7 @@ namespace DRAVOLIN.Core {
             var purse = new Treasury(100, 100, 0, 100);
             var era = Era.Camp; int men = 2; bool saloon = false;
             var yard = new ProductionYard(); var done = new List<ProductionKind>();
-            var income_ = new IncomeCarry();
+            var incomeCarry = new IncomeCarry();
             const float step = 0.5f; float perMin = 0f;
             var kinds = new List<PointKind>();
             var at = new List<(float W, float S)>();
@@ -554,7 +554,7 @@ namespace DRAVOLIN.Core {
                 if (perMin >= 6f) {
                     perMin -= 6f;
                     var pm = TeamIncome.PerMinute(kinds, at, team, Team.Red, buildings, men + yard.TotalCount);
-                    purse.Add(income_.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, 6f));
                 }
                 done.Clear(); yard.Tick(step, done, null);
                 men += done.Count;
