@@ -191,8 +191,7 @@ namespace DRAVOLIN.Core {
         }
 
         static bool CanQueue(in AiState s, TrainerSlot slot, AiPlan p) {
-            var state = s;
-            return state.Queued(slot) < p.QueueDepth;
+            return s.Queued(slot) < p.QueueDepth;
         }
 
         public static AiDecision Next(in AiState s, AiPlan p) {
