@@ -442,14 +442,14 @@ namespace DRAVOLIN.Core {
                 }
 
                 perMinTimer += step;
-                if (perMinTimer >= 6f) {
-                    perMinTimer -= 6f;
-                    var reach = SupplyNet.Connected(kind, squareAt, ownerList, Team.Red, 420f);
+                if (perMinTimer >= TerritoryRules.TickSeconds) {
+                    perMinTimer -= TerritoryRules.TickSeconds;
+                    var reach = SupplyNet.Connected(kind, squareAt, ownerList, Team.Red, SupplyNet.LinkRange);
                     var pm = TeamIncome.PerMinute(kind, reach, placed, slots + yard.QueuedSlots, owned, income);
-                    purse.Add(incomeCarry.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, TerritoryRules.TickSeconds));
                 }
 
-                for (int i = 0; i < 6; i++) {
+                for (int i = 0; i < ResearchRules.Count; i++) {
                     var tech = (Tech)i;
                     if (!ResearchRules.Has(onTheWay, tech) || t < deliverAt[i]) continue;
                     onTheWay = ResearchRules.Without(onTheWay, tech);
@@ -550,10 +550,10 @@ namespace DRAVOLIN.Core {
                     kinds.Add(SimCaptures[kinds.Count].Kind); at.Add((150 * at.Count, 0)); team.Add(Team.Red);
                 }
                 perMin += step;
-                if (perMin >= 6f) {
-                    perMin -= 6f;
+                if (perMin >= TerritoryRules.TickSeconds) {
+                    perMin -= TerritoryRules.TickSeconds;
                     var pm = TeamIncome.PerMinute(kinds, at, team, Team.Red, buildings, men + yard.TotalCount);
-                    purse.Add(incomeCarry.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, TerritoryRules.TickSeconds));
                 }
                 done.Clear(); yard.Tick(step, done, null);
                 men += done.Count;

@@ -56,7 +56,7 @@ namespace DRAVOLIN.Core
         {
             return PerMinute(
                 kinds,
-                SupplyNet.Connected(kinds, pos, owner, team, 420f),
+                SupplyNet.Connected(kinds, pos, owner, team, SupplyNet.LinkRange),
                 buildings,
                 units);
         }
