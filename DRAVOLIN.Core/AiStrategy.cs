@@ -430,21 +430,21 @@ namespace DRAVOLIN.Core {
             float step = 0.5f, perMinTimer = 0f, thinkTimer = 0f;
 
             var kind = new List<PointKind>();
-            var squareAt = new List<(float W, float S)>();
+            var pointAt = new List<(float X, float Z)>();
             var ownerList = new List<Team>();
             var placed = new List<BuildingType>();
             for (float t = 0; t < seconds; t += step) {
                 // Points land on the schedule above.
                 while (kind.Count < SimCaptures.Length && SimCaptures[kind.Count].At <= t) {
                     kind.Add(SimCaptures[kind.Count].Kind);
-                    squareAt.Add((150 * squareAt.Count, 0));
+                    pointAt.Add((150 * pointAt.Count, 0));
                     ownerList.Add(Team.Red);
                 }
 
                 perMinTimer += step;
                 if (perMinTimer >= TerritoryRules.TickSeconds) {
                     perMinTimer -= TerritoryRules.TickSeconds;
-                    var reach = SupplyNet.Connected(kind, squareAt, ownerList, Team.Red, SupplyNet.LinkRange);
+                    var reach = SupplyNet.Connected(kind, pointAt, ownerList, Team.Red, SupplyNet.LinkRange);
                     var pm = TeamIncome.PerMinute(kind, reach, placed, slots + yard.QueuedSlots, owned, income);
                     purse.Add(incomeCarry.Pay(pm, TerritoryRules.TickSeconds));
                 }
@@ -541,7 +541,7 @@ namespace DRAVOLIN.Core {
             var incomeCarry = new IncomeCarry();
             const float step = 0.5f; float perMin = 0f;
             var kinds = new List<PointKind>();
-            var at = new List<(float W, float S)>();
+            var at = new List<(float X, float Z)>();
             var team = new List<Team>();
             var buildings = new List<BuildingType>();
 

@@ -303,9 +303,9 @@ namespace DRAVOLIN.Core
         /// <summary>One line for the ring buffer: time, [type] only when it says anything, the message, the first frame of the trace.</summary>
         public static string LogLine(string time, string type, string message, string stackTrace)
         {
-            bool lg = string.IsNullOrEmpty(type) || type == "Log";
-            string line = "[" + time + "] " + (lg ? "" : type + ": ") + message;
-            if (!lg)
+            bool plainLog = string.IsNullOrEmpty(type) || type == "Log";
+            string line = "[" + time + "] " + (plainLog ? "" : type + ": ") + message;
+            if (!plainLog)
             {
                 string frame = (stackTrace ?? "").Split('\n')[0].Trim();
                 if (frame.Length > 0)

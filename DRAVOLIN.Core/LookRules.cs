@@ -219,10 +219,10 @@ namespace DRAVOLIN.Core {
             int m = 0;
             var own = OwnHat(s.Model);
             if (own.Length > 0 && (s.Hat != own || s.HatTint)) m |= HatBit;
-            var ownB = OwnBeard(s.Model);
-            if (ownB.Length > 0 && s.Beard != ownB) m |= BeardBit;
-            var ownS = OwnSpecs(s.Model);
-            if (ownS.Length > 0 && s.Specs != ownS) m |= SpecsBit;
+            var ownBeard = OwnBeard(s.Model);
+            if (ownBeard.Length > 0 && s.Beard != ownBeard) m |= BeardBit;
+            var ownSpecs = OwnSpecs(s.Model);
+            if (ownSpecs.Length > 0 && s.Specs != ownSpecs) m |= SpecsBit;
             return m;
         }
 

@@ -4,12 +4,12 @@ namespace DRAVOLIN.Core
 {
     public sealed class RallyBoard
     {
-        private static int Ti(Team t) => t == Team.Blue ? 1 : t == Team.Red ? 0 : -1;
+        private static int TeamIndex(Team t) => t == Team.Blue ? 1 : t == Team.Red ? 0 : -1;
         private static bool Ok(TrainerSlot s) => (byte)s < 5;
 
         public void Set(Team team, TrainerSlot slot, float x, float z)
         {
-            int t = Ti(team);
+            int t = TeamIndex(team);
             if (t < 0 || !Ok(slot)) return;
             int i = (byte)slot;
             _has[t, i] = true; _x[t, i] = x; _z[t, i] = z;
@@ -17,13 +17,13 @@ namespace DRAVOLIN.Core
 
         public void Clear(Team team, TrainerSlot slot)
         {
-            int t = Ti(team);
+            int t = TeamIndex(team);
             if (t >= 0 && Ok(slot)) _has[t, (byte)slot] = false;
         }
 
         public bool Has(Team team, TrainerSlot slot)
         {
-            int t = Ti(team);
+            int t = TeamIndex(team);
             return t >= 0 && Ok(slot) && _has[t, (byte)slot];
         }
 
@@ -31,7 +31,7 @@ namespace DRAVOLIN.Core
         {
             x = z = 0f;
             if (!Has(team, slot)) return false;
-            int t = Ti(team), i = (byte)slot;
+            int t = TeamIndex(team), i = (byte)slot;
             x = _x[t, i]; z = _z[t, i];
             return true;
         }
