@@ -7,7 +7,7 @@ namespace DRAVOLIN.Core;
 // Squad calls: the squad leader calls his squad to a point. There can be only one live call
 // per squad and team; a new one replaces the old, the leader may call every 15 seconds, and
 // a call lasts two minutes.
-public sealed class SquadLink {
+public sealed class SquadCallBoard {
  private readonly List<SquadCall> _open = new List<SquadCall>();
  private readonly Dictionary<int, float> _last = new Dictionary<int, float>();
 
@@ -23,15 +23,15 @@ public sealed class SquadLink {
  // The leader's call. Refused while the 15 s cooldown runs.
  public Result Call(Team team, int squad, SquadCallKind kind, int leader, float x, float z, float now)  {
   if ((team != Team.Red && team != Team.Blue) || !SquadRules.IsSquad(squad))
-   return SquadLink.Result.NoSquad;
+   return SquadCallBoard.Result.NoSquad;
   if (_last.TryGetValue(Key(team, squad), out float t0) && now - t0 < SquadCallRules.CooldownSeconds)
-   return SquadLink.Result.TooSoon;
+   return SquadCallBoard.Result.TooSoon;
   Prune(now);
   // One live call per squad: a new one replaces the old.
   _open.RemoveAll(c => c.Team == team && c.Squad == squad);
   _open.Add(new SquadCall(team, squad, kind, leader, x, z, now));
   _last[Key(team, squad)] = now;
-  return SquadLink.Result.Ok;
+  return SquadCallBoard.Result.Ok;
  }
  // How long until the leader may call again on this team and squad – 0 = now.
  public float WaitFor(Team team, int squad, float now)  {

@@ -2246,8 +2246,8 @@ namespace DRAVOLIN
             if (!SquadLeader) { TargetSquadNote(Owner, "Only the squad leader talks to the marshal", "", ArgRaw, false); return; }
             var call = (SquadCallKind)kind;
             var res = srv.ServerSquadCall(this, call, out float wait);
-            if (res == SquadLink.Result.Ok) TargetSquadNote(Owner, "Sent to the marshal: {0}", SquadCallRules.Name(call), ArgSquadName, true);
-            else if (res == SquadLink.Result.TooSoon) TargetSquadNote(Owner, "The marshal heard you – again in {0} s", Mathf.CeilToInt(wait).ToString(), ArgRaw, false);
+            if (res == SquadCallBoard.Result.Ok) TargetSquadNote(Owner, "Sent to the marshal: {0}", SquadCallRules.Name(call), ArgSquadName, true);
+            else if (res == SquadCallBoard.Result.TooSoon) TargetSquadNote(Owner, "The marshal heard you – again in {0} s", Mathf.CeilToInt(wait).ToString(), ArgRaw, false);
         }
 
         private void RpcReader___Server_CmdSquadCall___1246646286(PooledReader reader, Channel channel, NetworkConnection conn)

@@ -113,7 +113,7 @@ namespace DRAVOLIN
         private readonly List<(Vector3, Team, PointKind)> _orderPoints = new List<(Vector3, Team, PointKind)>();
         private readonly MilitiaPosts _militia = new MilitiaPosts();
         private readonly GuardAI[] _militiaMen = new GuardAI[9];
-        public readonly SquadLink SquadCalls = new SquadLink();
+        public readonly SquadCallBoard SquadCalls = new SquadCallBoard();
         private readonly Dictionary<int, PlayerAvatar> _players = new Dictionary<int, PlayerAvatar>();
         public readonly MatchStats Stats = new MatchStats();
         private readonly Dictionary<int, JoinRequest> _joins = new Dictionary<int, JoinRequest>();
@@ -1559,19 +1559,19 @@ namespace DRAVOLIN
             SquadCalls.Clear();
         }
 
-        public SquadLink.Result ServerSquadCall(PlayerAvatar leader, SquadCallKind kind, out float wait)
+        public SquadCallBoard.Result ServerSquadCall(PlayerAvatar leader, SquadCallKind kind, out float wait)
         {
             wait = 0f;
             Team team = leader.Team;
             int squad = leader.Squad;
             Vector3 at = leader.transform.position;
-            SquadLink.Result result = SquadCalls.Call(team, squad, kind, leader.ObjectId, at.x, at.z, Time.time);
-            if (result == SquadLink.Result.TooSoon)
+            SquadCallBoard.Result result = SquadCalls.Call(team, squad, kind, leader.ObjectId, at.x, at.z, Time.time);
+            if (result == SquadCallBoard.Result.TooSoon)
             {
                 wait = SquadCalls.WaitFor(team, squad, Time.time);
             }
 
-            if (result != SquadLink.Result.Ok)
+            if (result != SquadCallBoard.Result.Ok)
             {
                 return result;
             }

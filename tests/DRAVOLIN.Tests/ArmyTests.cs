@@ -434,7 +434,7 @@ namespace DRAVOLIN.Tests
             Say("frames 3");
             Assert.True(ms.EscortAllowed(Team.Red, squad));
 
-            Assert.Equal(SquadLink.Result.Ok, GameServer.Instance.ServerSquadCall(ann, SquadCallKind.UnderFire, out _));
+            Assert.Equal(SquadCallBoard.Result.Ok, GameServer.Instance.ServerSquadCall(ann, SquadCallKind.UnderFire, out _));
             Say("frames 3");
             Say("click " + Loc.T(SquadCallRules.ButtonYes(SquadCallKind.UnderFire)));
             Assert.False(GameServer.Instance.ServerAnswerSquadCall(Team.Red, squad, true));
