@@ -67,7 +67,7 @@ namespace DRAVOLIN.Core
             IEnumerable<BuildingType> buildings,
             int units)
         {
-            return PerMinute(kinds, supplied, buildings, units, (byte)0, 1f);
+            return PerMinute(kinds, supplied, buildings, units, 0, 1f);
         }
 
         public static Cost PerMinute(
@@ -128,14 +128,14 @@ namespace DRAVOLIN.Core
 
             if (rawWood > 0)
             {
-                int extra = (int)Math.Round((double)(rawWood * (ResearchRules.SawmillMul(techMask) - 1f)));
+                int extra = (int)Math.Round(rawWood * (ResearchRules.SawmillMul(techMask) - 1f));
                 sum = TerritoryRules.Plus(sum, new Cost(extra, 0, 0, 0));
             }
 
             float silverExtra = DoctrineRules.SilverMul(doctrine);
             if (rawSilver > 0 && silverExtra != 1f)
             {
-                int extra = (int)Math.Round((double)(rawSilver * (silverExtra - 1f)));
+                int extra = (int)Math.Round(rawSilver * (silverExtra - 1f));
                 sum = TerritoryRules.Plus(sum, new Cost(0, extra, 0, 0));
             }
 
