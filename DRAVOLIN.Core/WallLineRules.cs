@@ -129,10 +129,9 @@ namespace DRAVOLIN.Core
         public static bool SnapToEnd(float x, float z, IReadOnlyList<Footprint> walls,
             out float sx, out float sz, out float wallYaw)
         {
-            float r = EndSnapRadius;
             sx = x; sz = z; wallYaw = float.NaN;
             if (walls == null) return false;
-            float best = r * r;
+            float best = EndSnapRadius * EndSnapRadius;
             bool found = false;
             foreach (var w in walls)
             {
