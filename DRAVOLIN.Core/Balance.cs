@@ -141,22 +141,22 @@ namespace DRAVOLIN.Core
         {
             switch (type)
             {
-                case BuildingType.Palisade: return 100;
+                case BuildingType.Palisade: return PalisadeRules.Health;
                 case BuildingType.WoodTower: return 500;
                 case BuildingType.StoneWall: return 600;
                 case BuildingType.StoneTower: return 900;
                 case BuildingType.Storehouse: return 300;
-                case BuildingType.Outpost: return 350;
+                case BuildingType.Outpost: return OutpostRules.Health;
                 case BuildingType.House: return 300;
                 case BuildingType.Saloon: return 500;
                 case BuildingType.Cantina: return 500;
                 case BuildingType.SheriffOffice: return 600;
                 case BuildingType.DoctorOffice: return 400;
-                case BuildingType.Telegraph: return 400;
-                case BuildingType.BarbedWire: return 120;
-                case BuildingType.Stables: return 450;
-                case BuildingType.WallGate: return 360;
-                case BuildingType.Market: return 450;
+                case BuildingType.Telegraph: return ResearchRules.TelegraphHealth;
+                case BuildingType.BarbedWire: return BarbedWireRules.Health;
+                case BuildingType.Stables: return HorseRules.StablesHealth;
+                case BuildingType.WallGate: return WallGateRules.Health;
+                case BuildingType.Market: return MarketRules.Health;
                 default: throw new ArgumentOutOfRangeException(nameof(type));
             }
         }
