@@ -60,10 +60,10 @@ namespace DRAVOLIN.Core
             new RecruitStats(new Cost(0, 0, 55, 30), 12f, UnitHealth, 18, 14f, 1.0f, WeaponKind.Revolver);
 
         public static readonly RecruitStats ShotgunMexican =
-            new RecruitStats(new Cost(0, 40, 45, 40), 15f, ShotgunnerHealth, 40, 9f, 1.8f, WeaponKind.Shotgun);
+            new RecruitStats(new Cost(0, ShotgunnerSilver, 45, 40), 15f, ShotgunnerHealth, 40, 9f, 1.8f, WeaponKind.Shotgun);
 
         public static readonly RecruitStats RifleDeputy =
-            new RecruitStats(new Cost(0, 50, 50, 40), 18f, UnitHealth, 38, 24f, 2.0f, WeaponKind.Rifle);
+            new RecruitStats(new Cost(0, RiflemanSilver, 50, 40), 18f, UnitHealth, 38, 24f, 2.0f, WeaponKind.Rifle);
 
         public static readonly RecruitStats Doctor =
             new RecruitStats(new Cost(0, 0, 60, 30), 15f, UnitHealth, 0, 0f, 0f, WeaponKind.Revolver);
