@@ -191,8 +191,7 @@ namespace DRAVOLIN.Core {
         }
 
         static bool CanQueue(in AiState s, TrainerSlot slot, AiPlan p) {
-            var state = s;
-            return state.Queued(slot) < p.QueueDepth;
+            return s.Queued(slot) < p.QueueDepth;
         }
 
         public static AiDecision Next(in AiState s, AiPlan p) {
@@ -291,8 +290,8 @@ namespace DRAVOLIN.Core {
             if (purse == null) return null;
             for (int i = 0; i < plan.Count; i++) {
                 var kind = plan[i];
-                var slots = ProductionRules.SlotOf(Roster.ToProduction(kind));
-                if (!CanQueue(in s, slots, p)
+                var trainer = ProductionRules.SlotOf(Roster.ToProduction(kind));
+                if (!CanQueue(in s, trainer, p)
                     || s.PopUsed + Population.SlotsOf(kind) > Cap(in s)) continue;
                 var cost = Roster.StatsOf(kind).Cost;
                 if (purse.CanAfford(cost)) return kind;
@@ -427,30 +426,30 @@ namespace DRAVOLIN.Core {
             };
 
             var completed = new List<ProductionKind>();
-            var income_ = new IncomeCarry();
+            var incomeCarry = new IncomeCarry();
             float step = 0.5f, perMinTimer = 0f, thinkTimer = 0f;
 
             var kind = new List<PointKind>();
-            var squareAt = new List<(float W, float S)>();
+            var pointAt = new List<(float X, float Z)>();
             var ownerList = new List<Team>();
             var placed = new List<BuildingType>();
             for (float t = 0; t < seconds; t += step) {
                 // Points land on the schedule above.
                 while (kind.Count < SimCaptures.Length && SimCaptures[kind.Count].At <= t) {
                     kind.Add(SimCaptures[kind.Count].Kind);
-                    squareAt.Add((150 * squareAt.Count, 0));
+                    pointAt.Add((150 * pointAt.Count, 0));
                     ownerList.Add(Team.Red);
                 }
 
                 perMinTimer += step;
-                if (perMinTimer >= 6f) {
-                    perMinTimer -= 6f;
-                    var reach = SupplyNet.Connected(kind, squareAt, ownerList, Team.Red, 420f);
+                if (perMinTimer >= TerritoryRules.TickSeconds) {
+                    perMinTimer -= TerritoryRules.TickSeconds;
+                    var reach = SupplyNet.Connected(kind, pointAt, ownerList, Team.Red, SupplyNet.LinkRange);
                     var pm = TeamIncome.PerMinute(kind, reach, placed, slots + yard.QueuedSlots, owned, income);
-                    purse.Add(income_.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, TerritoryRules.TickSeconds));
                 }
 
-                for (int i = 0; i < 6; i++) {
+                for (int i = 0; i < ResearchRules.Count; i++) {
                     var tech = (Tech)i;
                     if (!ResearchRules.Has(onTheWay, tech) || t < deliverAt[i]) continue;
                     onTheWay = ResearchRules.Without(onTheWay, tech);
@@ -539,10 +538,10 @@ namespace DRAVOLIN.Core {
             var purse = new Treasury(100, 100, 0, 100);
             var era = Era.Camp; int men = 2; bool saloon = false;
             var yard = new ProductionYard(); var done = new List<ProductionKind>();
-            var income_ = new IncomeCarry();
+            var incomeCarry = new IncomeCarry();
             const float step = 0.5f; float perMin = 0f;
             var kinds = new List<PointKind>();
-            var at = new List<(float W, float S)>();
+            var at = new List<(float X, float Z)>();
             var team = new List<Team>();
             var buildings = new List<BuildingType>();
 
@@ -551,10 +550,10 @@ namespace DRAVOLIN.Core {
                     kinds.Add(SimCaptures[kinds.Count].Kind); at.Add((150 * at.Count, 0)); team.Add(Team.Red);
                 }
                 perMin += step;
-                if (perMin >= 6f) {
-                    perMin -= 6f;
+                if (perMin >= TerritoryRules.TickSeconds) {
+                    perMin -= TerritoryRules.TickSeconds;
                     var pm = TeamIncome.PerMinute(kinds, at, team, Team.Red, buildings, men + yard.TotalCount);
-                    purse.Add(income_.Pay(pm, 6f));
+                    purse.Add(incomeCarry.Pay(pm, TerritoryRules.TickSeconds));
                 }
                 done.Clear(); yard.Tick(step, done, null);
                 men += done.Count;
