@@ -17,7 +17,7 @@ namespace DRAVOLIN
         public const int CrateRoundsPerStick = 6;
         private PlayerAvatar _avatar;
         private int Full {get{return ClassRules.DynamiteSticks(_avatar.Class);}}
-        public bool WantsSticks{get{return (UnityEngine.Object)_avatar!=(UnityEngine.Object)null&&(int)_sticks.Value<Full;}}
+        public bool WantsSticks{get{return _avatar!=null&&_sticks.Value<Full;}}
         public int Sticks{get{return _sticks.Value;}}
 
         // Client light (gunslinger crosshair cue).
@@ -31,7 +31,7 @@ namespace DRAVOLIN
             {
                 KingCommand k=GetComponent<KingCommand>();
 
-                return (UnityEngine.Object)k==(UnityEngine.Object)null || k.Descended;
+                return k==null || k.Descended;
             }
         }
         // A new life is restocked once the side has reached its doctrine's dynamite era.
@@ -57,13 +57,13 @@ namespace DRAVOLIN
             if(IsServerInitialized)ServerRefill();
 
             if(!IsOwner||_avatar!=PlayerAvatar.Local)return;
-            bool ft=OnFoot&&!_avatar.Dead;LocalHasStick=ft&&(int)_sticks.Value>0;
+            bool ft=OnFoot&&!_avatar.Dead;LocalHasStick=ft&&_sticks.Value>0;
 
             Dynamite nd=ft?NearestEnemyStick():null;LocalCanDefuse=nd!=null;
 
             if(Keyboard.current==null||PauseMenu.IsOpen||HowToPlay.IsOpen||SettingsScreen.IsOpen
                 ||!ft)return;
-            if(KeyBindings.Pressed(GameKey.Dynamite)&&(int)_sticks.Value>0&&!PlayerAvatar.LocalSquadKeys)CmdLay();
+            if(KeyBindings.Pressed(GameKey.Dynamite)&&_sticks.Value>0&&!PlayerAvatar.LocalSquadKeys)CmdLay();
             if(KeyBindings.Pressed(GameKey.Climb)&&nd!=null)CmdDefuse(nd.ObjectId);
 
             // Last stand: a long hold (1.2 s).
@@ -82,7 +82,7 @@ namespace DRAVOLIN
             if(!ClassRules.CanLastStand(_avatar.Class,_sticks.Value)||!_avatar.Unit.Alive||GameServer.Instance==null)return;
 
             // Spends the whole belt and triggers the last stand blast.
-            _sticks.Value=(byte)0;
+            _sticks.Value=0;
 
             GameServer.Instance.ServerLastStand(_avatar.Unit);
         }
@@ -102,7 +102,7 @@ namespace DRAVOLIN
             if(a&&auth&&(!_wasAlive||_neverStocked)){_neverStocked=false;_sticks.Value=(byte)Full;}
             // No stock before its era: lays and defuse windows fail the spend, and the
             // wants-gate keeps the AI off the belt until the load is legal.
-            else if(a&&!_wasAlive)_sticks.Value=(byte)0;
+            else if(a&&!_wasAlive)_sticks.Value=0;
             _wasAlive=a;
         }
 
@@ -111,7 +111,7 @@ namespace DRAVOLIN
         public bool ServerRestock()
         {
             MatchState ms=MatchState.Instance;
-            if(ms==null||!_avatar.Unit.Alive||(int)_sticks.Value>=Full)return false;
+            if(ms==null||!_avatar.Unit.Alive||_sticks.Value>=Full)return false;
             if(ms.EraOf(_avatar.Team)<DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team)))return false;
             _sticks.Value=(byte)Full;return true;
         }
@@ -120,7 +120,7 @@ namespace DRAVOLIN
         public bool ServerSupplyTick()
         {
             MatchState ms=MatchState.Instance;
-            if(ms==null||!_avatar.Unit.Alive||(int)_sticks.Value>=Full){_stickAt=-1f;return false;}
+            if(ms==null||!_avatar.Unit.Alive||_sticks.Value>=Full){_stickAt=-1f;return false;}
             if(ms.EraOf(_avatar.Team)<DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team)))return false;
             if(_stickAt<0f){_stickAt=Time.time+SecondsPerStick;return false;}
             if(Time.time<_stickAt)return false;
