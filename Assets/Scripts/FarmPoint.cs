@@ -45,16 +45,16 @@ namespace DRAVOLIN
         {
             MatchState ms=MatchState.Instance;
             if(ms==null||ms.Winner!=Team.None)return;
-            int pyn=0,kingP=0;Vector3 center=transform.position;
+            int redCount=0,blueCount=0;Vector3 center=transform.position;
             foreach(Unit u in Unit.All)
                 if(u!=null&&u.Alive&&(u.Kind==UnitKind.Soldier||u.Kind==UnitKind.King||u.Kind==UnitKind.Guard))
                 {
                     Vector3 d=u.transform.position-center;d.y=0f;
                     if(d.magnitude>12f)continue;
-                    if(u.Team==Team.Red)pyn++;else if(u.Team==Team.Blue)kingP++;
+                    if(u.Team==Team.Red)redCount++;else if(u.Team==Team.Blue)blueCount++;
                 }
             Team before=_point.Owner;
-            _point.Tick(pyn,kingP,Time.deltaTime);
+            _point.Tick(redCount,blueCount,Time.deltaTime);
             if(Mathf.Abs(_progress.Value-_point.Progress)>0.01f||_point.Progress==1f||_point.Progress==-1f)
                 _progress.Value=_point.Progress;
             if(_contested.Value!=_point.Contested)_contested.Value=_point.Contested;
