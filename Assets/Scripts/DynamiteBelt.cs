@@ -57,14 +57,14 @@ namespace DRAVOLIN
             if(IsServerInitialized)ServerRefill();
 
             if(!IsOwner||_avatar!=PlayerAvatar.Local)return;
-            bool ft=OnFoot&&!_avatar.Dead;LocalHasStick=ft&&_sticks.Value>0;
+            bool onFoot=OnFoot&&!_avatar.Dead;LocalHasStick=onFoot&&_sticks.Value>0;
 
-            Dynamite nd=ft?NearestEnemyStick():null;LocalCanDefuse=nd!=null;
+            Dynamite enemyStick=onFoot?NearestEnemyStick():null;LocalCanDefuse=enemyStick!=null;
 
             if(Keyboard.current==null||PauseMenu.IsOpen||HowToPlay.IsOpen||SettingsScreen.IsOpen
-                ||!ft)return;
+                ||!onFoot)return;
             if(KeyBindings.Pressed(GameKey.Dynamite)&&_sticks.Value>0&&!PlayerAvatar.LocalSquadKeys)CmdLay();
-            if(KeyBindings.Pressed(GameKey.Climb)&&nd!=null)CmdDefuse(nd.ObjectId);
+            if(KeyBindings.Pressed(GameKey.Climb)&&enemyStick!=null)CmdDefuse(enemyStick.ObjectId);
 
             // Last stand: a long hold (1.2 s).
             if(ClassRules.CanLastStand(_avatar.Class,_sticks.Value)&&KeyBindings.Held(GameKey.LastStand))
@@ -95,15 +95,15 @@ namespace DRAVOLIN
         // On (re)spawn: full belt once the dynamite era is reached, otherwise an empty one.
         private void ServerRefill()
         {
-            bool a=_avatar.Unit.Alive;
+            bool alive=_avatar.Unit.Alive;
             MatchState ms=MatchState.Instance;
-            bool auth=ms!=null && ms.EraOf(_avatar.Team) >= DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team));
+            bool eraReached=ms!=null && ms.EraOf(_avatar.Team) >= DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team));
 
-            if(a&&auth&&(!_wasAlive||_neverStocked)){_neverStocked=false;_sticks.Value=(byte)Full;}
+            if(alive&&eraReached&&(!_wasAlive||_neverStocked)){_neverStocked=false;_sticks.Value=(byte)Full;}
             // No stock before its era: lays and defuse windows fail the spend, and the
             // wants-gate keeps the AI off the belt until the load is legal.
-            else if(a&&!_wasAlive)_sticks.Value=0;
-            _wasAlive=a;
+            else if(alive&&!_wasAlive)_sticks.Value=0;
+            _wasAlive=alive;
         }
 
         public void ServerGiveStick(){_sticks.Value=(byte)Math.Max(1,Full);}
