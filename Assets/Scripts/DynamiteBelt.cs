@@ -71,8 +71,8 @@ namespace DRAVOLIN
             {
                 // Fire once per press; release resets and lifts the cue.
                 _lastStandHeld+=Time.deltaTime;
-                LocalLastStand01=Mathf.Clamp01(_lastStandHeld/1.2f);
-                if(_lastStandHeld>=1.2f){_lastStandHeld=-999f;CmdLastStand();}
+                LocalLastStand01=Mathf.Clamp01(_lastStandHeld/ClassRules.LastStandHoldSeconds);
+                if(_lastStandHeld>=ClassRules.LastStandHoldSeconds){_lastStandHeld=-999f;CmdLastStand();}
             }
             else{_lastStandHeld=0f;LocalLastStand01=0f;}
         }

@@ -39,7 +39,7 @@ namespace DRAVOLIN
 
         private void Awake()
         {
-            _map=ExploredMap.ForMap(720f, 5f);
+            _map=ExploredMap.ForMap(ExploredMap.DefaultHalfWorld, ExploredMap.DefaultCell);
             _tex=new Texture2D(_map.Size,_map.Size,TextureFormat.RGBA32,false)
             {wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear,name="ExploredFog",hideFlags=HideFlags.DontSave};
             _bytes=new byte[_map.Size*_map.Size];_pixels=new Color32[_bytes.Length];
