@@ -39,10 +39,10 @@ namespace DRAVOLIN
         [Tooltip("Client-only blast look at the impact (the dynamite's).")]
         public GameObject BlastPrefab;
 
-        [Tooltip("No. 11: the two gunners standing at the gun (looks only; their health is pooled, Core/CrewRules).")]
+        [Tooltip("The two gunners standing at the gun (looks only; their health is pooled, Core/CrewRules).")]
         public CharacterModel[] CrewMen = new CharacterModel[0];
 
-        [Tooltip("GDD phase 4: the Gatling wagon – bursts at enemy men instead of shells at buildings (Core/GatlingRules).")]
+        [Tooltip("The Gatling wagon – bursts at enemy men instead of shells at buildings (Core/GatlingRules).")]
         public bool Gatling;
 
         /// How many crewmen stand at it, 0-2, pooled between them: shot down,
@@ -167,7 +167,7 @@ namespace DRAVOLIN
             base.OnStartServer();
             _unit.ServerDied += _ => { ServerReleaseGunner(null); if (_agent != null && _agent.enabled) _agent.ResetPath(); _shells.Clear(); _unit.ServerDespawnSoon(0.35f); };
 
-            // No. 11: two people to shoot down, and either one alive keeps it
+            // Two people to shoot down, and either one alive keeps it
             // working – pooling lives in Core/CrewRules.
             _crewHp = 200;
             _crewAlive.Value = (byte)2;

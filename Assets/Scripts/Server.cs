@@ -37,7 +37,7 @@ namespace DRAVOLIN
         public NetworkObject HealerPrefab;
         [Tooltip("Beta 3: the forward camp's caravan (Runtime/Caravan).")]
         public NetworkObject CaravanPrefab;
-        [Tooltip("The field gun (report #54) – built by Front & Fort/Build cannon prefab only.")]
+        [Tooltip("The field gun – built by Front & Fort/Build cannon prefab only.")]
         public NetworkObject CannonPrefab;
         [Tooltip("GDD phase 8: a kerosene barrel (neutral, explodes when shot).")]
         public GameObject KerosenePrefab;
