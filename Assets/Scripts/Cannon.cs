@@ -48,8 +48,8 @@ namespace DRAVOLIN
         /// How many crewmen stand at it, 0-2, pooled between them: shot down,
         /// the gun only reloads at the surviving crew's pace, and 0 = abandoned
         /// (CrewRules). Server writes, everyone reads.
-        public readonly SyncVar<byte> _crewAlive = new SyncVar<byte>((byte)2);
-        int _crewHp = 200;
+        public readonly SyncVar<byte> _crewAlive = new SyncVar<byte>((byte)CrewRules.Size);
+        int _crewHp = CrewRules.FullHealth;
 
         /// The avatar ObjectId of the crewman running it, -1 if nobody does.
         public readonly SyncVar<int> _gunner = new SyncVar<int>(-1);
@@ -169,8 +169,8 @@ namespace DRAVOLIN
 
             // Two people to shoot down, and either one alive keeps it
             // working – pooling lives in Core/CrewRules.
-            _crewHp = 200;
-            _crewAlive.Value = (byte)2;
+            _crewHp = CrewRules.FullHealth;
+            _crewAlive.Value = (byte)CrewRules.Size;
             _unit.ServerAbsorb = amount =>
             {
                 // Armored guns (the train's turret) have no crew to gun down.
@@ -227,8 +227,8 @@ namespace DRAVOLIN
 
             var ms = MatchState.Instance;
             _unit.ServerSetTeam(claim);
-            _crewHp = 200;
-            _crewAlive.Value = (byte)2;
+            _crewHp = CrewRules.FullHealth;
+            _crewAlive.Value = (byte)CrewRules.Size;
             _claimant = Team.None;
             _nextShot = Time.time + 1f;
             if (ms != null)
