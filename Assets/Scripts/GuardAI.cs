@@ -979,9 +979,9 @@ namespace DRAVOLIN
                 var spot = hit.position;
                 float travel = Flat(spot - me);
                 if (travel > 15.6f || Flat(spot - _post) > leash) continue;
-                float lee = NpcCoverRules.Score(travel, Flat(spot - threat), GunRange);
-                if (lee >= best || !Covered(shooter, spot)) continue;
-                best = lee; found = true; _coverSpot = spot;
+                float score = NpcCoverRules.Score(travel, Flat(spot - threat), GunRange);
+                if (score >= best || !Covered(shooter, spot)) continue;
+                best = score; found = true; _coverSpot = spot;
                 // Peek spot: on the side of the obstacle the deputy is on.
                 var away = new Vector3(b.center.x - threat.x, 0, b.center.z - threat.z);
                 var latSide = new Vector3(-away.z, 0, away.x);   // ±: left / right of the enemy line
@@ -990,7 +990,7 @@ namespace DRAVOLIN
                                        threat.x, threat.z, sign,
                                        out float peekX, out float peekZ);
                 _peekSpot = NavMesh.SamplePosition(new Vector3(peekX, spot.y, peekZ),
-                                                   out var pk, AttackMoveSight, ~0) ? pk.position : spot;
+                                                   out var peekHit, AttackMoveSight, ~0) ? peekHit.position : spot;
             }
             return found;
         }

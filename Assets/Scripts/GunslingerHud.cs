@@ -981,11 +981,11 @@ namespace DRAVOLIN
             }
             if (TowerClimb.Hint != null)
             {
-                string clamb = TowerClimb.Hint == "E climb down" ? "Climb down"
+                string climbHint = TowerClimb.Hint == "E climb down" ? "Climb down"
                     : TowerClimb.Hint == "E hide in the building" ? "Hide in the building"
                     : TowerClimb.Hint == "E leave the building" ? "Leave the building"
                     : "Climb the tower";
-                hints.Add((KeyBindings.Label(GameKey.Climb), Loc.T(clamb)));
+                hints.Add((KeyBindings.Label(GameKey.Climb), Loc.T(climbHint)));
             }
 
             _hints.style.display = hints.Count > 0 ? DisplayStyle.Flex : DisplayStyle.None;

@@ -114,8 +114,8 @@ namespace DRAVOLIN
 
             var objects = ServerManager.Objects.Spawned;
             _qGuards.Clear();
-            int sent = 0;
-            int pointless = 0;
+            int full = 0;
+            int afterJob = 0;
 
             int count = Mathf.Min(unitIds.Length, 48);
             for (int i = 0; i < count; i++)
@@ -137,7 +137,7 @@ namespace DRAVOLIN
                     if (step != StepKind.Move && step != StepKind.AttackMove && step != StepKind.Attack)
                         continue;
                     Tally(healer.ServerQueue(
-                        new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref sent, ref pointless);
+                        new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref full, ref afterJob);
                     continue;
                 }
 
@@ -147,7 +147,7 @@ namespace DRAVOLIN
                     if (step != StepKind.Move && step != StepKind.AttackMove && step != StepKind.Attack)
                         continue;
                     Tally(caravan.ServerQueue(
-                        new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref sent, ref pointless);
+                        new OrderStep(StepKind.Move, point.x, point.y, point.z, -1), this), ref full, ref afterJob);
                     continue;
                 }
 
@@ -159,36 +159,36 @@ namespace DRAVOLIN
             {
                 case StepKind.Move:
                 case StepKind.AttackMove:
-                    QueueGuardFormation(step, point, ref sent, ref pointless);
+                    QueueGuardFormation(step, point, ref full, ref afterJob);
                     break;
                 case StepKind.Attack:
                     foreach (var guard in _qGuards)
                         Tally(guard.ServerQueue(
-                            new OrderStep(StepKind.Attack, point.x, point.y, point.z, target), this), ref sent, ref pointless);
+                            new OrderStep(StepKind.Attack, point.x, point.y, point.z, target), this), ref full, ref afterJob);
                     break;
                 case StepKind.Return:
                     foreach (var guard in _qGuards)
                     {
                         Vector3 home = guard.HomePost;
                         Tally(guard.ServerQueue(
-                            new OrderStep(StepKind.Return, home.x, home.y, home.z, -1), this), ref sent, ref pointless);
+                            new OrderStep(StepKind.Return, home.x, home.y, home.z, -1), this), ref full, ref afterJob);
                     }
                     break;
                 case StepKind.Tower:
                 case StepKind.Hold:
                     foreach (var guard in _qGuards)
                         Tally(guard.ServerQueue(
-                            new OrderStep(step, point.x, point.y, point.z, target), this), ref sent, ref pointless);
+                            new OrderStep(step, point.x, point.y, point.z, target), this), ref full, ref afterJob);
                     break;
             }
             _qGuards.Clear();
 
-            if (sent > 0)
+            if (full > 0)
             {
                 TargetToast(Owner, "The order queue is full ({0} orders)", 8.ToString());
                 return;
             }
-            if (pointless > 0)
+            if (afterJob > 0)
                 TargetToast(Owner, "Work, repairs and posts end the queue – nothing can follow them");
         }
 

@@ -588,10 +588,10 @@ namespace DRAVOLIN
                     }
                 }
             }
-            var double_ = UnitPanelRules.IsDouble(_lastGroupSlot, _lastGroupAt, slot, Time.unscaledTime);
-            _lastGroupSlot = double_ ? -1 : slot;   // a third press starts afresh
+            var doublePress = UnitPanelRules.IsDouble(_lastGroupSlot, _lastGroupAt, slot, Time.unscaledTime);
+            _lastGroupSlot = doublePress ? -1 : slot;   // a third press starts afresh
             _lastGroupAt = Time.unscaledTime;
-            if (double_)
+            if (doublePress)
             {
                 LookAtSelection();
             }
