@@ -961,7 +961,7 @@ namespace DRAVOLIN
             var me = transform.position;
             var threat = shooter.transform.position;
             float leash = LeashRadius * GameServer.Ai.SightScale * Mathf.Max(1f, StanceRules.LeashMul(Stance));
-            int n = Physics.OverlapSphereNonAlloc(me, 12f, _coverHits, ~0, QueryTriggerInteraction.Ignore);
+            int n = Physics.OverlapSphereNonAlloc(me, NpcCoverRules.SearchRadius, _coverHits, ~0, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue; bool found = false;
             for (int i = 0; i < n; i++)
             {

@@ -185,7 +185,7 @@ namespace DRAVOLIN
 
             if (full > 0)
             {
-                TargetToast(Owner, "The order queue is full ({0} orders)", 8.ToString());
+                TargetToast(Owner, "The order queue is full ({0} orders)", OrderQueue.MaxLength.ToString());
                 return;
             }
             if (afterJob > 0)
