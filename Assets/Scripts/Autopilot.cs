@@ -80,7 +80,7 @@ namespace DRAVOLIN
                 if (me.Dead && me.Role == Role.Gunslinger && !_classPicked)
                 {
                     _classPicked = true;
-                    me.RequestClass((GunslingerClass)(byte)UnityEngine.Random.Range(0, 4));
+                    me.RequestClass((GunslingerClass)UnityEngine.Random.Range(0, 4));
                 }
                 return;
             }

@@ -39,12 +39,12 @@ public static class FirstPersonArms
 	public static void Build(Transform pivot, GameObject gun, CharacterModel source, int kind)
 	{
 		if (pivot == null || gun == null || gun.transform.Find("FP Arms") != null) return;
-		int team = source != null && source.TryGetComponent(out Unit unit) ? (byte) unit.Team : (int) Team.None;
+		Team team = source != null && source.TryGetComponent(out Unit unit) ? unit.Team : Team.None;
 		Renderer sample = gun.GetComponentInChildren<Renderer>(true);
 		Material cover = sample != null ? sample.sharedMaterial : null;
 		Material skin = FirstPersonHand.Paint(FirstPersonHand.Skin, cover);
-		Material sleeve = FirstPersonHand.Paint(SleeveColor((Team) (byte) team), cover);
-		Color cuffColor = SleeveColor((Team) (byte) team) * CuffShade;
+		Material sleeve = FirstPersonHand.Paint(SleeveColor(team), cover);
+		Color cuffColor = SleeveColor(team) * CuffShade;
 		cuffColor.a = 1f;
 		Material cuffMaterial = FirstPersonHand.Paint(cuffColor, cover);
 		if (skin == null || sleeve == null) return;

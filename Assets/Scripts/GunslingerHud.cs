@@ -695,7 +695,7 @@ namespace DRAVOLIN
             {
                 Label lab = _wheelLabels[k];
                 bool hit = pick.HasValue && (int)pick.Value == k;
-                lab.text = Loc.T(RequestWheelRules.Name((RequestKind)(byte)k)).ToUpperInvariant();
+                lab.text = Loc.T(RequestWheelRules.Name((RequestKind)k)).ToUpperInvariant();
                 lab.style.color = hit ? WheelGold : WheelText;
                 lab.style.fontSize = hit ? 23f : 19f;
             }
@@ -1113,7 +1113,7 @@ namespace DRAVOLIN
             CapturePointId? point = here != null ? null : PointHere(me);
             for (int i = 0; i < 3; i++)
             {
-                var id = (CapturePointId)(byte)i;
+                var id = (CapturePointId)i;
                 Team owner = ms.PointOwner(id);
                 string label = (id == CapturePointId.Station ? Loc.T("Station")
                     : id == CapturePointId.Ranch ? Loc.T("Ranch") : Loc.T("Lode")).ToUpperInvariant();
@@ -1129,7 +1129,7 @@ namespace DRAVOLIN
             }
             for (int i = 0; i < _districtChips.Length; i++) // the six districts, each in its owner's colour
             {
-                var id = (DistrictId)(byte)i;
+                var id = (DistrictId)i;
                 Team owner = ms.DistrictOwner(id);
                 string label = Loc.T(TownDistrictRules.ShortName(id)).ToUpperInvariant();
                 if (id == DistrictId.TownHall)
@@ -1331,7 +1331,7 @@ namespace DRAVOLIN
             Vector3 at = me.transform.position;
             for (int i = 0; i < 3; i++)
             {
-                var id = (CapturePointId)(byte)i;
+                var id = (CapturePointId)i;
                 Transform t = id == CapturePointId.Station ? map.Station
                     : id == CapturePointId.Ranch ? map.Ranch : map.ContestedLode;
                 if (t == null)
