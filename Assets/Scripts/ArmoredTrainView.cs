@@ -35,19 +35,19 @@ namespace DRAVOLIN
             if (Time.time < _checkAt) return;
             _checkAt = Time.time + 0.5f;
 
-            Cannon juggernaut = null;
+            Cannon trainCannon = null;
             foreach (Cannon c in Cannon.All)
             {
-                if (c != null && c.Alive && c.OnTrain) { juggernaut = c; break; }
+                if (c != null && c.Alive && c.OnTrain) { trainCannon = c; break; }
             }
-            bool on = juggernaut != null && MatchState.Instance != null;
+            bool on = trainCannon != null && MatchState.Instance != null;
             Present = on;
             if (Body != null && Body.activeSelf != on) Body.SetActive(on);
             if (!on) return;
 
-            if (juggernaut.Team != _flagTeam)
+            if (trainCannon.Team != _flagTeam)
             {
-                _flagTeam = juggernaut.Team;
+                _flagTeam = trainCannon.Team;
                 if (_mpb == null) _mpb = new MaterialPropertyBlock();
                 _mpb.SetColor("_BaseColor", Unit.TeamColor(_flagTeam));
                 foreach (Renderer r in Flags) if (r != null) r.SetPropertyBlock(_mpb);
