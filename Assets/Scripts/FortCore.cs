@@ -14,10 +14,9 @@ namespace DRAVOLIN
         // The faction's own core.
         public static FortCore ForTeam(DRAVOLIN.Core.Team team)
         {
-            var all = All;
-            for (int i = 0; i < all.Count; i++)
+            for (int i = 0; i < All.Count; i++)
             {
-                var c = all[i];
+                var c = All[i];
                 if (c != null && c.Unit != null && c.Unit.Team == team) return c;
             }
             return null;
