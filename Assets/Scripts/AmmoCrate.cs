@@ -20,7 +20,7 @@ namespace DRAVOLIN
 
         public readonly SyncVar<byte> _team = new SyncVar<byte>();
         public Core.Team Team => (Core.Team)_team.Value;
-        public readonly SyncVar<short> _rounds = new SyncVar<short>(150);
+        public readonly SyncVar<short> _rounds = new SyncVar<short>(Core.CrateRules.Rounds);
         public int Rounds => _rounds.Value;
         float _goneAt;
         public static int CountFor(Core.Team team)
@@ -63,8 +63,8 @@ namespace DRAVOLIN
         public void ServerInit(Core.Team team)
         {
             _team.Value = (byte)team;
-            _rounds.Value = 150;
-            _goneAt = Time.time + 150f;
+            _rounds.Value = Core.CrateRules.Rounds;
+            _goneAt = Time.time + Core.CrateRules.LifetimeSeconds;
             RpcLanded();
         }
 
