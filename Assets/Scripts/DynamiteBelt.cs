@@ -17,7 +17,7 @@ namespace DRAVOLIN
         public const int CrateRoundsPerStick = 6;
         private PlayerAvatar _avatar;
         private int Full {get{return ClassRules.DynamiteSticks(_avatar.Class);}}
-        public bool WantsSticks{get{return (UnityEngine.Object)_avatar!=(UnityEngine.Object)null&&(int)_sticks.Value<Full;}}
+        public bool WantsSticks{get{return _avatar!=null&&_sticks.Value<Full;}}
         public int Sticks{get{return _sticks.Value;}}
 
         // Client light (gunslinger crosshair cue).
@@ -31,7 +31,7 @@ namespace DRAVOLIN
             {
                 KingCommand k=GetComponent<KingCommand>();
 
-                return (UnityEngine.Object)k==(UnityEngine.Object)null || k.Descended;
+                return k==null || k.Descended;
             }
         }
         // A new life is restocked once the side has reached its doctrine's dynamite era.
@@ -57,22 +57,22 @@ namespace DRAVOLIN
             if(IsServerInitialized)ServerRefill();
 
             if(!IsOwner||_avatar!=PlayerAvatar.Local)return;
-            bool ft=OnFoot&&!_avatar.Dead;LocalHasStick=ft&&(int)_sticks.Value>0;
+            bool onFoot=OnFoot&&!_avatar.Dead;LocalHasStick=onFoot&&_sticks.Value>0;
 
-            Dynamite nd=ft?NearestEnemyStick():null;LocalCanDefuse=nd!=null;
+            Dynamite enemyStick=onFoot?NearestEnemyStick():null;LocalCanDefuse=enemyStick!=null;
 
             if(Keyboard.current==null||PauseMenu.IsOpen||HowToPlay.IsOpen||SettingsScreen.IsOpen
-                ||!ft)return;
-            if(KeyBindings.Pressed(GameKey.Dynamite)&&(int)_sticks.Value>0&&!PlayerAvatar.LocalSquadKeys)CmdLay();
-            if(KeyBindings.Pressed(GameKey.Climb)&&nd!=null)CmdDefuse(nd.ObjectId);
+                ||!onFoot)return;
+            if(KeyBindings.Pressed(GameKey.Dynamite)&&_sticks.Value>0&&!PlayerAvatar.LocalSquadKeys)CmdLay();
+            if(KeyBindings.Pressed(GameKey.Climb)&&enemyStick!=null)CmdDefuse(enemyStick.ObjectId);
 
             // Last stand: a long hold (1.2 s).
             if(ClassRules.CanLastStand(_avatar.Class,_sticks.Value)&&KeyBindings.Held(GameKey.LastStand))
             {
                 // Fire once per press; release resets and lifts the cue.
                 _lastStandHeld+=Time.deltaTime;
-                LocalLastStand01=Mathf.Clamp01(_lastStandHeld/1.2f);
-                if(_lastStandHeld>=1.2f){_lastStandHeld=-999f;CmdLastStand();}
+                LocalLastStand01=Mathf.Clamp01(_lastStandHeld/ClassRules.LastStandHoldSeconds);
+                if(_lastStandHeld>=ClassRules.LastStandHoldSeconds){_lastStandHeld=-999f;CmdLastStand();}
             }
             else{_lastStandHeld=0f;LocalLastStand01=0f;}
         }
@@ -82,7 +82,7 @@ namespace DRAVOLIN
             if(!ClassRules.CanLastStand(_avatar.Class,_sticks.Value)||!_avatar.Unit.Alive||GameServer.Instance==null)return;
 
             // Spends the whole belt and triggers the last stand blast.
-            _sticks.Value=(byte)0;
+            _sticks.Value=0;
 
             GameServer.Instance.ServerLastStand(_avatar.Unit);
         }
@@ -95,15 +95,15 @@ namespace DRAVOLIN
         // On (re)spawn: full belt once the dynamite era is reached, otherwise an empty one.
         private void ServerRefill()
         {
-            bool a=_avatar.Unit.Alive;
+            bool alive=_avatar.Unit.Alive;
             MatchState ms=MatchState.Instance;
-            bool auth=ms!=null && ms.EraOf(_avatar.Team) >= DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team));
+            bool eraReached=ms!=null && ms.EraOf(_avatar.Team) >= DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team));
 
-            if(a&&auth&&(!_wasAlive||_neverStocked)){_neverStocked=false;_sticks.Value=(byte)Full;}
+            if(alive&&eraReached&&(!_wasAlive||_neverStocked)){_neverStocked=false;_sticks.Value=(byte)Full;}
             // No stock before its era: lays and defuse windows fail the spend, and the
             // wants-gate keeps the AI off the belt until the load is legal.
-            else if(a&&!_wasAlive)_sticks.Value=(byte)0;
-            _wasAlive=a;
+            else if(alive&&!_wasAlive)_sticks.Value=0;
+            _wasAlive=alive;
         }
 
         public void ServerGiveStick(){_sticks.Value=(byte)Math.Max(1,Full);}
@@ -111,7 +111,7 @@ namespace DRAVOLIN
         public bool ServerRestock()
         {
             MatchState ms=MatchState.Instance;
-            if(ms==null||!_avatar.Unit.Alive||(int)_sticks.Value>=Full)return false;
+            if(ms==null||!_avatar.Unit.Alive||_sticks.Value>=Full)return false;
             if(ms.EraOf(_avatar.Team)<DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team)))return false;
             _sticks.Value=(byte)Full;return true;
         }
@@ -120,7 +120,7 @@ namespace DRAVOLIN
         public bool ServerSupplyTick()
         {
             MatchState ms=MatchState.Instance;
-            if(ms==null||!_avatar.Unit.Alive||(int)_sticks.Value>=Full){_stickAt=-1f;return false;}
+            if(ms==null||!_avatar.Unit.Alive||_sticks.Value>=Full){_stickAt=-1f;return false;}
             if(ms.EraOf(_avatar.Team)<DoctrineRules.DynamiteEra(ms.DoctrineOf(_avatar.Team)))return false;
             if(_stickAt<0f){_stickAt=Time.time+SecondsPerStick;return false;}
             if(Time.time<_stickAt)return false;
