@@ -79,7 +79,7 @@ namespace DRAVOLIN
         {
             var state = MatchState.Instance;
             if (state == null || state.Winner != Core.Team.None) return;
-            GameServer.CountMenAt(transform.position, 13f, out int allies, out int axis);
+            GameServer.CountMenAt(transform.position, CapturePoint.Radius, out int allies, out int axis);
             var was = _point.Owner;
             _point.Tick(allies, axis, Time.deltaTime);
 

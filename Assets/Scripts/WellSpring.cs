@@ -30,10 +30,10 @@ namespace DRAVOLIN
                 if (u == null || !u.Alive || u.Health >= u.MaxHealth) continue;
                 if (u.Kind != UnitKind.Soldier && u.Kind != UnitKind.Guard && u.Kind != UnitKind.King) continue;
                 Vector3 gap = u.transform.position - at; gap.y = 0f;
-                if (gap.magnitude > 3.2f) continue;
+                if (gap.magnitude > WellRules.Radius) continue;
                 int id = u.ObjectId;
                 if (_nextDrink.TryGetValue(id, out float t) && Time.time < t) continue;
-                _nextDrink[id] = Time.time + 60f;
+                _nextDrink[id] = Time.time + WellRules.CooldownSeconds;
                 int gain = WellRules.AfterDrink(u.Health, u.MaxHealth) - u.Health;
                 u.ServerHeal(gain);
                 PlayerAvatar av = u.GetComponent<PlayerAvatar>();
