@@ -20,7 +20,7 @@ namespace DRAVOLIN
         #region — Synced state —
 
         public readonly SyncVar<byte> _owner = new SyncVar<byte>((byte)0);
-        public readonly SyncVar<float> _progress = new SyncVar<float>(0f);        // -1 Axis, +1 Allies
+        public readonly SyncVar<float> _progress = new SyncVar<float>(0f);        // -1 Blue, +1 Red
         public readonly SyncVar<bool>  _contested = new SyncVar<bool>(false);
         public readonly SyncVar<bool>  _supplied = new SyncVar<bool>(false);
         public Core.Team Owner => (Core.Team)_owner.Value;
@@ -79,9 +79,9 @@ namespace DRAVOLIN
         {
             var state = MatchState.Instance;
             if (state == null || state.Winner != Core.Team.None) return;
-            GameServer.CountMenAt(transform.position, CapturePoint.Radius, out int allies, out int axis);
+            GameServer.CountMenAt(transform.position, CapturePoint.Radius, out int red, out int blue);
             var was = _point.Owner;
-            _point.Tick(allies, axis, Time.deltaTime);
+            _point.Tick(red, blue, Time.deltaTime);
 
             if (Mathf.Abs(_progress.Value - _point.Progress) > 0.01f ||
                 _point.Progress == 1f || _point.Progress == -1f)
