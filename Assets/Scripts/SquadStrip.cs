@@ -16,9 +16,9 @@ namespace DRAVOLIN
         private UIDocument _doc;
         private VisualElement _root;
         private VisualElement _strip;
-        private readonly VisualElement[] _chips = new VisualElement[4];
-        private readonly Label[] _names = new Label[4];
-        private readonly Label[] _lines = new Label[4];
+        private readonly VisualElement[] _chips = new VisualElement[SquadRules.Count];
+        private readonly Label[] _names = new Label[SquadRules.Count];
+        private readonly Label[] _lines = new Label[SquadRules.Count];
         private Label _hint, _leaderHint;
         private bool _showing;
 
@@ -108,16 +108,16 @@ namespace DRAVOLIN
             if (!show) return;
 
             Team team = me.Team;
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < SquadRules.Count; s++)
             {
                 int size = PlayerAvatar.SquadSize(team, s);
                 var leader = PlayerAvatar.LeaderOf(team, s);
                 bool mine = me.Squad == s;
                 bool escort = ms.EscortAllowed(team, s);
-                _names[s].text = (s + 1) + "  " + Loc.T(SquadRules.NameOf(s)).ToUpperInvariant() + "  " + size + "/" + 5;
+                _names[s].text = (s + 1) + "  " + Loc.T(SquadRules.NameOf(s)).ToUpperInvariant() + "  " + size + "/" + SquadRules.MaxSize;
                 _lines[s].text = (leader != null ? "★ " + leader.DisplayName : Loc.T("nobody")) + (escort ? "  ·  " + Loc.T("escort allowed") : "");
                 _chips[s].EnableInClassList("mine", mine);
-                _chips[s].EnableInClassList("full", !mine && size >= 5);
+                _chips[s].EnableInClassList("full", !mine && size >= SquadRules.MaxSize);
             }
             _hint.text = Loc.T("Hold Tab + 1–4: join that squad");
             bool isLeader = me.SquadLeader;
