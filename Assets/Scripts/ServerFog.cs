@@ -129,7 +129,7 @@ namespace DRAVOLIN
                 eyes.Add((TownDistrict.TownCentre, 110f));
 
             if (match != null && match.ScoutActive(team, out var scout))
-                eyes.Add((scout, 45f));
+                eyes.Add((scout, AbilityRules.ScoutRadius));
 
             foreach (var unit in Unit.All)
                 if (unit != null && unit.Alive && unit.Team == team)

@@ -36,8 +36,8 @@ namespace DRAVOLIN
             Terrain t = TerrainAt(pos);
             lowest = float.MaxValue;
             highest = float.MinValue;
-            int nx = Mathf.Max(1, Mathf.CeilToInt(half.x * 2f / 1f));
-            int nz = Mathf.Max(1, Mathf.CeilToInt(half.z * 2f / 1f));
+            int nx = Mathf.Max(1, Mathf.CeilToInt(half.x * 2f / TerrainPadRules.SampleStep));
+            int nz = Mathf.Max(1, Mathf.CeilToInt(half.z * 2f / TerrainPadRules.SampleStep));
             for (int i = 0; i <= nx; i++)
                 for (int j = 0; j <= nz; j++)
                 {
@@ -61,7 +61,7 @@ namespace DRAVOLIN
         public static float FloorY(BuildingType type, Vector3 pos, Quaternion rot)
         {
             Measure(type, pos, rot, out float lo, out float hi);
-            return TerrainPadRules.FloorY(lo, Mathf.Min(hi, lo + 2.4f));
+            return TerrainPadRules.FloorY(lo, Mathf.Min(hi, lo + TerrainPadRules.MaxSpread));
         }
 
         public static void Apply(BuildingType type, Vector3 pos, Quaternion rot, float floorY)
@@ -72,7 +72,7 @@ namespace DRAVOLIN
             TerrainData td = t.terrainData;
             Vector3 o = t.transform.position, size = td.size;
             Vector3 half = KingCommand.Size(type) * 0.5f;
-            float radius = Mathf.Max(half.x, half.z) * 1.42f + 3.5f;
+            float radius = Mathf.Max(half.x, half.z) * 1.42f + TerrainPadRules.Blend;
 
             int res = td.heightmapResolution;
             float step = size.x / (res - 1);
