@@ -35,8 +35,8 @@ namespace DRAVOLIN
             to.y = 0f;
             FpsMotor fm = target.GetComponent<FpsMotor>();
             bool crouched = fm != null && fm.Crouched;
-            bool king = target.Kind == UnitKind.Soldier || target.Kind == UnitKind.King;
-            return NpcAimRules.MissChance(to.magnitude, weapon, targetSpeed, crouched, king, shooterMoving, shotsOnTarget, notches, difficulty);
+            bool playerOrKing = target.Kind == UnitKind.Soldier || target.Kind == UnitKind.King;
+            return NpcAimRules.MissChance(to.magnitude, weapon, targetSpeed, crouched, playerOrKing, shooterMoving, shotsOnTarget, notches, difficulty);
         }
 
         /// <summary>

@@ -122,16 +122,16 @@ namespace DRAVOLIN
             string mode = server && client ? "host" : server ? "dedicated server" : client ? "client" : "main menu";
             sb.Append(string.Format("\nMode: {0} · players: {1} · AI: {2}", mode, PlayerAvatar.All.Count, GameServer.Difficulty));
             PlayerAvatar local = PlayerAvatar.Local;
-            MatchState set = MatchState.Instance;
-            if (local != null && set != null)
+            MatchState match = MatchState.Instance;
+            if (local != null && match != null)
             {
                 var king = local.GetComponent<KingCommand>();
                 string role = local.Role == Role.Marshal
                     ? (king != null && king.Descended ? "marshal on foot" : "marshal (command view)")
                     : "gunslinger";
                 sb.Append(string.Format("\nMatch: {0} · {1} · {2} · era {3} · winner {4}",
-                    ObjectiveText.Clock(set.MatchSeconds), local.Team, role,
-                    set.EraOf(local.Team), set.Winner));
+                    ObjectiveText.Clock(match.MatchSeconds), local.Team, role,
+                    match.EraOf(local.Team), match.Winner));
             }
             return sb.ToString();
         }

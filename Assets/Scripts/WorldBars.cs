@@ -54,19 +54,19 @@ namespace DRAVOLIN
                 if (isBuilding)
                 {
                     var site = u.GetComponent<Construction>();
-                    bool building = site != null && !site.Finished;
+                    bool beingBuilt = site != null && !site.Finished;
                     bool shippy = u.GetComponent<Shipment>() != null || u.GetComponent<Stagecoach>() != null;
-                    bool of = u == picked;
-                    if (!UnitPanelRules.ShowBar(of, hurt || shippy, building, alt)) continue;
+                    bool isPicked = u == picked;
+                    if (!UnitPanelRules.ShowBar(isPicked, hurt || shippy, beingBuilt, alt)) continue;
                     float top = site != null ? site.Height : 3f;
                     var head = cam.WorldToScreenPoint(u.transform.position + Vector3.up * (top + 1f));
                     if (head.z <= 0f) continue;
-                    float w = 64f * s, bhh = 6f * s;
-                    var r = new Rect(head.x - w * .5f, Screen.height - head.y, w, bhh);
-                    if (of) Frame(r);
+                    float w = 64f * s, barHeight = 6f * s;
+                    var r = new Rect(head.x - w * .5f, Screen.height - head.y, w, barHeight);
+                    if (isPicked) Frame(r);
                     Bar(r, (float)u.Health / Mathf.Max(1, u.MaxHealth),
                         own ? HealthColor(u) : Unit.TeamColor(u.Team));
-                    if (building) Bar(new Rect(r.x, r.y + bhh + 2f, w, bhh * .7f), site.Progress, Build);
+                    if (beingBuilt) Bar(new Rect(r.x, r.y + barHeight + 2f, w, barHeight * .7f), site.Progress, Build);
                 }
                 else
                 {
@@ -77,8 +77,8 @@ namespace DRAVOLIN
                     float top = u.Kind == UnitKind.Wagon ? 2.8f : 2.35f;     // over the badge
                     var head = cam.WorldToScreenPoint(u.transform.position + Vector3.up * top);
                     if (head.z <= 0f) continue;
-                    float w = (u.Kind == UnitKind.Wagon ? 46f : 34f) * s, bhh = Mathf.Max(3f, 4f * s);
-                    Bar(new Rect(head.x - w * .5f, Screen.height - head.y, w, bhh), (float)u.Health / Mathf.Max(1, u.MaxHealth),
+                    float w = (u.Kind == UnitKind.Wagon ? 46f : 34f) * s, barHeight = Mathf.Max(3f, 4f * s);
+                    Bar(new Rect(head.x - w * .5f, Screen.height - head.y, w, barHeight), (float)u.Health / Mathf.Max(1, u.MaxHealth),
                         own ? HealthColor(u) : Unit.TeamColor(u.Team));
                 }
             }
