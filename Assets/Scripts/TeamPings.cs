@@ -24,7 +24,7 @@ namespace DRAVOLIN
         {
             _list.RemoveAll(e => e.Who == who); // one ping per teammate, a new one replaces it
             _list.Add(new Entry { At = at, Who = who, Since = Time.time });
-            Minimap.Ping(at, Gold, true, 8f);
+            Minimap.Ping(at, Gold, true, PingRules.Seconds);
         }
 
         public static void Draw(PlayerAvatar me, float scale)
@@ -39,7 +39,7 @@ namespace DRAVOLIN
             }
             Vector3 mine = me.transform.position;
             Color saved = GUI.color;
-            _list.RemoveAll(e => Time.time - e.Since >= 8f);
+            _list.RemoveAll(e => Time.time - e.Since >= PingRules.Seconds);
             foreach (Entry e in _list)
             {
                 float a = PingRules.Alpha(Time.time - e.Since);
@@ -55,7 +55,7 @@ namespace DRAVOLIN
                 Vector3 s = cam.WorldToScreenPoint(p.transform.position + Vector3.up * 2.15f);
                 if (s.z <= 0f) continue;
                 float gx = s.x / scale, gy = (Screen.height - s.y) / scale;
-                float a = Mathf.Clamp01((10f - d) / 2f + 0.3f);
+                float a = Mathf.Clamp01((NameplateRules.Range - d) / 2f + 0.3f);
                 GUI.color = new Color(0f, 0f, 0f, 0.7f * a);
                 GUI.Label(new Rect(gx - 80f + 1f, gy + 1f, 160f, 18f), p.DisplayName, _style);
                 GUI.color = new Color(0.55f, 0.95f, 0.55f, a); // friendly: green
