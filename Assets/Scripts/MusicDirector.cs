@@ -136,7 +136,7 @@ namespace DRAVOLIN
             }
 
             bool trainNear = inMatch
-                && MusicRules.TrainNear((float)match.TrainIn);
+                && MusicRules.TrainNear(match.TrainIn);
 
             return MusicRules.Pick(
                 MainMenuScreen.Showing,

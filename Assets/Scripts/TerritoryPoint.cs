@@ -19,7 +19,7 @@ namespace DRAVOLIN
 
         #region — Synced state —
 
-        public readonly SyncVar<byte> _owner = new SyncVar<byte>((byte)0);
+        public readonly SyncVar<byte> _owner = new SyncVar<byte>(0);
         public readonly SyncVar<float> _progress = new SyncVar<float>(0f);        // -1 Blue, +1 Red
         public readonly SyncVar<bool>  _contested = new SyncVar<bool>(false);
         public readonly SyncVar<bool>  _supplied = new SyncVar<bool>(false);

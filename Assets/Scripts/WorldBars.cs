@@ -35,7 +35,7 @@ namespace DRAVOLIN
 
             var prev = GUI.matrix; var prevColor = GUI.color;
             GUI.matrix = Matrix4x4.identity;                 // the screen space the HUD lives in
-            float s = (float)Screen.height / 1080f;
+            float s = Screen.height / 1080f;
             bool alt = AltHeld;
             var selected = king.Selected;
             var picked = king.SelectedBuilding;
