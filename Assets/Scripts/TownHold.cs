@@ -145,13 +145,13 @@ namespace DRAVOLIN
             float sideReach = Mathf.Abs(Vector3.Dot(b.extents, new Vector3(Mathf.Abs(side.x), 0f, Mathf.Abs(side.z))));
             var ground = new Vector3(b.center.x, 0f, b.center.z);
             _seats = new Vector3[Mathf.Max(1, Capacity)];
-            bool two = b.size.y > 6.5f;
+            bool twoFloors = b.size.y > 6.5f;
             for (int i = 0; i < _seats.Length; i++)
             {
                 float t = _seats.Length == 1 ? 0f : Mathf.Lerp(-0.5f, 0.5f, i / (float)(_seats.Length - 1));
                 Vector3 spot = ground + dir * (frontReach + 0.6f) + side * (sideReach * t);
                 spot = GameMap.OnGround(spot);
-                if (two && i % 2 == 1) spot.y += 3.1f;   // Every other seat on the upper floor.
+                if (twoFloors && i % 2 == 1) spot.y += 3.1f;   // Every other seat on the upper floor.
                 _seats[i] = spot;
             }
             _door = GameMap.OnNav(ground + dir * (frontReach + 1.6f), 6f);
