@@ -69,7 +69,7 @@ namespace DRAVOLIN
 
         void CreateLogic()
         {
-            _logic = new LobbyHostLogic(this, IsLocalHost, MaxPlayers, MaxPerTeam, 2);
+            _logic = new LobbyHostLogic(this, IsLocalHost, MaxPlayers, MaxPerTeam, Handshake.Current);
             _logic.MatchStartRequested += r =>
             {
                 Debug.Log($"[DRAVOLIN-LOBBY] Match started with {r.ConnectedCount} players.");
