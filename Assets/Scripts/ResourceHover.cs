@@ -116,11 +116,11 @@ namespace DRAVOLIN
                 return;
             }
             // What is left at the site – and an emptied site says so.
-            ResourceNode.SiteTotals(_site, out int trees, out int silver, out NodeKind lode);
-            bool mineSite = lode == NodeKind.Mine;
+            ResourceNode.SiteTotals(_site, out int trees, out int left, out NodeKind kind);
+            bool mineSite = kind == NodeKind.Mine;
             _title = Loc.T(mineSite ? MineKey : GroveKey);
-            _line = silver <= 0 ? Loc.T(mineSite ? MineGoneKey : GroveGoneKey)
-                : mineSite ? Loc.F(SilverLeftKey, silver) : Loc.F(TreesLeftKey, trees, silver);
+            _line = left <= 0 ? Loc.T(mineSite ? MineGoneKey : GroveGoneKey)
+                : mineSite ? Loc.F(SilverLeftKey, left) : Loc.F(TreesLeftKey, trees, left);
         }
 
         // ----- Drawing ---------------------------------------------------------------------------------
