@@ -62,10 +62,10 @@ namespace DRAVOLIN
 
         // The message each row showed at the last refresh — kept so a click on row i hits the
         // line that was actually on screen.
-        private readonly VisualElement[] _rows = new VisualElement[4];
-        private readonly Label[] _texts = new Label[4];
-        private readonly Label[] _goes = new Label[4];
-        private readonly MessageBoard.Message[] _shown = new MessageBoard.Message[4];
+        private readonly VisualElement[] _rows = new VisualElement[MessageBoard.MaxMessages];
+        private readonly Label[] _texts = new Label[MessageBoard.MaxMessages];
+        private readonly Label[] _goes = new Label[MessageBoard.MaxMessages];
+        private readonly MessageBoard.Message[] _shown = new MessageBoard.Message[MessageBoard.MaxMessages];
 
         private UIDocument _doc;
         private VisualElement _root; // hud-root — full screen, but not clickable

@@ -42,7 +42,7 @@ namespace DRAVOLIN
         EscortRules.Block Verdict()
         {
             var set = MatchState.Instance;
-            bool isLead = _avatar.Role == Role.Gunslinger && _avatar.Squad != 255;
+            bool isLead = _avatar.Role == Role.Gunslinger && _avatar.Squad != SquadRules.None;
             return EscortRules.CanLead(isLead, isLead && _avatar.SquadLeader,
                 set != null && set.EscortAllowed(_avatar.Team, _avatar.Squad));
         }

@@ -190,7 +190,7 @@ namespace DRAVOLIN
                 ScoreLine line = new ScoreLine
                 {
                     // The squad name follows the player's name when they are in one.
-                    Name = p.Squad != 255
+                    Name = p.Squad != SquadRules.None
                         ? p.DisplayName + "  · " + Loc.T(SquadRules.NameOf(p.Squad)) : p.DisplayName,
                     Team = p.Team,
                     Kills = p.Kills,

@@ -94,7 +94,7 @@ namespace DRAVOLIN
             bool overPanel = PauseMenu.IsOpen || SettingsScreen.IsOpen || HowToPlay.IsOpen
                              || Scoreboard.Showing;
             _showing = me != null && ms != null && !overPanel && ms.Winner == Team.None
-                       && me.Role == Role.Gunslinger && me.Squad != 255
+                       && me.Role == Role.Gunslinger && me.Squad != SquadRules.None
                        // not shown until you have stepped out into the field
                        && (kc == null || kc.Descended)
                        // the HUD off switch hides this too
