@@ -137,7 +137,7 @@ namespace DRAVOLIN
             // The local avatar's KingCommand; rows are clickable only while it is active and alive.
             var me = PlayerAvatar.Local;
             var state = MatchState.Instance;
-            if (me != (Object)_forMe) {
+            if (me != _forMe) {
                 _forMe = me;
                 _king = me != null ? me.GetComponent<KingCommand>() : null;
             }
