@@ -41,10 +41,10 @@ namespace DRAVOLIN
         /// <summary>Which part of the lead rule fails: role, squad leader or the match allowing an escort for the squad.</summary>
         EscortRules.Block Verdict()
         {
-            var set = MatchState.Instance;
-            bool isLead = _avatar.Role == Role.Gunslinger && _avatar.Squad != SquadRules.None;
-            return EscortRules.CanLead(isLead, isLead && _avatar.SquadLeader,
-                set != null && set.EscortAllowed(_avatar.Team, _avatar.Squad));
+            var match = MatchState.Instance;
+            bool inSquad = _avatar.Role == Role.Gunslinger && _avatar.Squad != SquadRules.None;
+            return EscortRules.CanLead(inSquad, inSquad && _avatar.SquadLeader,
+                match != null && match.EscortAllowed(_avatar.Team, _avatar.Squad));
         }
 
         void Update()
