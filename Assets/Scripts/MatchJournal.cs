@@ -87,13 +87,13 @@ namespace DRAVOLIN
         {
             if (!SectorView.Collect()) return;                              // no eyes on the map yet
 
-            var supCol = SectorView.Supplied(Team.Red);
-            var supBlu = SectorView.Supplied(Team.Blue);
+            var suppliedRed = SectorView.Supplied(Team.Red);
+            var suppliedBlue = SectorView.Supplied(Team.Blue);
             var sb = new StringBuilder("map:");
             for (int i = 0; i < SectorView.Kinds.Count; i++)
             {
                 Team owner = SectorView.Owners[i];
-                bool supplied = owner == Team.Red ? supCol[i] : owner == Team.Blue && supBlu[i];
+                bool supplied = owner == Team.Red ? suppliedRed[i] : owner == Team.Blue && suppliedBlue[i];
                 var p = SectorView.Positions[i];
 
                 sb.Append(' ').Append(SectorView.Kinds[i])

@@ -726,8 +726,8 @@ namespace DRAVOLIN
             float threat = float.MaxValue;
             if (leader != null && leader != this && !leader.Dead)
             {
-                var nme = Unit.FindNearestHostile(leader.transform.position, Team, 21f, false);
-                if (nme != null) threat = Flat(nme.transform.position, leader.transform.position);
+                var hostile = Unit.FindNearestHostile(leader.transform.position, Team, 21f, false);
+                if (hostile != null) threat = Flat(hostile.transform.position, leader.transform.position);
             }
             return SquadRules.CanSpawnAtLeader(leader != null, leader == this,
                                                leader != null && !leader.Dead, threat);
@@ -1937,8 +1937,8 @@ namespace DRAVOLIN
             _lassoReadyAt = Time.time + 15f;
             best.StunnedUntil = Time.time + 3f;
             // the roped player feels it; everyone else watches the rope
-            var ann = best.GetComponent<PlayerAvatar>();
-            if (ann != null && ann.Owner != null && ann.Owner.IsValid) ann.TargetRoped(ann.Owner);
+            var roped = best.GetComponent<PlayerAvatar>();
+            if (roped != null && roped.Owner != null && roped.Owner.IsValid) roped.TargetRoped(roped.Owner);
             RpcLasso(best.ObjectId);
             UnityEngine.Debug.Log($"[DRAVOLIN] {DisplayName} lassoed {best.name}.");
         }
@@ -2192,10 +2192,10 @@ namespace DRAVOLIN
             var pos = GameMap.OnNav(transform.position + transform.forward * 2f, 6f);
             float home = Flat(pos, map.Throne(Team).position);
             float foe = Flat(pos, map.Throne(Factions.Enemy(Team)).position);
-            var nme = Unit.FindNearestHostile(pos, Team, 26f, false);
-            float nmeD = nme != null ? Flat(pos, nme.transform.position) : float.MaxValue;
+            var hostile = Unit.FindNearestHostile(pos, Team, 26f, false);
+            float hostileDist = hostile != null ? Flat(pos, hostile.transform.position) : float.MaxValue;
             float cd = Campfire.CooldownLeft(Team, Squad);
-            var block = SquadRules.CanPlace(SquadLeader, cd, home, foe, nmeD);
+            var block = SquadRules.CanPlace(SquadLeader, cd, home, foe, hostileDist);
             if (block != SquadRules.PlaceBlock.Ok)
             {
                 if (Owner != null && Owner.IsValid)

@@ -71,17 +71,17 @@ namespace DRAVOLIN
             if (match == null || map == null || map.ContestedLode == null) return false;
 
             //Cores sit at the thrones and belong to the throne's team.
-            if (map.Throne(Team.Red) != null) pf(PointKind.Base, map.Throne(Team.Red).position, Team.Red);
-            if (map.Throne(Team.Blue) != null) pf(PointKind.Base, map.Throne(Team.Blue).position, Team.Blue);
+            if (map.Throne(Team.Red) != null) AddPoint(PointKind.Base, map.Throne(Team.Red).position, Team.Red);
+            if (map.Throne(Team.Blue) != null) AddPoint(PointKind.Base, map.Throne(Team.Blue).position, Team.Blue);
 
-            pf(PointKind.Lode, map.ContestedLode.position, match.PointOwner(CapturePointId.Lode));
-            if (map.Ranch != null) pf(PointKind.Ranch, map.Ranch.position, match.PointOwner(CapturePointId.Ranch));
-            if (map.Station != null) pf(PointKind.Station, map.Station.position, match.PointOwner(CapturePointId.Station));
-            if (FarmPoint.Instance != null) pf(PointKind.Farm, FarmPoint.Instance.transform.position, FarmPoint.Instance.Owner);
+            AddPoint(PointKind.Lode, map.ContestedLode.position, match.PointOwner(CapturePointId.Lode));
+            if (map.Ranch != null) AddPoint(PointKind.Ranch, map.Ranch.position, match.PointOwner(CapturePointId.Ranch));
+            if (map.Station != null) AddPoint(PointKind.Station, map.Station.position, match.PointOwner(CapturePointId.Station));
+            if (FarmPoint.Instance != null) AddPoint(PointKind.Farm, FarmPoint.Instance.transform.position, FarmPoint.Instance.Owner);
             //Town halls are labelled with their district names.
             foreach (TownDistrict d in TownDistrict.All)
                 if (d != null)
-                    pf(PointKind.Quarter, d.transform.position, match.DistrictOwner(d.Id),
+                    AddPoint(PointKind.Quarter, d.transform.position, match.DistrictOwner(d.Id),
                         name: TownDistrictRules.Name(d.Id), shortName: TownDistrictRules.ShortName(d.Id),
                         hall: d.Id == DistrictId.TownHall);
             _sorted.Clear();
@@ -92,7 +92,7 @@ namespace DRAVOLIN
                 int byX = pa.x.CompareTo(pb.x);
                 return byX != 0 ? byX : pa.z.CompareTo(pb.z);
             });
-            foreach (TerritoryPoint tp in _sorted) pf(tp.Kind, tp.transform.position, tp.Owner, tp: tp);
+            foreach (TerritoryPoint tp in _sorted) AddPoint(tp.Kind, tp.transform.position, tp.Owner, tp: tp);
 
             Bands.AddRange(TerritoryRules.Bands(Kinds, Positions));
             return true;
@@ -223,7 +223,7 @@ namespace DRAVOLIN
             return IncomeLabel(Kinds[i], i < Bands.Count ? Bands[i] : PointBand.Middle, out color);
         }
 
-        internal static void pf(PointKind k, Vector3 at, Team owner, TerritoryPoint tp = null,
+        internal static void AddPoint(PointKind k, Vector3 at, Team owner, TerritoryPoint tp = null,
             string name = null, string shortName = null, bool hall = false)
         {
             Kinds.Add(k);

@@ -3309,10 +3309,10 @@ namespace DRAVOLIN
 
             if (type == BuildingType.Outpost)
             {
-                Vector3 cstart = map.Throne(team).position;
-                Vector3 cends = map.Throne(Factions.Enemy(team)).position;
+                Vector3 home = map.Throne(team).position;
+                Vector3 enemyHome = map.Throne(Factions.Enemy(team)).position;
                 OutpostPlacement verdict = OutpostRules.CanDeploy(Outpost.CountFor(team),
-                    point.x, point.z, cstart.x, cstart.z, cends.x, cends.z);
+                    point.x, point.z, home.x, home.z, enemyHome.x, enemyHome.z);
                 if (verdict == OutpostPlacement.LimitReached)
                 {
                     return BuildResult.LimitReached;
