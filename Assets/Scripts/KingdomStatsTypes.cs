@@ -12,7 +12,7 @@ namespace DRAVOLIN
         public byte Era;
         public int Guards, Healers;
         public bool KingIsAI;
-        [Obsolete("Beta 2: use Queues (one queue per training building, ProductionYard.Pack).")]
+        [Obsolete("Use Queues (one queue per training building, ProductionYard.Pack).")]
         public int Queue;
         public long Queues;    // ProductionYard.Pack: одна очередь на каждую тренировочную постройку
         public bool Railway;
@@ -51,8 +51,8 @@ namespace DRAVOLIN
 
         #region Очередь — одна на игрока (УСТАРЕЛО)
 
-        /// <summary>[Obsolete Beta 2] Старый формат одной общей очереди: 3 бита = тип.</summary>
-        [Obsolete("Beta 2: ProductionYard.Pack.")]
+        /// <summary>[Obsolete] Старый формат одной общей очереди: 3 бита = тип.</summary>
+        [Obsolete("ProductionYard.Pack.")]
         public static int PackQueue(IReadOnlyList<ProductionKind> items, float progress01)
         {
             int n = Math.Min(items.Count, 5);

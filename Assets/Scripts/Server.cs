@@ -23,9 +23,9 @@ namespace DRAVOLIN
 
         [Tooltip("The marshal's supply crate (Runtime/AmmoCrate).")]
         public NetworkObject AmmoCratePrefab;
-        [Tooltip("GDD phase 5: the horse model under a riding gunslinger (the corral horse, looks only).")]
+        [Tooltip("The horse model under a riding gunslinger (the corral horse, looks only).")]
         public GameObject RideHorsePrefab;
-        [Tooltip("GDD phase 6: a squad leader's campfire (respawn point of the squad).")]
+        [Tooltip("A squad leader's campfire (respawn point of the squad).")]
         public GameObject CampfirePrefab;
         public NetworkObject MatchStatePrefab;
         public NetworkObject SoldierPrefab;
@@ -35,23 +35,23 @@ namespace DRAVOLIN
         public NetworkObject GatePrefab;
         public NetworkObject FortCorePrefab;
         public NetworkObject HealerPrefab;
-        [Tooltip("Beta 3: the forward camp's caravan (Runtime/Caravan).")]
+        [Tooltip("The forward camp's caravan (Runtime/Caravan).")]
         public NetworkObject CaravanPrefab;
-        [Tooltip("The field gun (report #54) – built by Front & Fort/Build cannon prefab only.")]
+        [Tooltip("The field gun – built by Front & Fort/Build cannon prefab only.")]
         public NetworkObject CannonPrefab;
-        [Tooltip("GDD phase 8: a kerosene barrel (neutral, explodes when shot).")]
+        [Tooltip("A kerosene barrel (neutral, explodes when shot).")]
         public GameObject KerosenePrefab;
-        [Tooltip("GDD phase 8: a water tower (neutral, falls when blown up).")]
+        [Tooltip("A water tower (neutral, falls when blown up).")]
         public GameObject WaterTowerPrefab;
-        [Tooltip("GDD phase 8: the farm point beyond the railway (pays dollars to its holder).")]
+        [Tooltip("The farm point beyond the railway (pays dollars to its holder).")]
         public GameObject FarmPrefab;
-        [Tooltip("GDD phase 8: a wooden barricade in town (neutral cover, breaks).")]
+        [Tooltip("A wooden barricade in town (neutral cover, breaks).")]
         public GameObject BarricadePrefab;
         [Tooltip("COH-style economy: the sawmill point at a grove (pays wood while supplied).")]
         public GameObject SawmillPointPrefab;
         [Tooltip("COH-style economy: the silver mine point (pays silver while supplied).")]
         public GameObject MinePointPrefab;
-        [Tooltip("Stage 3: a flank ranch point (pays food while supplied).")]
+        [Tooltip("A flank ranch point (pays food while supplied).")]
         public GameObject RanchPointPrefab;
         [Tooltip("Cart with a crate that drives a research shipment from the station to the settlement.")]
         public NetworkObject ShipmentPrefab;
@@ -61,11 +61,11 @@ namespace DRAVOLIN
         public NetworkObject StagecoachPrefab;
         [Tooltip("The Gatling wagon (the field gun's carriage with a Gatling).")]
         public NetworkObject GatlingPrefab;
-        [Tooltip("Hunting (14. 11.): the networked animals, one prefab per look (\"Animal_\" + art), built by PrototypeBuilder.")]
+        [Tooltip("Hunting: the networked animals, one prefab per look (\"Animal_\" + art), built by PrototypeBuilder.")]
         public GameObject[] AnimalPrefabs = new GameObject[0];
         [Tooltip("Indexed by BuildingType: Palisade, WoodTower, StoneWall, StoneTower.")]
         public NetworkObject[] BuildingPrefabs = new NetworkObject[4];
-        [Tooltip("Indexed by GunmanKind: pistolero, shotgunner, rifle deputy (beta 1 weapon tiers).")]
+        [Tooltip("Indexed by GunmanKind: pistolero, shotgunner, rifle deputy (weapon tiers).")]
         public NetworkObject[] GunmanPrefabs = new NetworkObject[0];
 
         public static bool LobbyMode;
