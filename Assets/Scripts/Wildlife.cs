@@ -320,7 +320,7 @@ namespace DRAVOLIN
         private void OnGUI()
         {
             if (LocalLootHint == null || Event.current.type != EventType.Repaint) return;
-            float s = (float)Screen.height / 1080f;
+            float s = Screen.height / 1080f;
             if (_hintStyle == null) _hintStyle = new GUIStyle(GUI.skin.label)
             { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold };
             _hintStyle.fontSize = Mathf.Max(12, Mathf.RoundToInt(22f * s));
