@@ -113,11 +113,9 @@ namespace DRAVOLIN
             _heading = Text("pause-title");
             inner.Add(_heading);
 
-            var K = BugReport.Kind.Bug;
-            var I = BugReport.Kind.Suggestion;
             var tabs = Box("seg-row report-tabs");
-            _bugBtn = C(new Button(() => SetKind(K)), "btn seg");
-            _ideaBtn = C(new Button(() => SetKind(I)), "btn seg last");
+            _bugBtn = C(new Button(() => SetKind(BugReport.Kind.Bug)), "btn seg");
+            _ideaBtn = C(new Button(() => SetKind(BugReport.Kind.Suggestion)), "btn seg last");
             tabs.Add(_bugBtn);
             tabs.Add(_ideaBtn);
             inner.Add(tabs);
