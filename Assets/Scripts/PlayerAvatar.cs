@@ -121,7 +121,7 @@ namespace DRAVOLIN
         static PlayerAvatar FallenAllyNear(PlayerAvatar me)
         {
             PlayerAvatar best = null;
-            float bestD = 2.5f;
+            float bestD = ReviveRules.Radius;
             foreach (var p in All)
             {
                 if (p == null || p == me || p.Team != me.Team || p.Role != Role.Gunslinger || !p.Dead) continue;
@@ -138,7 +138,7 @@ namespace DRAVOLIN
                 if (s == null || s.Team != me.Team || !s.Standing) continue;
                 var u = s.Unit;
                 if (!RepairRules.NeedsRepair(u.Health, u.MaxHealth)) continue;
-                if (EdgeDistance(s, me.transform.position) <= 2.5f) return u;
+                if (EdgeDistance(s, me.transform.position) <= EngineerRules.Reach) return u;
             }
             return null;
         }
@@ -227,7 +227,7 @@ namespace DRAVOLIN
             byte progress = (byte)Mathf.RoundToInt(100f * u.Health / Mathf.Max(1, u.MaxHealth));
             if (!RepairRules.NeedsRepair(u.Health, u.MaxHealth) || !EngineerRules.CanWork(Time.time - u.LastDamagedAt))
                 return progress;
-            _repairHpCarry += 25f * Time.deltaTime;
+            _repairHpCarry += EngineerRules.HpPerSecond * Time.deltaTime;
             int add = (int)_repairHpCarry;
             if (add <= 0) return progress;
             _repairHpCarry -= add;
@@ -272,7 +272,7 @@ namespace DRAVOLIN
                 if (p == null || p == this || p.Dead || p.Team != Team) continue;
                 if (p.Role != Role.Gunslinger || p.Class != GunslingerClass.Doc) continue;
                 var d = p.transform.position - transform.position; d.y = 0f;
-                if (d.magnitude <= 20f) return true;
+                if (d.magnitude <= ReviveRules.DocNearRadius) return true;
             }
             return false;
         }
@@ -292,7 +292,7 @@ namespace DRAVOLIN
             {
                 if (s == null || s.Type != BuildingType.Stables || s.Team != Team || !s.Standing) continue;
                 var d = s.transform.position - transform.position; d.y = 0f;
-                if (d.magnitude <= 9f) return s;
+                if (d.magnitude <= HorseRules.TakeRadius) return s;
             }
             return null;
         }
@@ -345,7 +345,7 @@ namespace DRAVOLIN
         public void ServerMount(bool note = true)
         {
             _mounted.Value = true;
-            _horseHp.Value = 120;
+            _horseHp.Value = HorseRules.HorseHealth;
             if (note && Owner != null && Owner.IsValid)
                 TargetSkillNote(Owner, "In the saddle – W forward, A/D turn, Shift gallop, the use key gets you off", "");
         }
@@ -444,16 +444,16 @@ namespace DRAVOLIN
             DropLooseHorse();
             var srv = GameServer.Instance;
             if (srv == null || srv.RideHorsePrefab == null || Application.isBatchMode) return;
-            var at = GameMap.OnNav(transform.position + transform.right * 1.6f, 6f);
+            var at = GameMap.OnNav(transform.position + transform.right * HorseRules.LooseStepAside, 6f);
             _looseHorse = Instantiate(srv.RideHorsePrefab, at, transform.rotation);
             _looseHorse.name = "LooseHorse_" + DisplayName;
             _looseBrain = _looseHorse.GetComponent<Animal>();
             if (_looseBrain == null) _looseBrain = _looseHorse.AddComponent<Animal>();
-            _looseBrain.WanderRadius = 4f;
+            _looseBrain.WanderRadius = HorseRules.LooseWander;
             _looseBrain.Penned = true; _looseBrain.Shy = 0f;
             _looseBody = _looseHorse.GetComponentInChildren<SkinnedMeshRenderer>();
             if (_looseBody == null) _looseBody = _looseHorse.GetComponentInChildren<Renderer>();
-            _looseUntil = Time.time + 240f;
+            _looseUntil = Time.time + HorseRules.LooseWaitSeconds;
         }
         /// <summary>The loose horse stays calm while the player moves slowly; otherwise it shies away.</summary>
         void CalmLooseHorse()
@@ -483,7 +483,7 @@ namespace DRAVOLIN
             if (_looseBody == null) return Flat(pos, _looseHorse.transform.position) <= 3.5f;
             var b = _looseBody.bounds;
             var near = b.ClosestPoint(new Vector3(pos.x, b.center.y, pos.z));
-            return Flat(pos, near) <= 2.5f;
+            return Flat(pos, near) <= HorseRules.MountReach;
         }
 
         /// <summary>Request wheel: holding the key opens it after a short delay, a quick tap asks for ammo.</summary>
@@ -1870,7 +1870,7 @@ namespace DRAVOLIN
             if (!_mounted.Value) return;
             // left where you got off; mounting again there within the window takes that very horse
             _leftHorseAt = transform.position; _leftHorseHp = _horseHp.Value;
-            _leftHorseUntil = Time.time + 240f;
+            _leftHorseUntil = Time.time + HorseRules.LooseWaitSeconds;
             ServerDismount();
         }
 
@@ -1934,8 +1934,8 @@ namespace DRAVOLIN
                 TargetSkillNote(Owner, "Nobody in reach of the lasso", "");
                 return;
             }
-            _lassoReadyAt = Time.time + 15f;
-            best.StunnedUntil = Time.time + 3f;
+            _lassoReadyAt = Time.time + LassoRules.CooldownSeconds;
+            best.StunnedUntil = Time.time + LassoRules.HoldSeconds;
             // the roped player feels it; everyone else watches the rope
             var roped = best.GetComponent<PlayerAvatar>();
             if (roped != null && roped.Owner != null && roped.Owner.IsValid) roped.TargetRoped(roped.Owner);

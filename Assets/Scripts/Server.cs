@@ -112,7 +112,7 @@ namespace DRAVOLIN
         private readonly string[] _orderName = { "", "" };
         private readonly List<(Vector3, Team, PointKind)> _orderPoints = new List<(Vector3, Team, PointKind)>();
         private readonly MilitiaPosts _militia = new MilitiaPosts();
-        private readonly GuardAI[] _militiaMen = new GuardAI[9];
+        private readonly GuardAI[] _militiaMen = new GuardAI[MilitiaRules.Points];
         public readonly SquadLink SquadCalls = new SquadLink();
         private readonly Dictionary<int, PlayerAvatar> _players = new Dictionary<int, PlayerAvatar>();
         public readonly MatchStats Stats = new MatchStats();
@@ -1474,7 +1474,7 @@ namespace DRAVOLIN
             }
 
             _militiaTickIn = 1f;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MilitiaRules.Points; i++)
             {
                 if (!MilitiaPoint(i, ms, out Vector3 at, out Team owner))
                 {
@@ -1516,7 +1516,7 @@ namespace DRAVOLIN
             NetworkObject nob = Instantiate(prefab, post, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             GuardAI guard = nob.GetComponent<GuardAI>();
             Unit unit = nob.GetComponent<Unit>();
-            unit.ServerOverrideMaxHealth(90);
+            unit.ServerOverrideMaxHealth(MilitiaRules.Health);
             guard.ServerSetPost(post, nob.transform.forward);
             guard.ServerMakeMilitia();
             _nm.ServerManager.Spawn(nob.gameObject, null);
