@@ -761,7 +761,7 @@ namespace DRAVOLIN
                 {
                     if (g == null || g.Team != team) continue;
                     Vector3 d = g.transform.position - at; d.y = 0f;
-                    if (d.magnitude < 14f) { nearGate = true; break; }
+                    if (d.magnitude < WallGateRules.AiGateSpacing) { nearGate = true; break; }
                 }
                 if (nearGate) continue;
                 Vector3 off = at - home; off.y = 0f;

@@ -162,7 +162,7 @@ namespace DRAVOLIN {
                 // steam enemy as a real army and they sat for nothing.
                 if (u.Kind != UnitKind.Guard && u.Kind != UnitKind.Soldier) continue;
                 enemyArmy++;
-                if (Flat(u.transform.position, home) <= 70f) { nearHome++; sumNear += u.transform.position; }
+                if (Flat(u.transform.position, home) <= AiTactics.SiegeRadius) { nearHome++; sumNear += u.transform.position; }
             }
             Vector3 siege = nearHome > 0 ? sumNear / nearHome : enemyHome;
 
@@ -281,7 +281,7 @@ namespace DRAVOLIN {
                                        MatchState ms, out bool enemyHeld) {
             enemyHeld = false;
             int w = ms.Wood(team), s = ms.Stone(team), g = ms.Gold(team), f = ms.Food(team);
-            bool poor = g < 200;
+            bool poor = g < AiStrategy.ShortDollars;
             Vector3? best = null;
             float bestScore = float.MaxValue;
 

@@ -165,7 +165,7 @@ namespace DRAVOLIN
                 _threatAt = Time.time;
                 if (_goal == null || !_goal.Alive)
                     _goal = KingCommand.FindShelter(transform.position, _avatar.Team,
-                                                    60f);
+                                                    MarshalShelterRules.SeekRadius);
                 if (_goal != null)
                 {
                     if (StandUp(motor, _goal.transform.position))
@@ -287,7 +287,7 @@ namespace DRAVOLIN
 
         void GoHide(FpsMotor motor)
         {
-            if (KingCommand.DistanceToBuilding(_goal, transform.position) <= 3.5f)
+            if (KingCommand.DistanceToBuilding(_goal, transform.position) <= MarshalShelterRules.EnterReach)
             {
                 motor.BotMove = Vector3.zero;
                 if (Time.time - _askedAt > 0.5f)

@@ -42,12 +42,12 @@ namespace DRAVOLIN
         static bool _fullscreen;
         static int _quality;
         static int _resolution;
-        static float _mouse = 1f;
-        static float _fov = 75f;
-        static float _aim = 0.7f;
+        static float _mouse = DefaultMouseSensitivity;
+        static float _fov = DefaultFieldOfView;
+        static float _aim = DefaultAimSensitivity;
         static float _master = 1f;
         static float _effects = 1f;
-        static float _camera = 1f;
+        static float _camera = DefaultCameraSpeed;
 
         /// <summary>Changed whenever any setting does — the Settings panel's labels listen, so a read and the
         /// value it shows can never disagree.</summary>

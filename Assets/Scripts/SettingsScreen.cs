@@ -123,12 +123,12 @@ namespace DRAVOLIN
             inner.Add(scroll);
 
             scroll.Add(Section("Controls"));
-            scroll.Add(SliderRow("Mouse sensitivity", 0.2f, 3.0f,
+            scroll.Add(SliderRow("Mouse sensitivity", GameSettings.MinMouseSensitivity, GameSettings.MaxMouseSensitivity,
                                   () => GameSettings.MouseSensitivity, v => GameSettings.MouseSensitivity = Step(v, 0.05f), Times));
-            scroll.Add(SliderRow("Aim sensitivity", 0.2f, 1.5f,
+            scroll.Add(SliderRow("Aim sensitivity", GameSettings.MinAimSensitivity, GameSettings.MaxAimSensitivity,
                                   () => GameSettings.AimSensitivity, v => GameSettings.AimSensitivity = Step(v, 0.05f), Times));
             scroll.Add(ToggleRow("Invert mouse Y", () => GameSettings.InvertY, v => GameSettings.InvertY = v));
-            scroll.Add(SliderRow("Marshal camera speed", 0.5f, 3.0f,
+            scroll.Add(SliderRow("Marshal camera speed", GameSettings.MinCameraSpeed, GameSettings.MaxCameraSpeed,
                                   () => GameSettings.CameraSpeed, v => GameSettings.CameraSpeed = Step(v, 0.1f), Times));
 
             // The hints for a new player's first games. The button forgets which hints
@@ -143,7 +143,7 @@ namespace DRAVOLIN
             scroll.Add(hintRow);
 
             scroll.Add(Section("Video"));
-            scroll.Add(SliderRow("Field of view", 60f, 100f,
+            scroll.Add(SliderRow("Field of view", GameSettings.MinFieldOfView, GameSettings.MaxFieldOfView,
                                   () => GameSettings.FieldOfView, v => GameSettings.FieldOfView = Mathf.Round(v),
                                   v => Mathf.RoundToInt(v) + "°"));
             scroll.Add(StepperRow("Quality", () => QualitySettings.names.Length, () => GameSettings.Quality,

@@ -270,7 +270,7 @@ namespace DRAVOLIN
         private static void PlayShot(bool boom, Vector3 position, float volume, float pitch, AudioClip nearClip = null)
         {
             float distance = Ear(out Vector3 ear) ? Vector3.Distance(ear, position) : 0f;
-            float nearMax = boom ? 9f : 5f, farMax = boom ? 420f : 250f;
+            float nearMax = boom ? Core.SoundRules.BoomMinDistance : Core.SoundRules.ShotMinDistance, farMax = boom ? Core.SoundRules.BoomMaxDistance : Core.SoundRules.ShotMaxDistance;
             if (distance > farMax)
             {
                 return; // beyond hearing
@@ -467,7 +467,7 @@ namespace DRAVOLIN
                 return;
             }
         // fliesOn: a 40 m tolerance for the path distance, and passed on to the gate.
-        float pass = DRAVOLIN.Core.SoundRules.PathDistance(from.x, from.y, from.z, to.x, to.y, to.z, ear.x, ear.y, ear.z, fliesOn ? 40f : 0f, out float along);
+        float pass = DRAVOLIN.Core.SoundRules.PathDistance(from.x, from.y, from.z, to.x, to.y, to.z, ear.x, ear.y, ear.z, fliesOn ? DRAVOLIN.Core.SoundRules.WhizzFlyOn : 0f, out float along);
         if (!DRAVOLIN.Core.SoundRules.Whizzes(pass, Vector3.Distance(ear, from), Vector3.Distance(ear, to), fliesOn))
         {
                 return;

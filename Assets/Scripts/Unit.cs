@@ -102,7 +102,7 @@ namespace DRAVOLIN
             if (!WeaponSoundRules.HurtDue(Time.time, _gruntAt)) return;
             _gruntAt = Time.time;
             Sfx.PlayNear(Sfx.Pick(WeaponSoundRules.HurtGroup(model.IsFemale)),
-                transform.position + Vector3.up * 1.5f, 0.8f, 28f);
+                transform.position + Vector3.up * 1.5f, 0.8f, WeaponSoundRules.HurtHearMetres);
         }
 
         /// <summary>Removes a visual pawn once its corpse, wreck or collapse has had time to read.</summary>

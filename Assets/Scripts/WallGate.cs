@@ -219,7 +219,7 @@ namespace DRAVOLIN
                 if (u == null || u == _unit || !u.Alive || u.Kind == UnitKind.Building || u.Kind == UnitKind.Gate) continue;
                 Vector3 gap = u.transform.position - pos; gap.y = 0f;
                 float along = Vector3.Dot(gap, dir) / s, across = Vector3.Dot(gap, right) / s;
-                if (WaterTowerRules.Crushed(along, across)) u.ServerEnvironmentDamage(150);
+                if (WaterTowerRules.Crushed(along, across)) u.ServerEnvironmentDamage(WaterTowerRules.CrushDamage);
             }
             Debug.Log($"[KK] Water tower fell at {pos}.");
             RpcFell(pos + dir * (2.2f * 3f * s));
