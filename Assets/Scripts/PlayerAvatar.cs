@@ -2386,7 +2386,7 @@ namespace DRAVOLIN
         private void RpcLogic___CmdChooseClass___1246646286(byte c)
         {
             var match = MatchState.Instance;
-            if (c >= 7 || Role != Role.Gunslinger || match == null || !match.ClassUnlocked(Team, (GunslingerClass)c)) return;
+            if (c >= ClassRules.Count || Role != Role.Gunslinger || match == null || !match.ClassUnlocked(Team, (GunslingerClass)c)) return;
             _nextClass.Value = c;
         }
 

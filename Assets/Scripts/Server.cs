@@ -1295,7 +1295,7 @@ namespace DRAVOLIN
                 bool threatened = false;
                 if (order.Kind == MarshalOrderKind.Hold)
                 {
-                    CountMenAt(at, 43f, out int red, out int blue);
+                    CountMenAt(at, MarshalOrderRules.ThreatRadius, out int red, out int blue);
                     threatened = (team == Team.Red ? blue : red) > 0;
                 }
 
@@ -3650,7 +3650,7 @@ namespace DRAVOLIN
                     continue;
                 }
 
-                _storeRestockAt[id] = Time.time + 90f;
+                _storeRestockAt[id] = Time.time + TownDistrictRules.StoreRestockSeconds;
                 if (who.ServerRestock())
                 {
                     Debug.Log("[DRAVOLIN] General store restocked " + who.name);
