@@ -121,7 +121,7 @@ namespace DRAVOLIN
         static PlayerAvatar FallenAllyNear(PlayerAvatar me)
         {
             PlayerAvatar best = null;
-            float bestD = 2.5f;
+            float bestD = ReviveRules.Radius;
             foreach (var p in All)
             {
                 if (p == null || p == me || p.Team != me.Team || p.Role != Role.Gunslinger || !p.Dead) continue;
@@ -138,7 +138,7 @@ namespace DRAVOLIN
                 if (s == null || s.Team != me.Team || !s.Standing) continue;
                 var u = s.Unit;
                 if (!RepairRules.NeedsRepair(u.Health, u.MaxHealth)) continue;
-                if (EdgeDistance(s, me.transform.position) <= 2.5f) return u;
+                if (EdgeDistance(s, me.transform.position) <= EngineerRules.Reach) return u;
             }
             return null;
         }
@@ -227,7 +227,7 @@ namespace DRAVOLIN
             byte progress = (byte)Mathf.RoundToInt(100f * u.Health / Mathf.Max(1, u.MaxHealth));
             if (!RepairRules.NeedsRepair(u.Health, u.MaxHealth) || !EngineerRules.CanWork(Time.time - u.LastDamagedAt))
                 return progress;
-            _repairHpCarry += 25f * Time.deltaTime;
+            _repairHpCarry += EngineerRules.HpPerSecond * Time.deltaTime;
             int add = (int)_repairHpCarry;
             if (add <= 0) return progress;
             _repairHpCarry -= add;
@@ -272,7 +272,7 @@ namespace DRAVOLIN
                 if (p == null || p == this || p.Dead || p.Team != Team) continue;
                 if (p.Role != Role.Gunslinger || p.Class != GunslingerClass.Doc) continue;
                 var d = p.transform.position - transform.position; d.y = 0f;
-                if (d.magnitude <= 20f) return true;
+                if (d.magnitude <= ReviveRules.DocNearRadius) return true;
             }
             return false;
         }
@@ -292,7 +292,7 @@ namespace DRAVOLIN
             {
                 if (s == null || s.Type != BuildingType.Stables || s.Team != Team || !s.Standing) continue;
                 var d = s.transform.position - transform.position; d.y = 0f;
-                if (d.magnitude <= 9f) return s;
+                if (d.magnitude <= HorseRules.TakeRadius) return s;
             }
             return null;
         }
@@ -345,7 +345,7 @@ namespace DRAVOLIN
         public void ServerMount(bool note = true)
         {
             _mounted.Value = true;
-            _horseHp.Value = 120;
+            _horseHp.Value = HorseRules.HorseHealth;
             if (note && Owner != null && Owner.IsValid)
                 TargetSkillNote(Owner, "In the saddle – W forward, A/D turn, Shift gallop, the use key gets you off", "");
         }
@@ -444,16 +444,16 @@ namespace DRAVOLIN
             DropLooseHorse();
             var srv = GameServer.Instance;
             if (srv == null || srv.RideHorsePrefab == null || Application.isBatchMode) return;
-            var at = GameMap.OnNav(transform.position + transform.right * 1.6f, 6f);
+            var at = GameMap.OnNav(transform.position + transform.right * HorseRules.LooseStepAside, 6f);
             _looseHorse = Instantiate(srv.RideHorsePrefab, at, transform.rotation);
             _looseHorse.name = "LooseHorse_" + DisplayName;
             _looseBrain = _looseHorse.GetComponent<Animal>();
             if (_looseBrain == null) _looseBrain = _looseHorse.AddComponent<Animal>();
-            _looseBrain.WanderRadius = 4f;
+            _looseBrain.WanderRadius = HorseRules.LooseWander;
             _looseBrain.Penned = true; _looseBrain.Shy = 0f;
             _looseBody = _looseHorse.GetComponentInChildren<SkinnedMeshRenderer>();
             if (_looseBody == null) _looseBody = _looseHorse.GetComponentInChildren<Renderer>();
-            _looseUntil = Time.time + 240f;
+            _looseUntil = Time.time + HorseRules.LooseWaitSeconds;
         }
         /// <summary>The loose horse stays calm while the player moves slowly; otherwise it shies away.</summary>
         void CalmLooseHorse()
@@ -483,7 +483,7 @@ namespace DRAVOLIN
             if (_looseBody == null) return Flat(pos, _looseHorse.transform.position) <= 3.5f;
             var b = _looseBody.bounds;
             var near = b.ClosestPoint(new Vector3(pos.x, b.center.y, pos.z));
-            return Flat(pos, near) <= 2.5f;
+            return Flat(pos, near) <= HorseRules.MountReach;
         }
 
         /// <summary>Request wheel: holding the key opens it after a short delay, a quick tap asks for ammo.</summary>
@@ -726,8 +726,8 @@ namespace DRAVOLIN
             float threat = float.MaxValue;
             if (leader != null && leader != this && !leader.Dead)
             {
-                var nme = Unit.FindNearestHostile(leader.transform.position, Team, 21f, false);
-                if (nme != null) threat = Flat(nme.transform.position, leader.transform.position);
+                var hostile = Unit.FindNearestHostile(leader.transform.position, Team, 21f, false);
+                if (hostile != null) threat = Flat(hostile.transform.position, leader.transform.position);
             }
             return SquadRules.CanSpawnAtLeader(leader != null, leader == this,
                                                leader != null && !leader.Dead, threat);
@@ -1870,7 +1870,7 @@ namespace DRAVOLIN
             if (!_mounted.Value) return;
             // left where you got off; mounting again there within the window takes that very horse
             _leftHorseAt = transform.position; _leftHorseHp = _horseHp.Value;
-            _leftHorseUntil = Time.time + 240f;
+            _leftHorseUntil = Time.time + HorseRules.LooseWaitSeconds;
             ServerDismount();
         }
 
@@ -1934,11 +1934,11 @@ namespace DRAVOLIN
                 TargetSkillNote(Owner, "Nobody in reach of the lasso", "");
                 return;
             }
-            _lassoReadyAt = Time.time + 15f;
-            best.StunnedUntil = Time.time + 3f;
+            _lassoReadyAt = Time.time + LassoRules.CooldownSeconds;
+            best.StunnedUntil = Time.time + LassoRules.HoldSeconds;
             // the roped player feels it; everyone else watches the rope
-            var ann = best.GetComponent<PlayerAvatar>();
-            if (ann != null && ann.Owner != null && ann.Owner.IsValid) ann.TargetRoped(ann.Owner);
+            var roped = best.GetComponent<PlayerAvatar>();
+            if (roped != null && roped.Owner != null && roped.Owner.IsValid) roped.TargetRoped(roped.Owner);
             RpcLasso(best.ObjectId);
             UnityEngine.Debug.Log($"[DRAVOLIN] {DisplayName} lassoed {best.name}.");
         }
@@ -2192,10 +2192,10 @@ namespace DRAVOLIN
             var pos = GameMap.OnNav(transform.position + transform.forward * 2f, 6f);
             float home = Flat(pos, map.Throne(Team).position);
             float foe = Flat(pos, map.Throne(Factions.Enemy(Team)).position);
-            var nme = Unit.FindNearestHostile(pos, Team, 26f, false);
-            float nmeD = nme != null ? Flat(pos, nme.transform.position) : float.MaxValue;
+            var hostile = Unit.FindNearestHostile(pos, Team, 26f, false);
+            float hostileDist = hostile != null ? Flat(pos, hostile.transform.position) : float.MaxValue;
             float cd = Campfire.CooldownLeft(Team, Squad);
-            var block = SquadRules.CanPlace(SquadLeader, cd, home, foe, nmeD);
+            var block = SquadRules.CanPlace(SquadLeader, cd, home, foe, hostileDist);
             if (block != SquadRules.PlaceBlock.Ok)
             {
                 if (Owner != null && Owner.IsValid)
@@ -2386,7 +2386,7 @@ namespace DRAVOLIN
         private void RpcLogic___CmdChooseClass___1246646286(byte c)
         {
             var match = MatchState.Instance;
-            if (c >= 7 || Role != Role.Gunslinger || match == null || !match.ClassUnlocked(Team, (GunslingerClass)c)) return;
+            if (c >= ClassRules.Count || Role != Role.Gunslinger || match == null || !match.ClassUnlocked(Team, (GunslingerClass)c)) return;
             _nextClass.Value = c;
         }
 
