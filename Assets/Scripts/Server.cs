@@ -3757,12 +3757,12 @@ namespace DRAVOLIN
         private void TickTerritory(MatchState ms, GameMap map)
         {
             _territoryTimer += Time.deltaTime;
-            if (_territoryTimer < 6f)
+            if (_territoryTimer < TerritoryRules.TickSeconds)
             {
                 return;
             }
 
-            _territoryTimer -= 6f;
+            _territoryTimer -= TerritoryRules.TickSeconds;
             if (!SectorView.Collect())
             {
                 return;
@@ -3799,7 +3799,7 @@ namespace DRAVOLIN
                     _aiKings.ContainsKey(team) ? AiStrategy.IncomeMul(Difficulty, HumansAgainst(team)) : 1f,
                     ms.DoctrineOf(team), SectorView.Bands);
                 IncomeCarry carry = team == Team.Red ? _carryRed : _carryBlue;
-                ms.ServerPayTerritory(team, carry.Pay(income, 6f), income);
+                ms.ServerPayTerritory(team, carry.Pay(income, TerritoryRules.TickSeconds), income);
                 bool cut = false;
                 for (int i = 0; i < kinds.Count; i++)
                 {
