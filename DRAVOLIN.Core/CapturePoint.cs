@@ -3,7 +3,7 @@ using System;
 namespace DRAVOLIN.Core
 {
     /// <summary>
-    /// Pure capture logic for a single capture point (README section 7). No Unity API here,
+    /// Pure capture logic for a single capture point. No Unity API here,
     /// so it is testable outside Play mode. Progress runs from -1 (Blue owns) to +1 (Red owns).
     /// </summary>
     public sealed class CapturePoint
