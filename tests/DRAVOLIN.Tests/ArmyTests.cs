@@ -245,7 +245,7 @@ namespace DRAVOLIN.Tests
 {
     // The rest of the Marshal's jobs: guns firing, holds and towers, shelter, requests, marks,
     // the army overview, selection and queued orders, and the AI marshal over time.
-    public class ArmyTests2
+    public class ArmyOrderTests
     {
         private static bool Shown(string text) => Program.Screen().Contains(text);
 

@@ -261,7 +261,7 @@ namespace DRAVOLIN.Tests
         public void AnAnsweredSquadCallLeavesTheArmyOverview()
         {
             Marshal();
-            PlayerAvatar ann = ArmyTests2.Gunslinger(Red, new Vector3(-225f, 0f, 10f));
+            PlayerAvatar ann = ArmyOrderTests.Gunslinger(Red, new Vector3(-225f, 0f, 10f));
             GameServer.Instance.ServerSquadCall(ann, SquadCallKind.NeedOrders, out _);
             Program.Run("hold tab");
             Program.Run("frames 10");
@@ -329,7 +329,7 @@ namespace DRAVOLIN.Tests
 
     // More of the economy through the start: a point taken by the army, the Baron's and the Desperado's telegrams,
     // the ghost on the steep bank and research clicked in the telegraph menu.
-    public class EconomyTests2
+    public class TelegramAndResearchTests
     {
         // Boots, plays alone as Red's Marshal, takes the charter (1 Sheriff, 2 Baron, 3 Desperado) during the
         // draft and pans the camera over the home ground.

@@ -326,7 +326,7 @@ namespace DRAVOLIN.Tests
 namespace DRAVOLIN.Tests
 {
     // The rest of the world's jobs: the shipment cart and the stagecoach, the AI units, and the Marshal's screens.
-    public class WorldTests2
+    public class ShipmentAndMarshalScreenTests
     {
         private static readonly List<string> Log = new List<string>();
         private static bool _hooked;
@@ -467,7 +467,7 @@ namespace DRAVOLIN.Tests
 {
     // The AI units at work and the Marshal's screens still unchecked, from "Play alone" as the Marshal of Red (his deputies
     // stand at home on Hold, not under an AI marshal's orders); then the rules they rest on, called directly.
-    public class WorldTests3
+    public class AiUnitAndMinimapTests
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
