@@ -372,6 +372,8 @@ namespace DRAVOLIN
         /// capsule stays on the feet; the model compresses and leans to the side.</summary>
         private Transform _modelRoot;
         private bool _modelLooked;
+        // The capsule's height standing and crouched; the model and the head line shrink with it.
+        private const float StandHeight = 1.85f, CrouchHeight = 1.25f;
         private Vector3 _modelRestPos;
         private Quaternion _modelRestRot;
         private void ApplyPose()
@@ -379,7 +381,7 @@ namespace DRAVOLIN
             bool crouch = Crouched;
             if (_cc != null)
             {
-                float h = crouch ? 1.25f : 1.85f;
+                float h = crouch ? CrouchHeight : StandHeight;
                 _cc.height = h;
                 _cc.center = new Vector3(0f, h * 0.5f + 0.005f, 0f);
             }
@@ -391,7 +393,7 @@ namespace DRAVOLIN
                 if (_modelRoot != null) { _modelRestPos = _modelRoot.localPosition; _modelRestRot = _modelRoot.localRotation; }
             }
             if (_modelRoot == null) return;
-            float squash = crouch ? 1.25f / 1.85f : 1f;        // matches the capsule's crouch height above
+            float squash = crouch ? CrouchHeight / StandHeight : 1f;        // matches the capsule's crouch height above
             float bodyScale = ClassRules.BodyScale(Class);
             _modelRoot.localScale = new Vector3(bodyScale, squash * bodyScale, bodyScale);
             _modelRoot.localPosition = _modelRestPos + Vector3.right * (Lean * 0.38f * 0.5f);
@@ -1180,7 +1182,7 @@ namespace DRAVOLIN
         private static float HeadHeight(Unit target)
         {
             FpsMotor motor = target.GetComponent<FpsMotor>();
-            return motor != null && motor.Crouched ? 1.5f * 1.25f / 1.85f : 1.5f;
+            return motor != null && motor.Crouched ? 1.5f * CrouchHeight / StandHeight : 1.5f;
         }
 
         private void SetShotSound()
