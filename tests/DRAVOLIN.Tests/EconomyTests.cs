@@ -337,6 +337,8 @@ namespace DRAVOLIN.Tests
         {
             EngineLoop.LogToConsole = false;
             Stage.Boot(server: false, dataPath: Path.Combine(Path.GetTempPath(), "dravolin-economy2-" + Guid.NewGuid().ToString("N")));
+            // The same dice each run: the AI marshal's men can take the farm before ours reach it.
+            UnityEngine.Random.InitState(1);
             Stage.Frames(5);
             Program.Run("click Red");
             Program.Run("click I want to be the Marshal");
